@@ -1,0 +1,371 @@
+using System;
+using System.Collections.Generic;
+using CookComputing.XmlRpc;
+
+
+namespace ZENRATEC.RemoteAPI.XmlRpcServer
+{
+	public partial class QRemoteApiServer :  MarshalByRefObject, IQRemoteAPI
+
+	{
+
+        private static Dictionary<int, credential> _accessInfos = new Dictionary<int,credential>();
+
+        private static int _clientID = 0;
+
+        private static int _qapClientID = 0;
+
+        private static string[] _projectTypes = { "vsphere_web_client", "vasa" };
+
+        static readonly log4net.ILog _log = log4net.LogManager.GetLogger(typeof(QRemoteApiServer));
+
+        //Registered NAS
+        private static Dictionary<int, ZENRATEC.RemoteAPI.Nas.NasCGI> _registeredNASs = new Dictionary<int, ZENRATEC.RemoteAPI.Nas.NasCGI>();
+
+        public XmlRpcStruct GetQoSInfo(int clientID, Int32 timeout)
+        {
+            try
+            {
+                _log.Info("==== GetQosInfo method(" + clientID + ") begin...");
+
+                XmlRpcStruct result = new XmlRpcStruct();
+                ZENRATEC.RemoteAPI.Nas.NasCGI nas = _registeredNASs[clientID];
+
+                ZENRATEC.RemoteAPI.Nas.NAS.StructQoSInfo structQosInfo = nas.GetQosInfo(true, 30000);
+
+                result["resultCode"] = (UInt32)(nas.GetResultCode());
+                result["resultMessage"] = (string)(nas.GetResultMessage());
+
+                if(structQosInfo!=null){
+                    result["isQosEnable"] = (Int32)structQosInfo.qosStatus;
+                    List<XmlRpcStruct> qosPolicyInfoList = new List<XmlRpcStruct>();
+                    foreach (ZENRATEC.RemoteAPI.Nas.NAS.StructQoSPolicyInfo qosPolicyInfo in structQosInfo.qosPolicyInfo) {
+                        XmlRpcStruct qosPolicy = new XmlRpcStruct();
+                        qosPolicy["policyName"] = (string)(qosPolicyInfo.policyName);
+                        qosPolicy["weight"] = (Int32)(qosPolicyInfo.weight);
+                        qosPolicy["ioType"] = (string)(qosPolicyInfo.ioType);
+                        qosPolicy["ioMax"] = (Int32)(qosPolicyInfo.ioMax);
+                        qosPolicy["ioMin"] = (Int32)(qosPolicyInfo.ioMin);
+                        qosPolicy["ioBurst"] = (Int32)(qosPolicyInfo.ioBurst);
+                        qosPolicy["ioBurstTime"] = (Int32)(qosPolicyInfo.ioBurstTime);
+                        qosPolicyInfoList.Add(qosPolicy);
+                    }
+                    result["qosPolicyList"] = qosPolicyInfoList.ToArray();
+                }
+               
+                return result;
+            }
+            catch (Exception e)
+            {
+                return unknownQapiException(e);
+            }
+
+        }
+
+
+        public XmlRpcStruct ModifyQoSPolicy(int clientID, string policyName, Int32 weight, String ioType, Int32 max, Int32 min, Int32 burst, Int32 burstTime, Int32 timeout)
+        {
+            try
+            {
+                _log.Info("==== modifyQoSPolicy method(" + clientID + ") begin...");
+
+                XmlRpcStruct result = new XmlRpcStruct();
+                ZENRATEC.RemoteAPI.Nas.NasCGI nas = _registeredNASs[clientID];
+
+                nas.ModifyQoSPolicy(policyName, weight, ioType,max,min,burst,burstTime, 30000);
+
+                result["resultCode"] = (UInt32)(nas.GetResultCode());
+                result["resultMessage"] = (string)(nas.GetResultMessage());
+
+                return result;
+            }
+            catch (Exception e)
+            {
+                return unknownQapiException(e);
+            }
+
+        }
+
+        public XmlRpcStruct GetEnclosure(int clientID, Boolean cacheUsed, Int32 timeout)
+        {
+            try
+            {
+                _log.Info("==== getEnclosure method(" + clientID + ") begin...");
+
+                XmlRpcStruct result = new XmlRpcStruct();
+                ZENRATEC.RemoteAPI.Nas.NasCGI nas = _registeredNASs[clientID];
+
+                ZENRATEC.RemoteAPI.Nas.NAS.StructEnclosureInfo structEnclosureInfo = nas.GetEnclosure(30000);
+
+                if (structEnclosureInfo != null)
+                {
+                    XmlRpcStruct enclosure = new XmlRpcStruct();
+
+                    List<XmlRpcStruct> poolInfoList = new List<XmlRpcStruct>();
+                    foreach (ZENRATEC.RemoteAPI.Nas.NAS.StructPoolInfo poolInfo in structEnclosureInfo.poolInfoList)
+                    {
+                        XmlRpcStruct pinfo = new XmlRpcStruct();
+                        pinfo["poolID"] = (string)(poolInfo.Id);
+                        pinfo["poolStatus"] = (Int32)poolInfo.Status;
+                        pinfo["poolCapacity"] = (Int64)poolInfo.Capacity;
+                        pinfo["poolFreesize"] = (Int64)poolInfo.FreeSize;
+                        pinfo["poolOwner"] = (string)poolInfo.Owner;
+                        pinfo["poolName"] = (string)poolInfo.Name;
+                        pinfo["poolUuid"] = (string)poolInfo.Uuid;
+
+                        List<XmlRpcStruct> poolRaidInfoList = new List<XmlRpcStruct>();
+                        foreach (ZENRATEC.RemoteAPI.Nas.NAS.PoolRaidInfo raidInfo in poolInfo.RaidInfoList) {
+                            XmlRpcStruct rinfo = new XmlRpcStruct();
+                            rinfo["memberID"] = (string)(raidInfo.MemberId);
+                            rinfo["raidLevel"] = (string)(raidInfo.RaidLevel);
+                            poolRaidInfoList.Add(rinfo);
+                        }
+                        pinfo["poolRaidInfo"] = poolRaidInfoList.ToArray();
+                        poolInfoList.Add(pinfo);
+                    }
+
+                    List<XmlRpcStruct> raidInfoList = new List<XmlRpcStruct>();
+                    foreach (ZENRATEC.RemoteAPI.Nas.NAS.RaidInfo raidInfo in structEnclosureInfo.raidInfoList)
+                    {
+                        XmlRpcStruct rinfo = new XmlRpcStruct();
+                        rinfo["raidId"] = (string)raidInfo.RaidId;
+                        rinfo["raidLevel"] = (string)raidInfo.RaidLevel;
+                        rinfo["spareHdList"] = (string)raidInfo.SpareHdList;
+                        rinfo["pdList"] = (string)raidInfo.PdList;
+                        raidInfoList.Add(rinfo);
+                    }
+
+                    enclosure["raidList"] = raidInfoList.ToArray();
+                    enclosure["poolList"] = poolInfoList.ToArray();
+                    result["enclosure"] = enclosure;
+
+                }
+
+                result["resultCode"] = (UInt32)(nas.GetResultCode());
+                result["resultMessage"] = (string)(nas.GetResultMessage());
+
+                return result;
+            }
+            catch (Exception e)
+            {
+                return unknownQapiException(e);
+            }
+
+        }
+
+
+        public XmlRpcStruct GetDeviceInfo(int clientID, Boolean cacheUsed, Int32 timeout)
+        {
+            try
+            {
+                _log.Info("==== getDeviceInfo method(" + clientID + ") begin...");
+
+                XmlRpcStruct result = new XmlRpcStruct();
+                ZENRATEC.RemoteAPI.Nas.NasCGI nas = _registeredNASs[clientID];
+
+                ZENRATEC.RemoteAPI.Nas.NAS.StructEnclosureInfo structEnclosureInfo = nas.GetDeviceInfo(30000);
+
+                if (structEnclosureInfo != null)
+                {
+                    XmlRpcStruct enclosure = new XmlRpcStruct();
+
+                    List<XmlRpcStruct> raidInfoList = new List<XmlRpcStruct>();
+                    foreach (ZENRATEC.RemoteAPI.Nas.NAS.RaidInfo raidInfo in structEnclosureInfo.raidInfoList)
+                    {
+                        XmlRpcStruct rinfo = new XmlRpcStruct();
+                        rinfo["raidId"] = (string)raidInfo.RaidId;
+                        rinfo["raidLevel"] = (string)raidInfo.RaidLevel;
+                        rinfo["spareHdList"] = (string)raidInfo.SpareHdList;
+                        rinfo["pdList"] = (string)raidInfo.PdList;
+                        raidInfoList.Add(rinfo);
+                    }
+
+                    List<XmlRpcStruct> diskInfoList = new List<XmlRpcStruct>();
+                    foreach (ZENRATEC.RemoteAPI.Nas.NAS.DiskInfo diskInfo in structEnclosureInfo.diskInfoList)
+                    {
+                        XmlRpcStruct dinfo = new XmlRpcStruct();
+                        dinfo["isCreatable"] = (Boolean)diskInfo.IsCreatable;
+                        dinfo["capacityBytes"] = (Int64)diskInfo.CapacityBytes;
+                        dinfo["hdStatus"] = (Int32)diskInfo.HdStatus;
+                        dinfo["hdType"] = (string)diskInfo.HdType;
+                        dinfo["hdIfssd"] = (string)diskInfo.HdIfssd;
+                        dinfo["hdGlobalSpare"] = (string)diskInfo.HdGlobalSpare;
+                        dinfo["hdNo"] = (Int32)diskInfo.HdNo;
+                        dinfo["pdType"] = (string)diskInfo.PdType;
+                        dinfo["hdRevision"] = (string)diskInfo.HdRevision;
+                        dinfo["hdRpm"] = (Int32)diskInfo.HdRpm;
+                        diskInfoList.Add(dinfo);
+                    }
+
+                    enclosure["raidList"] = raidInfoList.ToArray();
+                    enclosure["diskList"] = diskInfoList.ToArray();
+                    result["enclosure"] = enclosure;
+
+                }
+
+                result["resultCode"] = (UInt32)(nas.GetResultCode());
+                result["resultMessage"] = (string)(nas.GetResultMessage());
+
+                return result;
+            }
+            catch (Exception e)
+            {
+                return unknownQapiException(e);
+            }
+        }
+
+        public XmlRpcStruct GetDiskHealth(int clientID, string deviceId, Boolean cacheUsed, Int32 timeout)
+        {
+            try
+            {
+                _log.Info("==== getDiskHealth method(" + clientID + ") begin...");
+
+                XmlRpcStruct result = new XmlRpcStruct();
+                ZENRATEC.RemoteAPI.Nas.NasCGI nas = _registeredNASs[clientID];
+
+                ZENRATEC.RemoteAPI.Nas.NAS.StructDiskHealth structDiskHealth = nas.GetDiskHelth(deviceId,timeout);
+
+                if (structDiskHealth != null)
+                {
+                    result["Id"] = (string)structDiskHealth.Id;
+                    result["Summary"] = (string)structDiskHealth.Summary;
+                }
+
+                result["resultCode"] = (UInt32)(nas.GetResultCode());
+                result["resultMessage"] = (string)(nas.GetResultMessage());
+
+                return result;
+            }
+            catch (Exception e)
+            {
+                return unknownQapiException(e);
+            }
+
+        }
+
+
+        public XmlRpcStruct CreatePool(int clientID, string poolName, string diskIds, Int32 timeout)
+        {
+            try
+            {
+                _log.Info("==== CreatePool method(" + clientID + ") begin...");
+
+                XmlRpcStruct result = new XmlRpcStruct();
+                ZENRATEC.RemoteAPI.Nas.NasCGI nas = _registeredNASs[clientID];
+
+                string poolId = nas.CreatePool(poolName, diskIds.Replace(":",""), timeout);
+
+                if (poolId != null)
+                {
+                    result["poolId"] = poolId;
+                }
+
+                result["resultCode"] = (UInt32)(nas.GetResultCode());
+                result["resultMessage"] = (string)(nas.GetResultMessage());
+
+                return result;
+            }
+            catch (Exception e)
+            {
+                return unknownQapiException(e);
+            }
+        }
+
+        public XmlRpcStruct RemovePool(int clientID, string poolId, Int32 timeout)
+        {
+            try
+            {
+                _log.Info("==== RemovePool method(" + clientID + ") begin...");
+
+                XmlRpcStruct result = new XmlRpcStruct();
+                ZENRATEC.RemoteAPI.Nas.NasCGI nas = _registeredNASs[clientID];
+
+                nas.RemovePool(poolId, timeout);
+
+                result["resultCode"] = (UInt32)(nas.GetResultCode());
+                result["resultMessage"] = (string)(nas.GetResultMessage());
+
+                return result;
+            }
+            catch (Exception e)
+            {
+                return unknownQapiException(e);
+            }
+        }
+
+        public XmlRpcStruct GetDriveInfo(int clientID, string deviceId, Boolean cacheUsed, Int32 timeout)
+        {
+            try
+            {
+                _log.Info("==== GetDriveInfo method(" + clientID + ") begin...");
+
+                XmlRpcStruct result = new XmlRpcStruct();
+                ZENRATEC.RemoteAPI.Nas.NasCGI nas = _registeredNASs[clientID];
+
+                ZENRATEC.RemoteAPI.Nas.NAS.StructDriveInfo structDriveInfo = nas.GetDriveInfo(deviceId, timeout);
+
+                if (structDriveInfo != null)
+                {
+                    result["modelFamily"] = (string)structDriveInfo.ModelFamily;
+                    result["model"] = (string)structDriveInfo.Model;
+                    result["serial"] = (string)structDriveInfo.Serial;
+                }
+
+                result["resultCode"] = (UInt32)(nas.GetResultCode());
+                result["resultMessage"] = (string)(nas.GetResultMessage());
+
+                return result;
+            }
+            catch (Exception e)
+            {
+                return unknownQapiException(e);
+            }
+        }
+
+        
+	}
+
+    public class TokenResponse
+    {
+        public string access_token { get; set; }
+        public string token_type { get; set; }
+        public int expires_in { get; set; }
+        public string refresh_token { get; set; }
+        public List<string> scope { get; set; }
+        public string error { get; set; }
+        public string error_description { get; set; }
+    }
+    public class SendRecordResponse
+    {
+        public string message { get; set; }
+        public int code { get; set; }
+    }
+    public class vsphereWebClientContext
+    {
+        public string os_name;
+        public string os_version;
+        public string device_name;
+        public string device_uuid;
+        public string app_version;
+        public string app_language;
+    }
+    public class vsphereWebClientRecord
+    {
+        public string record_type;
+        public string record_time;
+        public string result_code;
+        public string result_message;
+        public string install_type;
+    }
+    public class vsphereWebClientInstaller
+    {
+        public vsphereWebClientContext context;
+        public List<vsphereWebClientRecord> records;
+    }
+    public class credential
+    {
+        public string appID;
+        public string appSecret;
+        public string accessToken;
+    }
+}

@@ -1,0 +1,1198 @@
+using CookComputing.XmlRpc;
+using log4net;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Xml.XPath;
+using System.Xml;
+using System.Xml.Linq;
+
+namespace ZENRATEC.RemoteAPI.Nas
+{
+    internal class NasCgiEsV111 : NasCgiTsSmbV420
+    {
+        #region Private Fields
+
+        private string[] serviceArray = { "smb", "afp", "nfs", "ftp", "ssh", "dlna", "itunes" };
+
+
+        #endregion
+
+        #region log4net
+        private static readonly ILog _log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+        #endregion
+
+        #region Get Volume List Information
+
+        /// <summary>
+        /// Function to perform the following:
+        /// 
+        /// 1. Send a request to NAS to get service binding information.
+        /// 2. Parse response and translate the information into StructServiceBindingInfo 
+        ///    object.  Return the object if success. Otherwise return null.
+        /// 2.1 If auth failed, login nas and then send a request again to and to get service 
+        ///     binding information.
+        /// </summary>
+        /// <returns>Service binding for the NAS</returns>
+        public override NAS.StructServiceBindingInfo GetServiceBindingInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
+        {
+            if (cacheUsed && _nas.ServiceBindingInfo != null) { return _nas.ServiceBindingInfo; }
+
+            NAS.StructServiceBindingInfo serviceBindingInfo = new NAS.StructServiceBindingInfo();
+            HttpWebResponse httpWebResponse = null;
+            XmlDocument xmlDocument = new XmlDocument();
+            XDocument xDocument = null;
+            try
+            {
+                string cgiPath = "/cgi-bin/sys/servicebindingrequest.cgi";
+
+                string query = "subfunc=service_binding";
+
+                string postData = string.Format("act=load_cfg");
+
+
+                httpWebResponse = GetResponseByPost(cgiPath,
+                                                    query,
+                                                    postData,
+                                                    timeout);
+
+                if (httpWebResponse == null)
+                {
+                    _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultMsg = "null response of request.";
+                    return null;
+                }
+
+                // Using XmlDocument to handle xml entities (e.g. '&gt;')
+                xmlDocument.Load(httpWebResponse.GetResponseStream());
+                xDocument = XDocument.Load(xmlDocument.CreateNavigator().ReadSubtree());
+
+                XElement xe = null;
+
+                // Check authPassed element
+                xe = xDocument.Root.XPathSelectElement("/QDocRoot/authPassed");
+                if (xe == null)
+                {
+                    _resultCode = ERROR_MISC_AUTHENTICATION;
+                    _resultMsg = "authentication failed!!";
+                    return null;
+                }
+                else
+                {
+                    // Retry for authentication failed
+                    if (xe.Value != "1")
+                    {
+                        // Release the resource of httpWebResponse
+                        httpWebResponse.Close();
+                        httpWebResponse = null;
+
+                        // Login ZENRATEC Cgi
+                        if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password) != null)
+                        {
+                            return GetServiceBindingInfo(cacheUsed, timeout);
+                        }
+                        else
+                        {
+                            return null;
+                        }
+                    }
+                }
+
+                xe = xDocument.Root.XPathSelectElement("/QDocRoot");
+
+                var singleIntefaceList = from el in xe.Elements("tagEthnet") select el;
+                
+                int intefaceCount = 0;
+                List<string> intefaceList = new List<string>();
+                foreach (XElement iname in singleIntefaceList)
+                {
+                    intefaceList.Add(iname.Value);
+                    intefaceCount++;
+                }
+                serviceBindingInfo.interfaceList = intefaceList;
+
+                List<NAS.StructServiceBinding> serviceBindingList = new List<NAS.StructServiceBinding>();
+                var serviceList = from el in xe.Elements("tagService") select el;
+                var serviceAvailabilityList = from el in xe.Elements("tagServiceAvailability") select el;
+
+                for (int i = 0; i < serviceList.Count(); i++)
+                {
+                    NAS.StructServiceBinding serviceBinding = new NAS.StructServiceBinding();
+                    serviceBinding.serviceName = serviceArray[i];
+
+                    XElement xeb = serviceList.ElementAt(i);
+                    XElement xea = serviceAvailabilityList.ElementAt(i);
+
+                    int iTmp = int.Parse(xeb.Value);
+                    int iAval = int.Parse(xea.Value);
+                    int iAnd = iTmp & iAval;
+
+                    long bit = 1;
+                    List<bool> blist = new List<bool>();
+
+                    for (int j = 0; j < intefaceCount; j++)
+                    {
+                        bool k = ((iAnd & bit) != 0);
+                        bit <<= 1;
+                        blist.Add(k);
+                    }
+
+                    serviceBinding.interfaceEnableList = blist;
+                    serviceBindingList.Add(serviceBinding);
+                }
+
+                serviceBindingInfo.serviceBindingList = serviceBindingList;
+
+                // Get the service_binding_enabled element
+                xe = xDocument.Root.XPathSelectElement("/QDocRoot/tagEnableServBind");
+                serviceBindingInfo.serviceBindingEnable = xe.Value == "1";
+
+
+                // Update to NAS object
+                _resultCode = 0;
+                _resultMsg = "n/a";
+                _nas.ServiceBindingInfo = serviceBindingInfo;
+
+                return _nas.ServiceBindingInfo;
+            }
+            catch (Exception ex)
+            {
+                _log.Error(ex.ToString());
+                _resultCode = ERROR_MISC_UNKNOWN;
+                _resultMsg = "unknow error";
+
+                return null;
+            }
+            finally
+            {
+                if (httpWebResponse != null)
+                    httpWebResponse.Close();
+            }
+        }
+
+        /// <summary>
+        /// This function is to get pool info with option to recieve cahced data.
+        /// </summary>
+        /// <param name="cacheUsed">True if used cached data and false to get data from ZENRATEC</param>
+        /// <returns>struct with pool info</returns>
+        public override NAS.StructPoolInfoV2 GetPoolInfo(string poolID, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
+        {
+            if (_nas.PoolInfo == null) { _nas.PoolInfo = new Dictionary<string, NAS.StructPoolInfoV2>(); }
+            if (cacheUsed && _nas.PoolInfo.ContainsKey(poolID))
+            {
+                _resultCode = 0;
+                _resultMsg = "n/a";
+                return _nas.PoolInfo[poolID];
+            }
+
+            HttpWebResponse httpWebResponse = null;
+            XmlReader xmlReader = null;
+            NAS.StructPoolInfoV2 sgInfo = new NAS.StructPoolInfoV2();
+            try
+            {
+                string cgiPath = "/cgi-bin/disk/disk_manage.cgi";
+
+                string query = "store=poolInfo";
+
+                string postData = string.Format("poolID={0}" +
+                                                "&func=extra_get" +
+                                                "&Pool_Info=1", poolID);
+
+                httpWebResponse = GetResponseByPost(cgiPath,
+                                                    query,
+                                                    postData,
+                                                    timeout);
+
+                if (httpWebResponse == null)
+                {
+                    _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultMsg = "null response of request.";
+                    return null;
+                }
+
+                xmlReader = XmlReader.Create(httpWebResponse.GetResponseStream());
+
+                xmlReader.ReadToFollowing("authPassed");
+                if (xmlReader.ReadString() != "1")
+                {
+                    // Release the resource of httpWebResponse
+                    httpWebResponse.Close();
+                    httpWebResponse = null;
+
+                    // Login ZENRATEC Cgi
+                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password) != null)
+                    {
+                        return GetPoolInfo(poolID, cacheUsed, timeout);
+                    }
+                    else
+                    {
+                        return null;
+                    }
+                }
+
+                if (!xmlReader.ReadToFollowing("Pool_Index"))
+                {
+                    _resultCode = ERROR_POOL_NOT_FOUND;
+                    _resultMsg = "Pool: " + poolID + " is not found.";
+                    return null;
+                }
+
+
+                using (XmlReader subReader = xmlReader.ReadSubtree())
+                {
+                    while (subReader.Read())
+                    {
+                        if (subReader.NodeType == XmlNodeType.Element)
+                        {
+                            switch (subReader.Name)
+                            {
+                                case "poolID":
+                                    sgInfo.poolID = subReader.ReadString();
+                                    break;
+
+                                case "pool_status":
+                                    sgInfo.poolStatus = int.Parse(subReader.ReadString());
+                                    break;
+
+                                case "lun_meta_reserve_ratio":
+                                    sgInfo.lunMetaReserveRatio = subReader.ReadString();
+                                    break;
+
+                                case "capacity_bytes":
+                                    sgInfo.poolCapacity = subReader.ReadString();
+                                    break;
+
+                                case "freesize_bytes":
+                                    sgInfo.poolFreesize = subReader.ReadString();
+                                    break;
+
+                                case "pool_owner":
+                                    sgInfo.poolOwner = subReader.ReadString();
+                                    break;
+                            }
+                        }
+                    }
+                }
+                // Update to NAS object
+                _resultCode = 0;
+                _resultMsg = "n/a";
+                _nas.PoolInfo[poolID] = sgInfo;
+
+                return sgInfo;
+            }
+            catch (Exception ex)
+            {
+                _log.Error(ex.ToString());
+                _resultCode = ERROR_MISC_UNKNOWN;
+                _resultMsg = ex.ToString();
+
+                return null;
+            }
+            finally
+            {
+                if (xmlReader != null)
+                    xmlReader.Close();
+
+                if (httpWebResponse != null)
+                    httpWebResponse.Close();
+            }
+        }
+
+        /// <summary>
+        /// This function is to get volumes info.
+        /// 
+        /// 1. Send a request to NAS to get vol list info.
+        /// 2. Parse response and translate the information into List of 
+        ///    StructVolListInfo objects.  Return the object if success. 
+        ///    Otherwise return null.
+        /// 2.1 If auth failed, login nas and then send a request again to and to get system
+        ///     information.
+        /// </summary>
+        /// <returns>List with volume summary</returns>
+        public override Dictionary<int, NAS.StructVolSummary> GetVolsInfo(object[] volNo, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
+        {
+            if (cacheUsed && _nas.VolsInfo != null)
+            {
+                try
+                {
+                    Dictionary<int, NAS.StructVolSummary> volInfo = new Dictionary<int, NAS.StructVolSummary>();
+                    List<object> needToDo = new List<object>();
+
+                    if (volNo.Contains("0") || volNo.Contains(0))
+                    {
+                        foreach (KeyValuePair<int, NAS.StructVolSummary> info in _nas.VolsInfo)
+                        {
+                            if (info.Key != 0)
+                            {
+                                volInfo.Add(info.Key, info.Value);
+                            }
+                        }
+                        return volInfo;
+                    }
+
+                    foreach (var volume in volNo)
+                    {
+                        int volumeID = Convert.ToInt32(volume);
+
+                        if (!_nas.VolsInfo.ContainsKey(volumeID))
+                        {
+                            needToDo.Add(volume);
+                        }
+                        else
+                        {
+                            volInfo.Add(volumeID, _nas.VolsInfo[volumeID]);
+                        }
+                    }
+
+                    var result = GetVolsInfo(needToDo.ToArray(), false, timeout);
+                    foreach (KeyValuePair<int, NAS.StructVolSummary> info in result)
+                    {
+                        if (!volInfo.ContainsKey(info.Key))
+                            volInfo.Add(info.Key, info.Value);
+                    }
+                    return volInfo;
+                }
+                catch (KeyNotFoundException)
+                {
+                }
+            }
+            else
+            {
+                if (_nas.VolsInfo == null) { _nas.VolsInfo = new Dictionary<int, NAS.StructVolSummary>(); }
+                if (volNo.Contains("0") || volNo.Contains(0))
+                {
+                    if (!_nas.VolsInfo.ContainsKey(0))
+                    {
+                        _nas.VolsInfo.Add(0, new NAS.StructVolSummary());
+                    }
+                }
+            }
+
+            HttpWebResponse httpWebResponse = null;
+            XmlReader xmlReader = null;
+            Dictionary<int, NAS.StructVolSummary> volumeSummaryList = new Dictionary<int, NAS.StructVolSummary>();
+            try
+            {
+                string[] s = volNo.Select(o => o.ToString()).ToArray();
+                string joinedString = string.Join(",", s);
+                string cgiPath = "/cgi-bin/disk/disk_manage.cgi";
+
+                string query = "";
+
+                string postData = "";
+
+                if (joinedString == "0")
+                {
+                    query = "func=get_volume";
+
+                    httpWebResponse = GetResponseByPost(cgiPath,
+                                                        query,
+                                                        timeout);
+                }
+                else
+                {
+                    query = "func=extra_get&store=volumeInfo";
+
+                    postData = String.Format("volumeID={0}" +
+                                             "&Volume_Info=1", joinedString);
+
+                    httpWebResponse = GetResponseByPost(cgiPath,
+                                                        query,
+                                                        postData,
+                                                        timeout);
+                }
+
+                if (httpWebResponse == null)
+                {
+                    _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultMsg = "null response of request.";
+                    return null;
+                }
+
+                xmlReader = XmlReader.Create(httpWebResponse.GetResponseStream());
+
+                xmlReader.ReadToFollowing("authPassed");
+                if (xmlReader.ReadString() != "1")
+                {
+                    // Release the resource of httpWebResponse
+                    httpWebResponse.Close();
+                    httpWebResponse = null;
+
+                    // Login ZENRATEC Cgi
+                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password) != null)
+                    {
+                        return GetVolsInfo(volNo, cacheUsed, timeout);
+                    }
+                    else
+                    {
+                        return null;
+                    }
+                }
+
+                xmlReader.ReadToFollowing("Volume_Info");
+
+                XmlReader subReader = xmlReader.ReadSubtree();
+
+                while (subReader.ReadToFollowing("row"))
+                {
+                    NAS.StructVolSummary sgVolSummary = new NAS.StructVolSummary(subReader.ReadSubtree());
+                    if (_nas.VolsInfo.ContainsKey(sgVolSummary.Id))
+                    {
+                        _nas.VolsInfo.Remove(sgVolSummary.Id);
+                    }
+                    _nas.VolsInfo.Add(sgVolSummary.Id, sgVolSummary);
+                    volumeSummaryList.Add(sgVolSummary.Id, sgVolSummary);
+                }
+
+                // Update to NAS object
+                _resultCode = 0;
+                _resultMsg = "n/a";
+
+                return volumeSummaryList;
+            }
+            catch (Exception)
+            {
+                _resultCode = ERROR_MISC_UNKNOWN;
+                _resultMsg = "GetVolsInfo error";
+
+                return null;
+            }
+            finally
+            {
+                if (xmlReader != null)
+                    xmlReader.Close();
+
+                if (httpWebResponse != null)
+                    httpWebResponse.Close();
+            }
+        }
+
+        /// <summary>
+        /// This function is to get volumes into from mount bath.
+        /// 
+        /// 1. Send a request to NAS to get all vol info.
+        /// 2. Parse response and translate the information into StructVolumeInfo 
+        ///    objects.  Return the object if success. Otherwise return null.
+        /// 2.1 If auth failed, login nas and then send a request again to and to get system
+        ///     information.
+        /// </summary>
+        /// <returns>List with volume summary</returns>
+        public override NAS.StructVolSummary GetVolsInfoByShares(string remotePath, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
+        {
+            var VolsInfo = GetVolsInfo( new object[] {0} , cacheUsed, DEFAULT_TIMEOUT);
+            if (VolsInfo == null)
+            {
+                _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
+                _resultMsg = "null response of request.";
+                return null;
+            }
+
+            foreach (KeyValuePair<int, NAS.StructVolSummary> item in VolsInfo)
+            {
+                NAS.StructVolSummary value = item.Value;
+
+                string mountPath = value.MountPath;
+
+                if (mountPath.Equals(remotePath))
+                {
+                    return value;
+                }
+            }
+            return null;
+        }
+
+        public override bool IsVolumeDestroyable(string remotePath, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
+        {
+            var VolsInfo = GetVolsInfo(new object[] { 0 }, cacheUsed, DEFAULT_TIMEOUT);
+            if (VolsInfo == null)
+            {
+                _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
+                _resultMsg = "null response of request.";
+                return false;
+            }
+
+            foreach (KeyValuePair<int, NAS.StructVolSummary> item in VolsInfo)
+            {
+                NAS.StructVolSummary value = item.Value;
+
+                string label = value.Label;
+                string mountPath = value.MountPath;
+
+                if (mountPath.Equals(remotePath))
+                {
+                    if (!label.StartsWith("ds"))
+                    {
+                        return false;
+                    }
+                    return true;
+                }
+            }
+            return false;
+
+        }
+
+        /// <summary>
+        /// This function is to get pool volumes list information with option to recieve cahced data.
+        /// 
+        /// 1. Send a request to NAS to get pool volumes list information with specific poolID.
+        /// 2. Parse response and translate the information into List of StructPoolVolumeInfo 
+        ///    object.  (n is number of response pool volumes)The object is returned if 
+        ///    success. Otherwise null is returned.
+        /// </summary>
+        /// <param name="poolID">Pool index to identify which pool in nas.</param>
+        /// <param name="cacheUsed">True if used cached data and false to get data from ZENRATEC</param>
+        /// <returns>List structure about the status and response of the parse request.</returns>
+        public override List<NAS.StructPoolVolumeInfo> GetPoolVolumeList(string poolID, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
+        {
+            if (cacheUsed && _nas.PoolVolumeList != null) { return _nas.PoolVolumeList; }
+
+            HttpWebResponse httpWebResponse = null;
+            XmlReader xmlReader = null;
+            List<NAS.StructPoolVolumeInfo> poolVolumeInfo = new List<NAS.StructPoolVolumeInfo>();
+
+            try
+            {
+                string cgiPath = "/cgi-bin/disk/disk_manage.cgi";
+
+                string query = string.Format("store=poolVolumeList");
+
+                string postData = string.Format("poolID={0}" +
+                                                "&func=extra_get" +
+                                                "&Pool_Vol_Info=1", poolID);
+
+                httpWebResponse = GetResponseByPost(cgiPath,
+                                                    query,
+                                                    postData,
+                                                    timeout);
+
+                if (httpWebResponse == null)
+                {
+                    _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultMsg = "null response of request.";
+                    return null;
+                }
+
+                xmlReader = XmlReader.Create(httpWebResponse.GetResponseStream());
+
+                xmlReader.ReadToFollowing("authPassed");
+                if (xmlReader.ReadString() != "1")
+                {
+                    // Release the resource of httpWebResponse
+                    httpWebResponse.Close();
+                    httpWebResponse = null;
+
+                    // Login ZENRATEC Cgi
+                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password) != null)
+                    {
+                        return GetPoolVolumeList(poolID, cacheUsed, timeout);
+                    }
+                    else
+                    {
+                        return null;
+                    }
+                }
+
+                xmlReader.ReadToFollowing("Volume_Info");
+
+                using (XmlReader subReader = xmlReader.ReadSubtree())
+                {
+                    while (subReader.ReadToFollowing("row"))
+                    {
+                        NAS.StructPoolVolumeInfo sPVInfo = new NAS.StructPoolVolumeInfo();
+
+                        using (XmlReader subReader2 = subReader.ReadSubtree())
+                        {
+                            while (subReader2.Read())
+                            {
+                                if (subReader2.NodeType == XmlNodeType.Element)
+                                {
+                                    switch (subReader2.Name)
+                                    {
+                                        case "vol_no":
+                                            sPVInfo.volNo = int.Parse(subReader2.ReadString());
+                                            break;
+
+                                        case "vol_label":
+                                            sPVInfo.volLabel = subReader2.ReadString();
+                                            break;
+
+                                        case "volume_type":
+                                            sPVInfo.volumeType = int.Parse(subReader2.ReadString());
+                                            break;
+                                    }
+                                }
+                            }
+                        }
+                        poolVolumeInfo.Add(sPVInfo);
+                    }
+                }
+
+                // Update to NAS object
+                _resultCode = 0;
+                _resultMsg = "n/a";
+                _nas.PoolVolumeList = poolVolumeInfo;
+
+                return _nas.PoolVolumeList;
+            }
+            catch (Exception ex)
+            {
+                _log.Error(ex.ToString());
+                _resultCode = ERROR_MISC_UNKNOWN;
+                _resultMsg = "unknow error";
+                
+                return null;
+            }
+            finally
+            {
+                if (xmlReader != null)
+                    xmlReader.Close();
+
+                if (httpWebResponse != null)
+                    httpWebResponse.Close();
+            }
+        }
+
+        /// <summary>
+        /// Function to perform the following:
+        /// 
+        /// 1. Send a request to NAS to get free capacity alert info.
+        /// 2. Parse response and translate the information into FreeCapacityAlertInfo 
+        ///    object.  Return the object if success. Otherwise return null.
+        /// 2.1 If auth failed, login nas and then send a request again to and to get free capacity info.
+        /// </summary>
+        /// <param name="cacheUsed">True if used cached data and false to get data from ZENRATEC</param>
+        /// <returns></returns>
+        public override NAS.StructFreeCapacityAlertInfo GetFreeCapacityAlertInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
+        {
+            if (cacheUsed && _nas.FreeCapacityAlertInfo != null) { return _nas.FreeCapacityAlertInfo; }
+
+            HttpWebResponse httpWebResponse = null;
+            XmlReader xmlReader = null;
+            NAS.StructFreeCapacityAlertInfo sfCAInfo = new NAS.StructFreeCapacityAlertInfo();
+            try
+            {
+                string cgiPath = "/cgi-bin/sys/sysRequest.cgi";
+
+                string query = "subfunc=hardware"; ;
+
+                httpWebResponse = GetResponseByGet(cgiPath,
+                                                   query,
+                                                   timeout);
+
+                if (httpWebResponse == null)
+                {
+                    _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultMsg = "null response of request.";
+                    return null;
+                }
+
+                xmlReader = XmlReader.Create(httpWebResponse.GetResponseStream());
+
+                xmlReader.ReadToFollowing("authPassed");
+                if (xmlReader.ReadString() != "1")
+                {
+                    // Release the resource of httpWebResponse
+                    httpWebResponse.Close();
+                    httpWebResponse = null;
+
+                    // Login ZENRATEC Cgi
+                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password) != null)
+                    {
+                        return GetFreeCapacityAlertInfo(cacheUsed, timeout);
+                    }
+                    else
+                    {
+                        return null;
+                    }
+                }
+
+                xmlReader.ReadToFollowing("freesizeAlert");
+                xmlReader.ReadToFollowing("enable");
+                if (xmlReader.ReadString() != "1")
+                {
+                    // When freesize alert is not set.
+                    sfCAInfo.freeCapacityAlertSize = "0";
+                }
+                else
+                {
+                    try
+                    {
+                        xmlReader.ReadToFollowing("size");
+                        sfCAInfo.freeCapacityAlertSize = Convert.ToString(Convert.ToDecimal(UInt64.Parse(xmlReader.ReadString())) * (1024 * 1024));
+                    }
+                    catch
+                    {
+                        sfCAInfo.freeCapacityAlertSize = "0";
+                    }
+                }
+
+                // Update to NAS object
+                _resultCode = 0;
+                _resultMsg = "n/a";
+                _nas.FreeCapacityAlertInfo = sfCAInfo;
+
+                return _nas.FreeCapacityAlertInfo;
+            }
+            catch (Exception ex)
+            {
+                _log.Error(ex.ToString());
+                _resultCode = ERROR_MISC_UNKNOWN;
+                _resultMsg = "unknow error";
+
+                return null;
+            }
+            finally
+            {
+                if (xmlReader != null)
+                    xmlReader.Close();
+
+                if (httpWebResponse != null)
+                    httpWebResponse.Close();
+            }
+        }
+
+        #endregion
+
+        #region NFS
+        /// <summary>
+        /// Function to perform the following:
+        /// 
+        /// 1. Send a request to NAS to get Network share status.
+        /// 2. Parse response and translate the information into StructNetInfo 
+        ///    object.  Return the object if success. Otherwise return null.
+        /// </summary>
+        /// <returns></returns>
+        public override NAS.StructNetInfo GetNetInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
+        {
+            if (cacheUsed && _nas.NetInfo != null) { return _nas.NetInfo; }
+
+            HttpWebResponse httpWebResponse = null;
+            XmlReader xmlReader = null;
+            NAS.StructNetInfo sfCAInfo = new NAS.StructNetInfo();
+            try
+            {
+                string cgiPath = "/cgi-bin/management/manaRequest.cgi";
+
+                string query = "subfunc=netinfo";
+
+                httpWebResponse = GetResponseByGet(cgiPath,
+                                                   query,
+                                                   timeout);
+
+                if (httpWebResponse == null)
+                {
+                    _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultMsg = "null response of request.";
+                    return null;
+                }
+
+                xmlReader = XmlReader.Create(httpWebResponse.GetResponseStream());
+
+                xmlReader.ReadToFollowing("authPassed");
+                if (xmlReader.ReadString() != "1")
+                {
+                    // Release the resource of httpWebResponse
+                    httpWebResponse.Close();
+                    httpWebResponse = null;
+
+                    // Login ZENRATEC Cgi
+                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password) != null)
+                    {
+                        return GetNetInfo(cacheUsed, timeout);
+                    }
+                    else
+                    {
+                        return null;
+                    }
+                }
+
+                xmlReader.ReadToFollowing("nfsEnabled");
+                sfCAInfo.nfsProtocolEnabled = ConvertBoolString(xmlReader.ReadString());
+
+                xmlReader.ReadToFollowing("bServiceEnable");
+                sfCAInfo.iscsiProtocolEnabled = ConvertBoolString(xmlReader.ReadString());
+
+                sfCAInfo.nfs41ProtocolEnabled = -1;                
+
+                // Update to NAS object
+                _resultCode = 0;
+                _resultMsg = "n/a";
+                _nas.NetInfo = sfCAInfo;
+
+                return _nas.NetInfo;
+            }
+            catch (Exception ex)
+            {
+                _log.Error(ex.ToString());
+                _resultCode = ERROR_MISC_UNKNOWN;
+                _resultMsg = ex.ToString();
+
+                return null;
+            }
+            finally
+            {
+                if (xmlReader != null)
+                    xmlReader.Close();
+
+                if (httpWebResponse != null)
+                    httpWebResponse.Close();
+            }
+        }
+        #endregion
+
+        #region iSCSI
+        /// <summary>
+        /// This function is to get target list with lun id list info with option to recieve cahced data.
+        /// 
+        /// 1. Send a request to NAS to get target list with lun id list info.
+        /// 2. Parse response and translate the information into List of 
+        ///    StructTargetWithLunIDListSummary objects.  Return the object if success. 
+        ///    Otherwise return null.
+        /// </summary>
+        /// <param name="cacheUsed">True if used cached data and false to get data from ZENRATEC</param>
+        /// <returns>List with target and lun id list summary</returns>
+        public override List<NAS.StructTargetWithLunIDListSummary> GetTargetListWithLunIDList(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
+        {
+            if (cacheUsed && _nas.TargetListWithLunIDList != null) { return _nas.TargetListWithLunIDList; }
+
+            HttpWebResponse httpWebResponse = null;
+            XmlReader xmlReader = null;
+            List<NAS.StructTargetWithLunIDListSummary> targetWithLunIDListInfo = new List<NAS.StructTargetWithLunIDListSummary>();
+
+            try
+            {
+                string cgiPath = "/cgi-bin/disk/iscsi_portal_setting.cgi";
+
+                string postData = string.Format ("func=get_all");
+
+                httpWebResponse = GetResponseByPost(cgiPath,
+                                                    postData,
+                                                    timeout);
+
+                if (httpWebResponse == null)
+                {
+                    _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultMsg = "null response of request.";
+                    return null;
+                }
+
+                xmlReader = XmlReader.Create(httpWebResponse.GetResponseStream());
+
+                xmlReader.ReadToFollowing("authPassed");
+                if (xmlReader.ReadString() != "1")
+                {
+                    // Release the resource of httpWebResponse
+                    httpWebResponse.Close();
+                    httpWebResponse = null;
+
+                    // Login ZENRATEC Cgi
+                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password) != null)
+                    {
+                        return GetTargetListWithLunIDList(cacheUsed, timeout);
+                    }
+                    else
+                    {
+                        return null;
+                    }
+
+                }
+
+                xmlReader.ReadToFollowing("iSCSITargetList");
+
+                XmlReader subReader = xmlReader.ReadSubtree();
+
+                while (subReader.ReadToFollowing("targetInfo"))
+                {
+                    NAS.StructTargetWithLunIDListSummary targetWithLunIDList = new NAS.StructTargetWithLunIDListSummary();
+
+                    subReader.ReadToDescendant("targetIndex");
+                    targetWithLunIDList.target.targetIndex = int.Parse(subReader.ReadString());
+                    subReader.ReadToNextSibling("targetName");
+                    targetWithLunIDList.target.targetName = subReader.ReadString();
+                    subReader.ReadToNextSibling("targetIQN");
+                    targetWithLunIDList.target.activeSCA = (subReader.GetAttribute("active") == "1" ? 1 : 0);
+                    targetWithLunIDList.target.targetIqn = subReader.ReadString();
+                    subReader.ReadToNextSibling("targetIQN_scb");
+                    targetWithLunIDList.target.activeSCB = (subReader.GetAttribute("active") == "1" ? 1 : 0);
+                    targetWithLunIDList.target.targetIqn_scb = subReader.ReadString();
+                    subReader.ReadToNextSibling("targetAlias");
+                    targetWithLunIDList.target.targetAlias = subReader.ReadString();
+                    subReader.ReadToNextSibling("targetStatus");
+                    targetWithLunIDList.target.targetStatus = int.Parse(subReader.ReadString());
+                    subReader.ReadToNextSibling("target_owner");
+                    targetWithLunIDList.target.targetOwner = subReader.ReadString();
+
+                    List<string> lunIndexList = new List<string>();
+                    if (subReader.ReadToNextSibling("targetLUNList"))
+                    {
+                        XmlReader subReader2 = xmlReader.ReadSubtree();
+                        while (subReader2.ReadToFollowing("LUNIndex"))
+                        {
+                            string lunIndex = subReader2.ReadString();
+                            lunIndexList.Add(lunIndex);
+                        }
+                    }
+                    targetWithLunIDList.lunIDList = lunIndexList;
+
+                    targetWithLunIDListInfo.Add(targetWithLunIDList);
+                }
+
+                subReader.Close();
+
+                // Update to NAS object
+                _resultCode = 0;
+                _resultMsg = "n/a";
+                _nas.TargetListWithLunIDList = targetWithLunIDListInfo;
+
+                return _nas.TargetListWithLunIDList;
+            }
+            catch (Exception ex)
+            {
+                _log.Error(ex.ToString());
+                _resultCode = ERROR_MISC_UNKNOWN;
+                _resultMsg = "unknow error";
+
+                return null;
+            }
+            finally
+            {
+                if (xmlReader != null)
+                    xmlReader.Close();
+
+                if (httpWebResponse != null)
+                    httpWebResponse.Close();
+            }
+        }
+
+        /// <summary>
+        /// This function is to get target list with option to recieve cahced data.
+        /// 
+        /// 1. Send a request to NAS to get target list.
+        /// 2. Parse response and translate the information into List of 
+        ///    StructTargetSummary object.  Return the object if success. 
+        ///    Otherwise return null.
+        /// </summary>
+        /// <param name="cacheUsed">True if used cached data and false to get data from ZENRATEC</param>
+        /// <returns>List with target summary</returns>
+        public override List<NAS.StructTargetSummary> GetTargetList(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
+        {
+            if (cacheUsed && _nas.TargetList != null) { return _nas.TargetList; }
+
+            HttpWebResponse httpWebResponse = null;
+            XmlReader xmlReader = null;
+            List<NAS.StructTargetSummary> targetInfo = new List<NAS.StructTargetSummary>();
+
+            try
+            {
+                string cgiPath = "/cgi-bin/disk/iscsi_portal_setting.cgi";
+
+                string query = "func=extra_get";
+
+                string postData = string.Format("targetList=1");
+
+                httpWebResponse = GetResponseByPost(cgiPath,
+                                                    query,
+                                                    postData,
+                                                    timeout);
+
+                if (httpWebResponse == null)
+                {
+                    _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultMsg = "null response of request.";
+                    return null;
+                }
+
+                xmlReader = XmlReader.Create(httpWebResponse.GetResponseStream());
+
+                xmlReader.ReadToFollowing("authPassed");
+                if (xmlReader.ReadString() != "1")
+                {
+                    // Release the resource of httpWebResponse
+                    httpWebResponse.Close();
+                    httpWebResponse = null;
+
+                    // Login ZENRATEC Cgi
+                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password) != null)
+                    {
+                        return GetTargetList(cacheUsed, timeout);
+                    }
+                    else
+                    {
+                        return null;
+                    }
+
+                }
+
+                xmlReader.ReadToFollowing("iSCSITargetList");
+
+                XmlReader subReader = xmlReader.ReadSubtree();
+
+                while (subReader.ReadToFollowing("targetInfo"))
+
+                {
+                    NAS.StructTargetSummary sTargetInfo = new NAS.StructTargetSummary();
+
+                    subReader.ReadToDescendant("targetIndex");
+                    sTargetInfo.targetIndex = int.Parse(subReader.ReadString());
+                    subReader.ReadToNextSibling("targetName");
+                    sTargetInfo.targetName = subReader.ReadString();
+                    subReader.ReadToNextSibling("targetIQN");
+                    sTargetInfo.activeSCA = (subReader.GetAttribute("active") == "1" ? 1 : 0);
+                    sTargetInfo.targetIqn = subReader.ReadString();
+                    subReader.ReadToNextSibling("targetIQN_scb");
+                    sTargetInfo.activeSCB = (subReader.GetAttribute("active") == "1" ? 1 : 0);
+                    sTargetInfo.targetIqn_scb = subReader.ReadString();
+                    subReader.ReadToNextSibling("targetAlias");
+                    sTargetInfo.targetAlias = subReader.ReadString();
+                    subReader.ReadToNextSibling("targetStatus");
+                    sTargetInfo.targetStatus = int.Parse(subReader.ReadString());
+                    subReader.ReadToNextSibling("target_owner");
+                    sTargetInfo.targetOwner = subReader.ReadString();
+
+                    targetInfo.Add(sTargetInfo);
+                }
+
+                subReader.Close();
+
+                // Update to NAS object
+                _resultCode = 0;
+                _resultMsg = "n/a";
+                _nas.TargetList = targetInfo;
+
+                return _nas.TargetList;
+            }
+            catch (Exception ex)
+            {
+                _log.Error(ex.ToString());
+                _resultCode = ERROR_MISC_UNKNOWN;
+                _resultMsg = "unknow error";
+
+                return null;
+            }
+            finally
+            {
+                if (xmlReader != null)
+                    xmlReader.Close();
+
+                if (httpWebResponse != null)
+                    httpWebResponse.Close();
+            }
+        }
+
+        /// <summary>
+        /// This function is to get target info with option to recieve cahced data.
+        /// 
+        /// 1. Send a request to NAS to get target info.
+        /// 2. Parse response and translate the information into List of 
+        ///    StructTargetInfo object.  Return the object if success. 
+        ///    Otherwise return null.
+        /// </summary>
+        /// <param name="targetIndex">Target index number of the target</param>
+        /// <param name="cacheUsed">True if used cached data and false to get data from ZENRATEC</param>
+        /// <returns>List with target summary</returns>
+        public override NAS.StructTargetInfo GetTargetInfo(int targetIndex, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
+        {
+            if (_nas.TargetInfo == null) 
+            {
+                _nas.TargetInfo = new Dictionary<int, NAS.StructTargetInfo>();
+            }
+            else
+            {
+                if (cacheUsed && _nas.TargetInfo.ContainsKey(targetIndex))
+                {
+                    NAS.StructTargetInfo i = _nas.TargetInfo[targetIndex];
+                    if (i.Iqn != null)
+                    {
+                        return i;
+                    }
+                }
+            }
+
+            try
+            {
+                string cgiPath = "/cgi-bin/disk/iscsi_portal_setting.cgi";
+
+                string query = "func=extra_get";
+
+                string postData = "targetInfo=1&targetIndex=" + targetIndex.ToString();
+
+                using (HttpWebResponse httpWebResponse = GetResponseByPost(cgiPath,
+                                                                    query,
+                                                                    postData,
+                                                                    timeout))
+                {
+                    if (httpWebResponse == null)
+                    {
+                        _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
+                        _resultMsg = "null response of request.";
+                        return null;
+                    }
+
+                    using (XmlReader xmlReader = XmlReader.Create(httpWebResponse.GetResponseStream()))
+                    {
+                        xmlReader.ReadToFollowing("authPassed");
+                        if (xmlReader.ReadString() != "1")
+                        {
+                            // Login ZENRATEC Cgi
+                            if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password) != null)
+                            {
+                                return GetTargetInfo(targetIndex, cacheUsed, timeout);
+                            }
+                            else
+                            {
+                                return null;
+                            }
+                        }
+                        
+                        xmlReader.ReadToFollowing("targetInfo");
+                        xmlReader.ReadToFollowing("row");
+                        List<NAS.StructHostInfo> hostList = GetHostList(false, DEFAULT_TIMEOUT);
+                        _nas.TargetInfo[targetIndex] = new NAS.StructTargetInfo(xmlReader.ReadSubtree(), hostList);
+
+                        _resultCode = 0;
+                        _resultMsg = "n/a"; 
+
+                        return _nas.TargetInfo[targetIndex];
+                    }
+                }
+            }
+            catch (InvalidOperationException ex)
+            {
+                _log.Error(ex.ToString());
+                _resultCode = ERROR_MISC_INVALID_OPERATION;
+                _resultMsg = "invalid operation";
+
+                return _nas.TargetInfo[targetIndex];
+            }
+            catch (Exception ex)
+            {
+                _log.Error(ex.ToString());
+                _resultCode = ERROR_MISC_UNKNOWN;
+                _resultMsg = ex.ToString();
+            }
+            return null;
+        }
+
+        public override string GetTargetIqnByOtherTargetIqn(string targetIqn, int interfaceSlotID)
+        {
+            _resultCode = 0;
+            _resultMsg = "n/a";
+
+            targetIqn = targetIqn.Substring(0, targetIqn.Length - 2);
+            if (interfaceSlotID == 0)
+            {
+                targetIqn += ".0";
+            }
+            else
+            {
+                targetIqn += ".1";
+            }
+            return targetIqn;
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,5 @@
+namespace ZENRATEC.SnapAgent.Util
+{
+    public delegate bool ProcedureStart();
+    public delegate bool ProcessStart<T>(T t);
+}
