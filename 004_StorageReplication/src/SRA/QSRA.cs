@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Xml;
-using UE_CLIENTDLLLib;
 using CookComputing.XmlRpc;
 using StorageReplication;
 using System.IO;

@@ -167,7 +167,7 @@ namespace StorageReplication
                     if ((int)loginResult["clientID"] < 0)
                     {
                         int resultCode = (int)loginResult["resultCode"];
-                        if (resultCode == (int)ControlProtocol.nas_result.RES_LOGIN_SECURE_ONLY)
+                        if (resultCode == QRemoteApiClient.ERROR_MISC_CONNECT_TYPE)
                         {
                             QSRAUtil.GenerateOutputError(ref _outputString, ReplicationAdapter.SraErrorCode.NasForcedSecureConnection.ToString("D"));
                         }
@@ -458,7 +458,7 @@ namespace StorageReplication
                     if ((int)loginResult["clientID"] < 0)
                     {
                         int resultCode = (int)loginResult["resultCode"];
-                        if (resultCode == (int)ControlProtocol.nas_result.RES_LOGIN_SECURE_ONLY)
+                        if (resultCode == QRemoteApiClient.ERROR_MISC_CONNECT_TYPE)
                         {
                             QSRAUtil.GenerateOutputError(ref _outputString, ReplicationAdapter.SraErrorCode.NasForcedSecureConnection.ToString("D"));
                         }

@@ -434,7 +434,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcClient {
 
         public const string QAPI_IS_DATASTORE_DESTROYABLE = "qRemoteAPI.isDatastoreDestroyable";
         public XmlRpcStruct IsVolumeDestroyable(string remotePath, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) {
-            return _remoteApi.IsVolumeDestroyable(_clientID, remotePath, cacheUsed, timeout);
+            return _remoteApi.IsDatastoreDestroyable(_clientID, remotePath, cacheUsed, timeout);
         }
 
         public const string QAPI_IS_FORCED_ENABLE_SECURITY = "qRemoteAPI.isForcedEnableSecurity";

@@ -188,7 +188,7 @@ namespace StorageReplication
                     if ((int)result["clientID"] < 0)
                     {
                         int rc = (int)result["resultCode"];
-                        if (rc == (int)QRemoteApiClient.PROTOCOL_ERRCODE.PEC_FORCED_TO_USE_SECURE_XMLRPC)
+                        if (rc == QRemoteApiClient.ERROR_MISC_CONNECT_TYPE)
                         {
                             QSRAUtil.GenerateOutputError(ref _outputString, ((int)SraErrorCode.NasForcedSecureConnection).ToString("D"));
                         }
@@ -568,7 +568,7 @@ namespace StorageReplication
                     if ((int)result["clientID"] < 0)
                     {
                         int rc = (int)result["resultCode"];
-                        if (rc == (int)QRemoteApiClient.PROTOCOL_ERRCODE.PEC_FORCED_TO_USE_SECURE_XMLRPC)
+                        if (rc == QRemoteApiClient.ERROR_MISC_CONNECT_TYPE)
                         {
                             QSRAUtil.GenerateOutputError(ref _outputString, ((int)SraErrorCode.NasForcedSecureConnection).ToString("D"));
                         }

@@ -138,7 +138,7 @@ namespace StorageReplication
                         //Both of two try with error then go ending.
 
                         int resultCode = (int)inputResult["resultCode"];
-                        if (resultCode == (int)QRemoteApiClient.CGIReturnResultCode.NAS_FORCED_SECURE_CONNECTION)
+                        if (resultCode == QRemoteApiClient.ERROR_MISC_CONNECT_TYPE)
                             QSRAUtil.GenerateOutputError(ref _outputString, SraErrorCode.NasForcedSecureConnection.ToString("D"));
                         else
                             QSRAUtil.GenerateOutputError(ref _outputString, SraErrorCode.StorageArrayNotReachable.ToString("D"));
@@ -205,13 +205,13 @@ namespace StorageReplication
 
                     switch (resultCode)
                     {
-                        case (int)QRemoteApiClient.CGIReturnResultCode.ACCESS_DENIED:
+                        case QRemoteApiClient.ERROR_MISC_AUTHENTICATION:
                             QSRAUtil.GenerateOutputError(ref _outputString, SraErrorCode.AuthenticationFailed.ToString("D"));
                             break;
-                        case (int)QRemoteApiClient.CGIReturnResultCode.CGI_NOT_GET_ZENRATEC_SPECIFIC_RESPONSE:
+                        case QRemoteApiClient.ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC:
                             QSRAUtil.GenerateOutputError(ref _outputString, SraErrorCode.CGINotGetZENRATECSpecificResponse.ToString("D"));
                             break;
-                        case (int)QRemoteApiClient.CGIReturnResultCode.ERROR_CODE_TIMEOUT:
+                        case QRemoteApiClient.ERROR_MISC_CGI_NULL_RESPONSE:
                             QSRAUtil.GenerateOutputError(ref _outputString, SraErrorCode.DiscoverDevicesFailed.ToString("D"));
                             break;
                         default:
@@ -318,7 +318,7 @@ namespace StorageReplication
                     {
                         switch (volType)
                         {
-                            case (int)QRemoteApiClient.VOL_TYPE.POOL_DYNAMIC:
+                            case 1:
                                 int poolId = recoveryVolMappingPoolId[volName_tmp];
 
                                 if (!recoveryPoolList.Contains(poolId))
@@ -333,7 +333,7 @@ namespace StorageReplication
                                 }
 
                                 break;
-                            case (int)QRemoteApiClient.VOL_TYPE.SYS_RESERVED:
+                            case 3:
                                 for (int j = 0; j < recoveryVolMapping.Count; j++)
                                 {
                                     if (!recoveryPoolList.Contains(j))

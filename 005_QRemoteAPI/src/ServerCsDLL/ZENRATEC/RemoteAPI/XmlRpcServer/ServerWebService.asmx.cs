@@ -175,6 +175,9 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer {
         [CookComputing.XmlRpc.XmlRpcMethod("qRemoteAPI.getModelType")]
         CookComputing.XmlRpc.XmlRpcStruct GetModelType(Int32 clientID, String modelName, Int32 timeout);
 
+        [CookComputing.XmlRpc.XmlRpcMethod("qRemoteAPI.getAesDecrypt")]
+        CookComputing.XmlRpc.XmlRpcStruct GetAesDecrypt(Int32 clientID, String password, Boolean cacheUsed, Int32 timeout);
+
         [CookComputing.XmlRpc.XmlRpcMethod("qRemoteAPI.getSystemInfo")]
         CookComputing.XmlRpc.XmlRpcStruct GetSystemInfo(Int32 clientID, Boolean cacheUsed, Int32 timeout);
 
