@@ -12,17 +12,15 @@ using System.Xml.Linq;
 
 namespace ZENRATEC.RemoteAPI.Nas
 {
-    internal class NasCgiEsV111 : NasCgiTsSmbV420
+    internal partial class NasCgiEsV111 : NasCgiTsSmbV420
     {
         #region Private Fields
 
-        private string[] serviceArray = { "smb", "afp", "nfs", "ftp", "ssh", "dlna", "itunes" };
 
 
         #endregion
 
         #region log4net
-        private static readonly ILog _log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         #endregion
 
         #region Get Volume List Information

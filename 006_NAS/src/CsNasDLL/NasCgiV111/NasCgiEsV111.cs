@@ -884,6 +884,18 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
+        private bool isTargetAlreadyExisted(string targetName)
+        {
+            foreach (NAS.StructTargetSummary target in this.GetTargetList(false, DEFAULT_TIMEOUT))
+            {
+                if (target.targetName == targetName)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
         public override void AddTargetInit(int targetIndex, string initIqn, string initAlias, int chap, string chapName,
             string chapSecret, int mChap, string mChapName, string mChapSecret, int timeout = 30000)
         {

@@ -100,7 +100,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 				response = GetResponseByPost("/cgi-bin/disk/iscsi_lun_setting.cgi", "func=add_lun", bodyContent, timeout);
 				if (response == null)
 				{
-					_resultCode = NAS.ERROR_MISC_CGI_NULL_RESPONSE;
+					_resultCode = NasCGI.ERROR_MISC_CGI_NULL_RESPONSE;
 					_resultMsg = "null response of request.";
 					return null;
 				}
@@ -113,7 +113,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 					response.Close();
 					response = null;
 					// re-login and try again
-					NAS.StructLogin pStructLogin = Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NAS.DEFAULT_TIMEOUT);
+					NAS.StructLoginInfo pStructLogin = Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCGI.DEFAULT_TIMEOUT);
 					if (pStructLogin != null)
 					{
 						return this.CreateBlockBasedLunOnTarget(lunAllocatedType, lunName, lunCapacity,
@@ -125,11 +125,11 @@ namespace ZENRATEC.RemoteAPI.Nas
 				createLunResult.lunIndex = int.Parse(xmlReader.ReadString());
 				if (createLunResult.lunIndex < 0)
 				{
-					_resultCode = NAS.ERROR_ISCSI_LUN_INDEX;
+					_resultCode = NasCGI.ERROR_ISCSI_LUN_INDEX;
 					_resultMsg = "error LUN index.";
 					return null;
 				}
-				if (!this.WaitLunMapped(createLunResult.lunIndex, NAS.DEFAULT_TIMEOUT))
+				if (!this.WaitLunMapped(createLunResult.lunIndex, NasCGI.DEFAULT_TIMEOUT))
 				{
 					return null;
 				}
@@ -140,7 +140,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			}
 			catch (Exception)
 			{
-				_resultCode = NAS.ERROR_MISC_UNKNOWN;
+				_resultCode = NasCGI.ERROR_MISC_UNKNOWN;
 				_resultMsg = "unknow error";
 				return null;
 			}
@@ -207,7 +207,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 				response = GetResponseByPost("/cgi-bin/wizReq.cgi", "wiz_func=share_create&action=add_share", bodyContent, timeout);
 				if (response == null)
 				{
-					_resultCode = NAS.ERROR_MISC_CGI_NULL_RESPONSE;
+					_resultCode = NasCGI.ERROR_MISC_CGI_NULL_RESPONSE;
 					_resultMsg = "null response of request.";
 					return;
 				}
@@ -221,10 +221,10 @@ namespace ZENRATEC.RemoteAPI.Nas
 					response.Close();
 					response = null;
 					// re-login and try again
-					NAS.StructLogin pStructLogin = Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NAS.DEFAULT_TIMEOUT);
+					NAS.StructLoginInfo pStructLogin = Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCGI.DEFAULT_TIMEOUT);
 					if (pStructLogin != null)
 					{
-						this.CreateNfsShareOnPool(shareName, volcapacity, poolname, allocatedType, ssdCache, compress, dedup, NAS.DEFAULT_TIMEOUT);
+						this.CreateNfsShareOnPool(shareName, volcapacity, poolname, allocatedType, ssdCache, compress, dedup, NasCGI.DEFAULT_TIMEOUT);
 					}
 					return;
 				}
@@ -238,7 +238,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			catch (Exception e)
 			{
 				Console.Write(e);
-				_resultCode = NAS.ERROR_MISC_UNKNOWN;
+				_resultCode = NasCGI.ERROR_MISC_UNKNOWN;
 				_resultMsg = "unknow error";
 				return;
 			}
@@ -270,7 +270,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 				response = GetResponseByGet("/cgi-bin/management/manaRequest.cgi", "subfunc=sysinfo", timeout);
 				if (response == null)
 				{
-					_resultCode = NAS.ERROR_MISC_CGI_NULL_RESPONSE;
+					_resultCode = NasCGI.ERROR_MISC_CGI_NULL_RESPONSE;
 					_resultMsg = "null response of request.";
 					return null;
 				}
@@ -281,7 +281,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 				elem = doc.Root.XPathSelectElement("/QDocRoot/authPassed");
 				if (elem == null)
 				{
-					_resultCode = NAS.ERROR_MISC_AUTHENTICATION;
+					_resultCode = NasCGI.ERROR_MISC_AUTHENTICATION;
 					_resultMsg = "authentication failed!!";
 					return null;
 				}
@@ -290,7 +290,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 					response.Close();
 					response = null;
 					// Re-login and try again
-					NAS.StructLogin pStructLogin = Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NAS.DEFAULT_TIMEOUT);
+					NAS.StructLoginInfo pStructLogin = Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCGI.DEFAULT_TIMEOUT);
 					if (pStructLogin != null)
 					{
 						return this.GetSystemInfo(cacheUsed, timeout);
@@ -343,7 +343,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
 				if (systemInfo.internalModelName != null)
 				{
-					systemInfo.fwType = GetModelType(systemInfo.internalModelName.ToUpper(), NAS.DEFAULT_TIMEOUT);
+					systemInfo.fwType = GetModelType(systemInfo.internalModelName.ToUpper(), NasCGI.DEFAULT_TIMEOUT);
 				}
 
 				systemInfo.controllers = new List<NAS.StructController>();
@@ -413,7 +413,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			catch (Exception e)
 			{
 				Console.Write(e);
-				_resultCode = NAS.ERROR_MISC_UNKNOWN;
+				_resultCode = NasCGI.ERROR_MISC_UNKNOWN;
 				_resultMsg = e.ToString();
 				return null;
 			}

@@ -69,7 +69,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     if (response == null)
                     {
-                        _resultCode = NAS.ERROR_MISC_CGI_NULL_RESPONSE;
+                        _resultCode = NasCGI.ERROR_MISC_CGI_NULL_RESPONSE;
                         _resultMsg = "null response of request.";
                         return;
                     }
@@ -80,10 +80,10 @@ namespace ZENRATEC.RemoteAPI.Nas
                         string authPassed = xmlReader.ReadString();
                         if (authPassed != "1")
                         {
-                            NAS.StructLogin pStructLogin = Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NAS.DEFAULT_TIMEOUT);
+                            NAS.StructLoginInfo pStructLogin = Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCGI.DEFAULT_TIMEOUT);
                             if (pStructLogin != null)
                             {
-                                this.CreateNfsShareOnPool(shareName, volcapacity, poolname, allocatedType, ssdCache, compress, dedupType, profile, NAS.DEFAULT_TIMEOUT);
+                                this.CreateNfsShareOnPool(shareName, volcapacity, poolname, allocatedType, ssdCache, compress, dedupType, profile, NasCGI.DEFAULT_TIMEOUT);
                             }
                             return;
                         }
@@ -99,7 +99,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             catch (Exception e)
             {
                 Console.Write(e);
-                _resultCode = NAS.ERROR_MISC_UNKNOWN;
+                _resultCode = NasCGI.ERROR_MISC_UNKNOWN;
                 _resultMsg = "unknow error";
                 return;
             }
@@ -139,7 +139,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 				{
 					if (response == null)
 					{
-						_resultCode = NAS.ERROR_MISC_CGI_NULL_RESPONSE;
+						_resultCode = NasCGI.ERROR_MISC_CGI_NULL_RESPONSE;
 						_resultMsg = "null response of request.";
 						return null;
 					}
@@ -150,7 +150,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 						if (authPassed != "1")
 						{
 							// re-login
-							NAS.StructLogin pStructLogin = Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NAS.DEFAULT_TIMEOUT);
+							NAS.StructLoginInfo pStructLogin = Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCGI.DEFAULT_TIMEOUT);
 							if (pStructLogin != null)
 							{
 								return GetFcAdapterList(timeout);
@@ -207,7 +207,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 						}
 						else
 						{
-							_resultCode = NAS.ERROR_FC_GET_ADAPTER_PORT_LIST;
+							_resultCode = NasCGI.ERROR_FC_GET_ADAPTER_PORT_LIST;
 							_resultMsg = "Fail to get fc adapter port list.";
 							_log.Error(_resultMsg);
 						}
@@ -217,7 +217,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			catch (Exception e)
 			{
 				_log.Error(e.ToString());
-				_resultCode = NAS.ERROR_MISC_UNKNOWN;
+				_resultCode = NasCGI.ERROR_MISC_UNKNOWN;
 				_resultMsg = "Unknown Error";
 			}
 			return null;

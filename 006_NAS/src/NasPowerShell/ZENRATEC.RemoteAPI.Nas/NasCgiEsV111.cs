@@ -10,18 +10,11 @@ using System.Text;
 using System.IO;
 using System.Collections.Generic;
 using System.Threading;
-using NAS = ZENRATEC.RemoteAPI.Nas.Model.Data;
-using SYS = ZENRATEC.RemoteAPI.Nas.Model.System;
-using NET = ZENRATEC.RemoteAPI.Nas.Model.Network;
-using STO = ZENRATEC.RemoteAPI.Nas.Model.Storage;
 
 using System.Collections;
 
 using System.Diagnostics;
 using System.Xml.Serialization;
-using ZENRATEC.RemoteAPI.Nas.Model.Storage;
-using ZENRATEC.RemoteAPI.Nas.Model.System;
-using ZENRATEC.RemoteAPI.NAS.Model.iSCSI;
 using CookComputing.XmlRpc;
 
 namespace ZENRATEC.RemoteAPI.Nas
@@ -427,7 +420,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			XmlDocument xmldoc = new XmlDocument();
 			XDocument xdoc = null;
 
-			ZENRATEC.RemoteAPI.Nas.Model.Data.StructSystemInfo systemInfo = new ZENRATEC.RemoteAPI.Nas.Model.Data.StructSystemInfo();
+			NAS.StructSystemInfo systemInfo = new NAS.StructSystemInfo();
 
 			try {
 				res = GetResponseByGet("/cgi-bin/management/manaRequest.cgi", "subfunc=sysinfo", timeout);
@@ -504,8 +497,8 @@ namespace ZENRATEC.RemoteAPI.Nas
 				
 
 				systemInfo.controllers = new List<NAS.StructController>();
-				ZENRATEC.RemoteAPI.Nas.Model.Data.StructController ctl1 = new NAS.StructController();
-				ZENRATEC.RemoteAPI.Nas.Model.Data.StructController ctl2 = new NAS.StructController();
+				NAS.StructController ctl1 = new NAS.StructController();
+				NAS.StructController ctl2 = new NAS.StructController();
 
 				element = xdoc.Root.XPathSelectElement("/QDocRoot/func/ownContent/root/sys_info");				
 				
@@ -582,7 +575,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 				return ((Int16)NAS.NAS_STATUS.Error).ToString();
 			}
 				
-			IList<STO.StructPoolInfo> poolInfos = GetPoolList(true, DEFAULT_TIMEOUT);
+			IList<NAS.StructPoolInfo> poolInfos = GetPoolList(true, DEFAULT_TIMEOUT);
 			if (poolInfos == null) {
 				_resultCode = ERROR_MISC_GET_NAS_STATUS;
 				_resultMsg = "Get pool list error";
@@ -612,7 +605,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 				}
 			}
 
-			IDictionary<int, STO.StructVolSummary> volInfos = GetVolsInfo(new Object[] { 0 }, true, DEFAULT_TIMEOUT);
+			IDictionary<int, NAS.StructVolSummary> volInfos = GetVolsInfo(new Object[] { 0 }, true, DEFAULT_TIMEOUT);
 			if (volInfos == null) {
 				_resultCode = ERROR_MISC_GET_NAS_STATUS;
 				_resultMsg = "Get volumes Info error";
@@ -632,14 +625,14 @@ namespace ZENRATEC.RemoteAPI.Nas
 			}
 
 			NAS.NAS_STATUS networkStatus = NAS.NAS_STATUS.Unknow;
-			NET.StructNetwork networkInfo = GetNetworkInfo(true, DEFAULT_TIMEOUT);
+			NAS.StructNetwork networkInfo = GetNetworkInfo(true, DEFAULT_TIMEOUT);
 			if (networkInfo == null) {
 				_resultCode = ERROR_MISC_GET_NAS_STATUS;
 				_resultMsg = "Get networkInfo error";
 				return ((Int16)NAS.NAS_STATUS.Error).ToString();
 			}
 			foreach (var ipv4If in networkInfo.IpV4Interfaces) {
-				if (ipv4If.BondingType == (int)NET.EnumBondingType.NetworkFailover && ipv4If.TrunkPortStatus == 0) { //no port is lined up in this port trunking group
+				if (ipv4If.BondingType == 1 && ipv4If.TrunkPortStatus == 0) { //no port is lined up in this port trunking group
 					networkStatus = NAS.NAS_STATUS.Warning;
 				}
 			}

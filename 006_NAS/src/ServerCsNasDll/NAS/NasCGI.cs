@@ -904,7 +904,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         #endregion
 
         #region Retrieve Function
-        public abstract NAS.StructFeatureSet GetFeatureSet();
+        public virtual NAS.StructFeatureSet GetFeatureSet() { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
 
         #endregion
 
@@ -1174,133 +1174,133 @@ namespace ZENRATEC.RemoteAPI.Nas
         #endregion
 
         #region Abstract
-        public abstract NAS.StructLoginInfo Login(string username, string password, string sid = null, int timeout = DEFAULT_TIMEOUT);
-        public abstract bool Logout(int timeout = DEFAULT_TIMEOUT);
+        public virtual NAS.StructLoginInfo Login(string username, string password, string sid = null, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual bool Logout(int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
         public abstract NAS.StructBasicInfo GetBasicInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
         public abstract bool GetNasConnection(int timeout = DEFAULT_TIMEOUT);
-        public abstract String GetAesDecrypt(string password, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructSystemInfo GetSystemInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract List<NAS.StructTargetSummary> GetTargetList(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract List<NAS.StructTargetWithLunIDListSummary> GetTargetListWithLunIDList(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructTargetInfo GetTargetInfo(int targetIndex, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructCreateTarget CreateTarget(string targetName, string controllerName, int clusterEnabled, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructCreateLun CreateBlockBasedLun(int lunAllocatedType, string lunName, int lunCapacity, string poolID, string sectorSize, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructCreateLun CreateFileBasedLun(int lunAllocatedType, string lunName, int lunCapacity, string lunPath, int timeout = DEFAULT_TIMEOUT);
-        public abstract string GetTargetIqnByOtherTargetIqn(string targetIqn, int interfaceSlotID);
-        public abstract void AddTargetInit(int targetIndex, string initIqn, string initAlias, int chap, string chapName, string chapSecret, int mChap, string mChapName, string mChapSecret, int timeout = DEFAULT_TIMEOUT);
-        public abstract void AddTargetInit(string targetIqn, string initIqn, string initAlias, int chap, string chapName, string chapSecret, int mChap, string mChapName, string mChapSecret, int timeout = DEFAULT_TIMEOUT);
-        public abstract void EditTargetInit(string targetIqn, string initIqn, int chap, string chapName, string chapSecret, int mChap, string mChapName, string mChapSecret, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructMapLuntoTarget MapLuntoTarget(int lunIndex, int targetIndex, int timeout = DEFAULT_TIMEOUT);
+        public virtual String GetAesDecrypt(string password, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructSystemInfo GetSystemInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual List<NAS.StructTargetSummary> GetTargetList(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual List<NAS.StructTargetWithLunIDListSummary> GetTargetListWithLunIDList(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructTargetInfo GetTargetInfo(int targetIndex, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructCreateTarget CreateTarget(string targetName, string controllerName, int clusterEnabled, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructCreateLun CreateBlockBasedLun(int lunAllocatedType, string lunName, int lunCapacity, string poolID, string sectorSize, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructCreateLun CreateFileBasedLun(int lunAllocatedType, string lunName, int lunCapacity, string lunPath, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual string GetTargetIqnByOtherTargetIqn(string targetIqn, int interfaceSlotID) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual void AddTargetInit(int targetIndex, string initIqn, string initAlias, int chap, string chapName, string chapSecret, int mChap, string mChapName, string mChapSecret, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual void AddTargetInit(string targetIqn, string initIqn, string initAlias, int chap, string chapName, string chapSecret, int mChap, string mChapName, string mChapSecret, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual void EditTargetInit(string targetIqn, string initIqn, int chap, string chapName, string chapSecret, int mChap, string mChapName, string mChapSecret, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual NAS.StructMapLuntoTarget MapLuntoTarget(int lunIndex, int targetIndex, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
         public abstract IList<NAS.StructPoolInfo> GetPoolList(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructPoolInfoV2 GetPoolInfo(string poolID, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract string GetCapacityLimit(bool isThin, bool isLUN, string poolID, string volSize, int timeout = DEFAULT_TIMEOUT);
-        public abstract bool IsForcedEnableSecurity(int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructModelLimit GetModelLimit(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
+        public virtual NAS.StructPoolInfoV2 GetPoolInfo(string poolID, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual string GetCapacityLimit(bool isThin, bool isLUN, string poolID, string volSize, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual bool IsForcedEnableSecurity(int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructModelLimit GetModelLimit(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
         public abstract string GetModelType(string modelName, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructCacheVolInfo GetCacheVolInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructIscsiPortalInfo GetIscsiPortalInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract void CreateNfsShare(String shareName, int volNo, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructCreateVolume CreateVolume(String volLabel, string poolID, int volAllocatedType, string volCapacity, int timeout = DEFAULT_TIMEOUT);
-        public abstract bool RemoveVolume(string remotePath, int timeout = DEFAULT_TIMEOUT);
-        public abstract bool RemoveFolder(string shareName, int timeout = DEFAULT_TIMEOUT);
-        public abstract bool ResizeVolume(int volID, string shareName, string sizeUnit, string volCapacity, int timeout = DEFAULT_TIMEOUT);
-        public abstract Dictionary<int, NAS.StructVolSummary> GetVolsInfo(object[] volNo, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructVolSummary GetVolsInfoByShares(string remotePath, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract bool IsVolumeDestroyable(string remotePath, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract List<NAS.StructPoolVolumeInfo> GetPoolVolumeList(string poolID, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
+        public virtual NAS.StructCacheVolInfo GetCacheVolInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructIscsiPortalInfo GetIscsiPortalInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual void CreateNfsShare(String shareName, int volNo, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual NAS.StructCreateVolume CreateVolume(String volLabel, string poolID, int volAllocatedType, string volCapacity, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual bool RemoveVolume(string remotePath, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual bool RemoveFolder(string shareName, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual bool ResizeVolume(int volID, string shareName, string sizeUnit, string volCapacity, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual Dictionary<int, NAS.StructVolSummary> GetVolsInfo(object[] volNo, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructVolSummary GetVolsInfoByShares(string remotePath, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual bool IsVolumeDestroyable(string remotePath, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual List<NAS.StructPoolVolumeInfo> GetPoolVolumeList(string poolID, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
         public abstract void SetNfsAcl(string shareName, string access, string[] allowIP, string[] permission, string[] squashOption, string[] anonymousGroup, string[] anonymousUser, int timeout = DEFAULT_TIMEOUT);
         public abstract void DeleteNfsAcl(string sharePath, string[] allowIP, int timeout = DEFAULT_TIMEOUT);
-        public abstract bool WaitVolReadyAfterCreating(int volNo, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructSharesInfo GetSharesInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract List<NAS.StructLunInfo> GetLunList(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructNetInfo GetNetInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructFreeCapacityAlertInfo GetFreeCapacityAlertInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructCreateLun CreateBlockBasedLunOnTarget(int lunAllocatedType, string lunName, int lunCapacity, string poolID, int targetIndex, int ssdCache, int compress, int dedup, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructCreateLun CreateBlockBasedLunOnTarget(int lunAllocatedType, string lunName, int lunCapacity, string poolID, int targetIndex, int ssdCache, int compress, string dedupType, string profile, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructCreateLun CreateFileBasedLunOnTarget(int lunAllocatedType, string lunName, int lunCapacity, string lunPath, int targetIndex, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructLunInfo GetLunInfo(int lunIndex, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructNasPorts GetNasPorts(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract string GetNasStatus(int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructServiceBindingInfo GetServiceBindingInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract List<NAS.StructHostInfo> GetHostList(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract void CreateNfsShareOnPool(string shareName, string volcapacity, string poolname, int allocatedType, int ssdCache, int compress, int dedup, int timeout = DEFAULT_TIMEOUT);
-        public abstract void CreateNfsShareOnPool(string shareName, string volcapacity, string poolname, int allocatedType, int ssdCache, int compress, string dedupType, string profile, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructIscsiAllInfo GetIscsiAllInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract void EditIscsiTargetStatus(string targetAlias, string targetName, int targetIndex, bool targetEnable, int timeout = DEFAULT_TIMEOUT);
-        public abstract void EditIscsiLunStatus(int lunIndex, int targetIndex, bool lunEnable, int timeout = DEFAULT_TIMEOUT);
-        public abstract void EditIscsiLunCapacity(string lunName, double lunCapacity, int lunIndex, string lunPath, int lunStatus, int lunThinAllocate, string editLunUnitSelector = "GB", int timeout = DEFAULT_TIMEOUT);
-        public abstract void UnmapLunFromTarget(int lunIndex, int targetIndex, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructSnapshotInfo CreateLunSnapshot(int lunIndex, string snapshotName, int timeout = DEFAULT_TIMEOUT);
-        public abstract bool CloneLunFromSnapshot(string snapshotID, string clonedLunName, int mappedTargetIndex, int timeout = DEFAULT_TIMEOUT);
-        public abstract bool VolHasSyncJob(string path, int timeout = DEFAULT_TIMEOUT);
-        public abstract List<string> GetSyncJobList(int timeout = DEFAULT_TIMEOUT);
-        public abstract List<string> GetSyncNaaList(List<string> syncLun, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructQoSInfo GetQosInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract bool EnableQoS(int timeout = DEFAULT_TIMEOUT);
-        public abstract bool CreateQoSPolicy(string policyName, int weight, string ioType, int max, int min, int burst, int burstTime, int timeout = DEFAULT_TIMEOUT);
-        public abstract bool CreateQoSGroup(string groupName, string poolID, string type, string lunName, string policyName, int timeout = DEFAULT_TIMEOUT);
-        public abstract bool DeleteQoSPolicy(string policyName, int timeout = DEFAULT_TIMEOUT);
-        public abstract bool DeleteQoSGroup(string groupName, int timeout = DEFAULT_TIMEOUT);
-        public abstract bool ModifyQoSPolicy(string policyName, int weight, string ioType, int max, int min, int burst, int burstTime, int timeout = DEFAULT_TIMEOUT);
+        public virtual bool WaitVolReadyAfterCreating(int volNo, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructSharesInfo GetSharesInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual List<NAS.StructLunInfo> GetLunList(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructNetInfo GetNetInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructFreeCapacityAlertInfo GetFreeCapacityAlertInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructCreateLun CreateBlockBasedLunOnTarget(int lunAllocatedType, string lunName, int lunCapacity, string poolID, int targetIndex, int ssdCache, int compress, int dedup, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructCreateLun CreateBlockBasedLunOnTarget(int lunAllocatedType, string lunName, int lunCapacity, string poolID, int targetIndex, int ssdCache, int compress, string dedupType, string profile, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructCreateLun CreateFileBasedLunOnTarget(int lunAllocatedType, string lunName, int lunCapacity, string lunPath, int targetIndex, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructLunInfo GetLunInfo(int lunIndex, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructNasPorts GetNasPorts(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual string GetNasStatus(int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructServiceBindingInfo GetServiceBindingInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual List<NAS.StructHostInfo> GetHostList(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual void CreateNfsShareOnPool(string shareName, string volcapacity, string poolname, int allocatedType, int ssdCache, int compress, int dedup, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual void CreateNfsShareOnPool(string shareName, string volcapacity, string poolname, int allocatedType, int ssdCache, int compress, string dedupType, string profile, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual NAS.StructIscsiAllInfo GetIscsiAllInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual void EditIscsiTargetStatus(string targetAlias, string targetName, int targetIndex, bool targetEnable, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual void EditIscsiLunStatus(int lunIndex, int targetIndex, bool lunEnable, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual void EditIscsiLunCapacity(string lunName, double lunCapacity, int lunIndex, string lunPath, int lunStatus, int lunThinAllocate, string editLunUnitSelector = "GB", int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual void UnmapLunFromTarget(int lunIndex, int targetIndex, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual NAS.StructSnapshotInfo CreateLunSnapshot(int lunIndex, string snapshotName, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual bool CloneLunFromSnapshot(string snapshotID, string clonedLunName, int mappedTargetIndex, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual bool VolHasSyncJob(string path, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual List<string> GetSyncJobList(int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual List<string> GetSyncNaaList(List<string> syncLun, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructQoSInfo GetQosInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual bool EnableQoS(int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual bool CreateQoSPolicy(string policyName, int weight, string ioType, int max, int min, int burst, int burstTime, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual bool CreateQoSGroup(string groupName, string poolID, string type, string lunName, string policyName, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual bool DeleteQoSPolicy(string policyName, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual bool DeleteQoSGroup(string groupName, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual bool ModifyQoSPolicy(string policyName, int weight, string ioType, int max, int min, int burst, int burstTime, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
         public abstract NAS.StructDiskHealth GetDiskHelth(string diskId, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructPeerArraysInfo GetPeerArrays(object[] datastoreIPs, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructReplicatedDevicesInfo GetReplicatedDevices(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructSyncOnceInfo SyncOnce(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructSyncStatusInfo GetSyncStatus(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructStartTestFailoverInfo StartTestFailover(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructStopTestFailoverInfo StopTestFailover(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructFailoverInfo Failover(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructReplicationSettingsInfo GetReplicationSettings(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract List<NAS.StructEthernetIp> GetCorrespondingDataPorts(object[] datastoreIPs, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract List<NAS.StructReverseDeviceInfo> PrepareReverseReplication(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract List<NAS.StructReverseDeviceInfo> ReverseReplication(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract List<NAS.StructReverseDeviceInfo> PrepareRestoreReplication(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract List<NAS.StructReverseDeviceInfo> RestoreReplication(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract void RegisterSnapAgent(string agentId, string securityKey, int agentPort = DEFAULT_AGENTPORT, int timeout = DEFAULT_TIMEOUT);
-        public abstract bool DeleteTarget(int targetIndex, int timeout = DEFAULT_TIMEOUT);
-        public abstract bool DeleteIscsiLun(int lunIndex, int timeout = DEFAULT_TIMEOUT);
-        public abstract bool DeleteIscsiAcl(string targetIQN, string initiatorIQN, int timeout = DEFAULT_TIMEOUT);
+        public virtual NAS.StructPeerArraysInfo GetPeerArrays(object[] datastoreIPs, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructReplicatedDevicesInfo GetReplicatedDevices(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructSyncOnceInfo SyncOnce(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructSyncStatusInfo GetSyncStatus(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructStartTestFailoverInfo StartTestFailover(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructStopTestFailoverInfo StopTestFailover(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructFailoverInfo Failover(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructReplicationSettingsInfo GetReplicationSettings(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual List<NAS.StructEthernetIp> GetCorrespondingDataPorts(object[] datastoreIPs, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual List<NAS.StructReverseDeviceInfo> PrepareReverseReplication(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual List<NAS.StructReverseDeviceInfo> ReverseReplication(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual List<NAS.StructReverseDeviceInfo> PrepareRestoreReplication(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual List<NAS.StructReverseDeviceInfo> RestoreReplication(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual void RegisterSnapAgent(string agentId, string securityKey, int agentPort = DEFAULT_AGENTPORT, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual bool DeleteTarget(int targetIndex, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual bool DeleteIscsiLun(int lunIndex, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual bool DeleteIscsiAcl(string targetIQN, string initiatorIQN, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
         public abstract bool EnableIscsiAndFc(int timeout = DEFAULT_TIMEOUT);
-        public abstract bool EnableNfs(bool nfsService, bool nfs4Service, int timeout = DEFAULT_TIMEOUT);
-        public abstract void UnregisterSnapAgent(string agentId, int timeout = DEFAULT_TIMEOUT);
-        public abstract void UpdateSnapAgentInfo(string agentId, string agentVersion, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructSnapshotTask TakeNasSnapshot(string taskId, string lunNaa, string groupId = "", int timeout = DEFAULT_TIMEOUT);
-        public abstract void RevertNasSnapshot(string taskId, string lunNaa, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructNetwork GetNetworkInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract bool CreateFileClone(string srcPath, string dstPath, int timeout = DEFAULT_TIMEOUT);
-        public abstract void GetFileCloneStatus(string filePath, int procId, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructSnapshotTask VssCreateSnapshotTask(string vssID, string lunNaa, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructSnapshot VssGetSnapshotTaskStatus(string taskID, int snapAgent, int timeout = DEFAULT_TIMEOUT);
-        public abstract void VssDeleteSanpshot(string vssID, string snapshotNaa, int timeout = DEFAULT_TIMEOUT);
-        public abstract void VssMapSnapshot(string vssID, string snapshotNaa, string initiatorIqn, int timeout = DEFAULT_TIMEOUT);
-        public abstract void VssRecoverSnapshot(string vssID, string snapshotNaa, string initiatorIqn, string lunNaa, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructLunType VssGetLunType(string vssID, string lunNaa, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT);
-        public abstract void VssSentEventLogMessage(string type, string severity, string message, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructPrepareSnapshotStatus VssBeginPrepareSnapshot(string vssID, string lunNaa, bool isAsync, int timeout = DEFAULT_TIMEOUT);
-        public abstract void VssEndSnapshot(string vssID, string lunNaa, int timeout = DEFAULT_TIMEOUT);
-        public abstract NAS.StructPrepareSnapshotStatus VssGetPrepareStatus(string lunNaa, int timeout = DEFAULT_TIMEOUT);
+        public virtual bool EnableNfs(bool nfsService, bool nfs4Service, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual void UnregisterSnapAgent(string agentId, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual void UpdateSnapAgentInfo(string agentId, string agentVersion, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual NAS.StructSnapshotTask TakeNasSnapshot(string taskId, string lunNaa, string groupId = "", int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual void RevertNasSnapshot(string taskId, string lunNaa, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual NAS.StructNetwork GetNetworkInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual bool CreateFileClone(string srcPath, string dstPath, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual void GetFileCloneStatus(string filePath, int procId, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual NAS.StructSnapshotTask VssCreateSnapshotTask(string vssID, string lunNaa, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual NAS.StructSnapshot VssGetSnapshotTaskStatus(string taskID, int snapAgent, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual void VssDeleteSanpshot(string vssID, string snapshotNaa, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual void VssMapSnapshot(string vssID, string snapshotNaa, string initiatorIqn, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual void VssRecoverSnapshot(string vssID, string snapshotNaa, string initiatorIqn, string lunNaa, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual NAS.StructLunType VssGetLunType(string vssID, string lunNaa, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual void VssSentEventLogMessage(string type, string severity, string message, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual NAS.StructPrepareSnapshotStatus VssBeginPrepareSnapshot(string vssID, string lunNaa, bool isAsync, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual void VssEndSnapshot(string vssID, string lunNaa, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual NAS.StructPrepareSnapshotStatus VssGetPrepareStatus(string lunNaa, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
         public abstract int AddTarget(string targetName, string controllerName, int clusterEnabled, int timeout = DEFAULT_TIMEOUT);
         public abstract bool ComfirmToDelete(string lunIndex);
         public abstract bool WaitLunMapped(int lunIndex, int timeout = DEFAULT_TIMEOUT);
-        public abstract bool AddInit(int targetIndex, int timeout = DEFAULT_TIMEOUT);
-        public abstract bool AddInit(string targetIqn, string initIqn, string initAlias, int chap, string chapName, string chapSecret, int mChap, string mChapName, string mChapSecret, int timeout = DEFAULT_TIMEOUT);
+        public virtual bool AddInit(int targetIndex, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual bool AddInit(string targetIqn, string initIqn, string initAlias, int chap, string chapName, string chapSecret, int mChap, string mChapName, string mChapSecret, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
         public abstract NAS.StructEnclosureInfo GetEnclosure(int timeout = DEFAULT_TIMEOUT);
         public abstract NAS.StructEnclosureInfo GetDeviceInfo(int timeout = DEFAULT_TIMEOUT);
-        public abstract string CreatePool(string poolName, string diskIds, int timeout);
+        public virtual string CreatePool(string poolName, string diskIds, int timeout) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
         public abstract string CreatePool(string poolName, string diskIds, string raidLevel, int timeout);
         public abstract void RemovePool(string poolId, int timeout);
         public abstract NAS.StructDriveInfo GetDriveInfo(String deviceId, int timeout);
         public abstract bool IsFibreChannelSupported(int timeout = DEFAULT_TIMEOUT);
-        public abstract List<NAS.FcTargetPortInfo> GetFcTargetPortList(int timeout = DEFAULT_TIMEOUT);
-        public abstract void CreateFcPortGroup(string name, int timeout = DEFAULT_TIMEOUT);
-        public abstract void AddFcTargetToGroup(string groupName, string wwpn, int timeout = DEFAULT_TIMEOUT);
-        public abstract int CreateBlockBasedLun(int allocatedType, String name, int capacity, string poolId, String sectorSize, int ssdCache, int compress, int dedup, int timeout = DEFAULT_TIMEOUT);
-        public abstract void MapLunToFcGroup(String lunName, String groupName, int timeout = DEFAULT_TIMEOUT);
-        public abstract void AddLunFcAcl(String lunName, String initiatorWwpn, int timeout = DEFAULT_TIMEOUT);
-        public abstract void EditFcLunStatus(String groupName, String lunName, bool enabled, int timeout = DEFAULT_TIMEOUT);
-        public abstract void UnmapLunFromFcGroup(String groupName, String lunName, int timeout = DEFAULT_TIMEOUT);
-        public abstract void RemoveFcPortGroup(String name, int timeout = DEFAULT_TIMEOUT);
-        public abstract List<NAS.FcAdapterPortInfo> GetFcAdapterList(int timeout = DEFAULT_TIMEOUT);
+        public virtual List<NAS.FcTargetPortInfo> GetFcTargetPortList(int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual void CreateFcPortGroup(string name, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual void AddFcTargetToGroup(string groupName, string wwpn, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual int CreateBlockBasedLun(int allocatedType, String name, int capacity, string poolId, String sectorSize, int ssdCache, int compress, int dedup, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
+        public virtual void MapLunToFcGroup(String lunName, String groupName, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual void AddLunFcAcl(String lunName, String initiatorWwpn, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual void EditFcLunStatus(String groupName, String lunName, bool enabled, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual void UnmapLunFromFcGroup(String groupName, String lunName, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual void RemoveFcPortGroup(String name, int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; }
+        public virtual List<NAS.FcAdapterPortInfo> GetFcAdapterList(int timeout = DEFAULT_TIMEOUT) { _resultCode = ERROR_MODEL_NOT_SUPPORT; _resultMsg = "not supported by this model"; return default; }
         #endregion
     }
 }

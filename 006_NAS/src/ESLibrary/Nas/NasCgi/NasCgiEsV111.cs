@@ -30,7 +30,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
                 if (resp == null)
                 {
-                    _resultCode = NasCgi.ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultCode = NasCGI.ERROR_MISC_CGI_NULL_RESPONSE;
                     _resultMsg = "null response of request.";
                     return false;
                 }
@@ -43,7 +43,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     resp.Close();
                     resp = null;
-                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCgi.DEFAULT_TIMEOUT) != null)
+                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCGI.DEFAULT_TIMEOUT) != null)
                     {
                         return AddInit(targetIqn, initIqn, initAlias, chap, chapName, chapSecret, mChap, mChapName,
                             mChapSecret, timeout);
@@ -71,7 +71,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             {
                 _log.Error(e.ToString());
 
-                _resultCode = NasCgi.ERROR_MISC_UNKNOWN;
+                _resultCode = NasCGI.ERROR_MISC_UNKNOWN;
                 _resultMsg = "unknow error";
                 return false;
             }
@@ -100,7 +100,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
                 if (resp == null)
                 {
-                    _resultCode = NasCgi.ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultCode = NasCGI.ERROR_MISC_CGI_NULL_RESPONSE;
                     _resultMsg = "null response of request.";
                     return false;
                 }
@@ -113,7 +113,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     resp.Close();
                     resp = null;
-                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCgi.DEFAULT_TIMEOUT) != null)
+                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCGI.DEFAULT_TIMEOUT) != null)
                     {
                         return EditInit(targetIndex, chap, chapName, chapSecret, mChap, mChapName, mChapSecret, timeout);
                     }
@@ -139,7 +139,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             catch (Exception e)
             {
                 _log.Error(e.ToString());
-                _resultCode = NasCgi.ERROR_MISC_UNKNOWN;
+                _resultCode = NasCGI.ERROR_MISC_UNKNOWN;
                 _resultMsg = "unknow error";
                 return false;
             }
@@ -180,7 +180,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
                 if (resp == null)
                 {
-                    _resultCode = NasCgi.ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultCode = NasCGI.ERROR_MISC_CGI_NULL_RESPONSE;
                     _resultMsg = "null response of request.";
                     return false;
                 }
@@ -193,7 +193,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     resp.Close();
                     resp = null;
-                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCgi.DEFAULT_TIMEOUT) != null)
+                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCGI.DEFAULT_TIMEOUT) != null)
                     {
                         return CreateHost(hostName, descript, ip, timeout);
                     }
@@ -207,7 +207,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             catch (Exception e)
             {
                 _log.Error(e.ToString());
-                _resultCode = NasCgi.ERROR_MISC_UNKNOWN;
+                _resultCode = NasCGI.ERROR_MISC_UNKNOWN;
                 _resultMsg = "unknow error";
                 return false;
             }
@@ -231,7 +231,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
                 if (resp == null)
                 {
-                    _resultCode = NasCgi.ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultCode = NasCGI.ERROR_MISC_CGI_NULL_RESPONSE;
                     _resultMsg = "null response of request.";
                     return null;
                 }
@@ -244,7 +244,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     resp.Close();
                     resp = null;
-                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCgi.DEFAULT_TIMEOUT) != null)
+                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCGI.DEFAULT_TIMEOUT) != null)
                     {
                         return GetNfsAcl(shareName, timeout);
                     }
@@ -270,7 +270,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             catch (Exception e)
             {
                 _log.Error(e.ToString());
-                _resultCode = NasCgi.ERROR_MISC_UNKNOWN;
+                _resultCode = NasCGI.ERROR_MISC_UNKNOWN;
                 _resultMsg = "unknow error";
                 return null;
             }
@@ -294,7 +294,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
                 if (resp == null)
                 {
-                    _resultCode = NasCgi.ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultCode = NasCGI.ERROR_MISC_CGI_NULL_RESPONSE;
                     _resultMsg = "null response of request.";
                     return false;
                 }
@@ -307,7 +307,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     resp.Close();
                     resp = null;
-                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCgi.DEFAULT_TIMEOUT) != null)
+                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCGI.DEFAULT_TIMEOUT) != null)
                     {
                         return CreateFileClone(srcPath, dstPath, timeout);
                     }
@@ -351,7 +351,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             catch (Exception e)
             {
                 _log.Error(e.ToString());
-                _resultCode = NasCgi.ERROR_MISC_UNKNOWN;
+                _resultCode = NasCGI.ERROR_MISC_UNKNOWN;
                 _resultMsg = "unknow error";
                 return false;
             }
@@ -376,7 +376,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
                 if (resp == null)
                 {
-                    _resultCode = NasCgi.ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultCode = NasCGI.ERROR_MISC_CGI_NULL_RESPONSE;
                     _resultMsg = "null response of request.";
                     return;
                 }
@@ -389,7 +389,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     resp.Close();
                     resp = null;
-                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCgi.DEFAULT_TIMEOUT) != null)
+                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCGI.DEFAULT_TIMEOUT) != null)
                     {
                         GetFileCloneStatus(filePath, procId, timeout);
                     }
@@ -407,7 +407,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             catch (Exception e)
             {
                 _log.Error(e.ToString());
-                _resultCode = NasCgi.ERROR_MISC_UNKNOWN;
+                _resultCode = NasCGI.ERROR_MISC_UNKNOWN;
                 _resultMsg = "unknow error";
                 return;
             }
@@ -431,7 +431,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             switch (diskIdParts.Length)
             {
                 case 0:
-                    _resultCode = NasCgi.ERROR_POOL_DISKNUM;
+                    _resultCode = NasCGI.ERROR_POOL_DISKNUM;
                     _resultMsg = "Disk number is zero.";
                     return null;
                 case 1:

@@ -34,7 +34,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     if (resp == null)
                     {
-                        _resultCode = NasCgi.ERROR_MISC_CGI_NULL_RESPONSE;
+                        _resultCode = NasCGI.ERROR_MISC_CGI_NULL_RESPONSE;
                         _resultMsg = "null response of request.";
                         return null;
                     }
@@ -70,7 +70,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             catch (Exception e)
             {
                 Console.Write(e);
-                _resultCode = NasCgi.ERROR_MISC_UNKNOWN;
+                _resultCode = NasCGI.ERROR_MISC_UNKNOWN;
                 _resultMsg = e.ToString();
             }
 

@@ -304,7 +304,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             {
                 _resultCode = NasCGI.ERROR_MISC_GET_NAS_STATUS;
                 _resultMsg = "Get basic info error";
-                return ((int)NasCGI.NAS_STATUS.OTHERS).ToString();
+                return ((int)NAS.NAS_STATUS.Error).ToString();
             }
 
             IList<NAS.StructPoolInfo> poolList = GetPoolList(true, NasCGI.DEFAULT_TIMEOUT);
@@ -312,7 +312,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             {
                 _resultCode = NasCGI.ERROR_MISC_GET_NAS_STATUS;
                 _resultMsg = "Get pool list error";
-                return ((int)NasCGI.NAS_STATUS.OTHERS).ToString();
+                return ((int)NAS.NAS_STATUS.Error).ToString();
             }
 
             foreach (NAS.StructPoolInfo poolInfo in poolList)
@@ -347,7 +347,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             {
                 _resultCode = NasCGI.ERROR_MISC_GET_NAS_STATUS;
                 _resultMsg = "Get volumes Info error";
-                return ((int)NasCGI.NAS_STATUS.OTHERS).ToString();
+                return ((int)NAS.NAS_STATUS.Error).ToString();
             }
             foreach (KeyValuePair<int, NAS.StructVolSummary> kvp in structVolSummaryDic)
             {
@@ -391,7 +391,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             {
                 _resultCode = NasCGI.ERROR_MISC_GET_NAS_STATUS;
                 _resultMsg = "Get networkInfo error";
-                return ((int)NasCGI.NAS_STATUS.OTHERS).ToString();
+                return ((int)NAS.NAS_STATUS.Error).ToString();
             }
             foreach (NAS.StructIpV4Interface ipV4Interface in networkInfo.IpV4Interfaces)
             {
@@ -629,18 +629,18 @@ namespace ZENRATEC.RemoteAPI.Nas
                                 case "0":  //creating snapshot
                                     _resultCode = 0;
                                     _resultMsg = "Snapshot is creating...";
-                                    structSnapshot.status = (int)NasCGI.VSS_GET_TASK_STATUS.InProgress;
+                                    structSnapshot.status = 0;
                                     return structSnapshot;
                                 case "1":  //completed
                                     reader.ReadToFollowing("snapshot_NAA");
                                     structSnapshot.snapshotNaa = reader.ReadString();
-                                    structSnapshot.status = (int)NasCGI.VSS_GET_TASK_STATUS.Completed;
+                                    structSnapshot.status = 1;
                                     _resultCode = 0;
                                     _resultMsg = "n/a";
                                     _nas.SnapshotInfo = structSnapshot;
                                     return _nas.SnapshotInfo;
                                 case "2":     //error
-                                    structSnapshot.status = (int)NasCGI.VSS_GET_TASK_STATUS.Error;
+                                    structSnapshot.status = -1;
                                     _resultCode = 0;
                                     _resultMsg = "Failed to create NAS LUN snapshot.";
                                     return structSnapshot;
@@ -1328,10 +1328,10 @@ namespace ZENRATEC.RemoteAPI.Nas
 
         private int _getTrunkPortStatus(int bondingType, string interfaceMemberStr, List<string> nicStatusStrList, string ipStatus)
         {
-            int okStatus = (int)NasCGI.TrunkPortStatus.OK;
-            int warningStatus = (int)NasCGI.TrunkPortStatus.Warning;
+            int okStatus = 1;
+            int warningStatus = 0;
 
-            if (bondingType == (int)NAS.InterfaceBondingType.FailOver)
+            if (bondingType == 1)
             {
                 if (!ipStatus.Equals("1"))
                 {

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Net.Security;
 using System.Security;
 using System.Security.Cryptography.X509Certificates;
-using ZENRATEC.RemoteAPI.Utils;
 using log4net;
 using CookComputing.XmlRpc;
 
@@ -93,7 +92,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
         if (httpResponse == null)
         {
-          _resultCode = (int)Commons.ErrorExecutionTask.ERROR_MISC_CGI_NULL_RESPONSE;
+          _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
           _resultMsg = "null response of request.";
           return null;
         }
@@ -105,7 +104,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         reader = XmlReader.Create(SaveCgiResponse(stream, logPath));
         if (!reader.ReadToFollowing("QDocRoot"))
         {
-          _resultCode = (int)Commons.ErrorExecutionTask.ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
+          _resultCode = (int)ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
           _resultMsg = "Fail to get the ZENRATEC specific response.";
           return null;
         }
@@ -145,21 +144,21 @@ namespace ZENRATEC.RemoteAPI.Nas
                 break;
             }
 
-            if (resultCode != (int)Commons.ErrorExecutionTask.ERROR_MISC_SUCCESS)
+            if (resultCode != (int)EVENT_SUCCESSFUL)
             {
               if (resultCode == -603601)
               {
                 s.reverseState = "1";
               }
-              else if (resultCode == (int)Commons.ErrorExecutionTask.ERROR_FAILOVER_TARGETPATH_NOT_EXIST)
+              else if (resultCode == (int)ERROR_FAILOVER_TARGETPATH_NOT_EXIST)
               {
-                _resultCode = (int)Commons.ErrorExecutionTask.ERROR_FAILOVER_TARGETPATH_NOT_EXIST;
+                _resultCode = (int)ERROR_FAILOVER_TARGETPATH_NOT_EXIST;
                 _resultMsg = s.dPath + " doesn't exist.";
                 return null;
               }
               else
               {
-                _resultCode = (int)Commons.ErrorExecutionTask.ERROR_MISC_UNKNOWN;
+                _resultCode = (int)ERROR_MISC_UNKNOWN;
                 _resultMsg = "Unknown error!";
                 return null;
               }
@@ -168,14 +167,14 @@ namespace ZENRATEC.RemoteAPI.Nas
           }
         }
 
-        _resultCode = (int)Commons.ErrorExecutionTask.ERROR_MISC_SUCCESS;
+        _resultCode = (int)EVENT_SUCCESSFUL;
         _resultMsg = "n/a";
         _nas.PrepareReverseReplicationInfo = resultList;
         return _nas.PrepareReverseReplicationInfo;
       }
       catch (Exception ex)
       {
-        _resultCode = (int)Commons.ErrorExecutionTask.ERROR_MISC_UNKNOWN;
+        _resultCode = (int)ERROR_MISC_UNKNOWN;
         _resultMsg = ex.ToString();
         return null;
       }
@@ -268,7 +267,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
         if (httpResponse == null)
         {
-          _resultCode = (int)Commons.ErrorExecutionTask.ERROR_MISC_CGI_NULL_RESPONSE;
+          _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
           _resultMsg = "null response of request.";
           return null;
         }
@@ -280,7 +279,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         reader = XmlReader.Create(SaveCgiResponse(stream, logPath));
         if (!reader.ReadToFollowing("QDocRoot"))
         {
-          _resultCode = (int)Commons.ErrorExecutionTask.ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
+          _resultCode = (int)ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
           _resultMsg = "Fail to get the ZENRATEC specific response.";
           return null;
         }
@@ -319,21 +318,21 @@ namespace ZENRATEC.RemoteAPI.Nas
                 break;
             }
 
-            if (resultCode != (int)Commons.ErrorExecutionTask.ERROR_MISC_SUCCESS)
+            if (resultCode != (int)EVENT_SUCCESSFUL)
             {
               if (resultCode == -603601)
               {
                 s.reverseState = "1";
               }
-              else if (resultCode == (int)Commons.ErrorExecutionTask.ERROR_FAILOVER_TARGETPATH_NOT_EXIST)
+              else if (resultCode == (int)ERROR_FAILOVER_TARGETPATH_NOT_EXIST)
               {
-                _resultCode = (int)Commons.ErrorExecutionTask.ERROR_FAILOVER_TARGETPATH_NOT_EXIST;
+                _resultCode = (int)ERROR_FAILOVER_TARGETPATH_NOT_EXIST;
                 _resultMsg = s.dPath + " doesn't exist.";
                 return null;
               }
               else
               {
-                _resultCode = (int)Commons.ErrorExecutionTask.ERROR_MISC_UNKNOWN;
+                _resultCode = (int)ERROR_MISC_UNKNOWN;
                 _resultMsg = "Unknown error!";
                 return null;
               }
@@ -342,14 +341,14 @@ namespace ZENRATEC.RemoteAPI.Nas
           }
         }
 
-        _resultCode = (int)Commons.ErrorExecutionTask.ERROR_MISC_SUCCESS;
+        _resultCode = (int)EVENT_SUCCESSFUL;
         _resultMsg = "n/a";
         _nas.PrepareRestoreReplicationInfo = resultList;
         return _nas.PrepareRestoreReplicationInfo;
       }
       catch (Exception ex)
       {
-        _resultCode = (int)Commons.ErrorExecutionTask.ERROR_MISC_UNKNOWN;
+        _resultCode = (int)ERROR_MISC_UNKNOWN;
         _resultMsg = ex.ToString();
         return null;
       }
@@ -442,7 +441,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
         if (httpResponse == null)
         {
-          _resultCode = (int)Commons.ErrorExecutionTask.ERROR_MISC_CGI_NULL_RESPONSE;
+          _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
           _resultMsg = "null response of request.";
           return null;
         }
@@ -454,7 +453,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         reader = XmlReader.Create(SaveCgiResponse(stream, logPath));
         if (!reader.ReadToFollowing("QDocRoot"))
         {
-          _resultCode = (int)Commons.ErrorExecutionTask.ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
+          _resultCode = (int)ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
           _resultMsg = "Fail to get the ZENRATEC specific response.";
           return null;
         }
@@ -493,27 +492,27 @@ namespace ZENRATEC.RemoteAPI.Nas
                 break;
             }
 
-            if (resultCode != (int)Commons.ErrorExecutionTask.ERROR_MISC_SUCCESS)
+            if (resultCode != (int)EVENT_SUCCESSFUL)
             {
               if (resultCode == -603601)
               {
                 s.reverseState = "1";
               }
-              else if (resultCode == (int)Commons.ErrorExecutionTask.ERROR_FAILOVER_SNAPSYNC_JOB_ENABLE)
+              else if (resultCode == (int)ERROR_FAILOVER_SNAPSYNC_JOB_ENABLE)
               {
-                _resultCode = (int)Commons.ErrorExecutionTask.ERROR_FAILOVER_SNAPSYNC_JOB_ENABLE;
+                _resultCode = (int)ERROR_FAILOVER_SNAPSYNC_JOB_ENABLE;
                 _resultMsg = "snapsync job is enable";
                 return null;
               }
-              else if (resultCode == (int)Commons.ErrorExecutionTask.ERROR_FAILOVER_TARGETPATH_NOT_EXIST)
+              else if (resultCode == (int)ERROR_FAILOVER_TARGETPATH_NOT_EXIST)
               {
-                _resultCode = (int)Commons.ErrorExecutionTask.ERROR_FAILOVER_TARGETPATH_NOT_EXIST;
+                _resultCode = (int)ERROR_FAILOVER_TARGETPATH_NOT_EXIST;
                 _resultMsg = s.dPath + " doesn't exist.";
                 return null;
               }
               else
               {
-                _resultCode = (int)Commons.ErrorExecutionTask.ERROR_MISC_UNKNOWN;
+                _resultCode = (int)ERROR_MISC_UNKNOWN;
                 _resultMsg = "Unknown error!";
                 return null;
               }
@@ -522,14 +521,14 @@ namespace ZENRATEC.RemoteAPI.Nas
           }
         }
 
-        _resultCode = (int)Commons.ErrorExecutionTask.ERROR_MISC_SUCCESS;
+        _resultCode = (int)EVENT_SUCCESSFUL;
         _resultMsg = "n/a";
         _nas.RestoreReplicationInfo = resultList;
         return _nas.RestoreReplicationInfo;
       }
       catch (Exception ex)
       {
-        _resultCode = (int)Commons.ErrorExecutionTask.ERROR_MISC_UNKNOWN;
+        _resultCode = (int)ERROR_MISC_UNKNOWN;
         _resultMsg = ex.ToString();
         return null;
       }
@@ -622,7 +621,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
         if (httpResponse == null)
         {
-          _resultCode = (int)Commons.ErrorExecutionTask.ERROR_MISC_CGI_NULL_RESPONSE;
+          _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
           _resultMsg = "null response of request.";
           return null;
         }
@@ -634,7 +633,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         reader = XmlReader.Create(SaveCgiResponse(stream, logPath));
         if (!reader.ReadToFollowing("QDocRoot"))
         {
-          _resultCode = (int)Commons.ErrorExecutionTask.ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
+          _resultCode = (int)ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
           _resultMsg = "Fail to get the ZENRATEC specific response.";
           return null;
         }
@@ -673,21 +672,21 @@ namespace ZENRATEC.RemoteAPI.Nas
                 break;
             }
 
-            if (resultCode != (int)Commons.ErrorExecutionTask.ERROR_MISC_SUCCESS)
+            if (resultCode != (int)EVENT_SUCCESSFUL)
             {
               if (resultCode == -603701)
               {
                 s.reverseState = "1";
               }
-              else if (resultCode == (int)Commons.ErrorExecutionTask.ERROR_FAILOVER_TARGETPATH_NOT_EXIST)
+              else if (resultCode == (int)ERROR_FAILOVER_TARGETPATH_NOT_EXIST)
               {
-                _resultCode = (int)Commons.ErrorExecutionTask.ERROR_FAILOVER_TARGETPATH_NOT_EXIST;
+                _resultCode = (int)ERROR_FAILOVER_TARGETPATH_NOT_EXIST;
                 _resultMsg = s.dPath + " doesn't exist.";
                 return null;
               }
               else
               {
-                _resultCode = (int)Commons.ErrorExecutionTask.ERROR_MISC_UNKNOWN;
+                _resultCode = (int)ERROR_MISC_UNKNOWN;
                 _resultMsg = "Unknown error!";
                 return null;
               }
@@ -696,14 +695,14 @@ namespace ZENRATEC.RemoteAPI.Nas
           }
         }
 
-        _resultCode = (int)Commons.ErrorExecutionTask.ERROR_MISC_SUCCESS;
+        _resultCode = (int)EVENT_SUCCESSFUL;
         _resultMsg = "n/a";
         _nas.RestoreReplicationInfo = resultList;
         return _nas.RestoreReplicationInfo;
       }
       catch (Exception ex)
       {
-        _resultCode = (int)Commons.ErrorExecutionTask.ERROR_MISC_UNKNOWN;
+        _resultCode = (int)ERROR_MISC_UNKNOWN;
         _resultMsg = ex.ToString();
         return null;
       }
@@ -748,7 +747,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
         if (httpResponse == null)
         {
-          _resultCode = (int)Commons.ErrorExecutionTask.ERROR_MISC_CGI_NULL_RESPONSE;
+          _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
           _resultMsg = "null response of request.";
           return null;
         }
@@ -779,7 +778,7 @@ namespace ZENRATEC.RemoteAPI.Nas
           else
           {
             string message = rootNode.SelectSingleNode("message").FirstChild.Value;
-            _resultCode = (int)Commons.ErrorExecutionTask.ERROR_ISCSI_CREATE_SNAPSHOT;
+            _resultCode = (int)ERROR_ISCSI_CREATE_SNAPSHOT;
             _resultMsg = message;
             return null;
           }
@@ -791,7 +790,7 @@ namespace ZENRATEC.RemoteAPI.Nas
       catch (Exception ex)
       {
         _log.Error("VssCreateSnapshot Error: " + ex.ToString());
-        _resultCode = (int)Commons.ErrorExecutionTask.ERROR_MISC_UNKNOWN;
+        _resultCode = (int)ERROR_MISC_UNKNOWN;
         _resultMsg = ex.ToString();
         return null;
       }

@@ -13,7 +13,7 @@ using CookComputing.XmlRpc;
 
 namespace ZENRATEC.RemoteAPI.Nas
 {
-    internal class NasCgiEsV111 : NasCgiTsSmbV420
+    internal partial class NasCgiEsV111 : NasCgiTsSmbV420
     {
         public override NAS.StructStartTestFailoverInfo StartTestFailover(object[] datastoreIPs, CookComputing.XmlRpc.XmlRpcStruct parameters, bool cacheUsed = false, int timeout = 30000)
         {

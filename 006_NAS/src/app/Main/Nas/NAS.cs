@@ -732,6 +732,24 @@ namespace ZENRATEC.RemoteAPI.Nas
             Error = 3
         }
 
+        public enum BONDING_TYPE
+        {
+            STANDALONE = 0
+        }
+
+        public enum LUN_STATUS
+        {
+            mapped = 2
+        }
+
+        public enum HD_HEALTH
+        {
+            UNKNOWN,
+            GOOD,
+            WARNING,
+            FAILURE
+        }
+
         public class StructPoolInfoV2
         {
             public string poolID;

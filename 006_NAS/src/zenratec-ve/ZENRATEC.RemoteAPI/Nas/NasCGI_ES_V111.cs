@@ -11,14 +11,10 @@ using CookComputing.XmlRpc;
 
 using log4net;
 
-using ZENRATEC.RemoteAPI.Common;
-using ZENRATEC.RemoteAPI.Common.SNAPSHOTTOOL;
-using ZENRATEC.RemoteAPI.Common.RESTlet;
-using ZENRATEC.RemoteAPI.Common.SmbClient;
 
 namespace ZENRATEC.RemoteAPI.Nas
 {
-	class NasCgiEsV111 : NasCgiTsSmbV420
+	partial class NasCgiEsV111 : NasCgiTsSmbV420
     {
 
         private String[] serviceArray = new String[] { "Mircosoft Networking", "NFS Service", "FTP Service" ,
@@ -28,7 +24,6 @@ namespace ZENRATEC.RemoteAPI.Nas
         private int haConnectionFailRetry = 0;
         
         /* Create CGI interface and Set the source NAS connection information. */
-        private static readonly ILog _log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 		public NasCgiEsV111(NAS nas)
             : base(nas)
 		{
@@ -71,7 +66,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                     var type = (NasCGI.CONNECTION_TYPE)Enum.Parse(typeof(NasCGI.CONNECTION_TYPE), response.ResponseUri.Scheme.ToUpper());
                     if (type != this._nas.ConnectionInfo.protocolType)
                     {
-                        this._resultCode = NAS.ERROR_MISC_CONNECT_TYPE;
+                        this._resultCode = NasCGI.ERROR_MISC_CONNECT_TYPE;
                         this._resultMsg = "NAS forced secure connection";
                         _log.Error("NAS forced secure connection");
                         return null;
@@ -79,7 +74,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
                     if (response == null)
                     {
-                        this._resultCode = NAS.ERROR_MISC_CGI_NULL_RESPONSE;
+                        this._resultCode = NasCGI.ERROR_MISC_CGI_NULL_RESPONSE;
                         this._resultMsg = "null response of request.";
                         _log.Error("null response of request.");
                         return null;
@@ -90,7 +85,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                     string sessionID = "";
                     string authPass = "", isAdmin = "1";
                     string serverIP = "";
-                    int errorValue = NAS.ERROR_MISC;
+                    int errorValue = NasCGI.ERROR_MISC;
 					bool systemReady = false;
 
                     while (reader.Read())
@@ -152,7 +147,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                             }
                         }
 
-                        this._resultCode = NAS.ERROR_MISC_AUTHENTICATION;
+                        this._resultCode = NasCGI.ERROR_MISC_AUTHENTICATION;
                         this._resultMsg = "authentication failed!!";
                         _log.Error("authentication failed!!");
                         return null;
@@ -160,7 +155,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
                     if (sessionID == "")
                     {
-                        this._resultCode = NAS.ERROR_MISC_AUTHENTICATION;
+                        this._resultCode = NasCGI.ERROR_MISC_AUTHENTICATION;
                         this._resultMsg = "authentication failed with empty sessionID.";
                         _log.Error("authentication failed with empty sessionID.");
                         return null;
@@ -218,7 +213,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             {
                 _log.Error(e.ToString());
                 _log.Error(e.StackTrace);
-                this._resultCode = NAS.ERROR_MISC_UNKNOWN;
+                this._resultCode = NasCGI.ERROR_MISC_UNKNOWN;
                 this._resultMsg = e.ToString();
                 return null;
             }
@@ -317,7 +312,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                             reader.ReadToFollowing("result");
                             if (reader.ReadString() != "0")
                             {
-                                this._resultCode = NAS.ERROR_ISCSI_SNAPSHOT_LUN_CREATING;
+                                this._resultCode = NasCGI.ERROR_ISCSI_SNAPSHOT_LUN_CREATING;
                                 this._resultMsg = "Failed Create Snapshot";
                                 WriteCommitSnapshotsLog(String.Format("snapshot.cgi?func=create_snapshot failed with lunIndex = {0} snapshotName = {1} begin.....", lunIndex.ToString(), snapshotName));
                                 return null;
@@ -338,14 +333,14 @@ namespace ZENRATEC.RemoteAPI.Nas
                 else
                 {
                     WriteCommitSnapshotsLog(String.Format("CreateLunSnapshot re-login failed again when taking snapshot with snapshotName = {0} and LUN index= {1}.", snapshotName, lunIndex.ToString()));
-                    this._resultCode = NAS.ERROR_MISC_AUTHENTICATION;
+                    this._resultCode = NasCGI.ERROR_MISC_AUTHENTICATION;
                     this._resultMsg = "create_snapshot authentication failed!!";
                     return null;
                 }
             }
             catch (System.Exception e)
             {
-                this._resultCode = NAS.ERROR_MISC_UNKNOWN;
+                this._resultCode = NasCGI.ERROR_MISC_UNKNOWN;
                 this._resultMsg = e.ToString();
                 WriteCommitSnapshotsLog(e.StackTrace);
                 WriteCommitSnapshotsLog(e.ToString());
@@ -405,7 +400,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 response = GetResponseByPostXml("/cgi-bin/sra/sraRequest.cgi", "func=getPeerArrays", request.ToString(), timeout);
                 if (response == null)
                 {
-                    this._resultCode = NAS.ERROR_MISC_CGI_NULL_RESPONSE;
+                    this._resultCode = NasCGI.ERROR_MISC_CGI_NULL_RESPONSE;
                     this._resultMsg = "null response of request.";
                     return null;
                 }
@@ -416,7 +411,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 
                 if (sra.ReadToFollowing("QDocRoot") == false)
                 {
-                    this._resultCode = NAS.ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
+                    this._resultCode = NasCGI.ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
                     this._resultMsg = "Fail to get the ZENRATEC specific response.";
                     return null;
                 }
@@ -465,7 +460,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
             catch (System.Exception e)
             {
-                this._resultCode = NAS.ERROR_MISC_UNKNOWN;
+                this._resultCode = NasCGI.ERROR_MISC_UNKNOWN;
                 this._resultMsg = e.ToString();
                 return null;
             }
@@ -529,7 +524,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 response = GetResponseByPostXml("/cgi-bin/sra/sraRequest.cgi", "func=getReplicatedDevices", request.ToString(), timeout);
                 if (response == null)
                 {
-                    this._resultCode = NAS.ERROR_MISC_CGI_NULL_RESPONSE;
+                    this._resultCode = NasCGI.ERROR_MISC_CGI_NULL_RESPONSE;
                     this._resultMsg = "null response of request.";
                     return null;
                 }
@@ -540,7 +535,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 
                 if (sra.ReadToFollowing("QDocRoot") == false)
                 {
-                    this._resultCode = NAS.ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
+                    this._resultCode = NasCGI.ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
                     this._resultMsg = "Fail to get the ZENRATEC specific response.";
                     return null;
                 }
@@ -635,7 +630,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
             catch (System.Exception e)
             {
-                this._resultCode = NAS.ERROR_MISC_UNKNOWN;
+                this._resultCode = NasCGI.ERROR_MISC_UNKNOWN;
                 this._resultMsg = e.ToString();
                 return null;
             }
@@ -706,7 +701,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 response = GetResponseByPostXml("/cgi-bin/sra/sraRequest.cgi", "func=syncOnce", request.ToString(), timeout);
                 if (response == null)
                 {
-                    this._resultCode = NAS.ERROR_MISC_CGI_NULL_RESPONSE;
+                    this._resultCode = NasCGI.ERROR_MISC_CGI_NULL_RESPONSE;
                     this._resultMsg = "null response of request.";
                     return null;
                 }
@@ -716,7 +711,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 sra = XmlReader.Create(SaveCgiResponse(data, xmlpath));
                 if (sra.ReadToFollowing("QDocRoot") == false)
                 {
-                    this._resultCode = NAS.ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
+                    this._resultCode = NasCGI.ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
                     this._resultMsg = "Fail to get the ZENRATEC specific response.";
                     return null;
                 }
@@ -765,13 +760,13 @@ namespace ZENRATEC.RemoteAPI.Nas
                     {
                         if (errorCode == -603501)
                         {
-                            this._resultCode = NAS.ERROR_SNAPSYNC_JOB_RUNNING;
+                            this._resultCode = NasCGI.ERROR_SNAPSYNC_JOB_RUNNING;
                             this._resultMsg = "The job is running";
                             return null;
                         }
                         else if (errorCode == -601103)
                         {
-                            this._resultCode = NAS.ERROR_SNAPSYNC_SOURCE_DISCONNECT;
+                            this._resultCode = NasCGI.ERROR_SNAPSYNC_SOURCE_DISCONNECT;
                             this._resultMsg = "Failed to connect source server";
                             return null;
                         }
@@ -781,7 +776,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                             this._resultMsg = "Cannot find snapsync job for device";
                             return null;
                         }
-                        this._resultCode = NAS.ERROR_MISC_UNKNOWN;
+                        this._resultCode = NasCGI.ERROR_MISC_UNKNOWN;
                         this._resultMsg = "Unknown error!";
                         return null;
                     }
@@ -797,7 +792,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
             catch (System.Exception e)
             {
-                this._resultCode = NAS.ERROR_MISC_UNKNOWN;
+                this._resultCode = NasCGI.ERROR_MISC_UNKNOWN;
                 this._resultMsg = e.ToString();
                 return null;
             }
@@ -870,7 +865,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 response = GetResponseByPostXml("/cgi-bin/sra/sraRequest.cgi", "func=getSyncStatus", request.ToString(), timeout);
                 if (response == null)
                 {
-                    this._resultCode = NAS.ERROR_MISC_CGI_NULL_RESPONSE;
+                    this._resultCode = NasCGI.ERROR_MISC_CGI_NULL_RESPONSE;
                     this._resultMsg = "null response of request.";
                     return null;
                 }
@@ -880,7 +875,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 sra = XmlReader.Create(SaveCgiResponse(data, xmlpath));
                 if (sra.ReadToFollowing("QDocRoot") == false)
                 {
-                    this._resultCode = NAS.ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
+                    this._resultCode = NasCGI.ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
                     this._resultMsg = "Fail to get the ZENRATEC specific response.";
                     return null;
                 }
@@ -920,7 +915,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
             catch (System.Exception e)
             {
-                this._resultCode = NAS.ERROR_MISC_UNKNOWN;
+                this._resultCode = NasCGI.ERROR_MISC_UNKNOWN;
                 this._resultMsg = e.ToString();
                 return null;
             }

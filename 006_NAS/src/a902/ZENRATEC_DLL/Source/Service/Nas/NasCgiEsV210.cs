@@ -42,7 +42,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             fset.isSupportQoS = 1;
             _nas.FeatureSet = fset;
 
-			_resultCode = ERROR_SUCCESS;
+			_resultCode = EVENT_SUCCESSFUL;
 			_resultMsg = "n/a";
 			
 			return _nas.FeatureSet;
@@ -59,13 +59,13 @@ namespace ZENRATEC.RemoteAPI.Nas
 			
 			switch (dedup)
 			{
-				case (int)FileIONAS.DedupType.OFF:
+				case 0:
 				{
 					opType="off";
 					profile="generic";
 					break;
 				}
-				case (int)FileIONAS.DedupType.EXPRESS:
+				case 1:
 				{
 					opType="skein";
 					profile="customized";
@@ -152,7 +152,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 					return null;
 				}
 				
-				_resultCode = ERROR_SUCCESS;
+				_resultCode = EVENT_SUCCESSFUL;
 				_resultMsg = "n/a";
 				_nas.CreateLunResult = createLun;
 				return _nas.CreateLunResult;
@@ -175,13 +175,13 @@ namespace ZENRATEC.RemoteAPI.Nas
 			string dataDedupType;
 			string dataProfileType;
 			
-			dataDedupType = ((int)FileIONAS.DedupType.EXPRESS ==dedup ) ? "skein" : "off";
+			dataDedupType = (1 ==dedup ) ? "skein" : "off";
 			dataProfileType = (dataDedupType == "skein") ? "customized" : "generic";
 			
 			try
 			{
 				//there is no thick lun in dedup mode
-				CreateNfsShareOnPool(shareName, volcapacity, poolname, (allocatedType==(int)FileIONAS.AllocatedType.THICK)? (int)FileIONAS.AllocatedType.THIN : allocatedType, ssdCache, compress, dataDedupType, dataProfileType, DEFAULT_TIMEOUT);
+				CreateNfsShareOnPool(shareName, volcapacity, poolname, (allocatedType==2)? 0 : allocatedType, ssdCache, compress, dataDedupType, dataProfileType, DEFAULT_TIMEOUT);
 			}
 			catch (Exception e)
 			{
@@ -236,7 +236,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 							return;
 						}
 						
-						_resultCode = ERROR_SUCCESS;
+						_resultCode = EVENT_SUCCESSFUL;
 						_resultMsg = "n/a";
 					}						
 				}
@@ -267,7 +267,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 					return;	
 	       		}
    				
-	        	_resultCode = ERROR_SUCCESS;
+	        	_resultCode = EVENT_SUCCESSFUL;
 				_resultMsg = "n/a";	
 	        }
 			catch (Exception ex)
@@ -301,7 +301,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 					return;	
 				}
 				
-				_resultCode = ERROR_SUCCESS;
+				_resultCode = EVENT_SUCCESSFUL;
 				_resultMsg = "n/a";	
 			}
 			catch (Exception e)
@@ -324,7 +324,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 					return;	
 	       		}
    				
-	        	_resultCode = ERROR_SUCCESS;
+	        	_resultCode = EVENT_SUCCESSFUL;
 				_resultMsg = "n/a";	
 	        }
 			catch (Exception ex)
@@ -393,7 +393,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 					return false;
 				}
 				
-				_resultCode = ERROR_SUCCESS;
+				_resultCode = EVENT_SUCCESSFUL;
 				_resultMsg = "n/a";
 				return true;
 			}
@@ -461,7 +461,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 					return false;
 				}
 				
-				_resultCode = ERROR_SUCCESS;
+				_resultCode = EVENT_SUCCESSFUL;
 				_resultMsg = "n/a";
 				return true;
 			}
@@ -626,7 +626,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                     return false;
                 }
 
-                _resultCode = ERROR_SUCCESS;
+                _resultCode = EVENT_SUCCESSFUL;
                 _resultMsg = "success to create QoS policy!";
                 return true;
             }
@@ -697,7 +697,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                     return false;
                 }
 
-                _resultCode = ERROR_SUCCESS;
+                _resultCode = EVENT_SUCCESSFUL;
                 _resultMsg = "success to create QoS group!";
                 return true;
             }
@@ -759,7 +759,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                     return false;
                 }
 
-                _resultCode = ERROR_SUCCESS;
+                _resultCode = EVENT_SUCCESSFUL;
                 _resultMsg = "success to delete QoS policy!";
                 return true;
             }
@@ -821,7 +821,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                     return false;
                 }
 
-                _resultCode = ERROR_SUCCESS;
+                _resultCode = EVENT_SUCCESSFUL;
                 _resultMsg = "success to create QoS group!";
                 return true;
             }
@@ -898,7 +898,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                     return false;
                 }
 
-                _resultCode = ERROR_SUCCESS;
+                _resultCode = EVENT_SUCCESSFUL;
                 _resultMsg = "success to modify QoS policy!";
                 return true;
             }
@@ -947,7 +947,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                     return false;
                 }
 
-                _resultCode = ERROR_SUCCESS;
+                _resultCode = EVENT_SUCCESSFUL;
                 _resultMsg = "success to enable QoS service!";
                 return true;
             }

@@ -40,7 +40,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             fset.isSupportQoS = 1;
             _nas.FeatureSet = fset;
 
-			_resultCode = ERROR_SUCCESS;
+			_resultCode = EVENT_SUCCESSFUL;
 			_resultMsg = "n/a";
 			
 			return _nas.FeatureSet;
@@ -85,7 +85,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 							return;
 						}
 						
-						_resultCode = ERROR_SUCCESS;
+						_resultCode = EVENT_SUCCESSFUL;
 						_resultMsg = "n/a";
 					}						
 				}
