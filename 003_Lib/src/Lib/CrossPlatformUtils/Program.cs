@@ -231,7 +231,7 @@ namespace ZENRATEC.NASRegisterConsole
                 {
                     for (int i = 0; i < nasUtil.nasList.Count; i++)
                     {
-                        Console.WriteLine("{0}  {1}  {2}", nasUtil.nasList[i].MasterIP, nasUtil.nasList[i].HostName, nasUtil.nasList[i].ModelName);
+                        Console.WriteLine("{0}  {1}  {2}", nasUtil.nasList[i].MasterIP, nasUtil.nasList[i].ControllerList[0].Name, nasUtil.nasList[i].ModelName);
                     }
                 }
                 else
@@ -253,7 +253,7 @@ namespace ZENRATEC.NASRegisterConsole
                         }
                         Console.WriteLine("IP = {0}", nasUtil.nasList[returnValue].MasterIP);
                         Console.WriteLine("Model Name = {0}", nasUtil.nasList[returnValue].ModelName);
-                        Console.WriteLine("NAS Name = {0}", nasUtil.nasList[returnValue].HostName);
+                        Console.WriteLine("NAS Name = {0}", nasUtil.nasList[returnValue].ControllerList[0].Name);
                         Console.WriteLine("User Name = {0}", nasUtil.nasList[returnValue].Username);
                         Console.WriteLine("Port = {0}", nasUtil.nasList[returnValue].Port);
                         Console.WriteLine("HTTPSEnable = {0}", nasUtil.nasList[returnValue].HttpsEnabled);
