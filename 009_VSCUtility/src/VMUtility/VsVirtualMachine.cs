@@ -73,9 +73,9 @@ namespace ZENRATEC.Util.VSphere
                 long start = DateTime.Now.Ticks;
                 while (this.IsPowerOn && DateTime.Now.Ticks - start < timeout)
                 {
+                    this._runtime = null;
                     System.Windows.Forms.Application.DoEvents();
                     Thread.Sleep(500);
-                    this._runtime = null;
                 } 
             }
             catch (Exception Ex) 

@@ -2,7 +2,6 @@ namespace ZENRATEC.Util.VSphere.V51h {
   using System.Collections;
   using System.Collections.Generic;
 
-  using IP;
   using Vim25Api;
   using AppUtil;
 

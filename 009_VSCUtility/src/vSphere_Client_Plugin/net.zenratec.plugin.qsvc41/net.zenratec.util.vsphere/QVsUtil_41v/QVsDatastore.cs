@@ -18,8 +18,8 @@ namespace ZENRATEC.Util.VSphere.V41v
         
         public override bool GetHostMountList()
         {
-            _mountedHostList = new List<VsHostSystem>();
-            _unmountedHostList = new List<VsHostSystem>();
+            _mountedHostList = new List<VSphere.VsHostSystem>();
+            _unmountedHostList = new List<VSphere.VsHostSystem>();
             DatastoreHostMount[] hostAry = (DatastoreHostMount[])_vsUtil.GetDynamicProperty(_vimMor, "host");
             foreach (DatastoreHostMount host in hostAry)
             {

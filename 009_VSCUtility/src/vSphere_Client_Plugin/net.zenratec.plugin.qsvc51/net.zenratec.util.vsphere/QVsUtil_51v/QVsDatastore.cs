@@ -17,8 +17,8 @@ namespace ZENRATEC.Util.VSphere.V51v
         
         public override bool GetHostMountList()
         {
-            _mountedHostList = new List<VsHostSystem>();
-            _unmountedHostList = new List<VsHostSystem>();
+            _mountedHostList = new List<VSphere.VsHostSystem>();
+            _unmountedHostList = new List<VSphere.VsHostSystem>();
             DatastoreHostMount[] hostAry = (DatastoreHostMount[])_vsUtil.GetDynamicProperty(_vimMor, "host");
             foreach (DatastoreHostMount host in hostAry)
             {
@@ -38,8 +38,8 @@ namespace ZENRATEC.Util.VSphere.V51v
 
         public override bool GetVirtualMachineList()
         {
-            _connectedVmList = new List<VsVirtualMachine>();
-            _disconnectedVmList = new List<VsVirtualMachine>();
+            _connectedVmList = new List<VSphere.VsVirtualMachine>();
+            _disconnectedVmList = new List<VSphere.VsVirtualMachine>();
 
             ManagedObjectReference[] vmMorAry = (ManagedObjectReference[])_vsUtil.GetDynamicProperty(_vimMor, "vm");
             foreach (ManagedObjectReference vmMor in vmMorAry)
