@@ -317,13 +317,13 @@ namespace ZENRATEC.SnapAgent
         {
             DateTime startTaskTime = DateTime.Now;
             NasData nas = AgentDatabase.GetInstance().FindNasDataBySecurityKey(securityKey);
-            clientIp = AgentDatabase.GetInstance().FindClientIpByNas(nas);
             if (nas == null)
             {
                 _resultCode = -4;
                 _resultMsg = "No match NAS";
                 return;
             }
+            clientIp = AgentDatabase.GetInstance().FindClientIpByNas(nas);
             ZENRATEC.Agent.Database.SnapAgent sa = AgentDatabase.GetInstance().FindSnapAgentByNasIdentityAndSaKey(nas.SerialNumber, securityKey);
             if (sa == null)
             {
@@ -446,14 +446,13 @@ namespace ZENRATEC.SnapAgent
         public void AsyncRevertSnapshot(string clientIp, string securityKey, string taskId, String taskLunNaa)
         {
             NasData nas = AgentDatabase.GetInstance().FindNasDataBySecurityKey(securityKey);
-            clientIp = AgentDatabase.GetInstance().FindClientIpByNas(nas);
-
             if (nas == null)
             {
                 _resultCode = -4;
                 _resultMsg = "No match NAS";
                 return;
             }
+            clientIp = AgentDatabase.GetInstance().FindClientIpByNas(nas);
             ZENRATEC.Agent.Database.SnapAgent sa = AgentDatabase.GetInstance().FindSnapAgentByNasIdentityAndSaKey(nas.SerialNumber, securityKey);
             if (sa == null)
             {
@@ -548,13 +547,13 @@ namespace ZENRATEC.SnapAgent
             try
             {
                 NasData nas = AgentDatabase.GetInstance().FindNasDataBySecurityKey(securityKey);
-                clientIp = AgentDatabase.GetInstance().FindClientIpByNas(nas);
                 if (nas == null)
                 {
                     _resultCode = -4;
                     _resultMsg = "No match NAS";
                     throw new Exception();
                 }
+                clientIp = AgentDatabase.GetInstance().FindClientIpByNas(nas);
 
                 ZENRATEC.Agent.Database.SnapAgent sa = AgentDatabase.GetInstance().FindSnapAgentByNasIdentityAndSaKey(nas.SerialNumber, securityKey);
                 if (sa == null)
@@ -589,13 +588,13 @@ namespace ZENRATEC.SnapAgent
             try
             {
                 NasData nas = AgentDatabase.GetInstance().FindNasDataBySecurityKey(securityKey);
-                clientIp = AgentDatabase.GetInstance().FindClientIpByNas(nas);
                 if (nas == null)
                 {
                     _resultCode = -4;
                     _resultMsg = "No match NAS";
                     return;
                 }
+                clientIp = AgentDatabase.GetInstance().FindClientIpByNas(nas);
 
                 ZENRATEC.Agent.Database.SnapAgent sa = AgentDatabase.GetInstance().FindSnapAgentByNasIdentityAndSaKey(nas.SerialNumber, securityKey);
 
@@ -603,7 +602,7 @@ namespace ZENRATEC.SnapAgent
                 {
                     _resultCode = -5;
                     _resultMsg = "A wrong securityKey";
-                    throw new Exception();
+                    return;
                 }
 
                 if (GetVolumePathByLunNaa(lunNaa).Length > 0)
@@ -677,20 +676,20 @@ namespace ZENRATEC.SnapAgent
         public void RemoveAgentInNas(string clientIp, string securityKey)
         {
             NasData nas = AgentDatabase.GetInstance().FindNasDataBySecurityKey(securityKey);
-            clientIp = AgentDatabase.GetInstance().FindClientIpByNas(nas);
             if (nas == null)
             {
                 _resultCode = -4;
                 _resultMsg = "No match NAS";
                 return;
             }
+            clientIp = AgentDatabase.GetInstance().FindClientIpByNas(nas);
 
             ZENRATEC.Agent.Database.SnapAgent sa = AgentDatabase.GetInstance().FindSnapAgentByNasIdentityAndSaKey(nas.SerialNumber, securityKey);
             if (sa == null)
             {
                 _resultCode = -5;
                 _resultMsg = "A wrong securityKey";
-                throw new Exception();
+                return;
             }
 
             AgentDatabase.GetInstance().RemoveSimpleNasForSnapAgent(sa.AgentType, nas.SerialNumber);
@@ -704,7 +703,7 @@ namespace ZENRATEC.SnapAgent
         {
             NasData nasData = AgentDatabase.GetInstance().FindNasDataByIp(nasIp);
 
-            if (!SnapAgent.GetInstance().checkNasStatus(nasData))
+            if (nasData == null || !SnapAgent.GetInstance().checkNasStatus(nasData))
             {
                 return null;
             }

@@ -10,11 +10,10 @@ using System.Security.Cryptography;
 
 using log4net;
 using ZENRATEC.Agent.Database;
-using ZENRATEC.Agent.Common;
 using ZENRATEC.RemoteAPI.Nas;
 using ZENRATEC.SnapAgent.Util;
 using ZENRATEC.Util.VSphere;
-using SaData;
+using static ZENRATEC.SnapAgent.SaData;
 using Vim25Api;
 
 namespace ZENRATEC.SnapAgent
@@ -692,8 +691,9 @@ namespace ZENRATEC.SnapAgent
             }
 
             RemoveNasCGI(clientIp);
-            taskMgr.UpdateTaskStatus(taskId, taskLunNaa, TaskManager.TaskState.Done, 100,
-                TaskManager.SnapAction.takeSnapshot, 0, "n/a");
+            if (taskMgr.AreLunsBusy(taskLunNaa)) // still running: the NAS snapshot did not fail
+                taskMgr.UpdateTaskStatus(taskId, taskLunNaa, TaskManager.TaskState.Done, 100,
+                    TaskManager.SnapAction.takeSnapshot, 0, "n/a");
             return 0;
         }
 
@@ -1178,6 +1178,7 @@ namespace ZENRATEC.SnapAgent
 
                     return true;
                 });
+                if (taskResult == false) return -1;
             }
             catch (Exception e)
             {
@@ -1229,6 +1230,8 @@ namespace ZENRATEC.SnapAgent
                 {
                     _log.Error(e.ToString());
                     _log.Error(e.StackTrace);
+                    TaskManager.GetInstance().UpdateTaskStatus(taskId, taskLunNaa, TaskManager.TaskState.Error, 100,
+                    TaskManager.SnapAction.takeSnapshot, -6, e.Message);
                     return -6;
                 }
                 if (volPaths.Count > 0)
@@ -1396,7 +1399,7 @@ namespace ZENRATEC.SnapAgent
             //checking orgNas first
             try
             {
-                GetNasCGI(orgNasIp, nas.MasterNasPort.Port, (int)nas.MasterNasPort.PortType, nas.Username, nas.Password);
+                GetNasCGI(orgNasIp, nas.MasterNasPort.Port, (int)nas.MasterNasPort.ConnectionType, nas.Username, nas.Password);
                 return true;
             }
             catch (Exception e)
@@ -1417,7 +1420,7 @@ namespace ZENRATEC.SnapAgent
                 try
                 {
                     string nasIp = nasPort.IPv4 != null ? nasPort.IPv4 : nasPort.IPv6;
-                    GetNasCGI(nasIp, nasPort.Port, (int)nasPort.PortType, nas.Username, nas.Password);
+                    GetNasCGI(nasIp, nasPort.Port, (int)nasPort.ConnectionType, nas.Username, nas.Password);
                 }
                 catch (Exception e)
                 {

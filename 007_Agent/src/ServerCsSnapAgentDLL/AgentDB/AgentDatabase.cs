@@ -2,7 +2,6 @@ using log4net;
 using Microsoft.Win32;
 using ZENRATEC.Agent;
 using ZENRATEC.Agent.Database;
-using ZENRATEC.Utility;
 using System;
 using System.Collections.Generic;
 using System.Xml;

@@ -1,4 +1,3 @@
-using ZENRATEC.SMBackup.Util;
 using System;
 using System.Collections.Generic;
 using System.Xml;
@@ -39,6 +38,7 @@ namespace ZENRATEC.Agent.Database
             this._vmwareSetting.VcPassword = db.VMwareSettings.VcPassword;
             this._vmwareSetting.SnapVmMemoryEnabled = db.VMwareSettings.SnapVmMemoryEnabled;
             this._vmwareSetting.SnapVmQuiesceEnabled = db.VMwareSettings.SnapVmQuiesceEnabled;
+            this._vssWriterSetting = db.vssWriterSetting;
         }
 
         // ------------------------------------------------------------

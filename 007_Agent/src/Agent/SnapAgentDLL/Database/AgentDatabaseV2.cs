@@ -42,6 +42,7 @@ namespace ZENRATEC.Agent.Database
 
             this._vmwareSetting.SnapVmMemoryEnabled = db.VMwareSettings.SnapVmMemoryEnabled;
             this._vmwareSetting.SnapVmQuiesceEnabled = db.VMwareSettings.SnapVmQuiesceEnabled;
+            this._vssWriterSetting = db.vssWriterSetting;
         }        
 
         protected override bool CheckVersion()
