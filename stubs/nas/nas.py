@@ -145,6 +145,7 @@ def auth_login(state, params):
     items = model_items(state)
     if "user" not in params:  # the probe
         return items
+    items = [("system_ready", 1)] + items
     try:
         password = base64.b64decode(params.get("pwd", "")).decode("utf-8")
     except ValueError:

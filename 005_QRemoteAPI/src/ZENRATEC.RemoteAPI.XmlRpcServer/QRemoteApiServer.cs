@@ -457,7 +457,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 result = new XmlRpcStruct();
 
                 NasCGI n = _registeredNASs[clientID];
-                n.EnableIscsi(30000);
+                n.EnableIscsiAndFc(30000);
 
                 result["resultCode"] = n.GetResultCode();
                 result["resultMessage"] = n.GetResultMessage();

@@ -70,7 +70,7 @@ namespace ServiceCShapCLI
             IDictionary tcpChannelProperty = new  Hashtable();
             tcpChannelProperty["name"] = name;
             tcpChannelProperty["port"] = port;
-            tcpChannelProperty["bindTo"] = bindIP;
+            if (bindIP != IPAddress.Any.ToString()) tcpChannelProperty["bindTo"] = bindIP;   // Mono's listener answers every host only without bindTo
             try
             {
                 String search = args[0];
@@ -101,7 +101,8 @@ namespace ServiceCShapCLI
             System.Net.ServicePointManager.DefaultConnectionLimit = 50;
 
             RegisterChannel(args, "QRemoteAPI", 11169, IPAddress.Any.ToString());     // for ipv4 client
-            RegisterChannel(args, "QRemoteAPIIPv6", 11169, IPAddress.IPv6Any.ToString());         // for ipv6 client
+            try { RegisterChannel(args, "QRemoteAPIIPv6", 11169, IPAddress.IPv6Any.ToString()); }   // for ipv6 client
+            catch (Exception e) { Console.WriteLine("IPv6 channel not registered: " + e.Message); }
             RemotingConfiguration.RegisterWellKnownServiceType(typeof(QRemoteApiServer), "qremoteapi.rem", WellKnownObjectMode.Singleton);
 
             Console.WriteLine("Press <ENTER> to shutdown");

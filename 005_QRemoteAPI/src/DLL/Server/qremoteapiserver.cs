@@ -7,9 +7,7 @@ using System.Net;
 using System.Web.Configuration;
 using System.Web.Script.Serialization; 
 using CookComputing.XmlRpc;
-using ZENRATEC.RemoteAPI.SnapAgent;
 using ZENRATEC.RemoteAPI.Nas;
-using ZENRATEC.error;
 
 using log4net;
 

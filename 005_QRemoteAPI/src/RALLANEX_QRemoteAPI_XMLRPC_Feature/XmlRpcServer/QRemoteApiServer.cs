@@ -11,12 +11,11 @@ using System.Text.RegularExpressions;
 using CookComputing.XmlRpc;
 using log4net;
 using ZENRATEC.RemoteAPI.Nas;
-using ZENRATEC.RemoteAPI.Nas.NAS;
 using Newtonsoft.Json;
 using System.Web.Script.Serialization;
 using System.Net.NetworkInformation;
 using ZENRATEC.SnapAgent;
-using ZENRATEC.SnapAgent.SaData;
+using static ZENRATEC.SnapAgent.SaData;
 using ZENRATEC.SnapAgent.Util;
 
 namespace ZENRATEC.RemoteAPI.XmlRpcServer {
@@ -293,7 +292,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer {
                             break;
 
                         case METHOD_CLEAR_CACHE:
-                            ClearCache(clientID);
+                            resultStruct[method] = ClearCache(clientID);
                             break;
 
                         case METHOD_GET_SYSTEM_INFO:

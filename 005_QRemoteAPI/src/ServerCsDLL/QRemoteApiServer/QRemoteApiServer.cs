@@ -423,7 +423,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 _log.Info("===== IsDatastoreDestroyable method(" + clientID + ") begin...");
                 XmlRpcStruct objReturn = new XmlRpcStruct();
                 NasCGI oNAS = _registeredNASs[clientID];
-                bool bDatastoreDestroyable = oNAS.IsDatastoreDestroyable(remotePath, cacheUsed, timeout);
+                bool bDatastoreDestroyable = oNAS.IsVolumeDestroyable(remotePath, cacheUsed, timeout);
 
                 objReturn["resultCode"] = oNAS.GetResultCode();
                 objReturn["resultMessage"] = oNAS.GetResultMessage();

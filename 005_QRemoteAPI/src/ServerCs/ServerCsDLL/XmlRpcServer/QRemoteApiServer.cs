@@ -4,22 +4,13 @@ using System.Diagnostics;
 
 using CookComputing.XmlRpc;
 using log4net;
-using ZENRATEC.RemoteAPI.Helper;
 
-using ZENRATEC.RemoteAPI.XmlRpcServer.DataStructure;
 using ZENRATEC.RemoteAPI.Nas;
 using ZENRATEC.SnapAgent;
-using ZENRATEC.SnapAgent.SaData;
+using static ZENRATEC.SnapAgent.SaData;
 using ZENRATEC.Agent.Database;
-using ZENRATEC.SnapAgent.Worker;
 
-using ZENRATEC.RemoteAPI.RestServer;
-using ZENRATEC.TaskManager.Worker;
-using ZENRATEC.TaskManager.Database;
-using ZENRATEC.Helper;
 using System.Web.Script.Serialization;
-using ZENRATEC.RemoteAPI.ServerCs;
-using ZENRATEC.RemoteAPI.Exceptions;
 
 namespace ZENRATEC.RemoteAPI.XmlRpcServer
 {
@@ -73,7 +64,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 if (nas != null) 
                 {
                     resultSuccess["resultCode"] = 0;
-                    resultSuccess["resultMessage"] = Resources.NoError;
+                    resultSuccess["resultMessage"] = "No error";
                     resultSuccess["connectionType"] = (int)nas.MasterNasPort.ConnectionType;
                     resultSuccess["ipv4"] = nas.MasterNasPort.IPv4;
                     resultSuccess["port"] = nas.MasterNasPort.Port;

@@ -33,7 +33,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
 
                 ZENRATEC.RemoteAPI.Nas.NAS.StructQoSInfo structQosInfo = nas.GetQosInfo(true, 30000);
 
-                result["resultCode"] = (UInt32)(nas.GetResultCode());
+                result["resultCode"] = nas.GetResultCode();
                 result["resultMessage"] = (string)(nas.GetResultMessage());
 
                 if(structQosInfo!=null){
@@ -74,7 +74,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
 
                 nas.ModifyQoSPolicy(policyName, weight, ioType,max,min,burst,burstTime, 30000);
 
-                result["resultCode"] = (UInt32)(nas.GetResultCode());
+                result["resultCode"] = nas.GetResultCode();
                 result["resultMessage"] = (string)(nas.GetResultMessage());
 
                 return result;
@@ -107,8 +107,8 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                         XmlRpcStruct pinfo = new XmlRpcStruct();
                         pinfo["poolID"] = (string)(poolInfo.Id);
                         pinfo["poolStatus"] = (Int32)poolInfo.Status;
-                        pinfo["poolCapacity"] = (Int64)poolInfo.Capacity;
-                        pinfo["poolFreesize"] = (Int64)poolInfo.FreeSize;
+                        pinfo["poolCapacity"] = Convert.ToInt64(poolInfo.Capacity);
+                        pinfo["poolFreesize"] = Convert.ToInt64(poolInfo.FreeSize);
                         pinfo["poolOwner"] = (string)poolInfo.Owner;
                         pinfo["poolName"] = (string)poolInfo.Name;
                         pinfo["poolUuid"] = (string)poolInfo.Uuid;
@@ -116,8 +116,8 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                         List<XmlRpcStruct> poolRaidInfoList = new List<XmlRpcStruct>();
                         foreach (ZENRATEC.RemoteAPI.Nas.NAS.PoolRaidInfo raidInfo in poolInfo.RaidInfoList) {
                             XmlRpcStruct rinfo = new XmlRpcStruct();
-                            rinfo["memberID"] = (string)(raidInfo.MemberId);
-                            rinfo["raidLevel"] = (string)(raidInfo.RaidLevel);
+                            rinfo["memberID"] = Convert.ToString(raidInfo.MemberId);
+                            rinfo["raidLevel"] = Convert.ToString(raidInfo.RaidLevel);
                             poolRaidInfoList.Add(rinfo);
                         }
                         pinfo["poolRaidInfo"] = poolRaidInfoList.ToArray();
@@ -128,8 +128,8 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                     foreach (ZENRATEC.RemoteAPI.Nas.NAS.RaidInfo raidInfo in structEnclosureInfo.raidInfoList)
                     {
                         XmlRpcStruct rinfo = new XmlRpcStruct();
-                        rinfo["raidId"] = (string)raidInfo.RaidId;
-                        rinfo["raidLevel"] = (string)raidInfo.RaidLevel;
+                        rinfo["raidId"] = Convert.ToString(raidInfo.RaidId);
+                        rinfo["raidLevel"] = Convert.ToString(raidInfo.RaidLevel);
                         rinfo["spareHdList"] = (string)raidInfo.SpareHdList;
                         rinfo["pdList"] = (string)raidInfo.PdList;
                         raidInfoList.Add(rinfo);
@@ -141,7 +141,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
 
                 }
 
-                result["resultCode"] = (UInt32)(nas.GetResultCode());
+                result["resultCode"] = nas.GetResultCode();
                 result["resultMessage"] = (string)(nas.GetResultMessage());
 
                 return result;
@@ -173,8 +173,8 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                     foreach (ZENRATEC.RemoteAPI.Nas.NAS.RaidInfo raidInfo in structEnclosureInfo.raidInfoList)
                     {
                         XmlRpcStruct rinfo = new XmlRpcStruct();
-                        rinfo["raidId"] = (string)raidInfo.RaidId;
-                        rinfo["raidLevel"] = (string)raidInfo.RaidLevel;
+                        rinfo["raidId"] = Convert.ToString(raidInfo.RaidId);
+                        rinfo["raidLevel"] = Convert.ToString(raidInfo.RaidLevel);
                         rinfo["spareHdList"] = (string)raidInfo.SpareHdList;
                         rinfo["pdList"] = (string)raidInfo.PdList;
                         raidInfoList.Add(rinfo);
@@ -185,12 +185,12 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                     {
                         XmlRpcStruct dinfo = new XmlRpcStruct();
                         dinfo["isCreatable"] = (Boolean)diskInfo.IsCreatable;
-                        dinfo["capacityBytes"] = (Int64)diskInfo.CapacityBytes;
+                        dinfo["capacityBytes"] = Convert.ToInt64(diskInfo.CapacityBytes);
                         dinfo["hdStatus"] = (Int32)diskInfo.HdStatus;
                         dinfo["hdType"] = (string)diskInfo.HdType;
-                        dinfo["hdIfssd"] = (string)diskInfo.HdIfssd;
-                        dinfo["hdGlobalSpare"] = (string)diskInfo.HdGlobalSpare;
-                        dinfo["hdNo"] = (Int32)diskInfo.HdNo;
+                        dinfo["hdIfssd"] = Convert.ToString(diskInfo.HdIfssd);
+                        dinfo["hdGlobalSpare"] = Convert.ToString(diskInfo.HdGlobalSpare);
+                        dinfo["hdNo"] = Convert.ToInt32(diskInfo.HdNo);
                         dinfo["pdType"] = (string)diskInfo.PdType;
                         dinfo["hdRevision"] = (string)diskInfo.HdRevision;
                         dinfo["hdRpm"] = (Int32)diskInfo.HdRpm;
@@ -203,7 +203,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
 
                 }
 
-                result["resultCode"] = (UInt32)(nas.GetResultCode());
+                result["resultCode"] = nas.GetResultCode();
                 result["resultMessage"] = (string)(nas.GetResultMessage());
 
                 return result;
@@ -228,10 +228,10 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 if (structDiskHealth != null)
                 {
                     result["Id"] = (string)structDiskHealth.Id;
-                    result["Summary"] = (string)structDiskHealth.Summary;
+                    result["Summary"] = Convert.ToString(structDiskHealth.Summary);
                 }
 
-                result["resultCode"] = (UInt32)(nas.GetResultCode());
+                result["resultCode"] = nas.GetResultCode();
                 result["resultMessage"] = (string)(nas.GetResultMessage());
 
                 return result;
@@ -260,7 +260,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                     result["poolId"] = poolId;
                 }
 
-                result["resultCode"] = (UInt32)(nas.GetResultCode());
+                result["resultCode"] = nas.GetResultCode();
                 result["resultMessage"] = (string)(nas.GetResultMessage());
 
                 return result;
@@ -282,7 +282,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
 
                 nas.RemovePool(poolId, timeout);
 
-                result["resultCode"] = (UInt32)(nas.GetResultCode());
+                result["resultCode"] = nas.GetResultCode();
                 result["resultMessage"] = (string)(nas.GetResultMessage());
 
                 return result;
@@ -311,7 +311,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                     result["serial"] = (string)structDriveInfo.Serial;
                 }
 
-                result["resultCode"] = (UInt32)(nas.GetResultCode());
+                result["resultCode"] = nas.GetResultCode();
                 result["resultMessage"] = (string)(nas.GetResultMessage());
 
                 return result;

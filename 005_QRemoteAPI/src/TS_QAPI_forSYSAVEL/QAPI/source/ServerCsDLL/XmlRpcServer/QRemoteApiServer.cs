@@ -55,6 +55,28 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
             }
         }
 
+        public XmlRpcStruct GetAesDecrypt(int clientID, string password, bool cacheUsed, int timeout) {
+            try {
+                _log.Info("===== GetAesDecrypt method(" + clientID + ") begin...");
+                //Build Response>>
+                XmlRpcStruct response = new XmlRpcStruct();
+                //Send command to nas>>
+                NasCGI nasCgi = _registeredNASs[clientID];
+                string requestResult = nasCgi.GetAesDecrypt(password, cacheUsed, timeout);
+
+                response["resultCode"] = nasCgi.GetResultCode();
+                response["resultMessage"] = nasCgi.GetResultMessage();
+
+                if (requestResult != null) {
+                    response["password"] = requestResult;
+                }
+                return response;
+            }
+            catch (Exception ex) {
+                return unknownQapiException(ex);
+            }
+        }
+
         public XmlRpcStruct GetLunList(int clientID, bool cacheUsed, int timeout) {
             try {
                 _log.Info("===== GetLunList method(" + clientID + ") begin...");
@@ -262,7 +284,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
 
                     //Target List Re-construct
                     List<XmlRpcStruct> targetInfoList = new List<XmlRpcStruct>();
-                    foreach (NAS.StructTargetWithLunIDListSummary targetInfo in iscsiInfo.targetListInfo) {
+                    foreach (NAS.StructTargetWithLunIDListSummary targetInfo in iscsiInfo.targetInfoList) {
                         XmlRpcStruct target = new XmlRpcStruct();
                         target["targetIndex"] = targetInfo.target.targetIndex;
                         target["targetName"] = targetInfo.target.targetName;
@@ -288,7 +310,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
 
                     //Lun List Re-construct
                     List<XmlRpcStruct> lunInfoList = new List<XmlRpcStruct>();
-                    foreach (NAS.StructLunInfo lunInfo in iscsiInfo.lunListInfo) {
+                    foreach (NAS.StructLunInfo lunInfo in iscsiInfo.lunInfoList) {
                         XmlRpcStruct lunTemp;
                         SetLunInfo(lunInfo, out lunTemp);
                         lunInfoList.Add(lunTemp);
