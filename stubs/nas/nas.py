@@ -18,12 +18,17 @@ Python 3 standard library only.
 Adding a CGI: write a function (state, params) -> list of (tag, value) and register it with
 @cgi(path, func) (func is the value of the request's func/subfunc parameter; "name/action"
 when an action parameter picks another reply). Values are strings/numbers, or lists of
-(tag, value) for nested elements; a tag may repeat.
+(tag, value) for nested elements; a tag may repeat. params["_body"] is the request body.
+Each other .py file in this folder is a module of CGIs for one area: it does "import nas",
+registers with @nas.cgi, and adds its part of the state with @nas.state_init.
 """
 import argparse
 import base64
+import importlib
+import os
 import socket
 import socketserver
+import sys
 import threading
 import time
 import uuid
@@ -71,8 +76,19 @@ def new_state(model, host):
     all_ifaces = (1 << len(interfaces)) - 1
     services = {s: all_ifaces for s in SERVICES}
     services["service_port"] = 1  # the first interface
-    return {"model": model, "m": m, "interfaces": interfaces, "services": services,
-            "sessions": set(), "lock": threading.Lock()}
+    state = {"model": model, "m": m, "interfaces": interfaces, "services": services,
+             "sessions": set(), "lock": threading.Lock()}
+    for init in STATE_INITS:
+        init(state)
+    return state
+
+
+STATE_INITS = []
+
+
+def state_init(fn):
+    STATE_INITS.append(fn)
+    return fn
 
 
 # ---- dispatch table ------------------------------------------------------------------
@@ -219,6 +235,7 @@ class Handler(BaseHTTPRequestHandler):
     def reply(self, target, body):
         url = urlsplit(target)
         params = parse_params(url.query)
+        params["_body"] = body
         if body and not body.lstrip().startswith("<"):
             for k, v in parse_params(body).items():
                 params.setdefault(k, v)
@@ -299,6 +316,10 @@ def main():
     ap.add_argument("--lifetime", type=float, default=1800)
     args = ap.parse_args()
 
+    sys.modules["nas"] = sys.modules[__name__]  # the area modules beside this file register through "import nas"
+    here = os.path.dirname(os.path.abspath(__file__))
+    for name in sorted(f[:-3] for f in os.listdir(here) if f.endswith(".py") and f != "nas.py"):
+        importlib.import_module(name)
     state = new_state(args.model, args.host)
     Handler.state = state
     server = Server((args.host, args.port), Handler)

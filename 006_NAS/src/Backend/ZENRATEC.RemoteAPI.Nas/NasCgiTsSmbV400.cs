@@ -2,7 +2,7 @@ using System;
 
 namespace ZENRATEC.RemoteAPI.Nas
 {
-    internal class NasCgiTsSmbV400 : NasCgiBasic
+    internal partial class NasCgiTsSmbV400 : NasCgiBasic
     {
         public NasCgiTsSmbV400(NAS nas) : base(nas)
         {
