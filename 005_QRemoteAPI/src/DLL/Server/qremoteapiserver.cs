@@ -291,11 +291,11 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                         accessToken = ""
                     });
 
-                QapGetToken(_qapClientID, qapProduction, timeout);
+                XmlRpcStruct tokenResult = QapGetToken(_qapClientID, qapProduction, timeout);
 
                 result["qapClientID"] = _qapClientID;
-                result["resultCode"] = 0;
-                result["resultMessage"] = "n/a";
+                result["resultCode"] = tokenResult["resultCode"];
+                result["resultMessage"] = tokenResult["resultMessage"];
                 _log.Debug("    resultCode: " + result["resultCode"] + " resultMessage: " + result["resultMessage"]);
 
                 _qapClientID++;
@@ -376,7 +376,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
 
                 if (jsonOjbect.error != null)
                 {
-                    result["resultCode"] = jsonOjbect.error;
+                    result["resultCode"] = -1;
                     result["resultMessage"] = jsonOjbect.error_description;
 
                     _log.Debug("    resultCode: " + result["resultCode"] + " resultMessage: " + result["resultMessage"]);
