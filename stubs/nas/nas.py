@@ -18,7 +18,8 @@ Python 3 standard library only.
 Adding a CGI: write a function (state, params) -> list of (tag, value) and register it with
 @cgi(path, func) (func is the value of the request's func/subfunc parameter; "name/action"
 when an action parameter picks another reply). Values are strings/numbers, or lists of
-(tag, value) for nested elements; a tag may repeat. params["_body"] is the request body.
+(tag, value) for nested elements; a tag may repeat; (tag, value, {attr: text}) adds attributes.
+params["_body"] is the request body.
 Each other .py file in this folder is a module of CGIs for one area: it does "import nas",
 registers with @nas.cgi, and adds its part of the state with @nas.state_init.
 """
@@ -42,16 +43,17 @@ MODELS = {
     "TS": {
         "displayModelName": "TS-453B", "internalModelName": "TS-X53B",
         "firmware": "4.3.6", "build": "20190919", "buildTime": "2019/09/19",
-        "storage_v2": 1, "is_zfs": 0, "hostname": "NAS-TS",
+        "storage_v2": 1, "is_zfs": 0, "hostname": "NAS-TS", "pool": "1",
         "controllers": [{"id": "SCA", "serial": "Q18AI12345"}],
         # name, slot, manage port, IP type, online; the first interface carries the address we listen on
         "interfaces": [("eth0", 0, 1, "static", 1), ("eth1", 0, 1, "dhcp", 0)],
         "service_port": 443,
+        "services": ["smb", "afp", "nfs", "ftp", "ssh", "dlna", "itunes"],  # the TS line's service binding list
     },
     "ES": {
         "displayModelName": "ES1686dc", "internalModelName": "ES1686",
         "firmware": "2.2.0", "build": "20180315", "buildTime": "2018/03/15",
-        "storage_v2": 1, "is_zfs": 1, "hostname": "NAS-ES",
+        "storage_v2": 1, "is_zfs": 1, "hostname": "NAS-ES", "pool": "zpool1",
         "controllers": [{"id": "SCA", "serial": "Q17ES10001"}, {"id": "SCB", "serial": "Q17ES10002"}],
         "interfaces": [("eth0", 0, 0, "static", 1), ("eth1", 0, 1, "dhcp", 0),
                        ("eth2", 1, 0, "dhcp", 0), ("eth3", 1, 1, "dhcp", 0)],
@@ -74,7 +76,7 @@ def new_state(model, host):
             "mac": "24:5E:BE:%02X:00:%02X" % (0x10 if model == "TS" else 0x20, i + 1),
         })
     all_ifaces = (1 << len(interfaces)) - 1
-    services = {s: all_ifaces for s in SERVICES}
+    services = {s: all_ifaces for s in m.get("services", SERVICES)}
     services["service_port"] = 1  # the first interface
     state = {"model": model, "m": m, "interfaces": interfaces, "services": services,
              "sessions": set(), "lock": threading.Lock()}
@@ -130,8 +132,8 @@ def to_xml(items):
 
 
 def add_items(parent, items):
-    for tag, value in items:
-        e = ET.SubElement(parent, tag)
+    for tag, value, *attrs in items:
+        e = ET.SubElement(parent, tag, *attrs)
         if isinstance(value, list):
             add_items(e, value)
         elif value is not None:
@@ -179,12 +181,16 @@ def service_binding(state, params):
     m = state["m"]
     return ([("model", [("displayModelName", m["displayModelName"]), ("internalModelName", m["internalModelName"])])]
             + [("tagEthnet", i["name"]) for i in state["interfaces"]]
-            + [("tagService", state["services"][s]) for s in SERVICES])
+            + [("tagService", state["services"][s]) for s in m.get("services", SERVICES)]
+            + [("tagServiceAvailability", (1 << len(state["interfaces"])) - 1) for s in m.get("services", SERVICES)]
+            + [("tagEnableServBind", 1)])
 
 
 @cgi("/cgi-bin/sys/sysRequest.cgi", "net_setting/get_all_eth_ip")
 def all_eth_ip(state, params):
-    return [("func", [("ownContent", [("IPConfig", [("IP", i["ip"]), ("ethdev", i["name"])])
+    # in the order NasCgiEsV111.GetCorrespondingDataPorts reads them
+    return [("func", [("ownContent", [("IPConfig", [("ethdev", i["name"]), ("ethSlotid", i["slot"]),
+                                                    ("IPType", i["ip_type"]), ("IP", i["ip"])])
                                       for i in state["interfaces"]])])]
 
 
@@ -193,16 +199,19 @@ def net_setting(state, params):
     infos = []
     for i in state["interfaces"]:
         ip = i["ip"].split(".")
-        infos.append(("IPInfo", [("interfaceName", i["name"]), ("interfaceSlotid", i["slot"]),
+        infos.append(("IPInfo", [("interfaceId", len(infos)), ("interfaceName", i["name"]), ("interfaceSlotid", i["slot"]),
                                  ("isManagePort", i["manage"]), ("IPType", i["ip_type"]),
-                                 ("IP1", ip[0]), ("IP2", ip[1]), ("IP3", ip[2]), ("IP4", ip[3]),
+                                 ("IP", [("IP1", ip[0]), ("IP2", ip[1]), ("IP3", ip[2]), ("IP4", ip[3])]),
                                  ("status", i["status"]), ("macAddress", i["mac"])]))
-    return [("func", [("ownContent", infos)])]
+    # NAS.StructNetwork reads one func per part, named: TCP/IP (IPv4) and IPV6 (off here)
+    return [("func", [("name", "TCP/IP"), ("ownContent", infos)]),
+            ("func", [("name", "IPV6"), ("ownContent", [("ipv6Enable", 0)])])]
 
 
 @cgi("/cgi-bin/sys/sysRequest.cgi", "sys_setting")
 def sys_setting(state, params):
-    return [("func", [("ownContent", [("system", [("Serviceport", state["m"]["service_port"])])])])]
+    return [("func", [("ownContent", [("system", [("port", state["port"]), ("SSLPort", 8443),
+                                                  ("Serviceport", state["m"]["service_port"]), ("SSLForce", 0)])])])]
 
 
 @cgi("/cgi-bin/management/manaRequest.cgi", "sysinfo")
@@ -321,6 +330,7 @@ def main():
     for name in sorted(f[:-3] for f in os.listdir(here) if f.endswith(".py") and f != "nas.py"):
         importlib.import_module(name)
     state = new_state(args.model, args.host)
+    state["port"] = args.port
     Handler.state = state
     server = Server((args.host, args.port), Handler)
     server.daemon_threads = True

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Xml;
 using System.Xml.Linq;
 using CookComputing.XmlRpc;
-using Microsoft.Win32;
 using Xunit;
 using ZENRATEC.RemoteAPI.XmlRpcClient;
 
@@ -54,7 +53,8 @@ namespace Backend.Tests {
     [Collection("server")]
     public class QapTests : IClassFixture<Qap> {
         readonly Qap _qap;
-        public QapTests(Server server, Qap qap) { _qap = qap; }
+        readonly Server _server;
+        public QapTests(Server server, Qap qap) { _server = server; _qap = qap; }
 
         [Fact]
         public void InitSendRecordRelease() {
@@ -88,19 +88,9 @@ namespace Backend.Tests {
 
         [Fact]
         public void OsVersionFromRegistry() {
-            const string nt = @"SOFTWARE\Microsoft\Windows NT";
-            bool created = Registry.LocalMachine.OpenSubKey(nt) == null;
-            using (var k = Registry.LocalMachine.CreateSubKey(nt + @"\CurrentVersion")) {
-                k.SetValue("CurrentVersion", "6.3");
-                k.SetValue("InstallationType", "Server");
-                k.Flush();
-            }
-            try {
-                using (var c = new QRemoteApiClient())
-                    Assert.Equal("2012R2", c.QapGetOSVersion()["osVersion"]);
-            } finally {
-                if (created) Registry.LocalMachine.DeleteSubKeyTree(nt);
-            }
+            _server.RegistryKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentVersion", "6.3", "InstallationType", "Server");
+            using (var c = new QRemoteApiClient())
+                Assert.Equal("2012R2", c.QapGetOSVersion()["osVersion"]);
         }
     }
 }

@@ -51,6 +51,11 @@ namespace Backend.Tests {
             }
         }
 
+        // The stand-in's first pool: ES is a ZFS model, whose pool ids are ZFS pool names.
+        public static string FirstPool(string model) {
+            return model == "ES" ? "zpool1" : "1";
+        }
+
         public static string Exe(string project, string exe) {
             return Path.Combine(Root, project, "bin", "Debug", "net48", exe);
         }

@@ -1,3 +1,4 @@
+using CookComputing.XmlRpc;
 using Xunit;
 using ZENRATEC.RemoteAPI.XmlRpcClient;
 
@@ -5,6 +6,7 @@ namespace Backend.Tests {
     [Collection("server")]
     public class SessionTests {
         readonly Server _server;
+        const int ErrorMiscAuthentication = -2147483646; // NasCGI.ERROR_MISC_AUTHENTICATION
         public SessionTests(Server server) { _server = server; }
 
         [Fact]
@@ -20,6 +22,37 @@ namespace Backend.Tests {
                 Assert.False(string.IsNullOrEmpty((string)session["sessionId"]));
                 client.Release();
                 Assert.Equal(-1, client.getClientId());
+            }
+        }
+
+        [Theory, InlineData("ES"), InlineData("TS")]
+        public void LoginClearCacheMultipleCallLogout(string model) {
+            using (var client = new QRemoteApiClient()) {
+                Assert.Equal(0, client.Init("127.0.0.1", (model == "ES" ? _server.Es : _server.Ts).Port, QRemoteApiClient.CONNECTION_TYPE.HTTP)["resultCode"]);
+                var login = client.Login("admin", "admin");
+                Assert.Equal(0, login["resultCode"]);
+                Assert.Equal(login["sessionID"], client.GetSessionId()["sessionId"]);
+                Assert.Equal(0, client.ClearCache()["resultCode"]);
+                var batch = client.multipleCall(new object[] {
+                    new XmlRpcStruct { ["_method"] = "qRemoteAPI.clearCache" },
+                    new XmlRpcStruct { ["_method"] = "qRemoteAPI.getFeatureSet" } }, false);
+                Assert.Equal(0, ((XmlRpcStruct)batch["qRemoteAPI.clearCache"])["resultCode"]);
+                Assert.Equal(1, ((XmlRpcStruct)batch["qRemoteAPI.getFeatureSet"])["storagePool"]);
+                // the NAS drops the session: no session left to report, and the next call logs in again
+                Assert.Equal(0, client.Logout()["resultCode"]);
+                var session = client.GetSessionId();
+                Assert.Equal(ErrorMiscAuthentication, session["resultCode"]);
+                Assert.Equal("", session["sessionId"]);
+                Assert.Equal(0, client.GetSystemInfo(false)["resultCode"]);
+                Assert.NotEqual(login["sessionID"], client.GetSessionId()["sessionId"]);
+            }
+        }
+
+        [Theory, InlineData("ES"), InlineData("TS")]
+        public void LoginWithWrongPassword(string model) {
+            using (var client = new QRemoteApiClient()) {
+                client.Init("127.0.0.1", (model == "ES" ? _server.Es : _server.Ts).Port, QRemoteApiClient.CONNECTION_TYPE.HTTP);
+                Assert.Equal(ErrorMiscAuthentication, client.Login("admin", "wrong")["resultCode"]);
             }
         }
 

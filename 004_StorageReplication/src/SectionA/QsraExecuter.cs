@@ -479,7 +479,7 @@ namespace StorageReplication
                             _outputString += "<TargetDevice key=\"" + tdPath + "\">\n";
                             if (syncStatus == "broken-off")
                             {
-                                _outputString += "<Error code=\" " + ReplicationAdapter.SraErrorCode.SnapsyncFailedBecauseBrokenOff.ToString("D") + "\" />\n";
+                                _outputString += "<Error code=\"" + ReplicationAdapter.SraErrorCode.SnapsyncFailedBecauseBrokenOff.ToString("D") + "\" />\n";
                             }
                             else
                             {

@@ -220,7 +220,7 @@ namespace StorageReplication
                     int resultCode = (int)result["resultCode"];
                     if (resultCode == (int)ZENRATEC.RemoteAPI.XmlRpcClient.ControlProtocol.nas_result.RES_ERR_ALREADY_EXIST)
                     {
-                        warnings += @"<Warning code=""1013""/>" + "\n";
+                        QSRAUtil.GenerateOutputWarning(ref _outputString, "1013");
                     }
                     else
                     {
@@ -556,7 +556,7 @@ namespace StorageReplication
                 }
                 catch (Exception ex)
                 {
-                    QSRAUtil.GenerateOutputError(ref _outputString, "1066");
+                    QSRAUtil.GenerateOutputError(ref _outputString, ReplicationAdapter.SraErrorCode.FailedToCompleteResponseToPrepareRestoreReplication.ToString("D"));
                     Log4Sra("Complete : prepareRestoreReplication completed with errors");
                     Output(_outputString);
                     ExceptionLog(ex.ToString());

@@ -470,6 +470,8 @@ namespace StorageReplication
                     break;
             }
             Log4Sra("Complete: " + CMD + " completed successfully");
+            _ouputStream.Flush();
+            _logStream.Flush();
 
         }
 

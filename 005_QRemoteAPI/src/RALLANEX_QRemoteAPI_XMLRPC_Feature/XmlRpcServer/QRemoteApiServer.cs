@@ -202,6 +202,10 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer {
                         result["resultCode"] = 0;
                         result["resultMessage"] = "n/a";
                         result["sessionId"] = sessionId;
+                    } else {
+                        result["resultCode"] = NasCGI.ERROR_MISC_AUTHENTICATION;
+                        result["resultMessage"] = "no session";
+                        result["sessionId"] = "";
                     }
                 } catch (Exception e) {
                     _log.Error(e.ToString());

@@ -77,6 +77,8 @@ namespace ZENRATEC.RemoteAPI.Nas
             string lunMetaReserveRatio = "";
 
             ZENRATEC.RemoteAPI.Nas.NAS.StructPoolInfoV2 poolInfo = GetPoolInfo(poolID, false, DEFAULT_TIMEOUT);
+            if (poolInfo == null)
+                return null;
             poolFreesize = poolInfo.poolFreesize;
             lunMetaReserveRatio = poolInfo.lunMetaReserveRatio;
 
@@ -96,6 +98,8 @@ namespace ZENRATEC.RemoteAPI.Nas
 
         public override bool IsForcedEnableSecurity(int timeout = 30000)
         {
+            _resultCode = 0;
+            _resultMsg = "n/a";
             return true;
         }
 
@@ -834,7 +838,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 }                
                 
                 if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, DEFAULT_TIMEOUT) != null)
-                    return GetIscsiAllInfo(true, DEFAULT_TIMEOUT);
+                    return GetIscsiAllInfo(cacheUsed, timeout);
                 return null;
             }
             

@@ -399,7 +399,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 reader.ReadToFollowing("result");
                 string result = reader.ReadString();
 
-                _resultMsg = "authentication failed!!";
+                _resultMsg = "n/a";
                 _resultCode = int.Parse(result);
 
                 return;

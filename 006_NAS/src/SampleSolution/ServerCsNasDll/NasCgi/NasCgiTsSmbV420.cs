@@ -588,6 +588,8 @@ namespace ZENRATEC.RemoteAPI.Nas
 
                 string taskID = rootNode.SelectSingleNode("taskID").FirstChild.Value;
                 snapshotTask.taskID = taskID;
+                _resultCode = 0;
+                _resultMsg = "n/a";
             }
             catch (Exception ex)
             {
@@ -1275,6 +1277,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                         {
                             reader.ReadToFollowing("result");
                             _resultCode = int.Parse(reader.ReadString());
+                            _resultMsg = "n/a";
                             return;
                         }
                     }

@@ -785,6 +785,8 @@ namespace ZENRATEC.RemoteAPI.Nas
         }
 
         s.taskID = rootNode.SelectSingleNode("task_id").FirstChild.Value;
+        _resultCode = 0;
+        _resultMsg = "n/a";
 
       }
       catch (Exception ex)

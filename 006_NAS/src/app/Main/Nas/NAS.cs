@@ -1239,7 +1239,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         public class StructQoSInfo
         {
             public int qosStatus;
-            public List<StructQoSPolicyInfo> qosPolicyInfo;
+            public List<StructQoSPolicyInfo> qosPolicyInfo = new List<StructQoSPolicyInfo>();
         }
 
         public class StructEnclosureInfo
