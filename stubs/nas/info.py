@@ -6,6 +6,7 @@ The host list (accessrightsRequest.cgi get_hostlist) is iscsi.py's.
 A disk is addressed as the NAS's dev_id: enclosure and slot, 4 hex digits each ("0000:0001" -> "00000001").
 """
 import nas
+from nas import disk
 
 # per model: enclosure bays, disks (slot, type, capacity in bytes, model, rpm), RAID groups (id, level, slots, spares, pool)
 HARDWARE = {
@@ -42,17 +43,6 @@ def init(state):
     state["raids"] = [{"id": rid, "level": level, "disks": disks, "spares": spares, "pool": pool}
                       for rid, level, disks, spares, pool in hw["raids"]]
     state["freesize_alert"] = {"enable": 1, "size_mb": 3072}
-
-
-def dev_id(state, slot):
-    return "%04x%04x" % (state["enclosure"]["id"], slot)
-
-
-def find_disk(state, params):
-    for d in state["disks"]:
-        if dev_id(state, d["slot"]) == params.get("dev_id"):
-            return d
-    return None
 
 
 def raid_groups(state):
@@ -137,7 +127,7 @@ def get_all(state, params):
 
 @nas.cgi("/cgi-bin/disk/qsmart.cgi", "summary")
 def smart_summary(state, params):
-    d = find_disk(state, params)
+    d = disk(state, params.get("dev_id"))
     if d is None:
         return [("result", -1)]
     return [("Summary", [("HDNo", params["dev_id"]), ("SumHealth", d["health"])])]
@@ -145,7 +135,7 @@ def smart_summary(state, params):
 
 @nas.cgi("/cgi-bin/disk/qsmart.cgi", "driveinfo")
 def drive_info(state, params):
-    d = find_disk(state, params)
+    d = disk(state, params.get("dev_id"))
     if d is None:
         return [("DriveInfo", [("Exists", "No")])]
     return [("DriveInfo", [("ModelFamily", d["model"].split()[0]), ("Model", d["model"]), ("Serial", d["serial"]),

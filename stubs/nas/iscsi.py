@@ -28,6 +28,7 @@ import time
 import uuid
 
 import nas
+from nas import find, result
 
 PORTAL = "/cgi-bin/disk/iscsi_portal_setting.cgi"
 TARGET = "/cgi-bin/disk/iscsi_target_setting.cgi"
@@ -62,19 +63,11 @@ def new_lun(state, name, capacity, pool, path, thin, file_based, sector="512"):
     return lun
 
 
-def find(items, key, value):
-    return next((i for i in items if str(i[key]) == str(value)), None)
-
-
 def number(params, key, default=-1):
     try:
         return int(params.get(key, default))
     except ValueError:
         return default
-
-
-def result(value):
-    return [("result", value)]
 
 
 # ---- replies ---------------------------------------------------------------------------

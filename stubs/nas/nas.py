@@ -21,7 +21,8 @@ when an action parameter picks another reply). Values are strings/numbers, or li
 (tag, value) for nested elements; a tag may repeat; (tag, value, {attr: text}) adds attributes.
 params["_body"] is the request body.
 Each other .py file in this folder is a module of CGIs for one area: it does "import nas",
-registers with @nas.cgi, and adds its part of the state with @nas.state_init.
+registers with @nas.cgi, and adds its part of the state with @nas.state_init; the helpers they
+share (find, result, dev_id, disk) stand here.
 """
 import argparse
 import base64
@@ -154,6 +155,26 @@ def model_items(state):
 def controller_value(state, key):
     # per controller: ("sca", v) and, on a dual-controller model, ("scb", v)
     return [("sc" + c["id"][-1].lower(), key(c)) for c in state["m"]["controllers"]]
+
+
+# ---- helpers the area modules share ------------------------------------------------------
+
+def find(items, key, value):
+    return next((i for i in items if str(i[key]) == str(value)), None)
+
+
+def result(value):
+    return [("result", value)]
+
+
+def dev_id(state, slot):
+    # a disk's dev_id: enclosure and slot, 4 hex digits each
+    return "%04x%04x" % (state.get("enclosure", {}).get("id", 0), slot)
+
+
+def disk(state, dev):
+    """The disk (state["disks"], info.py) whose dev_id is dev, or None."""
+    return next((d for d in state.get("disks", []) if dev_id(state, d["slot"]) == dev), None)
 
 
 # ---- CGIs ------------------------------------------------------------------------------

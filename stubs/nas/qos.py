@@ -5,6 +5,7 @@ State key: "qos" = {"enabled": 0|1, "policies": [policy dicts], "groups": [group
 Names are unique; a group refers to an existing policy; what is deleted must exist.
 """
 import nas
+from nas import find, result
 
 CGI = "/cgi-bin/disk/disk_manage.cgi"
 POLICY_FIELDS = ("weight", "io_type", "max", "min", "burst", "burst_time")
@@ -13,10 +14,6 @@ POLICY_FIELDS = ("weight", "io_type", "max", "min", "burst", "burst_time")
 @nas.state_init
 def init(state):
     state["qos"] = {"enabled": 0, "policies": [], "groups": []}
-
-
-def find(items, key, name):
-    return next((i for i in items if i[key] == name), None)
 
 
 def policy_values(params):
@@ -36,7 +33,7 @@ def get_all_info(state, params):
 def set_qos(state, params):
     with state["lock"]:
         state["qos"]["enabled"] = 1 if params.get("enable") == "1" else 0
-    return [("result", 0)]
+    return result(0)
 
 
 @nas.cgi(CGI, "qos_policy/create")
@@ -44,11 +41,11 @@ def create_policy(state, params):
     qos, name = state["qos"], params.get("policy_name", "")
     with state["lock"]:
         if not name or find(qos["policies"], "policy_name", name):
-            return [("result", -1)]
+            return result(-1)
         policy = {"policy_name": name}
         policy.update(policy_values(params))
         qos["policies"].append(policy)
-    return [("result", 0)]
+    return result(0)
 
 
 @nas.cgi(CGI, "qos_policy/modify")
@@ -56,20 +53,25 @@ def modify_policy(state, params):
     with state["lock"]:
         policy = find(state["qos"]["policies"], "policy_name", params.get("policy_name"))
         if policy is None:
-            return [("result", -1)]
+            return result(-1)
         policy.update(policy_values(params))
-    return [("result", 0)]
+    return result(0)
 
 
-@nas.cgi(CGI, "qos_policy/delete")
-def delete_policy(state, params):
-    qos = state["qos"]
-    with state["lock"]:
-        policy = find(qos["policies"], "policy_name", params.get("policy_name"))
-        if policy is None:
-            return [("result", -1)]
-        qos["policies"].remove(policy)
-    return [("result", 0)]
+def delete(kind, key):
+    # removes the policy or group named by the parameter 'key' from state["qos"][kind]
+    def handler(state, params):
+        items = state["qos"][kind]
+        with state["lock"]:
+            item = find(items, key, params.get(key))
+            if item is None:
+                return result(-1)
+            items.remove(item)
+        return result(0)
+    return handler
+
+
+nas.cgi(CGI, "qos_policy/delete")(delete("policies", "policy_name"))
 
 
 @nas.cgi(CGI, "qos_group/create")
@@ -78,17 +80,9 @@ def create_group(state, params):
     with state["lock"]:
         if (not name or find(qos["groups"], "group_name", name)
                 or find(qos["policies"], "policy_name", params.get("policy_name")) is None):
-            return [("result", -1)]
+            return result(-1)
         qos["groups"].append({k: params.get(k, "") for k in ("group_name", "pool_id", "type", "member", "policy_name")})
-    return [("result", 0)]
+    return result(0)
 
 
-@nas.cgi(CGI, "qos_group/delete")
-def delete_group(state, params):
-    qos = state["qos"]
-    with state["lock"]:
-        group = find(qos["groups"], "group_name", params.get("group_name"))
-        if group is None:
-            return [("result", -1)]
-        qos["groups"].remove(group)
-    return [("result", 0)]
+nas.cgi(CGI, "qos_group/delete")(delete("groups", "group_name"))

@@ -18,6 +18,7 @@ State keys:
 import uuid
 
 import nas
+from nas import result
 
 CGI = "/cgi-bin/disk/snapshot.cgi"
 SEED_LUN_NAA = "6e843b6000000000000000000000f001"
@@ -33,11 +34,11 @@ def init(state):
 
 
 def ok(items=()):
-    return list(items) + [("result", 0)]
+    return list(items) + result(0)
 
 
 def fail(message):
-    return [("result", -1), ("message", message)]
+    return result(-1) + [("message", message)]
 
 
 def lun(state, naa):
@@ -48,6 +49,12 @@ def lun(state, naa):
             return None
         state["vss_luns"][naa] = {"lun_type": 1 if found.get("file_based") else 0, "suspended": False}
     return state["vss_luns"][naa]
+
+
+def suspended(state, params):
+    """The record of the LUN named when its cache is suspended, else None."""
+    found = lun(state, params.get("LUNNAA"))
+    return found if found is not None and found["suspended"] else None
 
 
 def snapshot(state, naa):
@@ -152,8 +159,8 @@ def vss_cache_suspend(state, params):
 @nas.cgi(CGI, "vss_cache_resume")
 def vss_cache_resume(state, params):
     with state["lock"]:
-        found = lun(state, params.get("LUNNAA"))
-        if found is None or not found["suspended"]:
+        found = suspended(state, params)
+        if found is None:
             return fail("cache of the LUN is not suspended")
         found["suspended"] = False
     return ok()
@@ -163,8 +170,7 @@ def vss_cache_resume(state, params):
 def vss_cache_get_suspend_status(state, params):
     # 0: the cache is suspended (flushed); a LUN whose cache is not suspended has no status
     with state["lock"]:
-        found = lun(state, params.get("LUNNAA"))
-        if found is None or not found["suspended"]:
+        if suspended(state, params) is None:
             return fail("cache of the LUN is not suspended")
     return ok()
 
@@ -175,7 +181,7 @@ def vss_cache_get_suspend_status(state, params):
 def agent_register(state, params):
     agent_id = params.get("agentId", "")
     if not agent_id:
-        return [("result", -1)]
+        return result(-1)
     with state["lock"]:
         state["agents"][agent_id] = {"security_key": params.get("securityKey", ""),
                                      "port": params.get("agentPort", ""), "version": ""}
@@ -186,7 +192,7 @@ def agent_register(state, params):
 def agent_unregister(state, params):
     with state["lock"]:
         if state["agents"].pop(params.get("agentId"), None) is None:
-            return [("result", -1)]
+            return result(-1)
     return ok()
 
 
@@ -195,7 +201,7 @@ def agent_update(state, params):
     with state["lock"]:
         agent = state["agents"].get(params.get("agentId"))
         if agent is None:
-            return [("result", -1)]
+            return result(-1)
         agent["version"] = params.get("agentVersion", "")
     return ok()
 
@@ -207,10 +213,10 @@ def agent_take_snapshot(state, params):
         task_id = start_task(state, [n for n in params.get("lunNaa", "").split(",") if n],
                              agent_task=params.get("taskId", ""))
     if state["model"] != "ES":  # the TS firmware answers the task id in "result"
-        return [("result", task_id if task_id is not None else -1)]
+        return result(task_id if task_id is not None else -1)
     if task_id is None:
-        return [("result", -1), ("message", "LUN not found")]
-    return [("task_id", task_id), ("result", 0)]
+        return fail("LUN not found")
+    return ok([("task_id", task_id)])
 
 
 @nas.cgi(CGI, "agentRevertSnapshot")
@@ -220,7 +226,7 @@ def agent_revert_snapshot(state, params):
         snaps = [next((s for s in state["snapshots"] if s["agent_task"] == params.get("taskId") and s["lun_naa"] == n),
                       None) for n in params.get("lunNaa", "").split(",")]
         if not snaps or None in snaps:
-            return [("result", -1)]
+            return result(-1)
         for s in snaps:
             s["reverted"] += 1
     return ok()

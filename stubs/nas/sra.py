@@ -85,9 +85,6 @@ class Request:
                 return d
         return None
 
-    def requested(self, group, name):
-        return [e.get("path") for e in children(child(self.params, group), name)]
-
 
 def error(tag, path, dtype, code):
     return (tag, [("Error", None, {"code": str(code)})], {"path": path, "type": dtype or ""})
@@ -99,6 +96,33 @@ def recovery_point(d):
 
 def device_state(d):
     return "read-write" if d["role"] == "source" or d["device_state"] == "2" else "read-only"
+
+
+def element(d, content, tag="TargetDevice", **attrs):
+    """The device's element in a reply: the content, the device's path and type, and attrs."""
+    return (tag, content, dict({"path": d["path"], "type": d["type"]}, **attrs))
+
+
+def each_device(tag, role, missing):
+    """A CGI over the request's <tag>s/<tag> elements (path attribute): reply(state, d, e) answers for the
+    device d of element e with its element, or with an error code. A path with no device (of the role)
+    gets the error code 'missing', or is left out where missing is None."""
+    def wrap(reply):
+        def handler(state, params):
+            req = Request(state, params)
+            out = []
+            with state["lock"]:
+                for e in children(child(req.params, tag + "s"), tag):
+                    path = e.get("path")
+                    d = req.device(path, role)
+                    found = missing if d is None else reply(state, d, e)
+                    if isinstance(found, int):
+                        out.append(error(tag, path, d and d["type"], found))
+                    elif found is not None:
+                        out.append(found)
+            return [(tag + "s", out)]
+        return handler
+    return wrap
 
 
 # ---- CGIs ------------------------------------------------------------------------------
@@ -131,137 +155,74 @@ def get_replicated_devices(state, params):
 
 
 @nas.cgi(SRA, "syncOnce")
-def sync_once(state, params):
-    req = Request(state, params)
-    out = []
-    with state["lock"]:
-        for path in req.requested("TargetDevices", "TargetDevice"):
-            d = req.device(path, "target")
-            if d is None:
-                out.append(error("TargetDevice", path, "", NO_JOB))
-                continue
-            if d["sync_status"] == "broken-off":
-                out.append(error("TargetDevice", path, d["type"], SOURCE_DISCONNECTED))
-                continue
-            if d["sync_status"] == "running":
-                out.append(error("TargetDevice", path, d["type"], JOB_RUNNING))
-                continue
-            n = next(req.rep["ids"])
-            d.update(sync_id="sync-%d" % n, sync_status="running", rp_id="rp-%d" % n, rp_time=now())
-            out.append(("TargetDevice", [("DeviceSync", None, {"id": d["sync_id"], "status": d["sync_status"]})],
-                        {"path": path, "type": d["type"]}))
-    return [("TargetDevices", out)]
+@each_device("TargetDevice", "target", NO_JOB)
+def sync_once(state, d, e):
+    if d["sync_status"] == "broken-off":
+        return SOURCE_DISCONNECTED
+    if d["sync_status"] == "running":
+        return JOB_RUNNING
+    n = next(state["replication"]["ids"])
+    d.update(sync_id="sync-%d" % n, sync_status="running", rp_id="rp-%d" % n, rp_time=now())
+    return element(d, [("DeviceSync", None, {"id": d["sync_id"], "status": d["sync_status"]})])
 
 
 @nas.cgi(SRA, "getSyncStatus")
-def get_sync_status(state, params):
-    req = Request(state, params)
-    out = []
-    with state["lock"]:
-        for e in children(child(req.params, "TargetDevices"), "TargetDevice"):
-            d = req.device(e.get("path"), "target")
-            if d is None:
-                continue
-            status = d["sync_status"]
-            if e.get("syncId") != d["sync_id"] and status != "broken-off":
-                status = "complete"  # an earlier sync of this job
-            elif status == "running":
-                d["sync_status"] = status = "complete"  # the copy is done by the time it is asked about
-            out.append(("TargetDevice", [("DeviceSync", None, {"id": e.get("syncId"), "status": status})],
-                        {"path": d["path"], "type": d["type"]}))
-    return [("TargetDevices", out)]
+@each_device("TargetDevice", "target", None)
+def get_sync_status(state, d, e):
+    status = d["sync_status"]
+    if e.get("syncId") != d["sync_id"] and status != "broken-off":
+        status = "complete"  # an earlier sync of this job
+    elif status == "running":
+        d["sync_status"] = status = "complete"  # the copy is done by the time it is asked about
+    return element(d, [("DeviceSync", None, {"id": e.get("syncId"), "status": status})])
 
 
 @nas.cgi(SRA, "getReplicationSettings")
-def get_replication_settings(state, params):
-    req = Request(state, params)
-    out = []
-    with state["lock"]:
-        for path in req.requested("TargetDevices", "TargetDevice"):
-            d = req.device(path)
-            if d is None:
-                continue
-            replicated, source = (d["path"], d["peer_path"]) if d["role"] == "target" else (d["peer_path"], d["path"])
-            out.append(("TargetDevice", [("ReplicationSettings", [
-                ("ReplicatedDevice", replicated), ("SourceDevice", source), ("Schedule", None, dict(d["schedule"]))])],
-                {"path": d["path"], "type": d["type"]}))
-    return [("TargetDevices", out)]
+@each_device("TargetDevice", None, None)
+def get_replication_settings(state, d, e):
+    replicated, source = (d["path"], d["peer_path"]) if d["role"] == "target" else (d["peer_path"], d["path"])
+    return element(d, [("ReplicationSettings", [
+        ("ReplicatedDevice", replicated), ("SourceDevice", source), ("Schedule", None, dict(d["schedule"]))])])
 
 
 @nas.cgi(SRA, "startTestFailover")
-def start_test_failover(state, params):
-    req = Request(state, params)
-    out = []
-    with state["lock"]:
-        for path in req.requested("TargetDevices", "TargetDevice"):
-            d = req.device(path, "target")
-            if d is None:
-                out.append(error("TargetDevice", path, "", NOT_EXIST))
-                continue
-            if d["snapshot"]:
-                out.append(error("TargetDevice", path, d["type"], TEST_ALREADY))
-                continue
-            snap = "%s/@snapshot/%s" % (d["path"], d["rp_id"])
-            d["snapshot"] = {"path": snap, "identity": d["identity"].split(":")[0] + ":" + snap}
-            d["device_state"] = "1"
-            out.append(("TargetDevice", [("Snapshot", [recovery_point(d)], d["snapshot"])],
-                        {"path": path, "type": d["type"]}))
-    return [("TargetDevices", out)]
+@each_device("TargetDevice", "target", NOT_EXIST)
+def start_test_failover(state, d, e):
+    if d["snapshot"]:
+        return TEST_ALREADY
+    snap = "%s/@snapshot/%s" % (d["path"], d["rp_id"])
+    d["snapshot"] = {"path": snap, "identity": d["identity"].split(":")[0] + ":" + snap}
+    d["device_state"] = "1"
+    return element(d, [("Snapshot", [recovery_point(d)], d["snapshot"])])
 
 
 @nas.cgi(SRA, "stopTestFailover")
-def stop_test_failover(state, params):
-    req = Request(state, params)
-    out = []
-    with state["lock"]:
-        for path in req.requested("TargetDevices", "TargetDevice"):
-            d = req.device(path, "target")
-            if d is None:
-                out.append(error("TargetDevice", path, "", NOT_EXIST))
-                continue
-            if not d["snapshot"]:
-                out.append(error("TargetDevice", path, d["type"], TEST_NOT_EXECUTED))
-                continue
-            d["snapshot"], d["device_state"] = None, "0"
-            out.append(("TargetDevice", [("Success", "1")], {"path": path, "type": d["type"]}))
-    return [("TargetDevices", out)]
+@each_device("TargetDevice", "target", NOT_EXIST)
+def stop_test_failover(state, d, e):
+    if not d["snapshot"]:
+        return TEST_NOT_EXECUTED
+    d["snapshot"], d["device_state"] = None, "0"
+    return element(d, [("Success", "1")])
 
 
 @nas.cgi(SRA, "failover")
-def failover(state, params):
-    req = Request(state, params)
-    out = []
-    with state["lock"]:
-        for path in req.requested("TargetDevices", "TargetDevice"):
-            d = req.device(path, "target")
-            if d is None:
-                out.append(error("TargetDevice", path, "", NOT_EXIST))
-                continue
-            d["device_state"], d["snapshot"] = "2", None  # promoted: read-write, the job stops taking syncs
-            out.append(("TargetDevice", [recovery_point(d)],
-                        {"path": path, "type": d["type"], "state": device_state(d), "identity": d["identity"]}))
-    return [("TargetDevices", out)]
+@each_device("TargetDevice", "target", NOT_EXIST)
+def failover(state, d, e):
+    d["device_state"], d["snapshot"] = "2", None  # promoted: read-write, the job stops taking syncs
+    return element(d, [recovery_point(d)], state=device_state(d), identity=d["identity"])
 
 
 def reverse_family(change):
     # Devices/Device@path with ReplicationSettings (ReplicatedDevice, SourceDevice, optional Schedule)
-    def handler(state, params):
-        req = Request(state, params)
-        out = []
-        with state["lock"]:
-            for e in children(child(req.params, "Devices"), "Device"):
-                path = e.get("path")
-                d = req.device(path)
-                code = PATH_NOT_EXIST if d is None else change(d)
-                if code:
-                    out.append(error("Device", path, d and d["type"], code))
-                    continue
-                schedule = child(child(e, "ReplicationSettings"), "Schedule")
-                if schedule is not None:
-                    d["schedule"] = {k: schedule.get(k, "") for k in d["schedule"]}
-                out.append(("Device", [("Success", "1")], {"path": path, "type": d["type"]}))
-        return [("Devices", out)]
-    return handler
+    def reply(state, d, e):
+        code = change(d)
+        if code:
+            return code
+        schedule = child(child(e, "ReplicationSettings"), "Schedule")
+        if schedule is not None:
+            d["schedule"] = {k: schedule.get(k, "") for k in d["schedule"]}
+        return element(d, [("Success", "1")], "Device")
+    return each_device("Device", None, PATH_NOT_EXIST)(reply)
 
 
 def prepare_reverse(d):

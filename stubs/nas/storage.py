@@ -24,6 +24,7 @@ import re
 from urllib.parse import unquote
 
 import nas
+from nas import dev_id, disk, find, result
 
 DISK = "/cgi-bin/disk/disk_manage.cgi"
 GB = 1024 ** 3
@@ -36,7 +37,7 @@ def init(state):
     first = state["m"]["pool"]  # "1", or a ZFS pool id ("zpool1") on ES
     raids = [r for r in state.get("raids", []) if r.get("pool") == first]
     capacity = sum(raid_capacity(state, r["level"], r["disks"]) for r in raids) or 4 * 1024 ** 4
-    disks = [disk_id(state, s) for r in raids for s in r["disks"]]
+    disks = [dev_id(state, s) for r in raids for s in r["disks"]]
     state["pools"] = [{"id": first, "name": "Storage Pool 1", "capacity": capacity, "free": capacity, "status": 0,
                        "owner": owner, "raid_level": raids[0]["level"] if raids else 5, "disks": disks}]
     state["volumes"] = []
@@ -47,21 +48,15 @@ def init(state):
 
 # ---- helpers ---------------------------------------------------------------------------
 
-def disk_id(state, slot):
-    return "%04x%04x" % (state.get("enclosure", {}).get("id", 0), slot)
-
-
 def disk_size(state, dev):
-    for d in state.get("disks", []):
-        if disk_id(state, d["slot"]) == dev:
-            return d["capacity"]
-    return None
+    d = disk(state, dev)
+    return d["capacity"] if d else None
 
 
 def raid_capacity(state, level, slots, sizes=None):
     """Usable bytes of a RAID group (or ZFS layout) over the disks in the slots, or of the given disk sizes."""
     if sizes is None:
-        sizes = [s for s in (disk_size(state, disk_id(state, slot)) for slot in slots) if s]
+        sizes = [s for s in (disk_size(state, dev_id(state, slot)) for slot in slots) if s]
     if not sizes:
         return 0
     n, d = len(sizes), min(sizes)
@@ -77,16 +72,8 @@ def size(text):
     return int(float(m.group(1)) * UNITS[(m.group(2) or "GB").upper()])
 
 
-def find(items, key, value):
-    return next((i for i in items if str(i[key]) == str(value)), None)
-
-
 def find_pool(state, id_or_name):
     return find(state["pools"], "id", id_or_name) or find(state["pools"], "name", id_or_name)
-
-
-def result(value):
-    return [("result", value)]
 
 
 def update_free(state, pool_id):
@@ -111,9 +98,13 @@ def add_volume(state, label, pool_id, capacity, thin, flags=(0, 0, 0, 0)):
 
 
 def add_share(state, name, vol, params):
+    """The folder on the volume (None: the volume was refused); the reply."""
+    if vol is None:
+        return result(-1)
     state["shares"].append({"name": name, "vol": vol["no"], "hidden": 1 if params.get("hidden") == "1" else 0,
                             "encrypted": 1 if params.get("encryption") == "1" else 0})
     state["nfs"]["acls"][name] = {"access": "1", "hosts": []}
+    return result(vol["no"])
 
 
 def remove_share(state, share):
@@ -179,7 +170,7 @@ def pool_mgmt_set(state, params):
     with state["lock"]:
         if params.get("pool_create") == "1":
             used = {d for p in state["pools"] for d in p["disks"]}
-            used.update(disk_id(state, s) for r in state.get("raids", []) for s in r["spares"])
+            used.update(dev_id(state, s) for r in state.get("raids", []) for s in r["spares"])
             disks = [d for d in params.get("dataDisks", "").split(",") if d]
             sizes = [disk_size(state, d) for d in disks]
             if not disks or None in sizes or used.intersection(disks) or len(set(disks)) != len(disks):
@@ -248,10 +239,7 @@ def share_create(state, params):
             if vol is not None:
                 vol.update(zip(("cifs", "nfs", "afp", "ftp"), (max(a, b) for a, b in zip(
                     (vol["cifs"], vol["nfs"], vol["afp"], vol["ftp"]), services))))
-        if vol is None:
-            return result(-1)
-        add_share(state, name, vol, params)
-        return result(vol["no"])
+        return add_share(state, name, vol, params)
 
 
 @nas.cgi("/cgi-bin/wizReq.cgi", "share_create/add_snapshot_share")
@@ -262,10 +250,7 @@ def snapshot_share_create(state, params):
             return result(-1)
         vol = add_volume(state, name, params.get("poolID"), size(params.get("vol_size")), flag(params, "vol_type"),
                          (0, 1, 0, 0))
-        if vol is None:
-            return result(-1)
-        add_share(state, name, vol, params)
-        return result(vol["no"])
+        return add_share(state, name, vol, params)
 
 
 @nas.cgi("/cgi-bin/priv/privRequest.cgi", "share")

@@ -5,15 +5,12 @@ using System.Threading;
 using System.Xml.Linq;
 using CookComputing.XmlRpc;
 using Xunit;
-using ZENRATEC.RemoteAPI.XmlRpcClient;
-using ZENRATEC.RemoteAPI.XmlRpcServer;
 
 namespace Backend.Tests {
     // The snapshot agent inside the server, called as the NAS calls it (snapAgent.*), for a Windows host (QDll and VSS
     // stand-ins, host file) and a VMware host (vCenter stand-in), with the ES NAS stand-in registered in its database.
     [Collection("server")]
-    public class AgentTests {
-        const int T = 30000;
+    public class AgentTests : ServerTests {
         const string AgentId = "agent-tests-0001", WinKey = "agent-tests-windows-key", VmwKey = "agent-tests-vmware-key";
         const string NasSerial = "Q17ES10001"; // the ES stand-in's first controller
         const string WinIqn = "iqn.1991-05.com.microsoft:agent-tests-host";
@@ -21,15 +18,13 @@ namespace Backend.Tests {
         const string VmSnapshot = "_SnapshotByZENRATEC_SnapAgent_80682695_"; // SnapAgent.ZENRATEC_SNAPSHOT_NAME
         const string UnmountedLun = "6e843b6000000000000000000000a9e7"; // a LUN the Windows host sees but has not mounted
         const int Done = 0, Running = 2; // TaskManager.TaskState
-        readonly Server _server;
 
         // Made once on the ES NAS: the Windows host's LUN, and the two LUNs of the VMware hosts' datastores, on targets
         // whose initiators are the hosts'.
         static readonly object _lock = new object();
         static string _winLun, _takeLun, _revertLun;
 
-        public AgentTests(Server server) {
-            _server = server;
+        public AgentTests(Server server) : base(server) {
             lock (_lock) {
                 if (_winLun == null) Prepare();
             }
@@ -38,33 +33,21 @@ namespace Backend.Tests {
             Api.ReloadDatabase();
         }
 
-        // The server's snapAgent.* methods, over the client's channel (Prepare has made a client, so the channel exists).
-        static IQRemoteAPI Api => (IQRemoteAPI)Activator.GetObject(typeof(IQRemoteAPI), QRemoteApiClient.QREMOTEAPI_URL);
-
-        static XmlRpcStruct Ok(XmlRpcStruct r) {
-            Assert.True(0 == (int)r["resultCode"], (string)r["resultMessage"]);
-            return r;
-        }
-
-        static XmlRpcStruct[] List(XmlRpcStruct r, string key) => ((object[])Ok(r)[key]).Cast<XmlRpcStruct>().ToArray();
-
-        static XmlRpcStruct Target(QRemoteApiClient c, string name) => List(c.GetTargetList(false, T), "targetList").Single(t => (string)t["targetName"] == name);
-
         void Prepare() {
             using (var c = _server.Client(_server.Es)) {
                 string pool = Run.FirstPool("ES");
-                int win = (int)Ok(c.CreateTargert("agentwin", "SCA", 0, T))["targetIndex"];
-                int vmw = (int)Ok(c.CreateTargert("agentvmw", "SCA", 0, T))["targetIndex"];
-                Ok(c.AddTargetInitByIndex(win, WinIqn, T));
-                Ok(c.AddTargetInitByIndex(vmw, Esx1Iqn, T));
-                Ok(c.AddTargetInitByIndex(vmw, Esx2Iqn, T));
-                string Lun(string name, int target) {
-                    Ok(c.MapLunToTarget((int)Ok(c.CreateBlockBasedLun(1, name, 5, pool, T))["lunIndex"], target, T));
-                    return (string)List(c.GetLunList(false, T), "lunList").Single(l => (string)l["lunName"] == name)["lunNaa"];
+                int win = NewTarget(c, "agentwin");
+                int vmw = NewTarget(c, "agentvmw");
+                Ok(c.AddTargetInitByIndex(win, WinIqn, Timeout));
+                Ok(c.AddTargetInitByIndex(vmw, Esx1Iqn, Timeout));
+                Ok(c.AddTargetInitByIndex(vmw, Esx2Iqn, Timeout));
+                string NewLun(string name, int target) {
+                    Ok(c.MapLunToTarget((int)Ok(c.CreateBlockBasedLun(1, name, 5, pool, Timeout))["lunIndex"], target, Timeout));
+                    return (string)Lun(c, name)["lunNaa"];
                 }
-                _winLun = Lun("agent-win", win);
-                _takeLun = Lun("agent-take", vmw);
-                _revertLun = Lun("agent-revert", vmw);
+                _winLun = NewLun("agent-win", win);
+                _takeLun = NewLun("agent-take", vmw);
+                _revertLun = NewLun("agent-revert", vmw);
                 string vmwIqn = (string)Target(c, "agentvmw")["targetIqn"];
 
                 // the Windows host: its iSCSI volume on the NAS, one it has not mounted, a local disk, its initiator, a VSS writer
@@ -142,7 +125,7 @@ namespace Backend.Tests {
             Assert.Equal(4, vmw["osType"]);
             Assert.Equal("VirtualCenter 6.0", vmw["osVersion"]);
             Assert.Equal(new[] { "agent-revert:" + _revertLun, "agent-take:" + _takeLun },
-                ((object[])vmw["shareList"]).Cast<XmlRpcStruct>().Select(s => s["volumeName"] + ":" + s["identity"]).OrderBy(s => s));
+                List(vmw["shareList"]).Select(s => s["volumeName"] + ":" + s["identity"]).OrderBy(s => s));
 
             var volumes = List(Api.GetZENRATECVolumes(), "ZENRATECVolumes"); // the NAS's disks, mounted or not
             Assert.Equal(new[] { _winLun + @":E:\", UnmountedLun + ":" }, volumes.Select(v => v["lunNaa"] + ":" + v["volPath"]));
@@ -165,7 +148,9 @@ namespace Backend.Tests {
 
             Ok(Api.RemoveAgentInNas(WinKey)); // the NAS removed the Windows agent: the agent forgets the NAS
             Assert.DoesNotContain(WinKey, File.ReadAllText(_server.AgentDatabase));
-            Assert.Equal(-4, Api.GetSaSystemInfo(WinKey)["resultCode"]);
+            var r = Api.GetSaSystemInfo(WinKey);
+            Assert.Equal(-4, r["resultCode"]);
+            Assert.Equal("No match NAS", r["resultMessage"]);
             Ok(Api.GetSaSystemInfo(VmwKey));
         }
 
@@ -189,12 +174,12 @@ namespace Backend.Tests {
                 Assert.Equal(Done, status["state"]);
                 Assert.Equal(0, status["resultCode"]);
                 Assert.Empty(Vm("vm-30").Elements("snapshot"));
-                Ok(c.RevertNasSnapshot("agent-tests-vmw-take", _takeLun, T)); // the NAS holds the task's snapshot of the LUN
+                Ok(c.RevertNasSnapshot("agent-tests-vmw-take", _takeLun, Timeout)); // the NAS holds the task's snapshot of the LUN
 
                 // revert: the NAS snapshot of the other datastore's LUN (taken for the agent's task), VMs off, targets off,
                 // NAS revert, targets on, VMs reverted to the agent's snapshot, which goes
-                Ok(c.TakeNasSnapshot("agent-tests-vmw-revert", _revertLun, -1, T));
-                Ok(c.PostTakeNasSnapshot(T));
+                Ok(c.TakeNasSnapshot("agent-tests-vmw-revert", _revertLun, -1, Timeout));
+                Ok(c.PostTakeNasSnapshot(Timeout));
                 Ok(Api.AsyncRevertSaSnapshot(VmwKey, "agent-tests-vmw-revert", _revertLun));
                 status = Wait(VmwKey, "agent-tests-vmw-revert");
                 Assert.Equal(Done, status["state"]);
@@ -205,13 +190,6 @@ namespace Backend.Tests {
                 Assert.Equal(2, XDocument.Load(_server.Inventory).Descendants("target").Count()); // the hosts' static targets are back
                 Assert.Equal(0, Target(c, "agentvmw")["targetStatus"]);
             }
-        }
-
-        [Fact]
-        public void WrongSecurityKey() {
-            var r = Api.GetSaSystemInfo("agent-tests-wrong-key");
-            Assert.Equal(-4, r["resultCode"]);
-            Assert.Equal("No match NAS", r["resultMessage"]);
         }
     }
 }

@@ -51,10 +51,9 @@ namespace Backend.Tests {
     }
 
     [Collection("server")]
-    public class QapTests : IClassFixture<Qap> {
+    public class QapTests : ServerTests, IClassFixture<Qap> {
         readonly Qap _qap;
-        readonly Server _server;
-        public QapTests(Server server, Qap qap) { _server = server; _qap = qap; }
+        public QapTests(Server server, Qap qap) : base(server) { _qap = qap; }
 
         [Fact]
         public void InitSendRecordRelease() {

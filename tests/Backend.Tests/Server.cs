@@ -4,8 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
+using CookComputing.XmlRpc;
 using Xunit;
 using ZENRATEC.RemoteAPI.XmlRpcClient;
+using ZENRATEC.RemoteAPI.XmlRpcServer;
 
 namespace Backend.Tests {
     [CollectionDefinition("server")]
@@ -58,6 +60,59 @@ namespace Backend.Tests {
             try { _server.Kill(); } catch (Exception) { }
             Es.Dispose();
             Ts.Dispose();
+        }
+    }
+
+    // What the tests of the "server" collection share: the server, the NAS of a model, the server's methods, result checks.
+    public abstract class ServerTests {
+        public const int Timeout = 30000;
+        public const long Gigabyte = 1L << 30;
+        // the server answers NasCGI's codes (the client class numbers its categories otherwise)
+        public const int ErrorModelNotSupport = -2147481856; // NasCGI.ERROR_MODEL_NOT_SUPPORT
+        protected readonly Server _server;
+        protected ServerTests(Server server) { _server = server; }
+
+        protected Run.Nas Nas(string model) => model == "ES" ? _server.Es : _server.Ts;
+
+        // The server's methods the client class does not wrap, over the client's channel (a client must exist).
+        protected static IQRemoteAPI Api => (IQRemoteAPI)Activator.GetObject(typeof(IQRemoteAPI), QRemoteApiClient.QREMOTEAPI_URL);
+
+        protected static XmlRpcStruct Ok(XmlRpcStruct r) {
+            Assert.True(0 == (int)r["resultCode"], (string)r["resultMessage"]);
+            return r;
+        }
+
+        protected static XmlRpcStruct[] List(object list) => ((object[])list).Cast<XmlRpcStruct>().ToArray();
+
+        protected static XmlRpcStruct[] List(XmlRpcStruct r, string key) => List(Ok(r)[key]);
+
+        protected static XmlRpcStruct Target(QRemoteApiClient c, string name) => List(c.GetTargetList(false, Timeout), "targetList").SingleOrDefault(t => (string)t["targetName"] == name);
+
+        protected static XmlRpcStruct Lun(QRemoteApiClient c, string name) => List(c.GetLunList(false, Timeout), "lunList").SingleOrDefault(l => (string)l["lunName"] == name);
+
+        protected static int NewTarget(QRemoteApiClient c, string name) => (int)Ok(c.CreateTargert(name, "SCA", 0, Timeout))["targetIndex"];
+
+        // Replication (ReplicationTests, SraTests): the ES replication calls keep each NAS reply under
+        // CommonApplicationData\QAgent, a folder the installer makes.
+        protected static void AgentFolder() {
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/QAgent");
+        }
+
+        protected static readonly object[] Datastores = { new XmlRpcStruct { ["dsType"] = "NFS", ["dsIP"] = "127.0.0.1" } };
+
+        // The parameters every replication method takes its part of, for the given shares.
+        protected static XmlRpcStruct Params(params string[] shares) {
+            var rpSets = new XmlRpcStruct { ["rpDevice"] = "r", ["srDevice"] = "s" };
+            return new XmlRpcStruct {
+                ["array"] = "NAS-ES", ["peerArray"] = "NAS-DR", ["accessGroups"] = new object[0],
+                ["targetDevices"] = shares.Select(s => (object)new XmlRpcStruct { ["tdPath"] = "/share/" + s, ["accessGroups"] = new object[0] }).ToArray(),
+                ["devices"] = shares.Select(s => (object)new XmlRpcStruct { ["dPath"] = "/share/" + s, ["rpSets"] = rpSets }).ToArray()
+            };
+        }
+
+        // The device of the path in a getReplicatedDevices answer's list (sourceDevices or targetDevices), or null.
+        protected static XmlRpcStruct Device(XmlRpcStruct devices, string list, string path) {
+            return List(devices[list]).SingleOrDefault(d => (string)d[list == "sourceDevices" ? "sdPath" : "tdPath"] == path);
         }
     }
 }

@@ -4,10 +4,9 @@ using ZENRATEC.RemoteAPI.XmlRpcClient;
 
 namespace Backend.Tests {
     [Collection("server")]
-    public class SessionTests {
-        readonly Server _server;
+    public class SessionTests : ServerTests {
         const int ErrorMiscAuthentication = -2147483646; // NasCGI.ERROR_MISC_AUTHENTICATION
-        public SessionTests(Server server) { _server = server; }
+        public SessionTests(Server server) : base(server) { }
 
         [Fact]
         public void ApiInfoInitLoginSessionRelease() {
@@ -28,7 +27,7 @@ namespace Backend.Tests {
         [Theory, InlineData("ES"), InlineData("TS")]
         public void LoginClearCacheMultipleCallLogout(string model) {
             using (var client = new QRemoteApiClient()) {
-                Assert.Equal(0, client.Init("127.0.0.1", (model == "ES" ? _server.Es : _server.Ts).Port, QRemoteApiClient.CONNECTION_TYPE.HTTP)["resultCode"]);
+                Assert.Equal(0, client.Init("127.0.0.1", Nas(model).Port, QRemoteApiClient.CONNECTION_TYPE.HTTP)["resultCode"]);
                 var login = client.Login("admin", "admin");
                 Assert.Equal(0, login["resultCode"]);
                 Assert.Equal(login["sessionID"], client.GetSessionId()["sessionId"]);
@@ -51,7 +50,7 @@ namespace Backend.Tests {
         [Theory, InlineData("ES"), InlineData("TS")]
         public void LoginWithWrongPassword(string model) {
             using (var client = new QRemoteApiClient()) {
-                client.Init("127.0.0.1", (model == "ES" ? _server.Es : _server.Ts).Port, QRemoteApiClient.CONNECTION_TYPE.HTTP);
+                client.Init("127.0.0.1", Nas(model).Port, QRemoteApiClient.CONNECTION_TYPE.HTTP);
                 Assert.Equal(ErrorMiscAuthentication, client.Login("admin", "wrong")["resultCode"]);
             }
         }

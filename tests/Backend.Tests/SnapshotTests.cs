@@ -1,54 +1,41 @@
-using System;
 using CookComputing.XmlRpc;
 using Xunit;
 using ZENRATEC.RemoteAPI.XmlRpcClient;
-using ZENRATEC.RemoteAPI.XmlRpcServer;
 
 namespace Backend.Tests {
     // QoS, the VSS hardware provider's calls and the snapshot agents' NAS snapshots, through the server.
     [Collection("server")]
-    public class SnapshotTests {
-        const int T = 30000;
+    public class SnapshotTests : ServerTests {
         const string Naa = "6e843b6000000000000000000000f001"; // the LUN the NAS stand-in's snapshot module seeds
         const string Iqn = "iqn.1991-05.com.microsoft:snapshot-tests";
         const int ErrorCacheFlush = -2147482110;   // NasCGI.ERROR_CACHE_FLUSH
         const int ErrorQosGroupCreate = -2147481599; // NasCGI.ERROR_QOS_GROUP_CREATE
         // NasCGI's codes from ERROR_POOL on are 0x100 below the client's constants of the same names
-        const int ErrorModelNotSupport = -2147481856; // NasCGI.ERROR_MODEL_NOT_SUPPORT
         const int ErrorIscsiMapSnapshot = -2147482872; // NasCGI.ERROR_ISCSI_MAP_SNAPSHOT
-        readonly Server _server;
-        public SnapshotTests(Server server) { _server = server; }
+        public SnapshotTests(Server server) : base(server) { }
 
-        // The server's methods the client class does not wrap, over the client's channel (a client must exist).
-        static IQRemoteAPI Api => (IQRemoteAPI)Activator.GetObject(typeof(IQRemoteAPI), "http://localhost:11169/qremoteapi.rem");
-
-        static XmlRpcStruct Ok(XmlRpcStruct r) {
-            Assert.True(0 == (int)r["resultCode"], (string)r["resultMessage"]);
-            return r;
-        }
-
-        static object[] Policies(QRemoteApiClient c) => (object[])Ok(c.GetQoSInfo(false, T))["qosPolicyList"];
+        static object[] Policies(QRemoteApiClient c) => (object[])Ok(c.GetQoSInfo(false, Timeout))["qosPolicyList"];
 
         [Fact]
         public void QosPolicyAndGroupOnEs() {
             using (var c = _server.Client(_server.Es)) {
                 int id = c.getClientId();
-                Ok(Api.EnableQoS(id, T));
-                Assert.Equal(1, Ok(c.GetQoSInfo(false, T))["isQosEnable"]);
+                Ok(Api.EnableQoS(id, Timeout));
+                Assert.Equal(1, Ok(c.GetQoSInfo(false, Timeout))["isQosEnable"]);
 
-                Ok(Api.CreateQoSPolicy(id, "snaptest_policy", 2, "iops", 1000, 100, 1500, 10, T));
-                Ok(Api.ModifyQoSPolicy(id, "snaptest_policy", 3, "iops", 2000, 200, 2500, 20, T));
+                Ok(Api.CreateQoSPolicy(id, "snaptest_policy", 2, "iops", 1000, 100, 1500, 10, Timeout));
+                Ok(Api.ModifyQoSPolicy(id, "snaptest_policy", 3, "iops", 2000, 200, 2500, 20, Timeout));
                 var policy = (XmlRpcStruct)Assert.Single(Policies(c));
                 Assert.Equal("snaptest_policy", policy["policyName"]);
                 Assert.Equal(3, policy["weight"]);
                 Assert.Equal(2000, policy["ioMax"]);
 
-                Ok(Api.CreateQoSGroup(id, "snaptest_group", "1", "lun", "snaptest_lun", "snaptest_policy", T));
-                Assert.Equal(ErrorQosGroupCreate, Api.CreateQoSGroup(id, "snaptest_group", "1", "lun", "snaptest_lun", "snaptest_policy", T)["resultCode"]);
-                Ok(Api.DeleteQoSGroup(id, "snaptest_group", T));
-                Assert.Equal(ErrorQosGroupCreate, Api.DeleteQoSGroup(id, "snaptest_group", T)["resultCode"]);
+                Ok(Api.CreateQoSGroup(id, "snaptest_group", "1", "lun", "snaptest_lun", "snaptest_policy", Timeout));
+                Assert.Equal(ErrorQosGroupCreate, Api.CreateQoSGroup(id, "snaptest_group", "1", "lun", "snaptest_lun", "snaptest_policy", Timeout)["resultCode"]);
+                Ok(Api.DeleteQoSGroup(id, "snaptest_group", Timeout));
+                Assert.Equal(ErrorQosGroupCreate, Api.DeleteQoSGroup(id, "snaptest_group", Timeout)["resultCode"]);
 
-                Ok(Api.DeleteQoSPolicy(id, "snaptest_policy", T));
+                Ok(Api.DeleteQoSPolicy(id, "snaptest_policy", Timeout));
                 Assert.Empty(Policies(c));
             }
         }
@@ -56,7 +43,7 @@ namespace Backend.Tests {
         [Fact]
         public void QosIsNotSupportedOnTs() {
             using (var c = _server.Client(_server.Ts)) {
-                Assert.Equal(ErrorModelNotSupport, Api.EnableQoS(c.getClientId(), T)["resultCode"]);
+                Assert.Equal(ErrorModelNotSupport, Api.EnableQoS(c.getClientId(), Timeout)["resultCode"]);
             }
         }
 
@@ -70,25 +57,25 @@ namespace Backend.Tests {
             const string vss = "snapshot-tests-vss";
             using (var c = _server.Client(nas)) {
                 int id = c.getClientId();
-                Assert.Equal(0, Ok(c.VssGetLunType(vss, Naa, false, T))["lunType"]);
+                Assert.Equal(0, Ok(c.VssGetLunType(vss, Naa, false, Timeout))["lunType"]);
 
-                Assert.Equal(0, Ok(c.VssPrepareSnapshot(vss, Naa, false, T))["status"]);
-                Assert.Equal(0, Ok(Api.VssGetPrepareStatus(id, Naa, T))["status"]);
-                Ok(Api.VssEndSnapshot(id, vss, Naa, T));
+                Assert.Equal(0, Ok(c.VssPrepareSnapshot(vss, Naa, false, Timeout))["status"]);
+                Assert.Equal(0, Ok(Api.VssGetPrepareStatus(id, Naa, Timeout))["status"]);
+                Ok(Api.VssEndSnapshot(id, vss, Naa, Timeout));
                 if (ts) // the TS firmware suspends and resumes the LUN's cache; once resumed it has no suspend status
-                    Assert.Equal(ErrorCacheFlush, Api.VssGetPrepareStatus(id, Naa, T)["resultCode"]);
+                    Assert.Equal(ErrorCacheFlush, Api.VssGetPrepareStatus(id, Naa, Timeout)["resultCode"]);
 
-                string taskId = (string)Ok(c.VssCreateSnapshotTask(vss, Naa, T))["taskID"];
-                var task = Ok(c.VssGetSnapshotTaskStatus(taskId, 0, T));
+                string taskId = (string)Ok(c.VssCreateSnapshotTask(vss, Naa, Timeout))["taskID"];
+                var task = Ok(c.VssGetSnapshotTaskStatus(taskId, 0, Timeout));
                 Assert.Equal(1, task["status"]);
                 string snapshotNaa = (string)task["snapshotNaa"];
                 Assert.NotEqual("", snapshotNaa);
 
-                Ok(c.VssMapSnapshot(vss, snapshotNaa, Iqn, T));
-                Ok(c.VssRecoverSnapshot(vss, snapshotNaa, Iqn, Naa, T)); // the NAS recovers only a snapshot mapped to the initiator
-                Ok(c.VssSentEventLogMessage("VSS", "info", "snapshot-tests: snapshot recovered", T));
-                Ok(c.VssDeleteSnapshot(vss, snapshotNaa, T));
-                Assert.Equal(ErrorIscsiMapSnapshot, c.VssMapSnapshot(vss, snapshotNaa, Iqn, T)["resultCode"]);
+                Ok(c.VssMapSnapshot(vss, snapshotNaa, Iqn, Timeout));
+                Ok(c.VssRecoverSnapshot(vss, snapshotNaa, Iqn, Naa, Timeout)); // the NAS recovers only a snapshot mapped to the initiator
+                Ok(c.VssSentEventLogMessage("VSS", "info", "snapshot-tests: snapshot recovered", Timeout));
+                Ok(c.VssDeleteSnapshot(vss, snapshotNaa, Timeout));
+                Assert.Equal(ErrorIscsiMapSnapshot, c.VssMapSnapshot(vss, snapshotNaa, Iqn, Timeout)["resultCode"]);
             }
         }
 
@@ -101,25 +88,25 @@ namespace Backend.Tests {
         void SnapAgent(Run.Nas nas, string agentId) {
             string agentTask = agentId + "-task";
             using (var c = _server.Client(nas)) {
-                Ok(c.RegisterSnapAgent(agentId, "snapshot-tests-key", 11169, T));
-                Ok(c.UpdateSnapAgentInfo(agentId, "1.0.0", T));
+                Ok(c.RegisterSnapAgent(agentId, "snapshot-tests-key", 11169, Timeout));
+                Ok(c.UpdateSnapAgentInfo(agentId, "1.0.0", Timeout));
 
-                string taskId = (string)Ok(c.TakeNasSnapshot(agentTask, Naa, -1, T))["taskID"];
-                var task = Ok(c.VssGetSnapshotTaskStatus(taskId, 1, T));
+                string taskId = (string)Ok(c.TakeNasSnapshot(agentTask, Naa, -1, Timeout))["taskID"];
+                var task = Ok(c.VssGetSnapshotTaskStatus(taskId, 1, Timeout));
                 Assert.Equal(1, task["status"]);
                 Assert.NotEqual("", task["snapshotNaa"]);
-                Ok(c.PostTakeNasSnapshot(T));
-                Ok(c.RevertNasSnapshot(agentTask, Naa, T));
+                Ok(c.PostTakeNasSnapshot(Timeout));
+                Ok(c.RevertNasSnapshot(agentTask, Naa, Timeout));
 
-                Ok(c.UnregisterSnapAgent(agentId, T));
-                Assert.Equal(-1, c.UpdateSnapAgentInfo(agentId, "1.0.1", T)["resultCode"]); // the agent is gone
+                Ok(c.UnregisterSnapAgent(agentId, Timeout));
+                Assert.Equal(-1, c.UpdateSnapAgentInfo(agentId, "1.0.1", Timeout)["resultCode"]); // the agent is gone
             }
         }
 
         [Fact]
         public void StatusOfAnUnknownSnapshotTask() {
             using (var c = _server.Client(_server.Es)) {
-                var r = c.VssGetSnapshotTaskStatus("snapshot-tests-no-such-task", 0, T);
+                var r = c.VssGetSnapshotTaskStatus("snapshot-tests-no-such-task", 0, Timeout);
                 Assert.Equal(QRemoteApiClient.ERROR_MISC_UNKNOWN, r["resultCode"]);
                 Assert.Equal(-1, r["status"]);
                 Assert.Equal("", r["snapshotNaa"]);

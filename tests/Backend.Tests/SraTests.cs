@@ -8,11 +8,10 @@ namespace Backend.Tests {
     // The SRA (QSRA.exe) as SRM starts it: the command XML on stdin, run from the exe's folder; it calls the
     // server, which calls the ES stand-in (its SnapSync jobs: sra.py, each test on its own share).
     [Collection("server")]
-    public class SraTests {
+    public class SraTests : ServerTests {
         static readonly string Exe = Run.Exe("004_StorageReplication", "QSRA.exe");
         static readonly XNamespace V = "http://www.vmware.com/srm/sra/v2";
-        readonly Server _server;
-        public SraTests(Server server) { _server = server; ReplicationTests.AgentFolder(); }
+        public SraTests(Server server) : base(server) { AgentFolder(); }
 
         static string RunSra(string name, string connection) {
             string dir = Run.TempDir();
@@ -67,11 +66,8 @@ namespace Backend.Tests {
 
         // the share's state as the server reports it
         XmlRpcStruct Replicated(string share, string list = "targetDevices") {
-            using (var c = _server.Client(_server.Es)) {
-                var ds = new object[] { new XmlRpcStruct { ["dsType"] = "NFS", ["dsIP"] = "127.0.0.1" } };
-                var devices = c.GetReplicatedDevices(ds, new XmlRpcStruct { ["array"] = "NAS-ES", ["peerArray"] = "NAS-DR" }, false);
-                return ((object[])devices[list]).Cast<XmlRpcStruct>().SingleOrDefault(d => (string)d[list == "targetDevices" ? "tdPath" : "sdPath"] == "/share/" + share);
-            }
+            using (var c = _server.Client(_server.Es))
+                return Device(c.GetReplicatedDevices(Datastores, Params(), false), list, "/share/" + share);
         }
 
         [Fact]
@@ -142,11 +138,8 @@ namespace Backend.Tests {
 
         [Fact]
         public void ReverseThenRestoreReplication() {
-            using (var c = _server.Client(_server.Es)) {
-                var ds = new object[] { new XmlRpcStruct { ["dsType"] = "NFS", ["dsIP"] = "127.0.0.1" } };
-                var target = new XmlRpcStruct { ["tdPath"] = "/share/Rep8", ["accessGroups"] = new object[0] };
-                Assert.Equal(0, c.Failover(ds, new XmlRpcStruct { ["array"] = "NAS-ES", ["accessGroups"] = new object[0], ["targetDevices"] = new object[] { target } }, false)["resultCode"]);
-            }
+            using (var c = _server.Client(_server.Es))
+                Assert.Equal(0, c.Failover(Datastores, Params("Rep8"), false)["resultCode"]);
             Assert.NotNull(Device(Sra("prepareReverseReplication", Devices("Rep8")), "/share/Rep8").Element(V + "Success"));
             Assert.NotNull(Device(Sra("reverseReplication", Devices("Rep8")), "/share/Rep8").Element(V + "Success"));
             Assert.NotNull(Replicated("Rep8", "sourceDevices"));

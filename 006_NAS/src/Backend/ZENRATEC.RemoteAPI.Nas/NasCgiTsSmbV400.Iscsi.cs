@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
 using System.Xml;
 
@@ -8,118 +7,247 @@ namespace ZENRATEC.RemoteAPI.Nas
 {
     // iSCSI targets, initiators (ACLs) and LUNs of the TS line (iscsi_portal_setting.cgi, iscsi_target_setting.cgi,
     // iscsi_lun_setting.cgi), modelled on the NasCgiEsV111 pieces and NasCgiTsHeroV450 that call the same CGIs.
+    // The members moved here from the NasCgiEsV111 pieces (the ES line's own code) serve the ES line as well.
     internal partial class NasCgiTsSmbV400
     {
         #region Targets
 
+        /// <summary>
+        /// This function is to get target list with option to recieve cahced data.
+        /// 
+        /// 1. Send a request to NAS to get target list.
+        /// 2. Parse response and translate the information into List of 
+        ///    StructTargetSummary object.  Return the object if success. 
+        ///    Otherwise return null.
+        /// </summary>
+        /// <param name="cacheUsed">True if used cached data and false to get data from ZENRATEC</param>
+        /// <returns>List with target summary</returns>
         public override List<NAS.StructTargetSummary> GetTargetList(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
         {
             if (cacheUsed && _nas.TargetList != null) { return _nas.TargetList; }
 
+            HttpWebResponse httpWebResponse = null;
+            XmlReader xmlReader = null;
+            List<NAS.StructTargetSummary> targetInfo = new List<NAS.StructTargetSummary>();
+
             try
             {
-                using (XmlReader reader = PostIscsiCgi("/cgi-bin/disk/iscsi_portal_setting.cgi", "func=extra_get", "targetList=1", timeout))
-                {
-                    if (reader == null)
-                        return null;
+                string cgiPath = "/cgi-bin/disk/iscsi_portal_setting.cgi";
 
-                    List<NAS.StructTargetSummary> targetList = new List<NAS.StructTargetSummary>();
-                    reader.ReadToFollowing("iSCSITargetList");
-                    using (XmlReader subReader = reader.ReadSubtree())
+                string query = "func=extra_get";
+
+                string postData = string.Format("targetList=1");
+
+                httpWebResponse = GetResponseByPost(cgiPath,
+                                                    query,
+                                                    postData,
+                                                    timeout);
+
+                if (httpWebResponse == null)
+                {
+                    _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultMsg = "null response of request.";
+                    return null;
+                }
+
+                xmlReader = XmlReader.Create(httpWebResponse.GetResponseStream());
+
+                xmlReader.ReadToFollowing("authPassed");
+                if (xmlReader.ReadString() != "1")
+                {
+                    // Release the resource of httpWebResponse
+                    httpWebResponse.Close();
+                    httpWebResponse = null;
+
+                    // Login ZENRATEC Cgi
+                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password) != null)
                     {
-                        while (subReader.ReadToFollowing("targetInfo"))
-                        {
-                            NAS.StructTargetSummary target = new NAS.StructTargetSummary();
-                            ReadTargetSummary(subReader, target);
-                            targetList.Add(target);
-                        }
+                        return GetTargetList(cacheUsed, timeout);
+                    }
+                    else
+                    {
+                        return null;
                     }
 
-                    _resultCode = 0;
-                    _resultMsg = "n/a";
-                    _nas.TargetList = targetList;
-                    return _nas.TargetList;
                 }
+
+                xmlReader.ReadToFollowing("iSCSITargetList");
+
+                XmlReader subReader = xmlReader.ReadSubtree();
+
+                while (subReader.ReadToFollowing("targetInfo"))
+
+                {
+                    NAS.StructTargetSummary sTargetInfo = new NAS.StructTargetSummary();
+
+                    subReader.ReadToDescendant("targetIndex");
+                    sTargetInfo.targetIndex = int.Parse(subReader.ReadString());
+                    subReader.ReadToNextSibling("targetName");
+                    sTargetInfo.targetName = subReader.ReadString();
+                    subReader.ReadToNextSibling("targetIQN");
+                    sTargetInfo.activeSCA = (subReader.GetAttribute("active") == "1" ? 1 : 0);
+                    sTargetInfo.targetIqn = subReader.ReadString();
+                    subReader.ReadToNextSibling("targetIQN_scb");
+                    sTargetInfo.activeSCB = (subReader.GetAttribute("active") == "1" ? 1 : 0);
+                    sTargetInfo.targetIqn_scb = subReader.ReadString();
+                    subReader.ReadToNextSibling("targetAlias");
+                    sTargetInfo.targetAlias = subReader.ReadString();
+                    subReader.ReadToNextSibling("targetStatus");
+                    sTargetInfo.targetStatus = int.Parse(subReader.ReadString());
+                    subReader.ReadToNextSibling("target_owner");
+                    sTargetInfo.targetOwner = subReader.ReadString();
+
+                    targetInfo.Add(sTargetInfo);
+                }
+
+                subReader.Close();
+
+                // Update to NAS object
+                _resultCode = 0;
+                _resultMsg = "n/a";
+                _nas.TargetList = targetInfo;
+
+                return _nas.TargetList;
             }
             catch (Exception ex)
             {
                 _log.Error(ex.ToString());
                 _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "unknow error";
+
                 return null;
+            }
+            finally
+            {
+                if (xmlReader != null)
+                    xmlReader.Close();
+
+                if (httpWebResponse != null)
+                    httpWebResponse.Close();
             }
         }
 
+        /// <summary>
+        /// This function is to get target list with lun id list info with option to recieve cahced data.
+        /// 
+        /// 1. Send a request to NAS to get target list with lun id list info.
+        /// 2. Parse response and translate the information into List of 
+        ///    StructTargetWithLunIDListSummary objects.  Return the object if success. 
+        ///    Otherwise return null.
+        /// </summary>
+        /// <param name="cacheUsed">True if used cached data and false to get data from ZENRATEC</param>
+        /// <returns>List with target and lun id list summary</returns>
         public override List<NAS.StructTargetWithLunIDListSummary> GetTargetListWithLunIDList(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
         {
             if (cacheUsed && _nas.TargetListWithLunIDList != null) { return _nas.TargetListWithLunIDList; }
 
+            HttpWebResponse httpWebResponse = null;
+            XmlReader xmlReader = null;
+            List<NAS.StructTargetWithLunIDListSummary> targetWithLunIDListInfo = new List<NAS.StructTargetWithLunIDListSummary>();
+
             try
             {
-                using (XmlReader reader = PostIscsiCgi("/cgi-bin/disk/iscsi_portal_setting.cgi", "", "func=get_all", timeout))
+                string cgiPath = "/cgi-bin/disk/iscsi_portal_setting.cgi";
+
+                string postData = string.Format ("func=get_all");
+
+                httpWebResponse = GetResponseByPost(cgiPath,
+                                                    postData,
+                                                    timeout);
+
+                if (httpWebResponse == null)
                 {
-                    if (reader == null)
-                        return null;
+                    _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultMsg = "null response of request.";
+                    return null;
+                }
 
-                    List<NAS.StructTargetWithLunIDListSummary> targetList = new List<NAS.StructTargetWithLunIDListSummary>();
-                    reader.ReadToFollowing("iSCSITargetList");
-                    using (XmlReader subReader = reader.ReadSubtree())
+                xmlReader = XmlReader.Create(httpWebResponse.GetResponseStream());
+
+                xmlReader.ReadToFollowing("authPassed");
+                if (xmlReader.ReadString() != "1")
+                {
+                    // Release the resource of httpWebResponse
+                    httpWebResponse.Close();
+                    httpWebResponse = null;
+
+                    // Login ZENRATEC Cgi
+                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password) != null)
                     {
-                        while (subReader.ReadToFollowing("targetInfo"))
-                        {
-                            NAS.StructTargetWithLunIDListSummary target = new NAS.StructTargetWithLunIDListSummary();
-                            ReadTargetSummary(subReader, target.target);
-
-                            List<string> lunIndexList = new List<string>();
-                            if (subReader.ReadToNextSibling("targetLUNList"))
-                            {
-                                using (XmlReader lunReader = subReader.ReadSubtree())
-                                {
-                                    while (lunReader.ReadToFollowing("LUNIndex"))
-                                    {
-                                        lunIndexList.Add(lunReader.ReadString());
-                                    }
-                                }
-                            }
-                            target.lunIDList = lunIndexList;
-                            targetList.Add(target);
-                        }
+                        return GetTargetListWithLunIDList(cacheUsed, timeout);
+                    }
+                    else
+                    {
+                        return null;
                     }
 
-                    _resultCode = 0;
-                    _resultMsg = "n/a";
-                    _nas.TargetListWithLunIDList = targetList;
-                    return _nas.TargetListWithLunIDList;
                 }
+
+                xmlReader.ReadToFollowing("iSCSITargetList");
+
+                XmlReader subReader = xmlReader.ReadSubtree();
+
+                while (subReader.ReadToFollowing("targetInfo"))
+                {
+                    NAS.StructTargetWithLunIDListSummary targetWithLunIDList = new NAS.StructTargetWithLunIDListSummary();
+
+                    subReader.ReadToDescendant("targetIndex");
+                    targetWithLunIDList.target.targetIndex = int.Parse(subReader.ReadString());
+                    subReader.ReadToNextSibling("targetName");
+                    targetWithLunIDList.target.targetName = subReader.ReadString();
+                    subReader.ReadToNextSibling("targetIQN");
+                    targetWithLunIDList.target.activeSCA = (subReader.GetAttribute("active") == "1" ? 1 : 0);
+                    targetWithLunIDList.target.targetIqn = subReader.ReadString();
+                    subReader.ReadToNextSibling("targetIQN_scb");
+                    targetWithLunIDList.target.activeSCB = (subReader.GetAttribute("active") == "1" ? 1 : 0);
+                    targetWithLunIDList.target.targetIqn_scb = subReader.ReadString();
+                    subReader.ReadToNextSibling("targetAlias");
+                    targetWithLunIDList.target.targetAlias = subReader.ReadString();
+                    subReader.ReadToNextSibling("targetStatus");
+                    targetWithLunIDList.target.targetStatus = int.Parse(subReader.ReadString());
+                    subReader.ReadToNextSibling("target_owner");
+                    targetWithLunIDList.target.targetOwner = subReader.ReadString();
+
+                    List<string> lunIndexList = new List<string>();
+                    if (subReader.ReadToNextSibling("targetLUNList"))
+                    {
+                        XmlReader subReader2 = xmlReader.ReadSubtree();
+                        while (subReader2.ReadToFollowing("LUNIndex"))
+                        {
+                            string lunIndex = subReader2.ReadString();
+                            lunIndexList.Add(lunIndex);
+                        }
+                    }
+                    targetWithLunIDList.lunIDList = lunIndexList;
+
+                    targetWithLunIDListInfo.Add(targetWithLunIDList);
+                }
+
+                subReader.Close();
+
+                // Update to NAS object
+                _resultCode = 0;
+                _resultMsg = "n/a";
+                _nas.TargetListWithLunIDList = targetWithLunIDListInfo;
+
+                return _nas.TargetListWithLunIDList;
             }
             catch (Exception ex)
             {
                 _log.Error(ex.ToString());
                 _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "unknow error";
+
                 return null;
             }
-        }
+            finally
+            {
+                if (xmlReader != null)
+                    xmlReader.Close();
 
-        // One targetInfo element, its children in the CGI's order.
-        private void ReadTargetSummary(XmlReader reader, NAS.StructTargetSummary target)
-        {
-            reader.ReadToDescendant("targetIndex");
-            target.targetIndex = int.Parse(reader.ReadString());
-            reader.ReadToNextSibling("targetName");
-            target.targetName = reader.ReadString();
-            reader.ReadToNextSibling("targetIQN");
-            target.activeSCA = (reader.GetAttribute("active") == "1" ? 1 : 0);
-            target.targetIqn = reader.ReadString();
-            reader.ReadToNextSibling("targetIQN_scb");
-            target.activeSCB = (reader.GetAttribute("active") == "1" ? 1 : 0);
-            target.targetIqn_scb = reader.ReadString();
-            reader.ReadToNextSibling("targetAlias");
-            target.targetAlias = reader.ReadString();
-            reader.ReadToNextSibling("targetStatus");
-            target.targetStatus = int.Parse(reader.ReadString());
-            reader.ReadToNextSibling("target_owner");
-            target.targetOwner = reader.ReadString();
+                if (httpWebResponse != null)
+                    httpWebResponse.Close();
+            }
         }
 
         public override NAS.StructTargetInfo GetTargetInfo(int targetIndex, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
@@ -135,7 +263,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
             try
             {
-                using (XmlReader reader = PostIscsiCgi("/cgi-bin/disk/iscsi_portal_setting.cgi", "func=extra_get", "targetInfo=1&targetIndex=" + targetIndex.ToString(), timeout))
+                using (XmlReader reader = PostCgi("/cgi-bin/disk/iscsi_portal_setting.cgi", "func=extra_get", "targetInfo=1&targetIndex=" + targetIndex.ToString(), timeout))
                 {
                     if (reader == null)
                         return null;
@@ -165,78 +293,115 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override NAS.StructCreateTarget CreateTarget(string targetName, string controllerName, int clusterEnabled, int timeout = DEFAULT_TIMEOUT)
+        public override NAS.StructCreateTarget CreateTarget(string targetName, string controllerName, int clusterEnabled = 0, int timeout = 30000)
         {
+            NAS.StructCreateTarget targetResult = new NAS.StructCreateTarget();
+
             try
             {
-                List<NAS.StructTargetSummary> targetList = GetTargetList(false, DEFAULT_TIMEOUT);
-                if (targetList.Exists(target => target.targetName == targetName))
+                if (isTargetAlreadyExisted(targetName))
                 {
                     _resultCode = ERROR_ISCSI_ADD_TARGET_EXISTED;
-                    _resultMsg = "Fail to add a new target. Details: isTargetAlreadyExisted";
+                    _resultMsg = string.Concat("Fail to add a new target. Details: ", "isTargetAlreadyExisted");
                     return null;
                 }
 
-                int newTargetIndex = AddTarget(targetName, controllerName, clusterEnabled, timeout);
+                int newTargetIndex = this.AddTarget(targetName, controllerName, clusterEnabled, timeout);
                 if (newTargetIndex < 0)
                 {
                     _resultCode = ERROR_ISCSI_ADD_TARGET;
-                    _resultMsg = "Fail to add a new target. Details: " + _resultMsg;
+                    _resultMsg = string.Concat("Fail to add a new target. Details: ", _resultMsg);
                     return null;
                 }
-
-                NAS.StructCreateTarget targetResult = new NAS.StructCreateTarget();
-                targetResult.targetIndex = newTargetIndex;
                 _resultCode = 0;
                 _resultMsg = "n/a";
+
+                targetResult.targetIndex = newTargetIndex;
+
                 _nas.CreateTargetResult = targetResult;
                 return _nas.CreateTargetResult;
             }
-            catch (Exception ex)
+            catch (Exception e)
             {
-                _log.Error(ex.ToString());
+                _log.Error(e.ToString());
                 _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "Fail to add a new target. unknow error Details: " + _resultMsg;
                 return null;
             }
         }
 
+        private bool isTargetAlreadyExisted(string targetName)
+        {
+            foreach (NAS.StructTargetSummary target in this.GetTargetList(false, DEFAULT_TIMEOUT))
+            {
+                if (target.targetName == targetName)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
         public override void EditIscsiTargetStatus(string targetAlias, string targetName, int targetIndex, bool targetEnable, int timeout = DEFAULT_TIMEOUT)
         {
             string postData = string.Format("bTargetDataDigest=1&bTargetHeaderDigest=1&targetAlias={0}&targetIndex={1}&targetName={2}&targetStatus={3}",
                 targetAlias, targetIndex, targetName, targetEnable ? 0 : -1);
-            PostIscsiSetting("/cgi-bin/disk/iscsi_target_setting.cgi", "func=edit_target", postData, timeout,
+            PostSetting("/cgi-bin/disk/iscsi_target_setting.cgi", "func=edit_target", postData, timeout,
                 ERROR_ISCSI_EDIT_TAREGT_STATUS, "Edit iscsi target status fail", "n/a");
         }
 
-        public override bool DeleteTarget(int targetIndex, int timeout = DEFAULT_TIMEOUT)
+        public override bool DeleteTarget(int targetIndex, int timeout = 30000)
         {
-            if (targetIndex < 0)
-            {
-                _resultCode = ERROR_MISC_INVALID_OPERATION;
-                _resultMsg = "targetIndex error: " + targetIndex.ToString();
-                return false;
-            }
-
-            return PostIscsiSetting("/cgi-bin/disk/iscsi_target_setting.cgi", "func=remove_target", "targetIndex=" + targetIndex.ToString(), timeout,
-                ERROR_ISCSI_DELETE_TARGET, "delete target failed!!", "success to delete the target!");
-        }
-
-        public override NAS.StructIscsiPortalInfo GetIscsiPortalInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
-        {
-            if (cacheUsed && _nas.IscsiPortalInfo != null) { return _nas.IscsiPortalInfo; }
+            HttpWebResponse response = null;
+            XmlReader reader = null;
 
             try
             {
-                using (XmlReader reader = PostIscsiCgi("/cgi-bin/disk/iscsi_portal_setting.cgi", "func=extra_get", "iSCSI_portal=1", timeout))
+                if (targetIndex < 0)
                 {
-                    if (reader == null)
-                        return null;
+                    _resultCode = ERROR_MISC_INVALID_OPERATION;
+                    _resultMsg = "targetIndex error: " + targetIndex.ToString();
+                    return false;
+                }
 
-                    _nas.IscsiPortalInfo = ReadPortalInfo(reader);
+                response = GetResponseByPost("/cgi-bin/disk/iscsi_target_setting.cgi", "func=remove_target&targetIndex=" + targetIndex.ToString(), timeout);
+                if (response == null)
+                {
+                    _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultMsg = "null response of request.";
+                    return false;
+                }
+
+                reader = XmlReader.Create(response.GetResponseStream());
+
+                reader.ReadToFollowing("authPassed");
+                if (reader.ReadString() != "1")
+                {
+                    response.Close();
+                    response = null;
+
+                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, DEFAULT_TIMEOUT) != null)
+                    {
+                        return DeleteTarget(targetIndex, DEFAULT_TIMEOUT);
+                    }
+                    else
+                    {
+                        return false;
+                    }
+                }
+
+                reader.ReadToFollowing("result");
+                if (reader.ReadString() != "0")
+                {
+                    _resultCode = ERROR_ISCSI_DELETE_TARGET;
+                    _resultMsg = "delete target failed!!";
+                    return false;
+                }
+                else
+                {
                     _resultCode = 0;
-                    _resultMsg = "n/a";
-                    return _nas.IscsiPortalInfo;
+                    _resultMsg = "success to delete the target!";
+                    return true;
                 }
             }
             catch (Exception ex)
@@ -244,8 +409,116 @@ namespace ZENRATEC.RemoteAPI.Nas
                 _log.Error(ex.ToString());
                 _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "unknow error";
-                return null;
+                return false;
             }
+            finally
+            {
+                if (reader != null)
+                    reader.Close();
+                if (response != null)
+                    response.Close();
+
+            }
+        }
+
+        public override NAS.StructIscsiPortalInfo GetIscsiPortalInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT) {
+            
+            if (cacheUsed && _nas.IscsiPortalInfo != null) {
+                return _nas.IscsiPortalInfo;
+            }
+        
+            HttpWebResponse res = null;
+            XmlReader reader = null;
+            NAS.StructIscsiPortalInfo portalInfo = new NAS.StructIscsiPortalInfo();
+            try {
+                string body = string.Format("iSCSI_portal=1");
+                res = GetResponseByPost("/cgi-bin/disk/iscsi_portal_setting.cgi", "func=extra_get", body, timeout);
+
+                if (res == null) {
+                    _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultMsg = "null response of request.";
+                    return null;
+                }
+
+                reader = XmlReader.Create(res.GetResponseStream());
+                reader.ReadToFollowing("authPassed");
+                if (reader.ReadString() != "1") {
+                    res.Close();
+                    res = null;
+                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password) != null) {
+                        return GetIscsiPortalInfo(cacheUsed, timeout);
+                    }
+                    return null;
+                }
+
+                reader.ReadToFollowing("bServiceEnable");
+                portalInfo.bServiceEnable = NasCGI.ConvertBoolString(reader.ReadString());
+
+                reader.ReadToFollowing("servicePort");
+                portalInfo.servicePort = Int32.Parse(reader.ReadString());
+
+                reader.ReadToFollowing("bISNSEnable");
+                portalInfo.bISNSEnable = NasCGI.ConvertBoolString(reader.ReadString());
+
+                if (portalInfo.bISNSEnable)
+                {
+                    reader.ReadToFollowing("ISNSIP");
+                    portalInfo.ISNSIP = reader.ReadString();
+                }
+
+                reader.ReadToFollowing("targetIQNPrefix");
+                portalInfo.targetIQNPrefix = reader.ReadString();
+
+                reader.ReadToFollowing("targetIQNPostfix");
+                portalInfo.targetIQNPostfix = reader.ReadString();
+
+                reader.ReadToFollowing("VolumeList");
+                XmlReader reader1 = reader.ReadSubtree();
+                List<NAS.StructVolInfo> volList = new List<NAS.StructVolInfo>();
+                while (reader1.ReadToFollowing("volumeInfo"))
+                {
+                    NAS.StructVolInfo vol = new NAS.StructVolInfo();
+
+                    reader1.ReadToFollowing("volumeName");
+                    vol.volName = reader1.ReadString();
+
+                    reader1.ReadToFollowing("volumePath");
+                    vol.volPath = reader1.ReadString();
+
+                    reader1.ReadToFollowing("volumeSize");
+                    vol.volSize = NasCGI.FormatToByte(reader1.ReadString());
+
+                    reader1.ReadToFollowing("vol_no");
+                    vol.volNo = Int32.Parse( reader1.ReadString() );
+                    volList.Add(vol);
+                }
+                reader1.Close();
+                portalInfo.volList = volList;
+
+                _resultCode = 0;
+                _resultMsg = "n/a";
+                _nas.IscsiPortalInfo = portalInfo;
+                return _nas.IscsiPortalInfo;
+            }
+            catch(Exception ex)  {
+                _log.Error(ex.ToString());
+                _resultCode = ERROR_MISC_UNKNOWN;
+                
+                if (ex.Message.IndexOf("No HTTP Response") >= 0) {
+                    _resultMsg = "Request timeout";
+                }
+                else {
+                    _resultMsg = "Unknow error";
+                }
+                
+                return null;
+                
+            }
+            finally {
+                if (reader != null) reader.Close();
+                if (res != null) res.Close();
+            }
+
         }
 
         private NAS.StructIscsiPortalInfo ReadPortalInfo(XmlReader reader)
@@ -294,7 +567,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
             try
             {
-                using (XmlReader reader = PostIscsiCgi("/cgi-bin/disk/iscsi_portal_setting.cgi", "", "func=get_all", timeout))
+                using (XmlReader reader = PostCgi("/cgi-bin/disk/iscsi_portal_setting.cgi", "", "func=get_all", timeout))
                 {
                     if (reader == null)
                         return null;
@@ -408,41 +681,132 @@ namespace ZENRATEC.RemoteAPI.Nas
         #region Initiators (ACL)
 
         public override void AddTargetInit(int targetIndex, string initIqn, string initAlias, int chap, string chapName,
-            string chapSecret, int mChap, string mChapName, string mChapSecret, int timeout = DEFAULT_TIMEOUT)
+            string chapSecret, int mChap, string mChapName, string mChapSecret, int timeout = 30000)
         {
-            NAS.StructTargetInfo targetInfo = GetTargetInfo(targetIndex, false, timeout);
-            if (targetInfo == null)
+            try
             {
-                _resultCode = ERROR_ISCSI_GET_TARGET_INFO;
-                _resultMsg = "Fail to get target information. Details: " + _resultMsg;
-                return;
-            }
+                NAS.StructTargetInfo targetInfo = this.GetTargetInfo(targetIndex, false, timeout);
+                if (targetInfo == null)
+                {
+                    _resultCode = ERROR_ISCSI_GET_TARGET_INFO;
+                    _resultMsg = string.Concat("Fail to get target information. Details: ", _resultMsg);
+                    return;
+                }
 
-            AddTargetInit(targetInfo.Iqn, initIqn, initAlias, chap, chapName, chapSecret, mChap, mChapName, mChapSecret, timeout);
+                bool addInitRtn = AddInit(targetInfo.Iqn, initIqn, initAlias, chap, chapName, chapSecret, mChap, mChapName, mChapSecret, timeout);
+                if (!addInitRtn)
+                {
+                    _resultCode = ERROR_ISCSI_ADD_INIT_IQN;
+                    _resultMsg = string.Concat("Fail to add the initiator IQN. Details: ", _resultMsg);
+                    return;
+                }
+                _resultCode = 0;
+                _resultMsg = "n/a";
+            }
+            catch (Exception e)
+            {
+                _log.Error(e.ToString());
+                _resultCode = ERROR_MISC_UNKNOWN;
+                _resultMsg = "unknow error";
+            }
+            
         }
 
-        public override void AddTargetInit(string targetIqn, string initIqn, string initAlias, int chap, string chapName,
-            string chapSecret, int mChap, string mChapName, string mChapSecret, int timeout = DEFAULT_TIMEOUT)
+        public override void AddTargetInit(string targetIqn, string initIqn,
+            string initAlias, int chap, string chapName, string chapSecret, int mChap, string mChapName, string mChapSecret, int timeout = 30000)
         {
-            if (!AddInit(targetIqn, initIqn, initAlias, chap, chapName, chapSecret, mChap, mChapName, mChapSecret, timeout))
+            try
             {
-                _resultCode = ERROR_ISCSI_ADD_INIT_IQN;
-                _resultMsg = "Fail to add the initiator IQN. Details: " + _resultMsg;
-                return;
+                bool addInitRtn = AddInit(targetIqn, initIqn, initAlias, chap, chapName, chapSecret, mChap, mChapName, mChapSecret, timeout);
+
+                if (!addInitRtn)
+                {
+                    _resultCode = ERROR_ISCSI_ADD_INIT_IQN;
+                    _resultMsg = "Fail to add the initiator IQN. Details: " + _resultMsg;
+                    return;
+                }
+                _resultCode = 0;
+                _resultMsg = "n/a";
             }
-            _resultCode = 0;
-            _resultMsg = "n/a";
+            catch (Exception ex)
+            {
+                _log.Error(ex.ToString());
+                _resultCode = ERROR_MISC_UNKNOWN;
+                _resultMsg = "unknow error";
+            }
+
         }
 
         public override bool AddInit(string targetIqn, string initIqn, string initAlias, int chap, string chapName,
-            string chapSecret, int mChap, string mChapName, string mChapSecret, int timeout = DEFAULT_TIMEOUT)
+            string chapSecret, int mChap, string mChapName, string mChapSecret,
+            int timeout = DEFAULT_TIMEOUT)
         {
-            string postData = string.Format("targetIQN={0}&initiatorIQN={1}&initiatorAlias={2}&bCHAPEnable={3}&" +
+            HttpWebResponse resp = null;
+            XmlReader reader = null;
+
+            try
+            {
+                String args = String.Format("targetIQN={0}&initiatorIQN={1}&initiatorAlias={2}&bCHAPEnable={3}&" +
                                             "CHAPUserName={4}&CHAPPasswd={5}&" +
                                             "bMutualCHAPEnable={6}&mutualCHAPUserName={7}&mutualCHAPPasswd={8}",
-                targetIqn, initIqn, initAlias, chap, chapName, chapSecret, mChap, mChapName, mChapSecret);
-            return PostIscsiSetting("/cgi-bin/disk/iscsi_target_setting.cgi", "func=add_init", postData, timeout,
-                ERROR_ISCSI_ADD_INIT_IQN, "Fail to add the initiator.", "n/a");
+                    targetIqn, initIqn, initAlias, chap,
+                    chapName, chapSecret,
+                    mChap, mChapName, mChapSecret);
+
+                resp = GetResponseByPost("/cgi-bin/disk/iscsi_target_setting.cgi", "func=add_init", args, timeout);
+
+                if (resp == null)
+                {
+                    _resultCode = NasCGI.ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultMsg = "null response of request.";
+                    return false;
+                }
+
+                reader = XmlReader.Create(resp.GetResponseStream());
+
+                //Auth check, try login if it's false
+                reader.ReadToFollowing("authPassed");
+                if (reader.ReadString() != "1")
+                {
+                    resp.Close();
+                    resp = null;
+                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCGI.DEFAULT_TIMEOUT) != null)
+                    {
+                        return AddInit(targetIqn, initIqn, initAlias, chap, chapName, chapSecret, mChap, mChapName,
+                            mChapSecret, timeout);
+                    }
+                    return false;
+                }
+
+                //Result
+                reader.ReadToFollowing("result");
+                if (reader.ReadString() != "0")
+                {
+                    resp.Close();
+                    resp = null;
+
+                    _resultCode = ERROR_ISCSI_ADD_INIT_IQN;
+                    _resultMsg = "Fail to add the initiator.";
+                    return false;
+                }
+
+                _resultCode = 0;
+                _resultMsg = "n/a";
+                return true;
+            }
+            catch (Exception e)
+            {
+                _log.Error(e.ToString());
+
+                _resultCode = NasCGI.ERROR_MISC_UNKNOWN;
+                _resultMsg = "unknow error";
+                return false;
+            }
+            finally
+            {
+                if (reader != null) reader.Close();
+                if (resp != null) resp.Close();
+            }
         }
 
         public override void EditTargetInit(string targetIqn, string initIqn, int chap, string chapName, string chapSecret,
@@ -455,15 +819,73 @@ namespace ZENRATEC.RemoteAPI.Nas
                                             "CHAPUserName={3}&CHAPPasswd={4}&" +
                                             "bMutualCHAPEnable={5}&mutualCHAPUserName={6}&mutualCHAPPasswd={7}",
                 targetIndex, initIqn, chap, chapName, chapSecret, mChap, mChapName, mChapSecret);
-            PostIscsiSetting("/cgi-bin/disk/iscsi_target_setting.cgi", "func=edit_init", postData, timeout,
+            PostSetting("/cgi-bin/disk/iscsi_target_setting.cgi", "func=edit_init", postData, timeout,
                 ERROR_ISCSI_ADD_INIT_IQN, "Fail to edit the initiator IQN.", "n/a");
         }
 
-        public override bool DeleteIscsiAcl(string targetIQN, string initiatorIQN, int timeout = DEFAULT_TIMEOUT)
+        public override bool DeleteIscsiAcl(string targetIQN, string initiatorIQN, int timeout = 30000)
         {
-            return PostIscsiSetting("/cgi-bin/disk/iscsi_target_setting.cgi", "func=remove_init",
-                string.Format("targetIQN={0}&initiatorIQN={1}", targetIQN, initiatorIQN), timeout,
-                ERROR_ISCSI_DELETE_ACL, "delete the iSCSI ACL failed!!", "success to delete iSCSI the ACL!");
+            HttpWebResponse response = null;
+            XmlReader reader = null;
+
+            try
+            {
+                string cgiApiArg = string.Format("func=remove_init&targetIQN={0}&initiatorIQN={1}", targetIQN, initiatorIQN);
+                response = GetResponseByPost("/cgi-bin/disk/iscsi_target_setting.cgi", cgiApiArg, timeout);
+                if (response == null)
+                {
+                    _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultMsg = "null response of request.";
+                    return false;
+                }
+
+                reader = XmlReader.Create(response.GetResponseStream());
+
+                reader.ReadToFollowing("authPassed");
+                if (reader.ReadString() != "1")
+                {
+                    response.Close();
+                    response = null;
+
+                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, DEFAULT_TIMEOUT) != null)
+                    {
+                        return DeleteIscsiAcl(targetIQN, initiatorIQN, timeout);
+                    }
+                    else
+                    {
+                        return false;
+                    }
+                }
+
+                reader.ReadToFollowing("result");
+                if (reader.ReadString() != "0")
+                {
+                    _resultCode = ERROR_ISCSI_DELETE_ACL;
+                    _resultMsg = "delete the iSCSI ACL failed!!";
+                    return false;
+                }
+                else
+                {
+                    _resultCode = 0;
+                    _resultMsg = "success to delete iSCSI the ACL!";
+                    return true;
+                }
+            }
+            catch (Exception ex)
+            {
+                _log.Error(ex.ToString());
+                _resultCode = ERROR_MISC_UNKNOWN;
+                _resultMsg = "unknow error";
+                return false;
+            }
+            finally
+            {
+                if (reader != null)
+                    reader.Close();
+
+                if (response != null)
+                    response.Close();
+            }
         }
 
         #endregion
@@ -482,11 +904,79 @@ namespace ZENRATEC.RemoteAPI.Nas
                 lunAllocatedType, lunName, lunPath, lunCapacity), false, timeout);
         }
 
-        public override NAS.StructCreateLun CreateBlockBasedLunOnTarget(int lunAllocatedType, string lunName, int lunCapacity, string poolID, int targetIndex,
-            int ssdCache, int compress, int dedup, int timeout = DEFAULT_TIMEOUT)
+        public override NAS.StructCreateLun CreateBlockBasedLunOnTarget(int lunAllocatedType, string lunName, int lunCapacity, string poolID, int targetIndex, int ssdCache, int compress, int dedup, int timeout = 30000)
         {
-            return AddLun(string.Format("LUNThinAllocate={0}&LUNName={1}&LUNPath={1}&LUNCapacity={2}&poolID={3}&targetIndex={4}&LUNSectorSize=512&lv_threshold=80&lv_ifssd={5}&FileIO=no&compression={6}&dedup={7}",
-                lunAllocatedType, lunName, lunCapacity, poolID, targetIndex, ssdCache == 1 ? "yes" : "no", compress, dedup), true, timeout);
+            HttpWebResponse response = null;
+            XmlReader reader = null;
+            NAS.StructCreateLun createLuninfo = new NAS.StructCreateLun();
+
+            try
+            {
+                string cgiApiArg2 = string.Format("LUNThinAllocate={0}&LUNName={1}&LUNPath={1}&LUNCapacity={2}&poolID={3}&targetIndex={4}&LUNSectorSize=512&lv_threshold=80&lv_ifssd={5}&FileIO=no&compression={6}&dedup={7}", 
+                    lunAllocatedType, lunName, lunCapacity, poolID, targetIndex, ssdCache == 1 ? "yes" : "no", compress, dedup);
+
+                response = GetResponseByPost("/cgi-bin/disk/iscsi_lun_setting.cgi", "func=add_lun", cgiApiArg2, timeout);
+                if (response == null)
+                {
+                    _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultMsg = "null response of request.";
+                    return null;
+                }
+
+                reader = XmlReader.Create(response.GetResponseStream());
+
+                reader.ReadToFollowing("authPassed");
+                if (reader.ReadString() != "1")
+                {
+                    response.Close();
+                    response = null;
+
+                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, DEFAULT_TIMEOUT) != null)
+                    {
+                        return CreateBlockBasedLunOnTarget(lunAllocatedType, lunName, lunCapacity, poolID, targetIndex, ssdCache, compress, dedup, timeout);
+                    }
+                    else
+                    {
+                        return null;
+                    }
+                }
+                
+                reader.ReadToFollowing("result");
+
+                createLuninfo.lunIndex = Int32.Parse(reader.ReadString());
+                if (createLuninfo.lunIndex < 0)
+                {
+                    _resultCode = ERROR_ISCSI_LUN_INDEX;
+                    _resultMsg = "error LUN index.";
+                    return null;
+                }
+                else
+                {
+                    if (!WaitLunMapped(createLuninfo.lunIndex, DEFAULT_TIMEOUT))
+                        return null;
+                    _resultCode = 0;
+                    _resultMsg = "n/a";
+
+                    _nas.CreateLunResult = createLuninfo;
+
+                    return _nas.CreateLunResult;
+                }
+
+            }
+            catch (Exception)
+            {
+                _resultCode = ERROR_MISC_UNKNOWN;
+                _resultMsg = "unknow error";
+                return null;
+            }
+            finally
+            {
+                if (reader != null)
+                    reader.Close();
+
+                if (response != null)
+                    response.Close();
+            }
         }
 
         public override NAS.StructCreateLun CreateFileBasedLunOnTarget(int lunAllocatedType, string lunName, int lunCapacity, string lunPath, int targetIndex, int timeout = DEFAULT_TIMEOUT)
@@ -501,7 +991,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             try
             {
                 NAS.StructCreateLun createLun = new NAS.StructCreateLun();
-                using (XmlReader reader = PostIscsiCgi("/cgi-bin/disk/iscsi_lun_setting.cgi", "func=add_lun", lunParams, timeout))
+                using (XmlReader reader = PostCgi("/cgi-bin/disk/iscsi_lun_setting.cgi", "func=add_lun", lunParams, timeout))
                 {
                     if (reader == null)
                         return null;
@@ -536,7 +1026,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         {
             try
             {
-                using (XmlReader reader = PostIscsiCgi("/cgi-bin/disk/iscsi_target_setting.cgi", "func=add_lun",
+                using (XmlReader reader = PostCgi("/cgi-bin/disk/iscsi_target_setting.cgi", "func=add_lun",
                     string.Format("LUNIndex={0}&targetIndex={1}", lunIndex, targetIndex), timeout))
                 {
                     if (reader == null)
@@ -563,36 +1053,60 @@ namespace ZENRATEC.RemoteAPI.Nas
 
         public override void UnmapLunFromTarget(int lunIndex, int targetIndex, int timeout = DEFAULT_TIMEOUT)
         {
-            PostIscsiSetting("/cgi-bin/disk/iscsi_target_setting.cgi", "func=remove_lun",
+            PostSetting("/cgi-bin/disk/iscsi_target_setting.cgi", "func=remove_lun",
                 string.Format("LUNIndex={0}&targetIndex={1}&LUNEnable=0", lunIndex, targetIndex), timeout,
                 ERROR_ISCSI_UNMAP_LUN, "Unmap iscsi lun fail", "n/a");
         }
 
-        public override List<NAS.StructLunInfo> GetLunList(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
+        public override List<NAS.StructLunInfo> GetLunList(bool cacheUsed = true, int timeout = 30000)
         {
-            if (cacheUsed && _nas.LunList != null) { return _nas.LunList; }
+            if (cacheUsed && _nas.LunList != null)
+                return _nas.LunList;
 
             try
             {
-                using (XmlReader reader = PostIscsiCgi("/cgi-bin/disk/iscsi_portal_setting.cgi", "func=extra_get", "lunList=1", timeout))
-                {
-                    if (reader == null)
-                        return null;
+                string reqUrl = "/cgi-bin/disk/iscsi_portal_setting.cgi";
+                string func = "func=extra_get";
+                string data = "lunList=1";
 
-                    List<NAS.StructLunInfo> lunList = new List<NAS.StructLunInfo>();
-                    reader.ReadToFollowing("iSCSILUNList");
-                    using (XmlReader listReader = reader.ReadSubtree())
+                using (HttpWebResponse resp = GetResponseByPost(reqUrl, func, data, timeout))
+                {
+
+                    if (resp == null)
                     {
-                        while (listReader.ReadToFollowing("LUNInfo"))
-                        {
-                            lunList.Add(new NAS.StructLunInfo(listReader.ReadSubtree()));
-                        }
+                        _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
+                        _resultMsg = "null response of request.";
+                        return null;
                     }
 
-                    _resultCode = 0;
-                    _resultMsg = "n/a";
-                    _nas.LunList = lunList;
-                    return _nas.LunList;
+                    using (XmlReader reader = XmlReader.Create(resp.GetResponseStream()))
+                    {
+                        reader.ReadToFollowing("authPassed");
+                        if (reader.ReadString() != "1")
+                        {
+                            if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, DEFAULT_TIMEOUT) != null)
+                                return GetLunList(cacheUsed, timeout);
+                            return null;
+                        }
+                        else
+                        {
+                            List<NAS.StructLunInfo> lunList = new List<NAS.StructLunInfo>();
+
+                            reader.ReadToFollowing("iSCSILUNList");
+                            using (XmlReader listReader = reader.ReadSubtree())
+                            {
+                                while (listReader.ReadToFollowing("LUNInfo"))
+                                {
+                                    lunList.Add(new NAS.StructLunInfo(listReader.ReadSubtree()));
+                                }
+                            }
+                            _resultCode = 0;
+                            _resultMsg = "n/a";
+
+                            _nas.LunList = lunList;
+                            return _nas.LunList;
+                        }
+                    }
                 }
             }
             catch (Exception ex)
@@ -600,32 +1114,56 @@ namespace ZENRATEC.RemoteAPI.Nas
                 _log.Error(ex.ToString());
                 _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "Unknown Error";
-                return null;
             }
+            return null;
         }
 
-        public override NAS.StructLunInfo GetLunInfo(int lunIndex, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
+        public override NAS.StructLunInfo GetLunInfo(int lunIndex, bool cacheUsed = true, int timeout = 30000)
         {
-            if (cacheUsed && _nas.LunInfo != null && _nas.LunInfo.Index == lunIndex) { return _nas.LunInfo; }
+            if (cacheUsed && _nas.LunInfo != null && _nas.LunInfo.Index == lunIndex)
+                return _nas.LunInfo;
 
             try
             {
-                using (XmlReader reader = PostIscsiCgi("/cgi-bin/disk/iscsi_portal_setting.cgi", "func=extra_get", "lun_info=1&lunID=" + lunIndex.ToString(), timeout))
-                {
-                    if (reader == null)
-                        return null;
+                string reqUrl = "/cgi-bin/disk/iscsi_portal_setting.cgi";
+                string func = "func=extra_get";
+                string data = "lun_info=1&lunID=" + lunIndex.ToString();
 
-                    if (!reader.ReadToFollowing("LUNInfo"))
+                using (HttpWebResponse resp = GetResponseByPost(reqUrl, func, data, timeout))
+                {
+                    if (resp == null)
                     {
-                        _resultCode = ERROR_ISCSI_LUN_NOT_FOUND;
-                        _resultMsg = "LUN: " + lunIndex.ToString() + " is not found.";
+                        _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
+                        _resultMsg = "null response of request.";
                         return null;
                     }
 
-                    _nas.LunInfo = new NAS.StructLunInfo(reader.ReadSubtree());
-                    _resultCode = 0;
-                    _resultMsg = "n/a";
-                    return _nas.LunInfo;
+                    using (XmlReader reader = XmlReader.Create(resp.GetResponseStream()))
+                    {
+                        reader.ReadToFollowing("authPassed");
+                        if (reader.ReadString() != "1")
+                        {
+                            if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, DEFAULT_TIMEOUT) != null)
+                                return GetLunInfo(lunIndex, cacheUsed, timeout);
+                            return null;
+                        }
+                        else
+                        {
+                            if (!reader.ReadToFollowing("LUNInfo"))
+                            {
+                                _resultCode = ERROR_ISCSI_LUN_NOT_FOUND;
+                                _resultMsg = "LUN: " + lunIndex.ToString() + " is not found.";
+                                return null;
+                            }
+
+                            _nas.LunInfo = new NAS.StructLunInfo(reader.ReadSubtree());
+
+                            _resultCode = 0;
+                            _resultMsg = "n/a";
+
+                            return _nas.LunInfo;
+                        }
+                    }
                 }
             }
             catch (Exception ex)
@@ -633,13 +1171,13 @@ namespace ZENRATEC.RemoteAPI.Nas
                 _log.Error(ex.ToString());
                 _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = ex.ToString();
-                return null;
             }
+            return null;
         }
 
         public override void EditIscsiLunStatus(int lunIndex, int targetIndex, bool lunEnable, int timeout = DEFAULT_TIMEOUT)
         {
-            PostIscsiSetting("/cgi-bin/disk/iscsi_target_setting.cgi", "func=edit_lun",
+            PostSetting("/cgi-bin/disk/iscsi_target_setting.cgi", "func=edit_lun",
                 string.Format("LUNIndex={0}&targetIndex={1}&LUNEnable={2}", lunIndex, targetIndex, lunEnable ? 1 : 0), timeout,
                 ERROR_ISCSI_EDIT_LUN_STATUS, "Edit iscsi lun status fail", "n/a");
         }
@@ -649,88 +1187,71 @@ namespace ZENRATEC.RemoteAPI.Nas
         {
             string postData = string.Format("LUNName={0}&LUNCapacity={1}&LUNIndex={2}&LUNPath={3}&LUNStatus={4}&LUNThinAllocate={5}&edit_lun_unitSelector={6}",
                 lunName, lunCapacity, lunIndex, lunPath, lunStatus, lunThinAllocate, editLunUnitSelector);
-            PostIscsiSetting("/cgi-bin/disk/iscsi_lun_setting.cgi", "func=edit_lun", postData, timeout,
+            PostSetting("/cgi-bin/disk/iscsi_lun_setting.cgi", "func=edit_lun", postData, timeout,
                 ERROR_ISCSI_EDIT_LUN_CAPACITY, "Edit iscsi lun capacity fail", "n/a");
         }
 
-        public override bool DeleteIscsiLun(int lunIndex, int timeout = DEFAULT_TIMEOUT)
+        public override bool DeleteIscsiLun(int lunIndex, int timeout = 30000)
         {
-            if (lunIndex < 0)
+            HttpWebResponse response = null;
+            XmlReader reader = null;
+
+            try
             {
-                _resultCode = ERROR_MISC_INVALID_OPERATION;
-                _resultMsg = "lunIndex error: " + lunIndex.ToString();
-                return false;
-            }
+                if (lunIndex < 0)
+                {
+                    _resultCode = ERROR_MISC_INVALID_OPERATION;
+                    _resultMsg = "lunIndex error: " + lunIndex.ToString();
+                    return false;
+                }
 
-            if (!PostIscsiSetting("/cgi-bin/disk/iscsi_lun_setting.cgi", "func=remove_lun", "LUNIndex=" + lunIndex.ToString() + "&run_background=1", timeout,
-                ERROR_ISCSI_DELETE_LUN, "delete the LUN failed!!", "success to delete the LUN!"))
-                return false;
-
-            if (!ComfirmToDelete(lunIndex.ToString()))
-            {
-                _resultCode = ERROR_ISCSI_DELETE_LUN;
-                _resultMsg = "delete the LUN failed!!";
-                return false;
-            }
-            _resultCode = 0;
-            _resultMsg = "success to delete the LUN!";
-            return true;
-        }
-
-        #endregion
-
-        #region CGI requests
-
-        // Posts to an iSCSI CGI; the reader returned stands after an accepted authPassed. null when no answer came
-        // or when the session was refused and logging in again failed (the NAS drops idle sessions).
-        private XmlReader PostIscsiCgi(string cgiUri, string queryString, string postParams, int timeout)
-        {
-            string xml;
-            using (HttpWebResponse response = GetResponseByPost(cgiUri, queryString, postParams, timeout))
-            {
+                response = GetResponseByPost("/cgi-bin/disk/iscsi_lun_setting.cgi", "func=remove_lun&LUNIndex=" + lunIndex.ToString() + "&run_background=1", timeout);
                 if (response == null)
                 {
                     _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
                     _resultMsg = "null response of request.";
-                    return null;
+                    return false;
                 }
-                using (StreamReader streamReader = new StreamReader(response.GetResponseStream()))
+
+                reader = XmlReader.Create(response.GetResponseStream());
+
+                reader.ReadToFollowing("authPassed");
+                if (reader.ReadString() != "1")
                 {
-                    xml = streamReader.ReadToEnd();
-                }
-            }
+                    response.Close();
+                    response = null;
 
-            XmlReader reader = XmlReader.Create(new StringReader(xml));
-            reader.ReadToFollowing("authPassed");
-            if (reader.ReadString() == "1")
-                return reader;
-
-            reader.Close();
-            if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, DEFAULT_TIMEOUT) != null)
-                return PostIscsiCgi(cgiUri, queryString, postParams, timeout);
-            return null;
-        }
-
-        // A setting CGI whose result is 0 on success; any other result gives errorCode and errorMsg.
-        private bool PostIscsiSetting(string cgiUri, string queryString, string postParams, int timeout, int errorCode, string errorMsg, string successMsg)
-        {
-            try
-            {
-                using (XmlReader reader = PostIscsiCgi(cgiUri, queryString, postParams, timeout))
-                {
-                    if (reader == null)
-                        return false;
-
-                    reader.ReadToFollowing("result");
-                    if (reader.ReadString() != "0")
+                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, DEFAULT_TIMEOUT) != null)
                     {
-                        _resultCode = errorCode;
-                        _resultMsg = errorMsg;
+                        return DeleteIscsiLun(lunIndex, DEFAULT_TIMEOUT);
+                    }
+                    else
+                    {
                         return false;
                     }
-                    _resultCode = 0;
-                    _resultMsg = successMsg;
-                    return true;
+                }
+
+                reader.ReadToFollowing("result");
+                if (reader.ReadString() != "0")
+                {
+                    _resultCode = ERROR_ISCSI_DELETE_LUN;
+                    _resultMsg = "delete the LUN failed!!";
+                    return false;
+                }
+                else
+                {
+                    if (!ComfirmToDelete(lunIndex.ToString()))
+                    {
+                        _resultCode = ERROR_ISCSI_DELETE_LUN;
+                        _resultMsg = "delete the LUN failed!!";
+                        return false;
+                    }
+                    else
+                    {
+                        _resultCode = 0;
+                        _resultMsg = "success to delete the LUN!";
+                        return true;
+                    }
                 }
             }
             catch (Exception ex)
@@ -740,6 +1261,15 @@ namespace ZENRATEC.RemoteAPI.Nas
                 _resultMsg = "unknow error";
                 return false;
             }
+            finally
+            {
+                if (reader != null)
+                    reader.Close();
+                if (response != null)
+                    response.Close();
+
+            }
+
         }
 
         #endregion

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Xml;
@@ -135,7 +136,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override bool IsForcedEnableSecurity(int timeout = NasCGI.DEFAULT_TIMEOUT)
+        public override bool IsForcedEnableSecurity(int timeout = 30000)
         {
             _resultCode = 0;
             _resultMsg = "n/a";
@@ -150,44 +151,27 @@ namespace ZENRATEC.RemoteAPI.Nas
             NAS.StructNasPorts nasPorts = new NAS.StructNasPorts();
             try
             {
-                using (HttpWebResponse response = GetResponseByPost("/cgi-bin/sys/sysRequest.cgi", "subfunc=sys_setting", "", timeout))
+                using (XmlReader reader = PostCgi("/cgi-bin/sys/sysRequest.cgi", "subfunc=sys_setting", "", timeout))
                 {
-                    if (response == null)
-                    {
-                        _resultCode = NasCGI.ERROR_MISC_CGI_NULL_RESPONSE;
-                        _resultMsg = "null response of request.";
+                    if (reader == null)
                         return null;
-                    }
 
-                    using (XmlReader reader = XmlReader.Create(response.GetResponseStream()))
-                    {
-                        reader.ReadToFollowing("authPassed");
-                        if (reader.ReadString() != "1")
-                        {
-                            if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCGI.DEFAULT_TIMEOUT) != null)
-                            {
-                                return GetNasPorts(cacheUsed, timeout);
-                            }
-                            return null;
-                        }
+                    reader.ReadToFollowing("system");
+                    XmlReader systemReader = reader.ReadSubtree();
+                    systemReader.ReadToFollowing("port");
+                    nasPorts.systemPort = Int32.Parse(systemReader.ReadString());
+                    systemReader.ReadToFollowing("SSLPort");
+                    nasPorts.sslPort = Int32.Parse(systemReader.ReadString());
+                    systemReader.ReadToFollowing("Serviceport");
+                    nasPorts.servicePort = Int32.Parse(systemReader.ReadString());
+                    systemReader.ReadToFollowing("SSLForce");
+                    nasPorts.sslForce = systemReader.ReadString() == "1";
+                    systemReader.Close();
 
-                        reader.ReadToFollowing("system");
-                        XmlReader systemReader = reader.ReadSubtree();
-                        systemReader.ReadToFollowing("port");
-                        nasPorts.systemPort = Int32.Parse(systemReader.ReadString());
-                        systemReader.ReadToFollowing("SSLPort");
-                        nasPorts.sslPort = Int32.Parse(systemReader.ReadString());
-                        systemReader.ReadToFollowing("Serviceport");
-                        nasPorts.servicePort = Int32.Parse(systemReader.ReadString());
-                        systemReader.ReadToFollowing("SSLForce");
-                        nasPorts.sslForce = systemReader.ReadString() == "1";
-                        systemReader.Close();
-
-                        _resultCode = 0;
-                        _resultMsg = "n/a";
-                        _nas.NasPorts = nasPorts;
-                        return _nas.NasPorts;
-                    }
+                    _resultCode = 0;
+                    _resultMsg = "n/a";
+                    _nas.NasPorts = nasPorts;
+                    return _nas.NasPorts;
                 }
             }
             catch (Exception ex)
@@ -279,96 +263,106 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override List<NAS.StructHostInfo> GetHostList(bool cacheUsed = true, int timeout = NasCGI.DEFAULT_TIMEOUT)
+        public override List<NAS.StructHostInfo> GetHostList(bool cacheUsed = true, int timeout = 30000)
         {
             if (cacheUsed && _nas.HostList != null)
                 return _nas.HostList;
 
-            HttpWebResponse response = null;
+            HttpWebResponse resp = null;
             XmlReader reader = null;
             List<NAS.StructHostInfo> hostList = new List<NAS.StructHostInfo>();
+
             try
             {
-                response = GetResponseByGet("/cgi-bin/accessrights/accessrightsRequest.cgi", "module=hosts&func=get_hostlist", timeout);
-                if (response == null)
+                string data = string.Format("module=hosts&func=get_hostlist");
+                resp = GetResponseByGet("/cgi-bin/accessrights/accessrightsRequest.cgi", data, timeout);
+                if (resp == null)
                 {
-                    _resultCode = NasCGI.ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
                     _resultMsg = "null response of request.";
                     return null;
                 }
-
-                reader = XmlReader.Create(response.GetResponseStream());
+                reader = XmlReader.Create(resp.GetResponseStream());
                 reader.ReadToFollowing("authPassed");
                 if (reader.ReadString() != "1")
                 {
-                    response.Close();
-                    response = null;
-                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCGI.DEFAULT_TIMEOUT) != null)
-                    {
+                    resp.Close();
+                    resp = null;
+                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, DEFAULT_TIMEOUT) != null)
                         return GetHostList(cacheUsed, timeout);
-                    }
                     return null;
                 }
-
-                reader.ReadToFollowing("content");
-                XmlReader contentReader = reader.ReadSubtree();
-                while (contentReader.ReadToFollowing("host"))
+                else
                 {
-                    NAS.StructHostInfo hostInfo = new NAS.StructHostInfo();
-                    contentReader.ReadToFollowing("index");
-                    hostInfo.index = int.Parse(contentReader.ReadString());
-                    contentReader.ReadToNextSibling("hostid");
-                    hostInfo.hostId = int.Parse(contentReader.ReadString());
-                    contentReader.ReadToNextSibling("name");
-                    hostInfo.name = contentReader.ReadString();
-                    contentReader.ReadToNextSibling("descript");
-                    hostInfo.descript = contentReader.ReadString();
-                    contentReader.ReadToFollowing("os");
-                    hostInfo.os = contentReader.ReadString();
-
-                    contentReader.ReadToFollowing("iqns");
-                    XmlReader iqnsReader = contentReader.ReadSubtree();
-                    hostInfo.iqns = new List<string>();
-                    while (iqnsReader.ReadToFollowing("iqn"))
+                    reader.ReadToFollowing("content");
+                    System.Xml.XmlReader contentReader = reader.ReadSubtree();
+                    while (contentReader.ReadToFollowing("host"))
                     {
-                        hostInfo.iqns.Add(iqnsReader.ReadString());
-                    }
+                        NAS.StructHostInfo hostInfo = new NAS.StructHostInfo();
+                        contentReader.ReadToFollowing("index");
+                        hostInfo.index = int.Parse(contentReader.ReadString());
+                        contentReader.ReadToNextSibling("hostid");
+                        hostInfo.hostId = int.Parse(contentReader.ReadString());
+                        contentReader.ReadToNextSibling("name");
+                        hostInfo.name = contentReader.ReadString();
+                        contentReader.ReadToNextSibling("descript");
+                        hostInfo.descript = contentReader.ReadString();
+                        contentReader.ReadToFollowing("os");
+                        hostInfo.os = contentReader.ReadString();
+                        contentReader.ReadToFollowing("iqns");
+                        System.Xml.XmlReader iqnsReader = contentReader.ReadSubtree();
+                        hostInfo.iqns = new List<string>();
 
-                    contentReader.ReadToFollowing("netaddrs");
-                    hostInfo.ipv4 = new List<string>();
-                    hostInfo.ipv6 = new List<string>();
-                    hostInfo.netname = new List<string>();
-                    XmlReader netaddrsReader = contentReader.ReadSubtree();
-                    while (netaddrsReader.Read())
-                    {
-                        if (netaddrsReader.NodeType != XmlNodeType.Element)
-                            continue;
-                        switch (netaddrsReader.Name)
+                        while (iqnsReader.ReadToFollowing("iqn"))
                         {
-                            case "ipv4":
-                                hostInfo.ipv4.Add(netaddrsReader.ReadString());
-                                break;
-                            case "ipv6":
-                                hostInfo.ipv6.Add(netaddrsReader.ReadString());
-                                break;
-                            case "netname":
-                                hostInfo.netname.Add(netaddrsReader.ReadString());
-                                break;
+                            hostInfo.iqns.Add(iqnsReader.ReadString());
                         }
-                    }
-                    hostList.Add(hostInfo);
-                }
-                contentReader.Close();
 
-                _resultCode = 0;
-                _resultMsg = "n/a";
-                _nas.HostList = hostList;
-                return _nas.HostList;
+                        contentReader.ReadToFollowing("netaddrs");
+                        hostInfo.ipv4 = new List<string>();
+                        hostInfo.ipv6 = new List<string>();
+                        hostInfo.netname = new List<string>();
+                        System.Xml.XmlReader netaddrsReader = contentReader.ReadSubtree();
+                        while (netaddrsReader.Read())
+                        {
+                            if (netaddrsReader.NodeType.Equals(XmlNodeType.Element))
+                            {
+                                switch (netaddrsReader.Name)
+                                {
+                                    case "ipv4":
+                                        var ip4 = netaddrsReader.ReadString();
+                                        hostInfo.ipv4.Add(ip4);
+                                        break;
+                                    case "ipv6":
+                                        var ip6 = netaddrsReader.ReadString();
+                                        hostInfo.ipv6.Add(ip6);
+                                        break;
+                                    case "netname":
+                                        var network = netaddrsReader.ReadString();
+                                        hostInfo.netname.Add(network);
+                                        break;
+                                    default:
+                                        break;
+                                }
+
+                            }
+                        }
+                        hostList.Add(hostInfo);
+                    }
+                    contentReader.Close();
+
+                    _resultCode = 0;
+                    _resultMsg = "n/a";
+
+                    _nas.HostList = hostList;
+
+                    return _nas.HostList;
+                }
             }
             catch (Exception ex)
             {
                 _log.Error(ex.ToString());
-                _resultCode = NasCGI.ERROR_MISC_UNKNOWN;
+                _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "unknow error";
                 return null;
             }
@@ -376,8 +370,8 @@ namespace ZENRATEC.RemoteAPI.Nas
             {
                 if (reader != null)
                     reader.Close();
-                if (response != null)
-                    response.Close();
+                if (resp != null)
+                    resp.Close();
             }
         }
 
@@ -442,5 +436,70 @@ namespace ZENRATEC.RemoteAPI.Nas
                     response.Close();
             }
         }
+
+        #region CGI requests
+
+        // Posts to a CGI; the reader returned stands after an accepted authPassed. null when no answer came
+        // or when the session was refused and logging in again failed (the NAS drops idle sessions).
+        private XmlReader PostCgi(string cgiUri, string queryString, string postParams, int timeout)
+        {
+            string xml;
+            using (HttpWebResponse response = GetResponseByPost(cgiUri, queryString, postParams, timeout))
+            {
+                if (response == null)
+                {
+                    _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultMsg = "null response of request.";
+                    return null;
+                }
+                using (StreamReader streamReader = new StreamReader(response.GetResponseStream()))
+                {
+                    xml = streamReader.ReadToEnd();
+                }
+            }
+
+            XmlReader reader = XmlReader.Create(new StringReader(xml));
+            reader.ReadToFollowing("authPassed");
+            if (reader.ReadString() == "1")
+                return reader;
+
+            reader.Close();
+            if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, DEFAULT_TIMEOUT) != null)
+                return PostCgi(cgiUri, queryString, postParams, timeout);
+            return null;
+        }
+
+        // A setting CGI whose result is 0 on success; any other result gives errorCode and errorMsg.
+        private bool PostSetting(string cgiUri, string queryString, string postParams, int timeout, int errorCode, string errorMsg, string successMsg)
+        {
+            try
+            {
+                using (XmlReader reader = PostCgi(cgiUri, queryString, postParams, timeout))
+                {
+                    if (reader == null)
+                        return false;
+
+                    reader.ReadToFollowing("result");
+                    if (reader.ReadString() != "0")
+                    {
+                        _resultCode = errorCode;
+                        _resultMsg = errorMsg;
+                        return false;
+                    }
+                    _resultCode = 0;
+                    _resultMsg = successMsg;
+                    return true;
+                }
+            }
+            catch (Exception ex)
+            {
+                _log.Error(ex.ToString());
+                _resultCode = ERROR_MISC_UNKNOWN;
+                _resultMsg = "unknow error";
+                return false;
+            }
+        }
+
+        #endregion
     }
 }
