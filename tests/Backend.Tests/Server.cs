@@ -35,6 +35,7 @@ namespace Backend.Tests {
             for (int i = 0; i < 200; i++) {
                 try { using (new TcpClient("127.0.0.1", 11169)) return; } catch (SocketException) { Thread.Sleep(100); }
             }
+            Dispose();
             throw new Exception("the server did not start");
         }
 
