@@ -874,6 +874,7 @@ namespace StorageReplication
                             QSRAUtil.GenerateOutputError(ref _outputString, ((int)SraErrorCode.NoNetworkConnectionToTheDevice).ToString());
                             Log4Sra("Complete : failover completed with errors");
                             Output(_outputString);  // failover
+                            qapi.Release();
                             return;
                         }
                         else

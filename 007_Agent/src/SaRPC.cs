@@ -493,6 +493,8 @@ namespace ZENRATEC.SnapAgent
                     if (t == null)
                     {
                         _log.Error(String.Format("Fail to find datastore with LUN NAA {0} in registed vCenter.", naa));
+                        TaskManager.GetInstance().UpdateTaskStatus(taskId, taskLunNaa, TaskManager.TaskState.Error, 100,
+                            TaskManager.SnapAction.revertSnapshot, -6, String.Format("Fail to find datastore with LUN NAA {0} in registed vCenter.", naa));
                         return;
                     }
                     dss.Add(t);

@@ -17,7 +17,7 @@ namespace Backend.Tests {
         const string Esx1Iqn = "iqn.1998-01.com.vmware:agent-tests-esx1", Esx2Iqn = "iqn.1998-01.com.vmware:agent-tests-esx2";
         const string VmSnapshot = "_SnapshotByZENRATEC_SnapAgent_80682695_"; // SnapAgent.ZENRATEC_SNAPSHOT_NAME
         const string UnmountedLun = "6e843b6000000000000000000000a9e7"; // a LUN the Windows host sees but has not mounted
-        const int Done = 0, Running = 2; // TaskManager.TaskState
+        const int Done = 0, Running = 2, Error = 4; // TaskManager.TaskState
 
         // Made once on the ES NAS: the Windows host's LUN, and the two LUNs of the VMware hosts' datastores, on targets
         // whose initiators are the hosts'.
@@ -190,6 +190,17 @@ namespace Backend.Tests {
                 Assert.Equal(2, XDocument.Load(_server.Inventory).Descendants("target").Count()); // the hosts' static targets are back
                 Assert.Equal(0, Target(c, "agentvmw")["targetStatus"]);
             }
+        }
+
+        [Fact]
+        public void VmwareRevertOfALunWithoutDatastoreEnds() {
+            // vCenter has a datastore on the take LUN only: the revert task fails and frees both LUNs
+            Ok(Api.AsyncRevertSaSnapshot(VmwKey, "agent-tests-vmw-nods", _takeLun + "," + UnmountedLun));
+            var status = Wait(VmwKey, "agent-tests-vmw-nods");
+            Assert.Equal(Error, status["state"]);
+            Assert.Equal("Fail to find datastore with LUN NAA " + UnmountedLun + " in registed vCenter.", status["resultMessage"]);
+            Ok(Api.AsyncTakeSaSnapshot(VmwKey, "agent-tests-vmw-nods-take", _takeLun));
+            Wait(VmwKey, "agent-tests-vmw-nods-take");
         }
     }
 }

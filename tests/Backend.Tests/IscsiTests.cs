@@ -50,15 +50,16 @@ namespace Backend.Tests {
                 int id = c.getClientId();
                 string name = "iscsi-acl-" + model.ToLower(), host = "iqn.1991-05.com.microsoft:iscsi-" + model.ToLower();
                 int index = NewTarget(c, name);
-                string iqn = (string)Target(c, name)["targetIqn"];
+                string iqn; // through another client: c's target list stays as createTarget left it
+                using (var other = _server.Client(Nas(model))) iqn = (string)Target(other, name)["targetIqn"];
 
                 Ok(c.AddTargetInitByIndex(index, host + "-1", Timeout));
                 Ok(Api.AddTargetInitByIndex(id, index, host + "-2", "alias2", 0, "", "", 0, "", "", Timeout));
                 Ok(c.AddTargetInitByIqn(iqn, host + "-3", Timeout));
                 Ok(Api.AddTargetInitByIqn(id, iqn, host + "-4", "alias4", 1, "user", "secret123456", 0, "", "", Timeout));
+                Ok(Api.EditTargetInitByIqn(id, iqn, host + "-1", 1, "user", "secret123456", 0, "", "", Timeout));
                 Assert.Equal(new[] { "-1", "-2", "-3", "-4" }.Select(s => host + s), ((object[])Ok(c.GetTargetInfo(index, false, Timeout))["targetAclList"]).Cast<string>());
 
-                Ok(Api.EditTargetInitByIqn(id, iqn, host + "-1", 1, "user", "secret123456", 0, "", "", Timeout));
                 Ok(c.DeleteIscsiAcl(iqn, host + "-1", Timeout));
                 Assert.Equal(ErrorIscsiDeleteAcl, c.DeleteIscsiAcl(iqn, host + "-1", Timeout)["resultCode"]);
                 Assert.Equal(3, ((object[])Ok(c.GetTargetInfo(index, false, Timeout))["targetAclList"]).Length);

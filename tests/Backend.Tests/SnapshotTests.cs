@@ -25,6 +25,7 @@ namespace Backend.Tests {
 
                 Ok(Api.CreateQoSPolicy(id, "snaptest_policy", 2, "iops", 1000, 100, 1500, 10, Timeout));
                 Ok(Api.ModifyQoSPolicy(id, "snaptest_policy", 3, "iops", 2000, 200, 2500, 20, Timeout));
+                Assert.Equal(-2147481600, Api.CreateQoSPolicy(id, "snaptest_policy", 2, "iops", 1000, 100, 1500, 10, Timeout)["resultCode"]);
                 var policy = (XmlRpcStruct)Assert.Single(Policies(c));
                 Assert.Equal("snaptest_policy", policy["policyName"]);
                 Assert.Equal(3, policy["weight"]);

@@ -19,7 +19,11 @@ namespace Backend.Tests {
             string command = "<Command xmlns=\"http://www.vmware.com/srm/sra/v2\"><Name>" + name + "</Name>"
                 + "<OutputFile>" + output + "</OutputFile><LogDirectory>" + Path.Combine(dir, "logs") + "</LogDirectory>"
                 + connection + "</Command>";
-            Run.Output("mono", "\"" + Exe + "\"", Path.GetDirectoryName(Exe), command);
+            using (var p = Run.Start("mono", "\"" + Exe + "\"", Path.GetDirectoryName(Exe), command)) {
+                string printed = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                Assert.True(p.ExitCode == 0, name + " exited with " + p.ExitCode + ": " + printed);
+            }
             return File.ReadAllText(output);
         }
 

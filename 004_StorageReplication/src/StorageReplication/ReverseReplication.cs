@@ -261,6 +261,7 @@ namespace StorageReplication
                                 _outputString += "</Response>";
                                 Log4Sra("Complete : reverseReplication completed with errors");
                                 Output(_outputString);
+                                qapic.Release();
                                 return;
                             }
                             _outputString += "</Device>\n";
@@ -552,6 +553,7 @@ namespace StorageReplication
                     _outputString += "</Response>\n";
 
                     Output(_outputString);
+                    qapic.Release();
                     return;
                 }
                 catch (Exception ex)
@@ -560,6 +562,7 @@ namespace StorageReplication
                     Log4Sra("Complete : prepareRestoreReplication completed with errors");
                     Output(_outputString);
                     ExceptionLog(ex.ToString());
+                    qapic.Release();
                     return;
                 }
             }

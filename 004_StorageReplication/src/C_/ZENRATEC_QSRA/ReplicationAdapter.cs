@@ -363,6 +363,7 @@ namespace StorageReplication
                     _outputString += @"</Response>" + "\n";
 
                     Output(_outputString);
+                    remoteClient.Release();
                 }
                 catch (Exception e)
                 {
@@ -370,6 +371,7 @@ namespace StorageReplication
                     Log4Sra("Complete : restoreReplication completed with errors");
                     Output(_outputString);
                     ExceptionLog(e.ToString());
+                    remoteClient.Release();
                     return;
                 }
             }

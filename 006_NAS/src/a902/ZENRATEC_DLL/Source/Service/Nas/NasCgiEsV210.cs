@@ -282,7 +282,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 		public override void EditTargetInit(string targetIqn, string initIqn, int chap, string chapName, string chapSecret, int mChap, string mChapName, string mChapSecret, int timeout = DEFAULT_TIMEOUT)
 		{
 			int targetIndex = -1;
-			List<NAS.StructTargetSummary> targetlist = GetTargetList();
+			List<NAS.StructTargetSummary> targetlist = GetTargetList(false, DEFAULT_TIMEOUT);
 			string groupNameTarget = targetIqn.Substring(0, targetIqn.LastIndexOf("."));
 			foreach (NAS.StructTargetSummary eachTarget in targetlist)
 			{
@@ -551,6 +551,8 @@ namespace ZENRATEC.RemoteAPI.Nas
                     subReader.Close();
                 }
 
+                _resultCode = EVENT_SUCCESSFUL;
+                _resultMsg = "n/a";
                 return qosInfo;
             }
             catch (Exception ex)
