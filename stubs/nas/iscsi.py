@@ -8,7 +8,8 @@ CGIs: disk/iscsi_portal_setting.cgi (extra_get, get_all, set), disk/iscsi_target
 (add_target, remove_target, edit_target, add_init, edit_init, remove_init, add_lun = map,
 edit_lun = LUN enable on a target, remove_lun = unmap), disk/iscsi_lun_setting.cgi (add_lun,
 edit_lun = resize, remove_lun), disk/snapshot.cgi (create_snapshot, clone_qsnapshot),
-accessrights/accessrightsRequest.cgi (get_hostlist: one host per initiator IQN of the ACLs),
+accessrights/accessrightsRequest.cgi (get_hostlist: one host per initiator IQN of the ACLs, and the hosts
+apply_addhost adds by name and IP address),
 disk/snap_sync.cgi (job_status).
 Block-based LUNs live on a pool of state["pools"] (storage.py); file-based LUNs on a path. The portal lists
 the volumes of state["volumes"] (storage.py).
@@ -17,12 +18,13 @@ State keys:
 - "iscsi": portal {"enabled", "port", "isns", "isns_ip", "prefix", "postfix"} and id counters
 - "targets": [{"index", "name", "alias", "iqn", "iqn_scb", "status" (0 on, -1 off), "owner"}]
 - "acls": [{"target" (index), "iqn", "alias", "host" (host id), "chap", "chap_name", "mchap", "mchap_name"}]
+- "hosts": [{"hostid", "name", "descript", "netaddrs" ([("ipv4" | "ipv6", address)])}]: the hosts added by name
 - "luns": [{"index", "name", "capacity" (bytes), "pool" (id, "" when file-based), "path", "thin" (0|1),
   "file_based", "naa", "sector", "targets" ([target index, enabled 0|1]), "snapshots" ([{"id", "name",
   "create_time"}])}]
 - "sync_jobs": names of the source drives (LUN names or volume names) of snapshot-sync jobs; ES only
   (the TS line does not ask). The ES model starts with a replicated LUN "SyncLun" and a job on it,
-  and a job on the volume "SyncVol".
+  and a job on the volume "SyncVol". job_status also lists the shares of sra.py's SnapSync jobs.
 """
 import time
 import uuid
@@ -34,6 +36,7 @@ PORTAL = "/cgi-bin/disk/iscsi_portal_setting.cgi"
 TARGET = "/cgi-bin/disk/iscsi_target_setting.cgi"
 LUN = "/cgi-bin/disk/iscsi_lun_setting.cgi"
 SNAPSHOT = "/cgi-bin/disk/snapshot.cgi"
+ACCESS = "/cgi-bin/accessrights/accessrightsRequest.cgi"
 GB = 1024 ** 3
 
 
@@ -47,6 +50,7 @@ def init(state):
                       "next_target": 0, "next_lun": 0, "next_host": 1, "next_snapshot": 1}
     state["targets"] = []
     state["acls"] = []
+    state["hosts"] = []
     state["luns"] = []
     state["sync_jobs"] = []
     if state["model"] == "ES":
@@ -355,24 +359,25 @@ def remove_lun(state, params):
 
 @nas.cgi(SNAPSHOT, "create_snapshot")
 def create_snapshot(state, params):
+    if state["model"] == "TS":  # the TS firmware answers in this order, with the snapshot id as result
+        order = ("snapshot_id", "snapshot_name", "snapshot_size", "expire_min", "create_time", "vital",
+                 "snapshot_owner", "mount_path")
+    else:
+        order = ("snapshot_id", "snapshot_name", "snapshot_size", "create_time", "expire_min",
+                 "snapshot_owner", "mount_path", "vital")
     with state["lock"]:
         lun = find(state["luns"], "index", params.get("lunID"))
         name = params.get("snapshot_name", "")
-        if lun is None or not name:
-            return result(-1)
+        if lun is None or not name:  # a refusal in the shape of a success: the block with empty/zero values
+            return [("SnapshotInfo", [(k, 0 if k in ("snapshot_size", "expire_min", "vital") else "")
+                                      for k in order])] + result(-1)
         snap = {"id": str(state["iscsi"]["next_snapshot"]), "name": name,
                 "create_time": time.strftime("%Y/%m/%d %H:%M:%S")}
         state["iscsi"]["next_snapshot"] += 1
         lun["snapshots"].append(snap)
     v = {"snapshot_id": snap["id"], "snapshot_name": name, "snapshot_size": 0, "create_time": snap["create_time"],
          "expire_min": params.get("expire_min", "0"), "snapshot_owner": "SCA", "mount_path": "", "vital": params.get("vital", "0")}
-    if state["model"] == "TS":  # the TS firmware answers in this order, with the snapshot id as result
-        order, res = ("snapshot_id", "snapshot_name", "snapshot_size", "expire_min", "create_time", "vital",
-                      "snapshot_owner", "mount_path"), snap["id"]
-    else:
-        order, res = ("snapshot_id", "snapshot_name", "snapshot_size", "create_time", "expire_min",
-                      "snapshot_owner", "mount_path", "vital"), 0
-    return [("SnapshotInfo", [(k, v[k]) for k in order])] + result(res)
+    return [("SnapshotInfo", [(k, v[k]) for k in order])] + result(snap["id"] if state["model"] == "TS" else 0)
 
 
 @nas.cgi(SNAPSHOT, "clone_qsnapshot")
@@ -391,18 +396,34 @@ def clone_snapshot(state, params):
 
 # ---- initiator hosts and snapshot-sync jobs ------------------------------------------------
 
-@nas.cgi("/cgi-bin/accessrights/accessrightsRequest.cgi", "get_hostlist")
+@nas.cgi(ACCESS, "get_hostlist")
 def host_list(state, params):
     with state["lock"]:
         hosts = {}
         for a in state["acls"]:
-            hosts.setdefault(a["host"], a)
-        return [("content", [("host", [("index", i), ("hostid", h), ("name", a["alias"]), ("descript", ""),
-                                       ("os", ""), ("iqns", [("iqn", a["iqn"])]), ("netaddrs", [])])
-                             for i, (h, a) in enumerate(sorted(hosts.items()))])]
+            hosts.setdefault(a["host"], (a["alias"], "", [("iqn", a["iqn"])], []))
+        for h in state["hosts"]:
+            hosts[h["hostid"]] = (h["name"], h["descript"], [], h["netaddrs"])
+        return [("content", [("host", [("index", i), ("hostid", h), ("name", name), ("descript", descript),
+                                       ("os", ""), ("iqns", iqns), ("netaddrs", netaddrs)])
+                             for i, (h, (name, descript, iqns, netaddrs)) in enumerate(sorted(hosts.items()))])]
+
+
+@nas.cgi(ACCESS, "apply_addhost")
+def add_host(state, params):
+    name = params.get("name", "")
+    netaddrs = [("ipv" + v, params["ipaddr_v" + v]) for v in "46" if params.get("ipaddr_v" + v)]  # IPv4 or IPv6
+    with state["lock"]:
+        if not name or not netaddrs or find(state["hosts"], "name", name):
+            return result(-1)
+        state["hosts"].append({"hostid": state["iscsi"]["next_host"], "name": name,
+                               "descript": params.get("descript", ""), "netaddrs": netaddrs})
+        state["iscsi"]["next_host"] += 1
+        return result(0)
 
 
 @nas.cgi("/cgi-bin/disk/snap_sync.cgi", "job_status")
 def job_status(state, params):
     with state["lock"]:
-        return [("func", [("job", [("src_drive", d)]) for d in state["sync_jobs"]])]
+        shares = [d["path"].split("/")[-1] for d in state["replication"]["devices"]]
+        return [("func", [("job", [("src_drive", d)]) for d in state["sync_jobs"] + shares])]

@@ -147,7 +147,8 @@ def model_items(state):
     m = state["m"]
     return [("model", [("internalModelName", m["internalModelName"]),
                        ("displayModelName", m["displayModelName"]),
-                       ("storage_v2", m["storage_v2"]), ("is_zfs", m["is_zfs"])]),
+                       ("storage_v2", m["storage_v2"]), ("is_zfs", m["is_zfs"]),
+                       ("node_count", len(m["controllers"]))]),
             ("firmware", [("version", m["firmware"]), ("build", m["build"]), ("buildTime", m["buildTime"])]),
             ("hostname", m["hostname"])]
 

@@ -8,7 +8,7 @@ LUNs are known by NAA: those of the iSCSI module (state["luns"], "naa" and "file
 module seeds on each model, SEED_LUN_NAA (block-based), for snapshot jobs that need a LUN to exist.
 State keys:
 - "vss_luns": {naa: {"lun_type": 0 block | 1 file, "suspended": bool}} (the seeded LUN, and the
-  iSCSI LUNs once a snapshot call has touched them)
+  iSCSI LUNs a snapshot call has touched while they exist: each call looks the LUN up in state["luns"])
 - "snapshots": [{"naa", "lun_naa", "vss_id", "task_id", "agent_task", "mapped", "recovered", "reverted"}]
 - "vss_tasks": {task_id: {"lun_naa", "vss_id", "agent_task", "status", "snapshot_naa", "message"}};
   a task has finished (status 1) once it is created: the snapshot is taken at once.
@@ -43,12 +43,13 @@ def fail(message):
 
 def lun(state, naa):
     """The LUN's snapshot record, or None when no LUN has this NAA."""
-    if naa not in state["vss_luns"]:
-        found = next((l for l in state.get("luns", []) if l.get("naa") == naa), None)
-        if found is None:
-            return None
-        state["vss_luns"][naa] = {"lun_type": 1 if found.get("file_based") else 0, "suspended": False}
-    return state["vss_luns"][naa]
+    if naa == SEED_LUN_NAA:
+        return state["vss_luns"][naa]
+    found = next((l for l in state.get("luns", []) if l.get("naa") == naa), None)
+    if found is None:
+        state["vss_luns"].pop(naa, None)  # the LUN was deleted
+        return None
+    return state["vss_luns"].setdefault(naa, {"lun_type": 1 if found.get("file_based") else 0, "suspended": False})
 
 
 def suspended(state, params):

@@ -3,7 +3,8 @@
 Not the device's code: written from what 006_NAS's NasCgiEsV111 sends to sra/sraRequest.cgi (an XML
 <Request> in the body, func= in the query) and what it reads back. Loaded by nas.py.
 State key: "replication": this NAS's array id, its one peer array, and the replicated devices
-(shares), each with a SnapSync job. Failover promotes a target device, reverse turns a failed-over
+(shares), each with a SnapSync job; each share is also a thin NFS volume and shared folder of
+storage.py's state from the start. Failover promotes a target device, reverse turns a failed-over
 target into a source, restore turns it back; test failover adds and removes a snapshot.
 """
 import itertools
@@ -11,6 +12,7 @@ import time
 from xml.etree import ElementTree as ET
 
 import nas
+import storage  # imported first, so its state_init makes the pools and volumes before init_replication adds to them
 
 SRA = "/cgi-bin/sra/sraRequest.cgi"
 
@@ -42,6 +44,8 @@ def init_replication(state):
     devices = []
     for name, role, status in JOBS:
         path = "/share/" + name
+        vol = storage.add_volume(state, name, state["pools"][0]["id"], 10 * storage.GB, 1, (0, 1, 0, 0))
+        storage.add_share(state, name, vol, {})
         devices.append({"path": path, "type": "NFS", "identity": ip + ":" + path, "role": role, "origin": role,
                         "peer_path": path, "device_state": "0", "sync_id": "sync-0", "sync_status": status,
                         "rp_id": "rp-0", "rp_time": now(), "snapshot": None,

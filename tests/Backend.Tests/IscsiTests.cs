@@ -9,6 +9,8 @@ namespace Backend.Tests {
         const int ErrorIscsiAddTargetExisted = -2147482864; // NasCGI.ERROR_ISCSI_ADD_TARGET_EXISTED
         const int ErrorIscsiDeleteAcl = -2147482868;        // NasCGI.ERROR_ISCSI_DELETE_ACL
         const int ErrorLunNotFound = -2147482858;           // NasCGI.ERROR_ISCSI_LUN_NOT_FOUND
+        const int ErrorCreateSnapshot = -2147482874;        // NasCGI.ERROR_ISCSI_CREATE_SNAPSHOT
+        const int ErrorSnapshotLunCreating = -2147482866;   // NasCGI.ERROR_ISCSI_SNAPSHOT_LUN_CREATING
         public IscsiTests(Server server) : base(server) { }
 
         [Theory, InlineData("ES"), InlineData("TS")]
@@ -118,13 +120,17 @@ namespace Backend.Tests {
 
                 var snapshot = Ok(c.CreateLunSnapshot(lun, "iscsi-snapshot-" + m, Timeout));
                 Assert.Equal("iscsi-snapshot-" + m, snapshot["snapshotName"]);
+                Assert.Equal(ErrorSnapshotLunCreating, c.CreateLunSnapshot(9999, "iscsi-snapshot-" + m, Timeout)["resultCode"]);
                 Ok(c.CloneLunFromSnapshot((string)snapshot["snapshotID"], "iscsi-clone-" + m, target, Timeout));
                 var clone = Lun(c, "iscsi-clone-" + m);
                 Assert.Equal(new object[] { target }, clone["lunTargetList"]);
                 Assert.Equal((5 * Gigabyte).ToString(), clone["lunCapacity"]);
 
+                string naa = (string)Lun(c, "iscsi-snapsrc-" + m)["lunNaa"];
+                Ok(c.VssCreateSnapshotTask("iscsi-vss-" + m, naa, Timeout));
                 Ok(c.DeleteIscsiLun((int)clone["lunIndex"], Timeout));
                 Ok(c.DeleteIscsiLun(lun, Timeout));
+                Assert.Equal(ErrorCreateSnapshot, c.VssCreateSnapshotTask("iscsi-vss-" + m, naa, Timeout)["resultCode"]); // the LUN has gone
                 Ok(c.DeleteTarget(target, Timeout));
             }
         }
@@ -136,6 +142,7 @@ namespace Backend.Tests {
                 Assert.Equal(true, Ok(c.CheckLunHasSyncJob((string)Lun(c, "SyncLun")["lunNaa"], false, Timeout))["bSync"]);
                 Assert.Equal(false, Ok(c.CheckLunHasSyncJob("6e843b6000000000000000000000dead", false, Timeout))["bSync"]);
                 Assert.Equal(true, Ok(Api.CheckVolHasSyncJob(id, "/share/SyncVol", false, Timeout))["bSync"]);
+                Assert.Equal(true, Ok(Api.CheckVolHasSyncJob(id, "/share/RepSource", false, Timeout))["bSync"]); // a SnapSync job
                 Assert.Equal(false, Ok(Api.CheckVolHasSyncJob(id, "/share/iscsi-vol", false, Timeout))["bSync"]);
             }
         }

@@ -21,6 +21,7 @@ namespace Backend.Tests {
                 Assert.Equal(host, system["hostName"]);
                 Assert.Equal(model == "ES" ? "Q17ES10001" : "Q18AI12345", system["serialNumber"]);
                 Assert.Equal(model, system["fwType"]);
+                Assert.Equal(model == "ES" ? 2 : 1, ((object[])system["controllers"]).Length);
                 Assert.Equal(1, Ok(c.GetFeatureSet())["storagePool"]);
             }
         }

@@ -60,14 +60,6 @@ namespace Backend.Tests {
 
         static string Error(XElement response) { return (string)response.Element(V + "Error")?.Attribute("code"); }
 
-        // The share's volume on the ES stand-in: the SRA gives the storage ports of the controller owning its pool.
-        void Volume(string label) {
-            using (var c = _server.Client(_server.Es)) {
-                var pool = (XmlRpcStruct)((object[])c.GetPoolList(false)["poolList"])[0];
-                Assert.Equal(0, c.CreateVolume(label, (string)pool["poolID"], 1, "10")["resultCode"]);
-            }
-        }
-
         // the share's state as the server reports it
         XmlRpcStruct Replicated(string share, string list = "targetDevices") {
             using (var c = _server.Client(_server.Es))
@@ -96,7 +88,6 @@ namespace Backend.Tests {
             Assert.Equal("NAS-ES", (string)array.Attribute("id"));
             Assert.Equal("NAS-DR", (string)array.Descendants(V + "PeerArray").Single().Attribute("id"));
             Assert.Equal("ES1686dc", (string)array.Element(V + "Model").Element(V + "Name"));
-            Volume("RepSource");
             var devices = Sra("discoverDevices", Arrays());
             Assert.Null(Error(devices));
             var source = devices.Descendants(V + "SourceDevice").Single(e => (string)e.Attribute("id") == "/share/RepSource");
@@ -120,7 +111,6 @@ namespace Backend.Tests {
 
         [Fact]
         public void TestFailoverStartAndStop() {
-            Volume("Rep6");
             var started = Device(Sra("testFailoverStart", Exposed("NAS-ES", "Rep6")), "/share/Rep6");
             var snapshot = started.Element(V + "Snapshot");
             Assert.Equal(Replicated("Rep6")["snapshotPath"], (string)snapshot.Attribute("id"));
@@ -131,7 +121,6 @@ namespace Backend.Tests {
 
         [Fact]
         public void FailoverPromotesTheTarget() {
-            Volume("Rep7");
             var response = Sra("failover", Exposed("NAS-ES", "Rep7"));
             var promoted = Device(response, "/share/Rep7");
             Assert.Equal("read-write", (string)promoted.Attribute("state"));

@@ -76,6 +76,8 @@ namespace Backend.Tests {
 
                 var none = new string[0];
                 Ok(c.SetNfsAcl(onPool, "TRUE", new[] { "10.0.8.1", "10.0.8.2" }, none, none, none, none, Timeout));
+                if (model == "ES") // the ES line adds a host for each new client IP
+                    Assert.Contains(List(c.GetHostList(false, Timeout), "hostList"), h => (string)h["name"] == "10.0.8.2");
                 Ok(c.DeleteNfsAcl("/share/" + onPool, new[] { "10.0.8.1" }, Timeout));
 
                 Assert.True((bool)Ok(c.RemoveFolder(onVolume, Timeout))["result"]);
