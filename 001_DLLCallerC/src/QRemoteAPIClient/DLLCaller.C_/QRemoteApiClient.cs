@@ -213,7 +213,10 @@ namespace ZENRATEC.RemoteAPI.XmlRpcClient {
         }
 
         ~QRemoteApiClient() {
-            Release();
+            try {
+                Release();
+            } catch (Exception) {
+            }
         }
         #endregion
 
@@ -569,7 +572,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcClient {
             return _remoteApi.EditIscsiLunCapacity(_clientID, lunName, lunCapacity, lunIndex, lunPath, lunStatus, lunThinAllocate, editLunUnitSelector, timeout);
         }
 
-        public const string QAPI_UNMAP_LUN_FROM_TARGET = "qReoteAPI.unmapLunFromTarget";
+        public const string QAPI_UNMAP_LUN_FROM_TARGET = "qRemoteAPI.unmapLunFromTarget";
         public XmlRpcStruct UnmapLunFromTarget(int lunIndex, int targetIndex, int timeout = DEFAULT_TIMEOUT) {
             return _remoteApi.UnmapLunFromTarget(_clientID, lunIndex, targetIndex, timeout);
         }
