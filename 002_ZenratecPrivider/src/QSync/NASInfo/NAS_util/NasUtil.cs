@@ -21,6 +21,7 @@ namespace ZENRATEC.NASInfo
     public class NasUtil
     {
         private object thisLock = new object();
+        private bool sysInfoRetrying = false;
         public string ERROR_auth = "";
         public string ERROR_ex = "";
         public string ERROR_firmware = "";
@@ -602,7 +603,7 @@ namespace ZENRATEC.NASInfo
             {
                 get
                 {
-                    string modelType = GetModelType(ModelName).ToUpper();
+                    string modelType = (GetModelType(ModelName ?? "") ?? "").ToUpper();
                     switch (modelType)
                     {
                         case "ES":
@@ -1641,7 +1642,7 @@ namespace ZENRATEC.NASInfo
             }
             catch (WebException e)
             {
-                if (nas.ProductType == Nas.EnumProductType.ES)
+                if (nas.ProductType == Nas.EnumProductType.ES && !sysInfoRetrying)
                 {
                     string sid = "";
                     sid = NasAuthentication(nas, timeout, ssl);
@@ -1654,7 +1655,15 @@ namespace ZENRATEC.NASInfo
                         return Global.authError;
                     }
                     nas.Sid = sid;
-                    return GetNasSysInfo(ref nas, timeout, ssl);
+                    sysInfoRetrying = true;
+                    try
+                    {
+                        return GetNasSysInfo(ref nas, timeout, ssl);
+                    }
+                    finally
+                    {
+                        sysInfoRetrying = false;
+                    }
                 }
                 else
                 {
@@ -1824,6 +1833,7 @@ namespace ZENRATEC.NASInfo
                 Console.WriteLine("GetServicePortNumber error on access NAS at " + nas.MasterIP + " , message=" + e.Message);
                 ERROR_ex = e.Message;
                 SetErrorMessage("GetServicePortNumber:" + e.Message);
+                return;
             }
 
             // check if sid doesn't match
@@ -1942,12 +1952,14 @@ namespace ZENRATEC.NASInfo
                 {
                     throw exc;
                 }
+                return strServiceEnable;
             }
             catch (Exception e)
             {
                 Console.WriteLine("SID error on access NAS at " + nas.MasterIP + " , message=" + e.Message);
                 ERROR_ex = e.Message;
                 SetErrorMessage("iscsiStatus:" + e.Message);
+                return strServiceEnable;
             }
 
             // check if sid doesn't match
@@ -2311,11 +2323,11 @@ namespace ZENRATEC.NASInfo
                     ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => { return true; };
                     if (ssl == 0)
                     {
-                        myReq = (HttpWebRequest)HttpWebRequest.Create("http://" + port.IPv4 + ":" + portNumber + "/cgi-bin/authLogin.cgi?user=" + nas.Username + "&pwd=" + nas.LoginPwd);
+                        myReq = (HttpWebRequest)HttpWebRequest.Create("http://" + port.IPv4 + ":" + portNumber + "/cgi-bin/authLogin.cgi?user=" + Uri.EscapeDataString(nas.Username ?? "") + "&pwd=" + Uri.EscapeDataString(nas.LoginPwd));
                     }
                     else
                     {
-                        myReq = (HttpWebRequest)HttpWebRequest.Create("https://" + port.IPv4 + ":" + portNumber + "/cgi-bin/authLogin.cgi?user=" + nas.Username + "&pwd=" + nas.LoginPwd);
+                        myReq = (HttpWebRequest)HttpWebRequest.Create("https://" + port.IPv4 + ":" + portNumber + "/cgi-bin/authLogin.cgi?user=" + Uri.EscapeDataString(nas.Username ?? "") + "&pwd=" + Uri.EscapeDataString(nas.LoginPwd));
                     }
                     myReq.Timeout = timeout * 1000;
 
@@ -2582,7 +2594,7 @@ namespace ZENRATEC.NASInfo
             {
                 checkList.Clear();
                 XmlSerializer serializer = new XmlSerializer(openedNasList.GetType(), new XmlRootAttribute("QDocRoot"));
-                TextReader textReader = new StreamReader(nasInfoListAll, true); // copy data from document
+                TextReader textReader = new StreamReader(nasInfoList, true); // copy data from document
                 openedNasList = (NasList)serializer.Deserialize(textReader); // copy from memory to checklist
                 textReader.Close();
 
