@@ -445,7 +445,12 @@ namespace ZENRATEC.NASRegisterConsole
                     nasUtil.nasList[returnValue].Username = modifyNAS.Username;
                 }
                 nasUtil.SaveNasToNasInfoListAll(nasUtil.nasList);
-                nasUtil.SaveNasToNasInfoList(nasUtil.nasList);
+                int authIndex = nasUtil.CheckNASConfigList(nasUtil.authNASList, modifyNAS.MasterIP);
+                if (authIndex >= 0)
+                {
+                    nasUtil.authNASList[authIndex] = nasUtil.nasList[returnValue];
+                }
+                nasUtil.SaveNasToNasInfoList(nasUtil.authNASList);
                 Console.WriteLine("Modify OK!");
 
             }
