@@ -56,6 +56,14 @@ namespace Backend.Tests {
         }
 
         [Fact]
+        public void InitByHostName() {
+            using (var client = new QRemoteApiClient()) {
+                Assert.Equal(0, client.Init("localhost", _server.Ts.Port, QRemoteApiClient.CONNECTION_TYPE.HTTP)["resultCode"]);
+                Assert.Equal(0, client.Login("admin", "admin")["resultCode"]);
+            }
+        }
+
+        [Fact]
         public void InitWhereNoNasAnswers() {
             using (var client = new QRemoteApiClient()) {
                 var init = client.Init("127.0.0.1", Run.FreePort(), QRemoteApiClient.CONNECTION_TYPE.HTTP, 5000);

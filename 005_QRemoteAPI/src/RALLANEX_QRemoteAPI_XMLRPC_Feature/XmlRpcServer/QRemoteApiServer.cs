@@ -75,7 +75,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer {
                 Regex regex = new Regex(@"^(([0-9]|[1-9][0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])\.){3}([0-9]|[1-9][0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])$");
                 MatchCollection mc = regex.Matches(server);
 
-                if (mc.Count <= 0) {
+                if (mc.Count <= 0 && server.Contains(":")) {
                     server = "[" + server + "]";
                 }
 
