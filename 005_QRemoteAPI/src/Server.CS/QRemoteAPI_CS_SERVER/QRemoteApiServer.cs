@@ -13,6 +13,9 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
 {
     public partial class QRemoteApiServer : MarshalByRefObject, IQRemoteAPI
     {
+        [ThreadStatic]
+        private static bool _sendRecordRetrying;
+
         public XmlRpcStruct QapRevokeToken(int qapClientID, bool qapProduction, int timeout)
         {
             HttpWebResponse webResponse = null;
@@ -140,10 +143,18 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 SendRecordResponse sendRecordResponse = ser.Deserialize<SendRecordResponse>(result2);
                 if (sendRecordResponse.code != 0)
                 {
-                    if (sendRecordResponse.code == 1013001)
+                    if (sendRecordResponse.code == 1013001 && !_sendRecordRetrying)
                     {
                         QapGetToken(qapClientID, qapProduction, timeout);
-                        return QapSendRecord(qapClientID, uriType, recordContext, recordData, qapProduction, timeout);
+                        _sendRecordRetrying = true;
+                        try
+                        {
+                            return QapSendRecord(qapClientID, uriType, recordContext, recordData, qapProduction, timeout);
+                        }
+                        finally
+                        {
+                            _sendRecordRetrying = false;
+                        }
                     }
                     else
                     {
@@ -331,7 +342,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
             // Convert POST data to a byte array.
             string url = "";
             byte[] bytes = null;
-            bytes = Encoding.ASCII.GetBytes(postParams);
+            bytes = Encoding.UTF8.GetBytes(postParams);
 
             // Construct the request.
             HttpWebRequest request = null;
