@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net;
 using System.Xml;
 
@@ -749,9 +750,9 @@ namespace ZENRATEC.RemoteAPI.Nas
                 String args = String.Format("targetIQN={0}&initiatorIQN={1}&initiatorAlias={2}&bCHAPEnable={3}&" +
                                             "CHAPUserName={4}&CHAPPasswd={5}&" +
                                             "bMutualCHAPEnable={6}&mutualCHAPUserName={7}&mutualCHAPPasswd={8}",
-                    targetIqn, initIqn, initAlias, chap,
-                    chapName, chapSecret,
-                    mChap, mChapName, mChapSecret);
+                    WebUtility.UrlEncode(targetIqn), WebUtility.UrlEncode(initIqn), WebUtility.UrlEncode(initAlias), chap,
+                    WebUtility.UrlEncode(chapName), WebUtility.UrlEncode(chapSecret),
+                    mChap, WebUtility.UrlEncode(mChapName), WebUtility.UrlEncode(mChapSecret));
 
                 resp = GetResponseByPost("/cgi-bin/disk/iscsi_target_setting.cgi", "func=add_init", args, timeout);
 
@@ -812,13 +813,23 @@ namespace ZENRATEC.RemoteAPI.Nas
         public override void EditTargetInit(string targetIqn, string initIqn, int chap, string chapName, string chapSecret,
             int mChap, string mChapName, string mChapSecret, int timeout = DEFAULT_TIMEOUT)
         {
-            NAS.StructTargetSummary target = GetTargetList(false, DEFAULT_TIMEOUT).Find(t => t.targetIqn == targetIqn);
+            List<NAS.StructTargetSummary> targets = GetTargetList(false, DEFAULT_TIMEOUT);
+            if (targets == null)
+                return;
+            NAS.StructTargetSummary target = targets.Find(t => t.targetIqn == targetIqn);
+            if (target == null)
+            {
+                _resultCode = ERROR_ISCSI_ADD_INIT_IQN;
+                _resultMsg = "Fail to edit the initiator IQN.";
+                return;
+            }
             int targetIndex = (target == null) ? -1 : target.targetIndex;
 
             string postData = string.Format("targetIndex={0}&initiatorIQN={1}&bCHAPEnable={2}&" +
                                             "CHAPUserName={3}&CHAPPasswd={4}&" +
                                             "bMutualCHAPEnable={5}&mutualCHAPUserName={6}&mutualCHAPPasswd={7}",
-                targetIndex, initIqn, chap, chapName, chapSecret, mChap, mChapName, mChapSecret);
+                targetIndex, initIqn, chap, WebUtility.UrlEncode(chapName), WebUtility.UrlEncode(chapSecret),
+                mChap, WebUtility.UrlEncode(mChapName), WebUtility.UrlEncode(mChapSecret));
             PostSetting("/cgi-bin/disk/iscsi_target_setting.cgi", "func=edit_init", postData, timeout,
                 ERROR_ISCSI_ADD_INIT_IQN, "Fail to edit the initiator IQN.", "n/a");
         }
@@ -1185,7 +1196,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         public override void EditIscsiLunCapacity(string lunName, double lunCapacity, int lunIndex, string lunPath, int lunStatus,
             int lunThinAllocate, string editLunUnitSelector = "GB", int timeout = DEFAULT_TIMEOUT)
         {
-            string postData = string.Format("LUNName={0}&LUNCapacity={1}&LUNIndex={2}&LUNPath={3}&LUNStatus={4}&LUNThinAllocate={5}&edit_lun_unitSelector={6}",
+            string postData = string.Format(CultureInfo.InvariantCulture, "LUNName={0}&LUNCapacity={1}&LUNIndex={2}&LUNPath={3}&LUNStatus={4}&LUNThinAllocate={5}&edit_lun_unitSelector={6}",
                 lunName, lunCapacity, lunIndex, lunPath, lunStatus, lunThinAllocate, editLunUnitSelector);
             PostSetting("/cgi-bin/disk/iscsi_lun_setting.cgi", "func=edit_lun", postData, timeout,
                 ERROR_ISCSI_EDIT_LUN_CAPACITY, "Edit iscsi lun capacity fail", "n/a");
