@@ -33,6 +33,7 @@ namespace Backend.Tests {
                 Assert.True(long.Parse((string)pool["poolCapacity"]) > 0);
                 Assert.Equal(pool["poolFreesize"], Ok(c.GetCapacityLimit(false, false, a, "", Timeout))["capacityLimit"]);
                 Assert.Empty((object[])Ok(c.GetPoolVolumeList(a, false, Timeout))["poolVolumeList"]);
+                Assert.NotEmpty((object[])Ok(c.GetPoolVolumeList(Run.FirstPool(model), true, Timeout))["poolVolumeList"]); // not pool a's list
                 Assert.False((bool)Ok(c.GetCacheVolInfo(false, Timeout))["ssdcache_enable"]);
 
                 Ok(Api.RemovePool(id, b, Timeout));

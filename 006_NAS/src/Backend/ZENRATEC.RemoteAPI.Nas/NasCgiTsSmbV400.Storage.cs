@@ -142,6 +142,9 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
+        // the pool whose volumes _nas.PoolVolumeList holds
+        private string _poolVolumeListPoolID;
+
         /// <summary>
         /// This function is to get pool volumes list information with option to recieve cahced data.
         /// 
@@ -155,7 +158,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         /// <returns>List structure about the status and response of the parse request.</returns>
         public override List<NAS.StructPoolVolumeInfo> GetPoolVolumeList(string poolID, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
         {
-            if (cacheUsed && _nas.PoolVolumeList != null) { return _nas.PoolVolumeList; }
+            if (cacheUsed && _nas.PoolVolumeList != null && poolID == _poolVolumeListPoolID) { return _nas.PoolVolumeList; }
 
             HttpWebResponse httpWebResponse = null;
             XmlReader xmlReader = null;
@@ -242,6 +245,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 _resultCode = 0;
                 _resultMsg = "n/a";
                 _nas.PoolVolumeList = poolVolumeInfo;
+                _poolVolumeListPoolID = poolID;
 
                 return _nas.PoolVolumeList;
             }
