@@ -17,6 +17,9 @@ namespace ZENRATEC.RemoteAPI.Nas
         // the services of the TS line's service binding, in the NAS's tagService order
         private string[] serviceArray = { "smb", "afp", "nfs", "ftp", "ssh", "dlna", "itunes" };
 
+        // set while PostCgi repeats a request after logging in again
+        private bool _postCgiRelogin;
+
         public NasCgiTsSmbV400(NAS nas) : base(nas)
         {
         }
@@ -40,7 +43,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 if (sid == null || sid.Length == 0)
                 {
                     string pwd = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(password));
-                    response = GetResponseByGetWithoutSessionID("/cgi-bin/authLogin.cgi", "user=" + Uri.EscapeDataString(username ?? "") + "&pwd=" + pwd + "&serviceKey=1", timeout);
+                    response = GetResponseByGetWithoutSessionID("/cgi-bin/authLogin.cgi", "user=" + Uri.EscapeDataString(username ?? "") + "&pwd=" + Uri.EscapeDataString(pwd) + "&serviceKey=1", timeout);
                     if (response == null)
                     {
                         _resultCode = NasCGI.ERROR_MISC_CGI_NULL_RESPONSE;
@@ -464,8 +467,24 @@ namespace ZENRATEC.RemoteAPI.Nas
                 return reader;
 
             reader.Close();
+            if (_postCgiRelogin)
+            {
+                _resultCode = ERROR_MISC_AUTHENTICATION;
+                _resultMsg = "authentication failed!!";
+                return null;
+            }
             if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, DEFAULT_TIMEOUT) != null)
-                return PostCgi(cgiUri, queryString, postParams, timeout);
+            {
+                _postCgiRelogin = true;
+                try
+                {
+                    return PostCgi(cgiUri, queryString, postParams, timeout);
+                }
+                finally
+                {
+                    _postCgiRelogin = false;
+                }
+            }
             return null;
         }
 
