@@ -144,6 +144,14 @@ namespace ZENRATEC.RemoteAPI.Nas
                     return;
                 }
 
+                reader.ReadToFollowing("result");
+                if (int.Parse(reader.ReadString()) < 0) // the new volume's number
+                {
+                    _resultCode = ERROR_MISC;
+                    _resultMsg = "create nfs share failed!!";
+                    return;
+                }
+
                 _resultCode = 0;
                 _resultMsg = "n/a";
                 return;
@@ -483,6 +491,9 @@ namespace ZENRATEC.RemoteAPI.Nas
                         return;
                     }
                 }
+                _log.Error(ex.ToString());
+                _resultCode = ERROR_MISC;
+                _resultMsg = "Unknown Error";
             }
             catch (System.Exception ex)
             {
