@@ -10,6 +10,8 @@ namespace ZENRATEC.RemoteAPI.Nas
 {
     internal partial class NasCgiEsV111 : NasCgiTsSmbV420
     {
+        private bool _esReloginRetry = false;
+
         public override NAS.StructModelLimit GetModelLimit(bool cacheUsed = true, int timeout = 30000)
         {
             if (cacheUsed && _nas.ModelLimit != null)
@@ -35,8 +37,12 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     resp.Close();
                     resp = null;
-                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, DEFAULT_TIMEOUT) != null)
-                        return GetModelLimit(cacheUsed, timeout);
+                    if (!_esReloginRetry && Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, DEFAULT_TIMEOUT) != null)
+                    {
+                        _esReloginRetry = true;
+                        try { return GetModelLimit(cacheUsed, timeout); }
+                        finally { _esReloginRetry = false; }
+                    }
                     return null;
                 }
                 else
@@ -150,8 +156,12 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     resp.Close();
                     resp = null;
-                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, DEFAULT_TIMEOUT) != null)
-                        return GetSyncJobList(timeout);
+                    if (!_esReloginRetry && Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, DEFAULT_TIMEOUT) != null)
+                    {
+                        _esReloginRetry = true;
+                        try { return GetSyncJobList(timeout); }
+                        finally { _esReloginRetry = false; }
+                    }
                     return null;
                 }
                 else
@@ -433,8 +443,12 @@ namespace ZENRATEC.RemoteAPI.Nas
                     }
                 }                
                 
-                if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, DEFAULT_TIMEOUT) != null)
-                    return GetIscsiAllInfo(cacheUsed, timeout);
+                if (!_esReloginRetry && Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, DEFAULT_TIMEOUT) != null)
+                {
+                    _esReloginRetry = true;
+                    try { return GetIscsiAllInfo(cacheUsed, timeout); }
+                    finally { _esReloginRetry = false; }
+                }
                 return null;
             }
             
@@ -454,12 +468,19 @@ namespace ZENRATEC.RemoteAPI.Nas
             List<NAS.StructTargetSummary> targetList = this.GetTargetList(false, DEFAULT_TIMEOUT);
             string targetIqnPrefix = targetIqn.Substring(0, targetIqn.LastIndexOf("."));
 
-            foreach (NAS.StructTargetSummary targetTemp in targetList)
+            foreach (NAS.StructTargetSummary targetTemp in targetList ?? new List<NAS.StructTargetSummary>())
             {
                 if (targetTemp.targetIqn.StartsWith(targetIqnPrefix))
                 {
                     targetIndex = targetTemp.targetIndex;
                 }
+            }
+
+            if (targetIndex == -1)
+            {
+                _resultCode = ERROR_ISCSI_ADD_INIT_IQN;
+                _resultMsg = "Fail to find the target. Details: " + _resultMsg;
+                return;
             }
             
             try
