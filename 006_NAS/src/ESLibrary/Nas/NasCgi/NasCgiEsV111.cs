@@ -10,6 +10,8 @@ namespace ZENRATEC.RemoteAPI.Nas
     {
         private static readonly ILog _log = LogManager.GetLogger(typeof(NasCgiEsV111));
 
+        private bool _editInitRetrying;
+
         protected bool EditInit(int targetIndex, int chap, string chapName,
             string chapSecret, int mChap, string mChapName, string mChapSecret,
             int timeout = DEFAULT_TIMEOUT)
@@ -22,7 +24,8 @@ namespace ZENRATEC.RemoteAPI.Nas
                 String args = String.Format("targetIndex={0}&initiatorIndex=0&bCHAPEnable={1}&" +
                                             "CHAPUserName={2}&CHAPPasswd={3}&" +
                                             "bMutualCHAPEnable={4}&mutualCHAPUserName={5}&mutualCHAPPasswd={6}",
-                    targetIndex, chap, chapName, chapSecret, mChap, mChapName, mChapSecret);
+                    targetIndex, chap, Uri.EscapeDataString(chapName ?? ""), Uri.EscapeDataString(chapSecret ?? ""),
+                    mChap, Uri.EscapeDataString(mChapName ?? ""), Uri.EscapeDataString(mChapSecret ?? ""));
 
                 resp = GetResponseByPost("/cgi-bin/disk/iscsi_target_setting.cgi", "func=edit_init", args, timeout);
 
@@ -41,9 +44,18 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     resp.Close();
                     resp = null;
-                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCGI.DEFAULT_TIMEOUT) != null)
+                    if (!_editInitRetrying &&
+                        Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCGI.DEFAULT_TIMEOUT) != null)
                     {
-                        return EditInit(targetIndex, chap, chapName, chapSecret, mChap, mChapName, mChapSecret, timeout);
+                        _editInitRetrying = true;
+                        try
+                        {
+                            return EditInit(targetIndex, chap, chapName, chapSecret, mChap, mChapName, mChapSecret, timeout);
+                        }
+                        finally
+                        {
+                            _editInitRetrying = false;
+                        }
                     }
                     return false;
                 }
