@@ -10,6 +10,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 {
     internal class NasCgiBaseV113 : NasCgiEsX80u
     {
+        private bool _lunReloginRetry = false;
         public NasCgiBaseV113(NAS nas)
             : base(nas)
         {
@@ -66,10 +67,20 @@ namespace ZENRATEC.RemoteAPI.Nas
                     response = null;
                     // re-login and try again
                     NAS.StructLoginInfo pStructLogin = Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCGI.DEFAULT_TIMEOUT);
-                    if (pStructLogin != null)
+                    if (pStructLogin != null && !_lunReloginRetry)
                     {
-                        return this.CreateBlockBasedLunOnTarget(lunAllocatedType, lunName, lunCapacity, poolID, targetIndex, ssdCache, compress, dedup, timeout);
+                        _lunReloginRetry = true;
+                        try
+                        {
+                            return this.CreateBlockBasedLunOnTarget(lunAllocatedType, lunName, lunCapacity, poolID, targetIndex, ssdCache, compress, dedup, timeout);
+                        }
+                        finally
+                        {
+                            _lunReloginRetry = false;
+                        }
                     }
+                    _resultCode = NasCGI.ERROR_MISC_AUTHENTICATION;
+                    _resultMsg = "authentication failed!!";
                     return null;
                 }
                 xmlReader.ReadToFollowing("result");
