@@ -172,22 +172,22 @@ namespace ZENRATEC.RemoteAPI.Nas
 									switch (grandsonReader.Name)
 									{
 										case "AdptCtrl":
-											portInfo.Wwpn = xmlReader.ReadString();
+											portInfo.Wwpn = grandsonReader.ReadString();
 											break;
 										case "AdptHBA":
-											portInfo.Hba = int.Parse(xmlReader.ReadString());
+											portInfo.Hba = int.Parse(grandsonReader.ReadString());
 											break;
 										case "AdptPort":
-											portInfo.Port = int.Parse(xmlReader.ReadString());
+											portInfo.Port = int.Parse(grandsonReader.ReadString());
 											break;
 										case "AdptPortStatus":
-											portInfo.Status = int.Parse(xmlReader.ReadString());
+											portInfo.Status = int.Parse(grandsonReader.ReadString());
 											break;
 										case "AdptWWPN":
-											portInfo.Wwpn = xmlReader.ReadString();
+											portInfo.Wwpn = grandsonReader.ReadString();
 											break;
 										case "AdptFabricWWPN":
-											portInfo.ConnectedWwpns.Add(xmlReader.ReadString());
+											portInfo.ConnectedWwpns.Add(grandsonReader.ReadString());
 											break;
 									}
 								}
