@@ -54,16 +54,19 @@ namespace ZENRATEC.RemoteAPI.Nas
 				reader.ReadToFollowing("result");
 				String retError = reader.ReadString();
 				if (retError != "0"){
-					if(retError == "1"){ //nas is firming up ha card
+					if(retError == "1" && haRetryCount < 10){ //nas is firming up ha card
 						Thread.Sleep(10000);
-						VssMapSnapshot(vssID, snapshotNaa, initiatorIqn, DEFAULT_TIMEOUT);
+						haRetryCount++;
+						VssMapSnapshot(vssID, snapshotNaa, initiatorIqn, timeout);
 						return;
 					}
 					
 					_resultCode = ERROR_ISCSI_MAP_SNAPSHOT;
 					_resultMsg = "Map Snapshot failed ...";
+					haRetryCount = 0;
 					return;
 				}
+				haRetryCount = 0;
             
                 
                 _resultCode = 0;
@@ -389,6 +392,9 @@ namespace ZENRATEC.RemoteAPI.Nas
                 }
                 catch(WebException ex)
 		        {
+                   _log.Error("RevertNasSnapshot WebException: " + ex.ToString());
+                   _resultCode = ERROR_MISC_UNKNOWN;
+                   _resultMsg = ex.ToString();
                    if(ex.Status == WebExceptionStatus.ConnectionClosed || ex.Status == WebExceptionStatus.KeepAliveFailure
                        ||ex.Status == WebExceptionStatus.ConnectFailure)
                    {
@@ -589,7 +595,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 					// Get threshold
 					Double usedPer = Double.Parse(info.Used);
 					Double threshold = Double.Parse(info.Threshold);
-					if (threshold > 0 && usedPer >= threshold) {
+					if (threshold > 0 && usedPer >= threshold && nasStatus < NAS.NAS_STATUS.Warning) {
 						nasStatus = NAS.NAS_STATUS.Warning;
 					}
 
