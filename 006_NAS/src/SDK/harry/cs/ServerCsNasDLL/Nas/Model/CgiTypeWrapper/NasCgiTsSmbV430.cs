@@ -275,7 +275,11 @@ namespace ZENRATEC.RemoteAPI.Nas
 							result.Add (no, _nas.VolsInfo [no]);
 						}
 					}
-					foreach (KeyValuePair < int, NAS.StructVolSummary > p in GetVolsInfo (toGetVolNo.ToArray (), false, timeout)) {
+					Dictionary <int, NAS.StructVolSummary> fetched = GetVolsInfo (toGetVolNo.ToArray (), false, timeout);
+					if (fetched == null) {
+						return null;
+					}
+					foreach (KeyValuePair < int, NAS.StructVolSummary > p in fetched) {
 						if (!result.ContainsKey (p.Key)) {
 							result.Add (p.Key, p.Value);
 						}
