@@ -600,19 +600,19 @@ namespace ZENRATEC.RemoteAPI.Nas
                                     switch (name)
                                     {
                                         case "AdptHBA":
-                                            fcAdapterPortInfo.Hba = int.Parse(reader.ReadString());
+                                            fcAdapterPortInfo.Hba = int.Parse(subReader1.ReadString());
                                             break;
                                         case "AdptPort":
-                                            fcAdapterPortInfo.Port = int.Parse(reader.ReadString());
+                                            fcAdapterPortInfo.Port = int.Parse(subReader1.ReadString());
                                             break;
                                         case "AdptPortStatus":
-                                            fcAdapterPortInfo.Status = int.Parse(reader.ReadString());
+                                            fcAdapterPortInfo.Status = int.Parse(subReader1.ReadString());
                                             break;
                                         case "AdptWWPN":
-                                            fcAdapterPortInfo.Wwpn = reader.ReadString();
+                                            fcAdapterPortInfo.Wwpn = subReader1.ReadString();
                                             break;
                                         case "AdptFabricWWPN":
-                                            fcAdapterPortInfo.ConnectedWwpns.Add(reader.ReadString());
+                                            fcAdapterPortInfo.ConnectedWwpns.Add(subReader1.ReadString());
                                             break;
                                     }
                                 }
