@@ -12,6 +12,7 @@ namespace ZENRATEC.RemoteAPI.Nas
     class NasCgiTsSmbV420: NasCgiTsSmbV412
     {
         private static readonly ILog _log = LogManager.GetLogger(typeof(NasCgiTsSmbV420));
+        private bool _systemInfoRelogin = false;
 
         public NasCgiTsSmbV420(NAS nas) : base(nas)
         { }
@@ -148,9 +149,17 @@ namespace ZENRATEC.RemoteAPI.Nas
                     response.Close();
                     response = null;
                     //re-login and resend request
-                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCGI.DEFAULT_TIMEOUT) != null)
+                    if (!_systemInfoRelogin && Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCGI.DEFAULT_TIMEOUT) != null)
                     {
-                        return GetSystemInfo(cacheUsed, timeout);
+                        _systemInfoRelogin = true;
+                        try
+                        {
+                            return GetSystemInfo(cacheUsed, timeout);
+                        }
+                        finally
+                        {
+                            _systemInfoRelogin = false;
+                        }
                     }
                     return null;
                 }
@@ -1082,6 +1091,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                             if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password, null, NasCGI.DEFAULT_TIMEOUT) != null)
                             {
                                 VssEndSnapshot(vssID, lunNaa, timeout);
+                                return;
                             }
                         }
                         _resultCode = NasCGI.ERROR_MISC_AUTHENTICATION;
