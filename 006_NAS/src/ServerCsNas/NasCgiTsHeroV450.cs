@@ -825,7 +825,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 						if (!authPassed.Equals("1"))
 						{
 							if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password) != null)
-								return CreateBlockBasedLunOnTarget(allocatedType, name, capacity, poolID, targetIndex, ssdCache, compress, dedupType, profile, timeout);
+								return CreateBlockBasedLun(allocatedType, name, capacity, poolID, sectorSize, targetIndex, ssdCache, compress, dedupType, profile, timeout);
 							return null;
 						}
 						NAS.StructCreateLun result = new NAS.StructCreateLun();
@@ -875,7 +875,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 		{
 			NAS.StructCreateLun createLunResult = CreateBlockBasedLun(lunAllocatedType, lunName, lunCapacity, poolID, "512", targetIndex, ssdCache, compress, dedupType, profile, timeout);
 
-			if (!WaitLunMapped(createLunResult.lunIndex, DEFAULT_TIMEOUT))
+			if (createLunResult == null || !WaitLunMapped(createLunResult.lunIndex, DEFAULT_TIMEOUT))
 			{
 				return null;
 			}
@@ -1001,7 +1001,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 _log.Error(ex.ToString());
 				_resultCode = ERROR_MISC_INVALID_OPERATION;
 				_resultMsg = "invalid operation";
-				return _nas.TargetInfo[targetIndex];
+				return _nas.TargetInfo.ContainsKey(targetIndex) ? _nas.TargetInfo[targetIndex] : null;
 			}
 			catch (Exception ex)
 			{
@@ -1289,13 +1289,20 @@ namespace ZENRATEC.RemoteAPI.Nas
 			int mChap, String mChapName, String mChapSecret, int timeout = 30000)
 		{
 			int targetIndex = -1;
-			foreach (var target in GetTargetList(false))
+			foreach (var target in GetTargetList(false) ?? new List<NAS.StructTargetSummary>())
 			{
 				if (target.targetIqn.Equals(targetIqn))
 				{
 					targetIndex = target.targetIndex;
 					break;
 				}
+			}
+
+			if (targetIndex == -1)
+			{
+				_resultCode = ERROR_ISCSI_ADD_INIT_IQN;
+				_resultMsg = "Fail to find the target. Details: " + _resultMsg;
+				return;
 			}
 
 			try
@@ -2048,8 +2055,8 @@ namespace ZENRATEC.RemoteAPI.Nas
 				String subReqXml = String.Format("targetIQN={0}&initiatorIQN={1}&initiatorAlias={2}&bCHAPEnable={3}" +
 					"&CHAPUserName={4}&CHAPPasswd={5}" +
 					"&bMutualCHAPEnable={6}&mutualCHAPUserName={7}&mutualCHAPPasswd={8}",
-					targetIqn, initIqn, initAlias, chap, chapName, chapSecret,
-					mChap, mChapName, mChapSecret);
+					targetIqn, initIqn, WebUtility.UrlEncode(initAlias), chap, WebUtility.UrlEncode(chapName), WebUtility.UrlEncode(chapSecret),
+					mChap, WebUtility.UrlEncode(mChapName), WebUtility.UrlEncode(mChapSecret));
 
 				using (HttpWebResponse response = GetResponseByPost(
 					url, requestType, subReqXml, timeout))
@@ -2161,8 +2168,8 @@ namespace ZENRATEC.RemoteAPI.Nas
 				String subReqXml = String.Format("targetIndex={0}&initiatorIQN={1}&bCHAPEnable={2}" +
 					"&CHAPUserName={3}&CHAPPasswd={4}" +
 					"&bMutualCHAPEnable={5}&mutualCHAPUserName={6}&mutualCHAPPasswd={7}",
-					targetIndex, initiatorIqn, chap, chapName, chapSecret,
-					mChap, mChapName, mChapSecret);
+					targetIndex, initiatorIqn, chap, WebUtility.UrlEncode(chapName), WebUtility.UrlEncode(chapSecret),
+					mChap, WebUtility.UrlEncode(mChapName), WebUtility.UrlEncode(mChapSecret));
 
 				using (HttpWebResponse response = GetResponseByPost(
 					url, requestType, subReqXml, timeout))
@@ -2263,7 +2270,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 String url = "/cgi-bin/disk/disk_manage.cgi";
                 String reqType = "func=pool_roaming";
                 String subReqXml = String.Format("safe_remove=1&not_remove_conf=1&stop_service=no&poolID={0}&pwd={1}",
-                    poolId, Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(_nas.LoginInfo.password))
+                    poolId, Uri.EscapeDataString(Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(_nas.LoginInfo.password)))
                     );
 
                 using (HttpWebResponse response =
