@@ -1044,7 +1044,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
 
             string unit = match.Groups[2].Value;
-            decimal number = decimal.Parse(match.Groups[1].Value);
+            decimal number = decimal.Parse(match.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
 
             switch (unit)
             {
