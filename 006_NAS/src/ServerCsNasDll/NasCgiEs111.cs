@@ -218,6 +218,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                     }
 
                     var result = GetVolsInfo(needToDo.ToArray(), false, timeout);
+                    if (result == null) { return null; }
                     foreach (KeyValuePair<int, NAS.StructVolSummary> info in result)
                     {
                         if (!volInfo.ContainsKey(info.Key))
@@ -612,7 +613,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 _resultCode = ERROR_MISC_INVALID_OPERATION;
                 _resultMsg = "invalid operation";
 
-                return _nas.TargetInfo[targetIndex];
+                return _nas.TargetInfo.ContainsKey(targetIndex) ? _nas.TargetInfo[targetIndex] : null;
             }
             catch (Exception ex)
             {
