@@ -770,13 +770,17 @@ namespace ZENRATEC.RemoteAPI.Nas
         string resultcode = rootNode.SelectSingleNode("result").FirstChild.Value;
         if (resultcode != "0")
         {
-          if (resultcode == "1")
+          if (resultcode == "1" && haRetryCount < 10)
           {
+            httpResponse.Close();
+            httpResponse = null;
             Thread.Sleep(10000);
-            return VssCreateSnapshotTask(vssID, lunNaa, DEFAULT_TIMEOUT);
+            haRetryCount++;
+            return VssCreateSnapshotTask(vssID, lunNaa, timeout);
           }
           else
           {
+            haRetryCount = 0;
             string message = rootNode.SelectSingleNode("message").FirstChild.Value;
             _resultCode = (int)ERROR_ISCSI_CREATE_SNAPSHOT;
             _resultMsg = message;
@@ -784,6 +788,7 @@ namespace ZENRATEC.RemoteAPI.Nas
           }
         }
 
+        haRetryCount = 0;
         s.taskID = rootNode.SelectSingleNode("task_id").FirstChild.Value;
         _resultCode = 0;
         _resultMsg = "n/a";
