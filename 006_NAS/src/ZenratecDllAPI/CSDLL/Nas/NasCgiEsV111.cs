@@ -169,16 +169,16 @@ namespace ZENRATEC.RemoteAPI.Nas
                                         _returnVal = int.Parse(xrSubtree2.GetAttribute("code"));
                                         break;
                                     case "Snapshot":
-                                        _structTargetDevice.snapshotIdentity = xrSubtree.GetAttribute("identity");
-                                        _structTargetDevice.snapshotPath = xrSubtree.GetAttribute("path");
+                                        _structTargetDevice.snapshotIdentity = xrSubtree2.GetAttribute("identity");
+                                        _structTargetDevice.snapshotPath = xrSubtree2.GetAttribute("path");
 
-                                        xrSubtree.ReadToFollowing("RecoveryPoint");
+                                        xrSubtree2.ReadToFollowing("RecoveryPoint");
 
-                                        _structTargetDevice.recoveryPointId = xrSubtree.GetAttribute("id");
+                                        _structTargetDevice.recoveryPointId = xrSubtree2.GetAttribute("id");
 
-                                        xrSubtree.ReadToFollowing("Time");
+                                        xrSubtree2.ReadToFollowing("Time");
 
-                                        _structTargetDevice.recoveryPointTime = xrSubtree.ReadString();
+                                        _structTargetDevice.recoveryPointTime = xrSubtree2.ReadString();
                                         break;
                                 }
                             }
