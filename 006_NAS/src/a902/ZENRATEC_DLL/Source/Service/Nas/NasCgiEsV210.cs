@@ -284,12 +284,19 @@ namespace ZENRATEC.RemoteAPI.Nas
 			int targetIndex = -1;
 			List<NAS.StructTargetSummary> targetlist = GetTargetList(false, DEFAULT_TIMEOUT);
 			string groupNameTarget = targetIqn.Substring(0, targetIqn.LastIndexOf("."));
-			foreach (NAS.StructTargetSummary eachTarget in targetlist)
+			foreach (NAS.StructTargetSummary eachTarget in targetlist ?? new List<NAS.StructTargetSummary>())
 			{
 				if(eachTarget.targetIqn.StartsWith(groupNameTarget))
 				{
 					targetIndex = eachTarget.targetIndex;
 				}
+			}
+
+			if (targetIndex == -1)
+			{
+				_resultCode = ERROR_ISCSI_ADD_INIT_IQN;
+				_resultMsg = "Fail to find the target. Details: " + _resultMsg;
+				return;
 			}
 			
 			try
@@ -351,6 +358,8 @@ namespace ZENRATEC.RemoteAPI.Nas
 			
 			try
 			{												
+				plainChapSecret = Uri.EscapeDataString(plainChapSecret);
+				plainmChapSecret = Uri.EscapeDataString(plainmChapSecret);
 				string postData = String.Format("targetIQN={0}&initiatorIQN={1}&initiatorAlias={2}&bCHAPEnable={3}&CHAPUserName={4}&CHAPPasswd={5}&bMutualCHAPEnable={6}&mutualCHAPUserName={7}&mutualCHAPPasswd={8}",
 				                                targetIqn,
 				                                initIqn,
@@ -422,6 +431,8 @@ namespace ZENRATEC.RemoteAPI.Nas
 			
 			try
 			{
+				plainChapSecret = Uri.EscapeDataString(plainChapSecret);
+				plainmChapSecret = Uri.EscapeDataString(plainmChapSecret);
 				string postData = String.Format("targetIndex={0}&initiatorIndex=0&bCHAPEnable={1}&CHAPUserName={2}&CHAPPasswd={3}&bMutualCHAPEnable={4}&mutualCHAPUserName={5}&mutualCHAPPasswd={6}",
 				                                targetIndex,
 				                                chap,
