@@ -10,6 +10,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 	internal class NasCgiEsV211 : NasCgiEsV210
 	{
 		private static readonly ILog _log = LogManager.GetLogger(typeof(NasCgiEsV211));
+		private bool _nfsShareRetrying;
 		public NasCgiEsV211(NAS nas) : base (nas)
 		{
 		}
@@ -80,8 +81,18 @@ namespace ZENRATEC.RemoteAPI.Nas
 						reader.ReadToFollowing("authPassed");
 						if (reader.ReadString() != "1") 
 						{
-							if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password) != null)
-								CreateNfsShareOnPool(shareName, volcapacity, poolname, allocatedType, ssdCache, compress, dedupType, profile, DEFAULT_TIMEOUT);
+							if (!_nfsShareRetrying && Login(_nas.LoginInfo.username, _nas.LoginInfo.password) != null)
+							{
+								_nfsShareRetrying = true;
+								try
+								{
+									CreateNfsShareOnPool(shareName, volcapacity, poolname, allocatedType, ssdCache, compress, dedupType, profile, timeout);
+								}
+								finally
+								{
+									_nfsShareRetrying = false;
+								}
+							}
 							return;
 						}
 						
