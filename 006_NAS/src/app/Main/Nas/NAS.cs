@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Xml;
@@ -299,9 +300,9 @@ namespace ZENRATEC.RemoteAPI.Nas
                 }
                 reader.Close();
 
-                foreach (StructIpV6Interface ipv6 in IpV6Interfaces)
+                foreach (StructIpV6Interface ipv6 in IpV6Interfaces ?? new List<StructIpV6Interface>())
                 {
-                    foreach (StructIpV4Interface ipv4 in IpV4Interfaces)
+                    foreach (StructIpV4Interface ipv4 in IpV4Interfaces ?? new List<StructIpV4Interface>())
                     {
                         if (!ipv6.SlotId.Equals(ipv4.SlotId))
                         {
@@ -915,7 +916,11 @@ namespace ZENRATEC.RemoteAPI.Nas
                             RealSizeKb = reader.ReadString();
                             break;
                         case "op_reserve_row":
-                            OpReserveRowReader = reader.ReadSubtree();
+                            using (XmlReader opReserveReader = reader.ReadSubtree())
+                            {
+                                opReserveReader.Read();
+                                OpReserveRowReader = XmlReader.Create(new StringReader(opReserveReader.ReadOuterXml()));
+                            }
                             break;
                         case "lv_threshold":
                             Threshold = reader.ReadString().TrimEnd(new[] { ' ', '%' });  //e.g 80 %
