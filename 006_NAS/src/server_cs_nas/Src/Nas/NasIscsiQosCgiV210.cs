@@ -405,12 +405,19 @@ namespace ZENRATEC.RemoteAPI.Nas
         List<NAS.StructTargetSummary> ntList = GetTargetList(false, DEFAULT_TIMEOUT);
         string targetIqnPrefix = targetIqn.Substring(0, targetIqn.LastIndexOf("."));
 
-        foreach (NAS.StructTargetSummary target in ntList)
+        foreach (NAS.StructTargetSummary target in ntList ?? new List<NAS.StructTargetSummary>())
         {
             if(target.targetIqn.StartsWith(targetIqnPrefix))
             {
                 targetIndex = target.targetIndex;
             }
+        }
+
+        if (targetIndex == -1)
+        {
+            _resultCode = ERROR_ISCSI_ADD_INIT_IQN;
+            _resultMsg = "Fail to find the target. Details: " + _resultMsg;
+            return;
         }
         try
         {
@@ -500,10 +507,10 @@ namespace ZENRATEC.RemoteAPI.Nas
                                                 initAlias,
                                                 chap,
                                                 chapName,
-                                                aEncChapSecret,
+                                                Uri.EscapeDataString(aEncChapSecret),
                                                 mChap,
                                                 mChapName,
-                                                aEncMChapSecret);
+                                                Uri.EscapeDataString(aEncMChapSecret));
 
             aResponse = GetResponseByPost("/cgi-bin/disk/iscsi_target_setting.cgi", "func=add_init", aPostContent, timeout);
             if (aResponse == null)
@@ -587,10 +594,10 @@ namespace ZENRATEC.RemoteAPI.Nas
                                                 targetIndex,
                                                 chap,
                                                 chapName,
-                                                aEncChapSecret,
+                                                Uri.EscapeDataString(aEncChapSecret),
                                                 mChap,
                                                 mChapName,
-                                                aEncMChapSecret);
+                                                Uri.EscapeDataString(aEncMChapSecret));
 
             aResponse = GetResponseByPost("/cgi-bin/disk/iscsi_target_setting.cgi", "func=edit_init", aPostContent, timeout);
             if (aResponse == null)
