@@ -22,6 +22,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                                                       "SSH Service", "SNMP", "Rsync Server", "Snapsync Server", "System Server" };
         private int haRetryCount=0;
         private int haConnectionFailRetry = 0;
+        private bool _snapshotRelogin = false;
         
         /* Create CGI interface and Set the source NAS connection information. */
 		public NasCgiEsV111(NAS nas)
@@ -62,7 +63,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 // If the sid is specific, the login arguments user/pwd will be neglected.
                 if (sid == null || sid.Length == 0)
                 {
-                    response = GetResponseByGetWithoutSessionID("/cgi-bin/authLogin.cgi", "user=" + Uri.EscapeDataString(username ?? "") + "&pwd=" + p + "&serviceKey=1", timeout);
+                    response = GetResponseByGetWithoutSessionID("/cgi-bin/authLogin.cgi", "user=" + Uri.EscapeDataString(username ?? "") + "&pwd=" + Uri.EscapeDataString(p) + "&serviceKey=1", timeout);
                     var type = (NasCGI.CONNECTION_TYPE)Enum.Parse(typeof(NasCGI.CONNECTION_TYPE), response.ResponseUri.Scheme.ToUpper());
                     if (type != this._nas.ConnectionInfo.protocolType)
                     {
@@ -138,7 +139,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                                 return this.Login(username, password, null, DEFAULT_TIMEOUT);
                             }
 
-                            if (serverIP != "")
+                            if (serverIP != "" && serverIP != this._nas.ConnectionInfo.server)
                             {
                                 _log.Error(String.Format("Authentication failed so login to {0} and retry again...", serverIP));
                                 this._nas.ConnectionInfo.server = serverIP;
@@ -150,6 +151,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                         this._resultCode = NasCGI.ERROR_MISC_AUTHENTICATION;
                         this._resultMsg = "authentication failed!!";
                         _log.Error("authentication failed!!");
+                        this.haConnectionFailRetry = 0;
                         return null;
                     }
 
@@ -325,10 +327,18 @@ namespace ZENRATEC.RemoteAPI.Nas
                     }
                 }
 
-                if (Login(this._nas.LoginInfo.username, this._nas.LoginInfo.password, null, DEFAULT_TIMEOUT) != null)
+                if (!_snapshotRelogin && Login(this._nas.LoginInfo.username, this._nas.LoginInfo.password, null, DEFAULT_TIMEOUT) != null)
                 {
                     WriteCommitSnapshotsLog(String.Format("CreateLunSnapshot re-login and taking snapshot again with lunIndex = {0} snapshotName = {1} begin.....", lunIndex.ToString(), snapshotName));
-                    return CreateLunSnapshot(lunIndex, snapshotName, timeout);
+                    _snapshotRelogin = true;
+                    try
+                    {
+                        return CreateLunSnapshot(lunIndex, snapshotName, timeout);
+                    }
+                    finally
+                    {
+                        _snapshotRelogin = false;
+                    }
                 }
                 else
                 {
