@@ -735,9 +735,17 @@ namespace ZENRATEC.SnapAgent
                             TaskManager.SnapAction.revertSnapshot, -13, "Fail to power off virtual machine.");
                         _log.Error(e.ToString());
                         _log.Error(e.StackTrace);
+                        return false;
                     }
                     return true;
                 });
+                if (taskResult == false)
+                {
+                    taskMgr.UpdateTaskStatus(taskId, taskLunNaaList, TaskManager.TaskState.Error, 100,
+                        TaskManager.SnapAction.revertSnapshot, -13, "Fail to power off virtual machine.");
+                    RemoveNasCGI(clientIp);
+                    return -1;
+                }
 
                 foreach (VsDatastore ds in listDs)
                 {
@@ -839,6 +847,7 @@ namespace ZENRATEC.SnapAgent
                     }
 
                     targetInfo = cgi.GetTargetInfo(targetInfo.Index, false, 30000);
+                    count = 0;
                     while (targetInfo.Status != -1 && count < 5)
                     {
                         count++;
@@ -953,6 +962,7 @@ namespace ZENRATEC.SnapAgent
                     }
 
                     targetInfo = cgi.GetTargetInfo(targetInfo.Index, false, 30000);
+                    reGetTargetInfoCount = 0;
                     while ((targetInfo.Status == -1) && (reGetTargetInfoCount < 5))
                     {
                         reGetTargetInfoCount++;
@@ -1172,8 +1182,11 @@ namespace ZENRATEC.SnapAgent
                     }
                     catch (Exception ex)
                     {
+                        taskMgr.UpdateTaskStatus(taskId, taskLunNaaList, TaskManager.TaskState.Error, 100,
+                            TaskManager.SnapAction.revertSnapshot, -1, ex.Message);
                         _log.Error(ex.ToString());
                         _log.Error(ex.StackTrace);
+                        return false;
                     }
 
                     return true;
