@@ -230,7 +230,7 @@ namespace ZENRATEC.SnapAgent
                 return sysInfo;
             }
 
-            if (Monitor.TryEnter(_sysInfoLock))
+            Monitor.Enter(_sysInfoLock);
             {
                 try
                 {
@@ -285,6 +285,7 @@ namespace ZENRATEC.SnapAgent
                     }
                     nas.RegisterNasIp = clientIp;
                     rpcInstance.WriteToDatabase();
+                    sysInfo = _sysInfoCache;
                 }
                 catch (Exception ex)
                 {
@@ -304,11 +305,6 @@ namespace ZENRATEC.SnapAgent
             _resultCode = 0;
             _resultMsg = "n/a";
             
-
-            lock (_sysInfoLock)
-            {
-                sysInfo = _sysInfoCache;
-            }
 
             return sysInfo;
         }
@@ -423,8 +419,11 @@ namespace ZENRATEC.SnapAgent
                         }
                         catch (Exception ex)
                         {
+                            taskSuccess = false;
                             _log.Error(ex.ToString());
                             _log.Error(ex.StackTrace);
+                            TaskManager.GetInstance().UpdateTaskStatus(taskId, taskLunNaa, TaskManager.TaskState.Error, 100,
+                                TaskManager.SnapAction.takeSnapshot, ERROR_TAKE_VMWARE_SNAPSHOT, ex.Message);
                         }
                         finally
                         {
@@ -512,6 +511,8 @@ namespace ZENRATEC.SnapAgent
                 {
                     _log.Error(ex.ToString());
                     _log.Error(ex.StackTrace);
+                    TaskManager.GetInstance().UpdateTaskStatus(taskId, taskLunNaa, TaskManager.TaskState.Error, 100,
+                        TaskManager.SnapAction.revertSnapshot, ERROR_REVERT_VMWARE_SNAPSHOT, ex.Message);
                     return;
                 }
 
