@@ -52,7 +52,10 @@ namespace ZENRATEC.SnapAgent.Util
                     thread.Start();
                 }
 
-                Monitor.Wait(_lock);
+                if (completedCount < enumT.Count())
+                {
+                    Monitor.Wait(_lock);
+                }
             } // _lock
 
             return result;
@@ -111,7 +114,10 @@ namespace ZENRATEC.SnapAgent.Util
                     thread.Start();
                 }
 
-                Monitor.Wait(_lock);
+                if (completedCount < enumT.Count())
+                {
+                    Monitor.Wait(_lock);
+                }
             } // _lock
 
             return finalt;
