@@ -428,13 +428,13 @@ namespace ZENRATEC.SnapAgent
                         break;
                     case ".py":
                         start.FileName = GetApplicationPath("python.exe"); // get python.exe path
-                        start.Arguments = scriptPath; 
+                        start.Arguments = "\"" + scriptPath + "\""; 
                         start.WindowStyle = ProcessWindowStyle.Hidden;
                         Process.Start(start);
                         break;
                     case ".pyw":
                         start.FileName = GetApplicationPath("pythonw.exe"); // find pythonw.exe path
-                        start.Arguments = scriptPath;
+                        start.Arguments = "\"" + scriptPath + "\"";
                         start.WindowStyle = ProcessWindowStyle.Hidden;
                         Process.Start(start);
                         break;
@@ -445,7 +445,7 @@ namespace ZENRATEC.SnapAgent
                     case ".pl":
                     case ".plx":
                         start.FileName = GetApplicationPath("perl.exe"); // get perl.exe path
-                        start.Arguments = scriptPath;
+                        start.Arguments = "\"" + scriptPath + "\"";
                         start.WindowStyle = ProcessWindowStyle.Hidden;
                         Process.Start(start);
                         break;
@@ -524,6 +524,7 @@ namespace ZENRATEC.SnapAgent
                 process.StandardInput.WriteLine("cd \"" + Path.GetDirectoryName(buildFilePath) + "\"");
                 process.StandardInput.WriteLine("\"" + antPath + "\"");
                 process.StandardInput.WriteLine("exit");
+                _log.Info(process.StandardOutput.ReadToEnd());
                 process.WaitForExit();
                 process.Close();
             }
