@@ -155,14 +155,14 @@ namespace ZENRATEC.Util.VSphere
         {
             if (vsObj is VsHostSystem)
             {
-                return this.IsMountedOnHostByVimMor(vsObj.VimMor);
+                return this.IsUnmountedOnHost(vsObj as VsHostSystem);
             }
             if (vsObj is VsCluster)
             {
                 VsCluster cluster = vsObj as VsCluster;
                 foreach (VsHostSystem hs in cluster.HostSystemList)
                 {
-                    if (this.IsMountedOnHostByVimMor(hs.VimMor))
+                    if (this.IsUnmountedOnHost(hs))
                     {
                         return true;
                     }
@@ -174,7 +174,7 @@ namespace ZENRATEC.Util.VSphere
                 VsDatacenter datacenter = vsObj as VsDatacenter;
                 foreach (VsHostSystem hs in datacenter.HostSystemList)
                 {
-                    if (this.IsMountedOnHostByVimMor(hs.VimMor))
+                    if (this.IsUnmountedOnHost(hs))
                     {
                         return true;
                     }
