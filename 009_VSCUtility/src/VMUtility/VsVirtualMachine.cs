@@ -254,7 +254,7 @@ namespace ZENRATEC.Util.VSphere
 
         public bool RevertToSnapshot(Vim25Api.ManagedObjectReference snapshotMor, bool suppressPowerOn)
         {
-            Vim25Api.ManagedObjectReference taskMor = this._vsUtil.VimSvc.RevertToSnapshot_Task(snapshotMor, null, suppressPowerOn, false);
+            Vim25Api.ManagedObjectReference taskMor = this._vsUtil.VimSvc.RevertToSnapshot_Task(snapshotMor, null, suppressPowerOn, true);
             return this._vsUtil.WaitForTaskDone(taskMor);
         }
 
