@@ -62,7 +62,7 @@ namespace ZENRATEC.Util.VSphere.V41v
 
         protected string GetNfsUidFromUrl(string url)
         {
-            MatchCollection matches = Regex.Matches(url, "^netfs://(?<remoteHost>.+)/(?<remoteShare>.+)/$");
+            MatchCollection matches = Regex.Matches(url, "^netfs://(?<remoteHost>[^/]+)/(?<remoteShare>.+)/$");
             if (matches.Count == 0)
             {
                 return null;
