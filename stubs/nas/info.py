@@ -1,4 +1,4 @@
-"""Stand-in for the ZENRATEC NAS device: session end, NAS information, disks, RAID groups and the enclosure (issue 7).
+"""Stand-in for the ZENRATEC NAS device: session end, NAS information, disks, RAID groups and the enclosure.
 
 Not the device's code: written from what 006_NAS's NasCGI classes send and read. Loaded by nas.py.
 State keys: "disks", "raids", "enclosure", "freesize_alert"; it reads "pools" and "nfs" (storage.py) and "iscsi" (iscsi.py).

@@ -1,5 +1,5 @@
 """Stand-in for the ZENRATEC NAS device: iSCSI targets, initiators (ACLs), LUNs, LUN snapshots and
-clones, and the snapshot-sync job list (issue 9).
+clones, and the snapshot-sync job list.
 
 Not the device's code: written from what 006_NAS (NasCgiEsV111 pieces, NasCgiTsSmbV400/V420) sends
 and reads. Loaded by nas.py.

@@ -1,4 +1,4 @@
-"""Stand-in for the ZENRATEC NAS device: iSCSI QoS (bandwidth limit) on disk_manage.cgi (issue 10).
+"""Stand-in for the ZENRATEC NAS device: iSCSI QoS (bandwidth limit) on disk_manage.cgi.
 
 Not the device's code: written from what 006_NAS's NasCgiEsV210 sends and reads. Loaded by nas.py.
 State key: "qos" = {"enabled": 0|1, "policies": [policy dicts], "groups": [group dicts]}.

@@ -1,5 +1,5 @@
 """Stand-in for the ZENRATEC NAS device: LUN snapshots for the VSS hardware provider and for
-snapshot agents, on /cgi-bin/disk/snapshot.cgi (issue 10).
+snapshot agents, on /cgi-bin/disk/snapshot.cgi.
 
 Not the device's code: written from what 006_NAS's NasCgiTsSmbV420 and NasCgiEsV111 send and read.
 Loaded by nas.py.

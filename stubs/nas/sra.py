@@ -1,4 +1,4 @@
-"""Stand-in for the ZENRATEC NAS device: SnapSync replication as the SRA sees it (issue 11).
+"""Stand-in for the ZENRATEC NAS device: SnapSync replication as the SRA sees it.
 
 Not the device's code: written from what 006_NAS's NasCgiEsV111 sends to sra/sraRequest.cgi (an XML
 <Request> in the body, func= in the query) and what it reads back. Loaded by nas.py.

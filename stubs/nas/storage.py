@@ -1,4 +1,4 @@
-"""Stand-in for the ZENRATEC NAS device: storage pools, volumes, shared folders, NFS and file clones (issue 8).
+"""Stand-in for the ZENRATEC NAS device: storage pools, volumes, shared folders, NFS and file clones.
 
 Not the device's code: written from what 006_NAS (NasCgiBasic, the NasCgiEsV111 pieces, NasCgiEsV210/V220,
 NasCgiTsSmbV400/V420/V430) sends and reads. Loaded by nas.py.
