@@ -92,7 +92,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
         if (httpResponse == null)
         {
-          _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
+          _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
           _resultMsg = "null response of request.";
           return null;
         }
@@ -104,7 +104,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         reader = XmlReader.Create(SaveCgiResponse(stream, logPath));
         if (!reader.ReadToFollowing("QDocRoot"))
         {
-          _resultCode = (int)ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
+          _resultCode = ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
           _resultMsg = "Fail to get the ZENRATEC specific response.";
           return null;
         }
@@ -144,21 +144,21 @@ namespace ZENRATEC.RemoteAPI.Nas
                 break;
             }
 
-            if (resultCode != (int)EVENT_SUCCESSFUL)
+            if (resultCode != EVENT_SUCCESSFUL)
             {
               if (resultCode == -603601)
               {
                 s.reverseState = "1";
               }
-              else if (resultCode == (int)ERROR_FAILOVER_TARGETPATH_NOT_EXIST)
+              else if (resultCode == ERROR_FAILOVER_TARGETPATH_NOT_EXIST)
               {
-                _resultCode = (int)ERROR_FAILOVER_TARGETPATH_NOT_EXIST;
+                _resultCode = ERROR_FAILOVER_TARGETPATH_NOT_EXIST;
                 _resultMsg = s.dPath + " doesn't exist.";
                 return null;
               }
               else
               {
-                _resultCode = (int)ERROR_MISC_UNKNOWN;
+                _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "Unknown error!";
                 return null;
               }
@@ -167,14 +167,14 @@ namespace ZENRATEC.RemoteAPI.Nas
           }
         }
 
-        _resultCode = (int)EVENT_SUCCESSFUL;
+        _resultCode = EVENT_SUCCESSFUL;
         _resultMsg = "n/a";
         _nas.PrepareReverseReplicationInfo = resultList;
         return _nas.PrepareReverseReplicationInfo;
       }
       catch (Exception ex)
       {
-        _resultCode = (int)ERROR_MISC_UNKNOWN;
+        _resultCode = ERROR_MISC_UNKNOWN;
         _resultMsg = ex.ToString();
         return null;
       }
@@ -267,7 +267,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
         if (httpResponse == null)
         {
-          _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
+          _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
           _resultMsg = "null response of request.";
           return null;
         }
@@ -279,7 +279,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         reader = XmlReader.Create(SaveCgiResponse(stream, logPath));
         if (!reader.ReadToFollowing("QDocRoot"))
         {
-          _resultCode = (int)ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
+          _resultCode = ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
           _resultMsg = "Fail to get the ZENRATEC specific response.";
           return null;
         }
@@ -318,21 +318,21 @@ namespace ZENRATEC.RemoteAPI.Nas
                 break;
             }
 
-            if (resultCode != (int)EVENT_SUCCESSFUL)
+            if (resultCode != EVENT_SUCCESSFUL)
             {
               if (resultCode == -603601)
               {
                 s.reverseState = "1";
               }
-              else if (resultCode == (int)ERROR_FAILOVER_TARGETPATH_NOT_EXIST)
+              else if (resultCode == ERROR_FAILOVER_TARGETPATH_NOT_EXIST)
               {
-                _resultCode = (int)ERROR_FAILOVER_TARGETPATH_NOT_EXIST;
+                _resultCode = ERROR_FAILOVER_TARGETPATH_NOT_EXIST;
                 _resultMsg = s.dPath + " doesn't exist.";
                 return null;
               }
               else
               {
-                _resultCode = (int)ERROR_MISC_UNKNOWN;
+                _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "Unknown error!";
                 return null;
               }
@@ -341,14 +341,14 @@ namespace ZENRATEC.RemoteAPI.Nas
           }
         }
 
-        _resultCode = (int)EVENT_SUCCESSFUL;
+        _resultCode = EVENT_SUCCESSFUL;
         _resultMsg = "n/a";
         _nas.PrepareRestoreReplicationInfo = resultList;
         return _nas.PrepareRestoreReplicationInfo;
       }
       catch (Exception ex)
       {
-        _resultCode = (int)ERROR_MISC_UNKNOWN;
+        _resultCode = ERROR_MISC_UNKNOWN;
         _resultMsg = ex.ToString();
         return null;
       }
@@ -441,7 +441,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
         if (httpResponse == null)
         {
-          _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
+          _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
           _resultMsg = "null response of request.";
           return null;
         }
@@ -453,7 +453,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         reader = XmlReader.Create(SaveCgiResponse(stream, logPath));
         if (!reader.ReadToFollowing("QDocRoot"))
         {
-          _resultCode = (int)ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
+          _resultCode = ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
           _resultMsg = "Fail to get the ZENRATEC specific response.";
           return null;
         }
@@ -492,27 +492,27 @@ namespace ZENRATEC.RemoteAPI.Nas
                 break;
             }
 
-            if (resultCode != (int)EVENT_SUCCESSFUL)
+            if (resultCode != EVENT_SUCCESSFUL)
             {
               if (resultCode == -603601)
               {
                 s.reverseState = "1";
               }
-              else if (resultCode == (int)ERROR_FAILOVER_SNAPSYNC_JOB_ENABLE)
+              else if (resultCode == ERROR_FAILOVER_SNAPSYNC_JOB_ENABLE)
               {
-                _resultCode = (int)ERROR_FAILOVER_SNAPSYNC_JOB_ENABLE;
+                _resultCode = ERROR_FAILOVER_SNAPSYNC_JOB_ENABLE;
                 _resultMsg = "snapsync job is enable";
                 return null;
               }
-              else if (resultCode == (int)ERROR_FAILOVER_TARGETPATH_NOT_EXIST)
+              else if (resultCode == ERROR_FAILOVER_TARGETPATH_NOT_EXIST)
               {
-                _resultCode = (int)ERROR_FAILOVER_TARGETPATH_NOT_EXIST;
+                _resultCode = ERROR_FAILOVER_TARGETPATH_NOT_EXIST;
                 _resultMsg = s.dPath + " doesn't exist.";
                 return null;
               }
               else
               {
-                _resultCode = (int)ERROR_MISC_UNKNOWN;
+                _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "Unknown error!";
                 return null;
               }
@@ -521,14 +521,14 @@ namespace ZENRATEC.RemoteAPI.Nas
           }
         }
 
-        _resultCode = (int)EVENT_SUCCESSFUL;
+        _resultCode = EVENT_SUCCESSFUL;
         _resultMsg = "n/a";
         _nas.RestoreReplicationInfo = resultList;
         return _nas.RestoreReplicationInfo;
       }
       catch (Exception ex)
       {
-        _resultCode = (int)ERROR_MISC_UNKNOWN;
+        _resultCode = ERROR_MISC_UNKNOWN;
         _resultMsg = ex.ToString();
         return null;
       }
@@ -621,7 +621,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
         if (httpResponse == null)
         {
-          _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
+          _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
           _resultMsg = "null response of request.";
           return null;
         }
@@ -633,7 +633,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         reader = XmlReader.Create(SaveCgiResponse(stream, logPath));
         if (!reader.ReadToFollowing("QDocRoot"))
         {
-          _resultCode = (int)ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
+          _resultCode = ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
           _resultMsg = "Fail to get the ZENRATEC specific response.";
           return null;
         }
@@ -672,21 +672,21 @@ namespace ZENRATEC.RemoteAPI.Nas
                 break;
             }
 
-            if (resultCode != (int)EVENT_SUCCESSFUL)
+            if (resultCode != EVENT_SUCCESSFUL)
             {
               if (resultCode == -603701)
               {
                 s.reverseState = "1";
               }
-              else if (resultCode == (int)ERROR_FAILOVER_TARGETPATH_NOT_EXIST)
+              else if (resultCode == ERROR_FAILOVER_TARGETPATH_NOT_EXIST)
               {
-                _resultCode = (int)ERROR_FAILOVER_TARGETPATH_NOT_EXIST;
+                _resultCode = ERROR_FAILOVER_TARGETPATH_NOT_EXIST;
                 _resultMsg = s.dPath + " doesn't exist.";
                 return null;
               }
               else
               {
-                _resultCode = (int)ERROR_MISC_UNKNOWN;
+                _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "Unknown error!";
                 return null;
               }
@@ -695,14 +695,14 @@ namespace ZENRATEC.RemoteAPI.Nas
           }
         }
 
-        _resultCode = (int)EVENT_SUCCESSFUL;
+        _resultCode = EVENT_SUCCESSFUL;
         _resultMsg = "n/a";
         _nas.RestoreReplicationInfo = resultList;
         return _nas.RestoreReplicationInfo;
       }
       catch (Exception ex)
       {
-        _resultCode = (int)ERROR_MISC_UNKNOWN;
+        _resultCode = ERROR_MISC_UNKNOWN;
         _resultMsg = ex.ToString();
         return null;
       }
@@ -747,7 +747,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
         if (httpResponse == null)
         {
-          _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
+          _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
           _resultMsg = "null response of request.";
           return null;
         }
@@ -782,7 +782,7 @@ namespace ZENRATEC.RemoteAPI.Nas
           {
             haRetryCount = 0;
             string message = rootNode.SelectSingleNode("message").FirstChild.Value;
-            _resultCode = (int)ERROR_ISCSI_CREATE_SNAPSHOT;
+            _resultCode = ERROR_ISCSI_CREATE_SNAPSHOT;
             _resultMsg = message;
             return null;
           }
@@ -797,7 +797,7 @@ namespace ZENRATEC.RemoteAPI.Nas
       catch (Exception ex)
       {
         _log.Error("VssCreateSnapshot Error: " + ex.ToString());
-        _resultCode = (int)ERROR_MISC_UNKNOWN;
+        _resultCode = ERROR_MISC_UNKNOWN;
         _resultMsg = ex.ToString();
         return null;
       }

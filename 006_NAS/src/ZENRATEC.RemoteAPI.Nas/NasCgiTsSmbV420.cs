@@ -101,7 +101,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
             catch (Exception ex)
             {
-                _resultCode = (int)NasCGI.ERROR_MISC_CONNECTION;
+                _resultCode = NasCGI.ERROR_MISC_CONNECTION;
                 _resultMsg = ex.ToString();
                 _log.Error(ex.ToString());
                 _log.Error(ex.StackTrace);
@@ -661,7 +661,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                             _log.Error("query task ID: " + taskID);
 
                             if (status == "")
-                                structSnapshot.status = (int)NasCGI.ERROR_MISC;
+                                structSnapshot.status = NasCGI.ERROR_MISC;
                             else
                                 structSnapshot.status = int.Parse(status);
 

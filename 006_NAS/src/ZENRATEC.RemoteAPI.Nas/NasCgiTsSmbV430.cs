@@ -51,7 +51,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             return _nas.FeatureSet;
         }
 
-        public override NAS.StructNetInfo GetNetInfo(bool cacheUsed = true, int timeout = (int)DEFAULT_TIMEOUT)
+        public override NAS.StructNetInfo GetNetInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
         {
             if (cacheUsed && _nas.NetInfo != null)
             {
@@ -66,7 +66,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 response = GetResponseByGet("/cgi-bin/management/manaRequest.cgi", "subfunc=netinfo", timeout);
                 if (response == null)
                 {
-                    _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
                     _resultMsg = "null response of request.";
                     return null;
                 }
@@ -113,7 +113,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             catch (Exception ex)
             {
                 Console.Write(ex);
-                _resultCode = (int)ERROR_MISC_UNKNOWN;
+                _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "unknow error";
                 return null;
             }
@@ -130,7 +130,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public int GetNfs41NetInfo(int timeout = (int)DEFAULT_TIMEOUT)
+        public int GetNfs41NetInfo(int timeout = DEFAULT_TIMEOUT)
         {
             HttpWebResponse response = null;
             XmlReader reader = null;
@@ -140,7 +140,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 response = GetResponseByPost("/cgi-bin/net/networkRequest.cgi", "subfunc=nfs_srv", timeout);
                 if (response == null)
                 {
-                    _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
                     _resultMsg = "null response of request.";
                     return -1;
                 }
@@ -177,7 +177,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             catch (Exception ex)
             {
                 Console.Write(ex);
-                _resultCode = (int)ERROR_MISC_UNKNOWN;
+                _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "unknow error";
                 return -1;
             }
@@ -192,7 +192,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override bool EnableNfs(bool nfsService, bool nfs4Service, int timeout = (int)DEFAULT_TIMEOUT)
+        public override bool EnableNfs(bool nfsService, bool nfs4Service, int timeout = DEFAULT_TIMEOUT)
         {
             HttpWebResponse response = null;
             XmlReader reader = null;
@@ -211,7 +211,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 response = GetResponseByPost("/cgi-bin/net/networkRequest.cgi", postData, timeout);
                 if (response == null)
                 {
-                    _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
                     _resultMsg = "null response of request.";
                     return false;
                 }
@@ -236,7 +236,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             catch (Exception ex)
             {
                 Console.Write(ex);
-                _resultCode = (int)ERROR_MISC_UNKNOWN;
+                _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "unknow error";
                 return false;
             }
@@ -252,7 +252,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override Dictionary<int, NAS.StructVolSummary> GetVolsInfo(object[] volNo, bool cacheUsed = true, int timeout = (int)DEFAULT_TIMEOUT)
+        public override Dictionary<int, NAS.StructVolSummary> GetVolsInfo(object[] volNo, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
         {
             if (cacheUsed && _nas.VolsInfo != null) {
 				try {
@@ -314,7 +314,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 				string data = string.Format ("volumeID={0}&Volume_Info=1", strVolNo);
 				response = GetResponseByPost ("/cgi-bin/disk/disk_manage.cgi", "func=extra_get&store=volumeInfo", data, timeout);
 				if (response == null) {
-					_resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
+					_resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
 					_resultMsg = "null response of request.";
 					return null;
 				}
@@ -368,7 +368,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 				_resultMsg = "n/a";
 				return responseVolInfos;
 			} catch (Exception ) {
-				_resultCode = (int)ERROR_MISC_UNKNOWN;
+				_resultCode = ERROR_MISC_UNKNOWN;
 				_resultMsg = "GetVolsInfo error";
 				return null;
 			} finally {
@@ -381,7 +381,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			}
         }
 
-        public string GetRAIDStatus(string raidID, bool cacheUsed = true, int timeout = (int)DEFAULT_TIMEOUT)
+        public string GetRAIDStatus(string raidID, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
         {
             string status = "";
             HttpWebResponse response = null;
@@ -393,7 +393,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 response = GetResponseByPost("/cgi-bin/disk/disk_manage.cgi", "func=extra_get", data, timeout);
                 if (response == null)
                 {
-                    _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
+                    _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
                     _resultMsg = "null response of request.";
                     return null;
                 }

@@ -51,7 +51,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         /**
      * Get FC target port list
      */
-        public override List<NAS.FcTargetPortInfo> GetFcTargetPortList(int timeout = (int)DEFAULT_TIMEOUT)
+        public override List<NAS.FcTargetPortInfo> GetFcTargetPortList(int timeout = DEFAULT_TIMEOUT)
         {
             try
             {
@@ -62,7 +62,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     if (response == null)
                     {
-                        _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
+                        _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
                         _resultMsg = "null response of request.";
                         return null;
                     }
@@ -116,14 +116,14 @@ namespace ZENRATEC.RemoteAPI.Nas
             catch (Exception e)
             {
                 _log.Error(e.ToString());
-                _resultCode = (int)ERROR_MISC_UNKNOWN;
+                _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "Unknown Error";
             }
 
             return null;
         }
 
-        public override void CreateFcPortGroup(string name, int timeout = (int)DEFAULT_TIMEOUT)
+        public override void CreateFcPortGroup(string name, int timeout = DEFAULT_TIMEOUT)
         {
             try
             {
@@ -135,7 +135,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     if (response == null)
                     {
-                        _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
+                        _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
                         _resultMsg = "null response of request.";
                         return;
                     }
@@ -161,7 +161,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                             return;
                         }
                         // fall exit
-                        _resultCode = (int)ERROR_FC_CREATE_PORT_GROUP;
+                        _resultCode = ERROR_FC_CREATE_PORT_GROUP;
                         _resultMsg = "Fail to create FC port group.";
                         _log.Error(_resultMsg);
                     }
@@ -171,12 +171,12 @@ namespace ZENRATEC.RemoteAPI.Nas
             {
 
                 _log.Error(e.ToString());
-                _resultCode = (int)ERROR_MISC_UNKNOWN;
+                _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "Unknown Error";
             }
         }
 
-        public override void AddFcTargetToGroup(string groupName, string wwpn, int timeout = (int)DEFAULT_TIMEOUT)
+        public override void AddFcTargetToGroup(string groupName, string wwpn, int timeout = DEFAULT_TIMEOUT)
         {
             try
             {
@@ -189,7 +189,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     if (response == null)
                     {
-                        _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
+                        _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
                         _resultMsg = "null response of request.";
                         return;
                     }
@@ -215,7 +215,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                             return;
                         }
                         // fall exit
-                        _resultCode = (int)ERROR_FC_ADD_TARGET_TO_GROUP;
+                        _resultCode = ERROR_FC_ADD_TARGET_TO_GROUP;
                         _resultMsg = "Fail to add FC target to group.";
                         _log.Error(_resultMsg);
                     }
@@ -225,13 +225,13 @@ namespace ZENRATEC.RemoteAPI.Nas
             {
 
                 _log.Error(e.ToString());
-                _resultCode = (int)ERROR_MISC_UNKNOWN;
+                _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "Unknown Error";
             }
         }
 
         public override int CreateBlockBasedLun(int allocatedType, string name, int capacity, string poolId,
-            string sectorSize, int ssdCache, int compress, int dedup, int timeout = (int) DEFAULT_TIMEOUT)
+            string sectorSize, int ssdCache, int compress, int dedup, int timeout = DEFAULT_TIMEOUT)
         {
             try
             {
@@ -243,7 +243,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     if (response == null)
                     {
-                        _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
+                        _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
                         _resultMsg = "null response of request.";
                         return -1;
                     }
@@ -263,7 +263,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                         int lunIndex = int.Parse(reader.ReadString());
                         if (lunIndex < 0)
                         {
-                            _resultCode = (int)ERROR_ISCSI_LUN_INDEX;
+                            _resultCode = ERROR_ISCSI_LUN_INDEX;
                             _resultMsg = "error LUN index.";
                         }
                         else
@@ -278,13 +278,13 @@ namespace ZENRATEC.RemoteAPI.Nas
             catch (Exception ex)
             {
                 _log.Error(ex);
-                _resultCode = (int)ERROR_MISC_UNKNOWN;
+                _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "unknow error";
             }
             return -1;
         }
 
-        public override void MapLunToFcGroup(string lunName, string groupName, int timeout = (int)DEFAULT_TIMEOUT)
+        public override void MapLunToFcGroup(string lunName, string groupName, int timeout = DEFAULT_TIMEOUT)
         {
             try
             {
@@ -297,7 +297,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     if (response == null)
                     {
-                        _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
+                        _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
                         _resultMsg = "null response of request.";
                         return;
                     }
@@ -323,7 +323,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                             return;
                         }
                         // fall exit
-                        _resultCode = (int)ERROR_FC_MAP_LUN_TO_GROUP;
+                        _resultCode = ERROR_FC_MAP_LUN_TO_GROUP;
                         _resultMsg = "Fail to map LUN to FC group.";
                         _log.Error(_resultMsg);
                     }
@@ -332,12 +332,12 @@ namespace ZENRATEC.RemoteAPI.Nas
             catch (Exception e)
             {
                 _log.Error(e);
-                _resultCode = (int)ERROR_MISC_UNKNOWN;
+                _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "unknow error";
             }
         }
 
-        public override void AddLunFcAcl(string lunName, string initiatorWwpn, int timeout = (int)DEFAULT_TIMEOUT)
+        public override void AddLunFcAcl(string lunName, string initiatorWwpn, int timeout = DEFAULT_TIMEOUT)
         {
             try
             {
@@ -350,7 +350,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     if (response == null)
                     {
-                        _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
+                        _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
                         _resultMsg = "null response of request.";
                         return;
                     }
@@ -376,7 +376,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                             return;
                         }
                         // fall exit
-                        _resultCode = (int)ERROR_FC_ADD_LUN_FC_ACL;
+                        _resultCode = ERROR_FC_ADD_LUN_FC_ACL;
                         _resultMsg = "Fail to add initiator WWPN to LUN FC ACL";
                         _log.Error(_resultMsg);
                     }
@@ -385,12 +385,12 @@ namespace ZENRATEC.RemoteAPI.Nas
             catch (Exception e)
             {
                 _log.Error(e);
-                _resultCode = (int)ERROR_MISC_UNKNOWN;
+                _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "unknow error";
             }
         }
 
-        public override void EditFcLunStatus(string groupName, string lunName, bool enabled, int timeout = (int)DEFAULT_TIMEOUT)
+        public override void EditFcLunStatus(string groupName, string lunName, bool enabled, int timeout = DEFAULT_TIMEOUT)
         {
 
             try
@@ -404,7 +404,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     if (response == null)
                     {
-                        _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
+                        _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
                         _resultMsg = "null response of request.";
                         return;
                     }
@@ -430,7 +430,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                             return;
                         }
                         // fall exit
-                        _resultCode = (int)ERROR_FC_EDIT_LUN_STATUS;
+                        _resultCode = ERROR_FC_EDIT_LUN_STATUS;
                         _resultMsg = "Fail to " + (enabled ? "enable" : "disable") + " FC LUN";
                         _log.Error(_resultMsg);
                     }
@@ -439,12 +439,12 @@ namespace ZENRATEC.RemoteAPI.Nas
             catch (Exception e)
             {
                 _log.Error(e);
-                _resultCode = (int)ERROR_MISC_UNKNOWN;
+                _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "unknow error";
             }
         }
 
-        public override void UnmapLunFromFcGroup(string groupName, string lunName, int timeout = (int)DEFAULT_TIMEOUT)
+        public override void UnmapLunFromFcGroup(string groupName, string lunName, int timeout = DEFAULT_TIMEOUT)
         {
             try
             {
@@ -457,7 +457,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     if (response == null)
                     {
-                        _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
+                        _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
                         _resultMsg = "null response of request.";
                         return;
                     }
@@ -483,7 +483,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                             return;
                         }
                         // fall exit
-                        _resultCode = (int)ERROR_FC_UNMAP_LUN_FROM_GROUP;
+                        _resultCode = ERROR_FC_UNMAP_LUN_FROM_GROUP;
                         _resultMsg = "Fail to unmap LUN from FC group.";
                         _log.Error(_resultMsg);
                     }
@@ -492,12 +492,12 @@ namespace ZENRATEC.RemoteAPI.Nas
             catch (Exception e)
             {
                 _log.Error(e);
-                _resultCode = (int)ERROR_MISC_UNKNOWN;
+                _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "unknow error";
             }
         }
 
-        public override void RemoveFcPortGroup(string name, int timeout = (int)DEFAULT_TIMEOUT)
+        public override void RemoveFcPortGroup(string name, int timeout = DEFAULT_TIMEOUT)
         {
             try
             {
@@ -509,7 +509,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     if (response == null)
                     {
-                        _resultCode = (int)ERROR_MISC_CGI_NULL_RESPONSE;
+                        _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
                         _resultMsg = "null response of request.";
                         return;
                     }
@@ -535,7 +535,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                             return;
                         }
                         // fall exit
-                        _resultCode = (int)ERROR_FC_CREATE_PORT_GROUP;
+                        _resultCode = ERROR_FC_CREATE_PORT_GROUP;
                         _resultMsg = "Fail to remove FC port group.";
                         _log.Error(_resultMsg);
                     }
@@ -545,12 +545,12 @@ namespace ZENRATEC.RemoteAPI.Nas
             {
 
                 _log.Error(e.ToString());
-                _resultCode = (int)ERROR_MISC_UNKNOWN;
+                _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "Unknown Error";
             }
         }
 
-        public override List<NAS.FcAdapterPortInfo> GetFcAdapterList(int timeout = (int) DEFAULT_TIMEOUT)
+        public override List<NAS.FcAdapterPortInfo> GetFcAdapterList(int timeout = DEFAULT_TIMEOUT)
         {
             try
             {
@@ -561,7 +561,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     if (response == null)
                     {
-                        _resultCode = (int) ERROR_MISC_CGI_NULL_RESPONSE;
+                        _resultCode = ERROR_MISC_CGI_NULL_RESPONSE;
                         _resultMsg = "null response of request.";
                         return null;
                     }
@@ -632,7 +632,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                         }
                         //fail exit
 
-                        _resultCode = (int) ERROR_FC_GET_ADAPTER_PORT_LIST;
+                        _resultCode = ERROR_FC_GET_ADAPTER_PORT_LIST;
                         _resultMsg = "Fail to get fc adapter port list.";
                         _log.Error(_resultMsg);
                     }
@@ -642,7 +642,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             {
 
                 _log.Error(e.ToString());
-                _resultCode = (int) ERROR_MISC_UNKNOWN;
+                _resultCode = ERROR_MISC_UNKNOWN;
                 _resultMsg = "Unknown Error";
             }
 
