@@ -48,7 +48,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
             try
             {
-                string cgiApiArg1 = string.Format("func=volume_mgmt");
+                string cgiApiArg1 = "func=volume_mgmt";
                 string cgiApiArg2 = string.Format("vol_remove=1&volumeID={0}&stop_service=no", volID);
                 response = GetResponseByPost("/cgi-bin/disk/disk_manage.cgi", cgiApiArg1, cgiApiArg2, timeout);
                 if (response == null)

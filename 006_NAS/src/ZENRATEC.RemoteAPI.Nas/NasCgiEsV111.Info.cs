@@ -49,7 +49,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
                 string query = "subfunc=service_binding";
 
-                string postData = string.Format("act=load_cfg");
+                string postData = "act=load_cfg";
 
 
                 httpWebResponse = GetResponseByPost(cgiPath,

@@ -23,7 +23,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
             try
             {
-                string data = string.Format("");
+                string data = "";
                 resp = GetResponseByPost("/cgi-bin/disk/disk_manage.cgi", "func=model_get_limitation", data, timeout);
                 if (resp == null)
                 {

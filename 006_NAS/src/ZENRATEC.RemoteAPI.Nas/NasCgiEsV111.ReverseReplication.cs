@@ -56,7 +56,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         string peerArray = (string)parameters["peerArray"];
         reqString += string.Format("<Array>{0}</Array>\n", SecurityElement.Escape(array));
         reqString += string.Format("<PeerArray>{0}</PeerArray>\n", SecurityElement.Escape(peerArray));
-        reqString += string.Format("<Devices>" + Environment.NewLine);
+        reqString += "<Devices>" + Environment.NewLine;
 
         foreach (XmlRpcStruct device in (object[])parameters["devices"])
         {
@@ -231,7 +231,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         string peerArray = (string)parameters["peerArray"];
         reqString += string.Format("<Array>{0}</Array>\n", SecurityElement.Escape(array));
         reqString += string.Format("<PeerArray>{0}</PeerArray>\n", SecurityElement.Escape(peerArray));
-        reqString += string.Format("<Devices>" + Environment.NewLine);
+        reqString += "<Devices>" + Environment.NewLine;
 
         foreach (XmlRpcStruct device in (object[])parameters["devices"])
         {
@@ -405,7 +405,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         string peerArray = (string)parameters["peerArray"];
         reqString += string.Format("<Array>{0}</Array>\n", SecurityElement.Escape(array));
         reqString += string.Format("<PeerArray>{0}</PeerArray>\n", SecurityElement.Escape(peerArray));
-        reqString += string.Format("<Devices>" + Environment.NewLine);
+        reqString += "<Devices>" + Environment.NewLine;
 
         foreach (XmlRpcStruct device in (object[])parameters["devices"])
         {
@@ -585,7 +585,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         string peerArray = (string)parameters["peerArray"];
         reqString += string.Format("<Array>{0}</Array>\n", SecurityElement.Escape(array));
         reqString += string.Format("<PeerArray>{0}</PeerArray>\n", SecurityElement.Escape(peerArray));
-        reqString += string.Format("<Devices>" + Environment.NewLine);
+        reqString += "<Devices>" + Environment.NewLine;
 
         foreach (XmlRpcStruct device in (object[])parameters["devices"])
         {
@@ -738,7 +738,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
       try
       {
-        string reqString = string.Format("");
+        string reqString = "";
         string parameters = string.Format("func=vss_create_snapshot&vssID={0}&LUNNAA={1}",
             HttpUtility.UrlEncode(vssID), HttpUtility.UrlEncode(lunNaa));
         httpResponse = GetResponseByPost("/cgi-bin/disk/snapshot.cgi", parameters, reqString, timeout);

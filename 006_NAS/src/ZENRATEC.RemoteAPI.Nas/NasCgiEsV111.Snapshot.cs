@@ -29,7 +29,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             XmlReader reader = null;
             try
             {
-				string header = string.Format("");
+				string header = "";
 				string body = string.Format("func=vss_map_snapshot&vssID={0}&snapshot_lun_NAA={1}&initiatorIQN={2}", vssID, snapshotNaa, initiatorIqn);
 
 				res = GetResponseByPost("/cgi-bin/disk/snapshot.cgi", body, header, timeout);
@@ -661,7 +661,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			NAS.StructNasPorts nasPorts = new NAS.StructNasPorts();
 
 			try {
-				string body = string.Format("");
+				string body = "";
 				using (HttpWebResponse res = GetResponseByPost("/cgi-bin/sys/sysRequest.cgi", "subfunc=sys_setting", body, timeout)) {
 					using (XmlReader reader = XmlReader.Create(res.GetResponseStream())) {
 

@@ -272,7 +272,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             {
                 WriteCommitSnapshotsLog(String.Format("func=create_snapshot lunIndex = {0} snapshotName = {1} begin.....", lunIndex.ToString(), snapshotName));
 
-                string arg = String.Format("func=create_snapshot");
+                string arg = "func=create_snapshot";
                 String Content = String.Format("lunID={0}&snapshot_name={1}&expire_min=0&vital=0&snapshot_type=0", lunIndex, snapshotName);
                 using (HttpWebResponse response = GetResponseByPost("/cgi-bin/disk/snapshot.cgi", arg, Content, timeout))
                 {

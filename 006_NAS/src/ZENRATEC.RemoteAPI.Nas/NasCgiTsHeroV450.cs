@@ -157,7 +157,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			try
 			{
 				String url = "/cgi-bin/disk/disk_manage.cgi";
-				String reqType = String.Format("action=remove");
+				String reqType = "action=remove";
 				String subReqXml = String.Format("vol_remove=1&volumeID={0}&stop_service=no&func=volume_mgmt", volumeId);
 
 				using (HttpWebResponse response =

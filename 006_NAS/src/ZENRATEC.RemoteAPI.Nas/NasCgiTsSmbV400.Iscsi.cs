@@ -37,7 +37,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
                 string query = "func=extra_get";
 
-                string postData = string.Format("targetList=1");
+                string postData = "targetList=1";
 
                 httpWebResponse = GetResponseByPost(cgiPath,
                                                     query,
@@ -150,7 +150,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             {
                 string cgiPath = "/cgi-bin/disk/iscsi_portal_setting.cgi";
 
-                string postData = string.Format ("func=get_all");
+                string postData = "func=get_all";
 
                 httpWebResponse = GetResponseByPost(cgiPath,
                                                     postData,
@@ -432,7 +432,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             XmlReader reader = null;
             NAS.StructIscsiPortalInfo portalInfo = new NAS.StructIscsiPortalInfo();
             try {
-                string body = string.Format("iSCSI_portal=1");
+                string body = "iSCSI_portal=1";
                 res = GetResponseByPost("/cgi-bin/disk/iscsi_portal_setting.cgi", "func=extra_get", body, timeout);
 
                 if (res == null) {

@@ -168,7 +168,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             {
                 string cgiPath = "/cgi-bin/disk/disk_manage.cgi";
 
-                string query = string.Format("store=poolVolumeList");
+                string query = "store=poolVolumeList";
 
                 string postData = string.Format("poolID={0}" +
                                                 "&func=extra_get" +
@@ -336,7 +336,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
             try
             {
-                string data = string.Format("cache_vol_info=1");
+                string data = "cache_vol_info=1";
                 resp = GetResponseByPost("/cgi-bin/disk/disk_manage.cgi", "store=cacheVolInfo&func=cache_vol_mgmt", data, timeout);
                 if (resp == null)
                 {
@@ -573,7 +573,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
             try
             {
-                string cgiApiArg1 = string.Format("wiz_func=share_property&action=share_property");
+                string cgiApiArg1 = "wiz_func=share_property&action=share_property";
                 string cgiApiArg2 = string.Format("sharename={0}&old_sharename={1}&vol_size={2}&recycle_bin=1&hidden=1&cifs_enable={3}&nfs_enable={4}&afp_enable={5}&ftp_enable={6}", shareName, shareName, volSize, cifsEnable, nfsEnable, afpEnable, ftpEnable);
                 response = GetResponseByPost("/cgi-bin/priv/privWizard.cgi", cgiApiArg1, cgiApiArg2, timeout);
                 if (response == null)
@@ -675,7 +675,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
             try
             {
-                string data = string.Format("");
+                string data = "";
                 resp = GetResponseByPost("/cgi-bin/priv/privRequest.cgi", "subfunc=share", data, timeout);
 
                 if (resp == null)

@@ -277,7 +277,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
             try
             {
-                string data = string.Format("module=hosts&func=get_hostlist");
+                string data = "module=hosts&func=get_hostlist";
                 resp = GetResponseByGet("/cgi-bin/accessrights/accessrightsRequest.cgi", data, timeout);
                 if (resp == null)
                 {

@@ -32,7 +32,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
             try
             {
-                string url = string.Format("");
+                string url = "";
                 httpResult = GetResponseByPost("/cgi-bin/disk/disk_manage.cgi", "func=model_get_limitation", url, timeout);
 
                 if (httpResult == null)

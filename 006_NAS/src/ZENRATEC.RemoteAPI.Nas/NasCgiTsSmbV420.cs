@@ -432,7 +432,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             {
                 WriteCommitSnapshotsLog(string.Format("func=create_snapshot lunIndex = {0} snapshotName = {1} begin.....", lunIndex.ToString(), snapshotName));
                 String requestApi = "/cgi-bin/disk/snapshot.cgi";
-                String route = string.Format("func=create_snapshot");
+                String route = "func=create_snapshot";
                 string parameterString = string.Format("lunID={0}&snapshot_name={1}&expire_min=0&vital=0&snapshot_type=0", lunIndex, snapshotName);
 
                 using (HttpWebResponse response = GetResponseByPost(requestApi, route, parameterString, timeout))
@@ -516,7 +516,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 String requestApi = "/cgi-bin/disk/snapshot.cgi";
                 String route = string.Format("func=clone_qsnapshot&by_lun=1&snapshotID={0}&new_name={1}&targetIndex={2}",
                             snapshotID, clonedLunName, mappedTargetIndex);
-                string parameterString = string.Format("");
+                string parameterString = "";
 
                 using (HttpWebResponse response = GetResponseByPost(requestApi, route, parameterString,timeout))
                 {
@@ -563,7 +563,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             try
             {
                 String requestApi = "/cgi-bin/disk/snapshot.cgi";
-                string parameterString = string.Format("");
+                string parameterString = "";
                 string route = string.Format("func=vss_create_snapshot&vssID={0}&LUNNAA={1}", vssID, lunNaa);
 
                 response = GetResponseByPost(requestApi, route, parameterString, timeout);
@@ -624,7 +624,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                  Console.WriteLine(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "sent CGI to NAS");
                  String requestApi = "/cgi-bin/disk/snapshot.cgi";
                  string parameterString = string.Format("taskID={0}&snapAgent={1}", taskID, snapAgent);
-                 string route = string.Format("func=vss_get_task_info");
+                 string route = "func=vss_get_task_info";
                  using (HttpWebResponse response = GetResponseByPost(requestApi, route, parameterString,timeout))
                  {
                      Console.WriteLine(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "Get CGI response");
@@ -694,7 +694,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             try
             {
                 String requestApi = "/cgi-bin/disk/snapshot.cgi";
-                string parameterString = string.Format("");
+                string parameterString = "";
                 string route = string.Format("func=vss_del_snapshot&vssID={0}&snapshot_lun_NAA={1}", vssID, snapshotNaa);
 
                 response = GetResponseByPost(requestApi, route, parameterString,timeout);
@@ -754,7 +754,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             try
             {
                 String requestApi = "/cgi-bin/disk/snapshot.cgi";
-                string parameterString = string.Format("");
+                string parameterString = "";
                 string route = string.Format("func=vss_map_snapshot&vssID={0}&snapshot_lun_NAA={1}&initiatorIQN={2}", vssID, snapshotNaa, initiatorIqn);
 
                 response = GetResponseByPost(requestApi, route, parameterString,timeout);
@@ -815,7 +815,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             try
             {
                 String requestApi = "/cgi-bin/disk/snapshot.cgi";
-                string parameterString = string.Format("");
+                string parameterString = "";
                 string route = string.Format("func=vss_recover_snapshot&vssID={0}&snapshot_lun_NAA={1}&initiatorIQN={2}&LUNNAA={3}",
                     vssID, snapshotNaa, initiatorIqn, lunNaa);
 
@@ -888,7 +888,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 try
                 {
                     String requestApi = "/cgi-bin/disk/snapshot.cgi";
-                    string parameterString = string.Format("");
+                    string parameterString = "";
                     string route = string.Format("func=vss_get_luninfo&vssID={0}&original_lun_NAA={1}", vssID, lunNaa);
 
                     response = GetResponseByPost(requestApi, route, parameterString,timeout);
@@ -958,7 +958,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 message = _vssSentEventLogMessageFilter(message);
                 String requestApi = "/cgi-bin/disk/snapshot.cgi";
                 string parameterString = string.Format("type={0}&severity={1}&msg={2}", type, severity, message);
-                string route = string.Format("func=log_message");
+                string route = "func=log_message";
 
                 response = GetResponseByPost(requestApi, route, parameterString,timeout);
 

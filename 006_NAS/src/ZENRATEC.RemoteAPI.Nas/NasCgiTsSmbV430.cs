@@ -199,7 +199,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             try
             {
                 // either one or both of them
-                string postData = string.Format("subfunc=nfs_srv&apply=1");
+                string postData = "subfunc=nfs_srv&apply=1";
                 if (nfsService)
                 {
                     postData += "&chk_nfsserver=1"; // nfsService
