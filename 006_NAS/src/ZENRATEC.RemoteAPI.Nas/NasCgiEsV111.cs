@@ -522,10 +522,10 @@ namespace ZENRATEC.RemoteAPI.Nas
                 request.AppendLine("</DatastoreIPs>");
                 request.AppendLine("<Parameters>");
 
-                String arrayID = (String)((XmlRpcStruct)parameters)["array"];
+                String arrayID = (String)parameters["array"];
                 request.AppendFormat("<Array>{0}</Array>\n", SecurityElement.Escape(arrayID));
 
-                String peerArrayID = (String)((XmlRpcStruct)parameters)["peerArray"];
+                String peerArrayID = (String)parameters["peerArray"];
                 request.AppendFormat("<PeerArray>{0}</PeerArray>\n", SecurityElement.Escape(peerArrayID));
 
                 request.AppendLine("</Parameters>");
@@ -691,13 +691,13 @@ namespace ZENRATEC.RemoteAPI.Nas
 
                 request.AppendLine("</DatastoreIPs>");
                 request.AppendLine("<Parameters>");
-                String arrayID = (String)((XmlRpcStruct)parameters)["array"];
-                String peerArrayID = (String)((XmlRpcStruct)parameters)["peerArray"];
+                String arrayID = (String)parameters["array"];
+                String peerArrayID = (String)parameters["peerArray"];
                 request.AppendFormat("<Array>{0}</Array>\n", SecurityElement.Escape(arrayID));
                 request.AppendFormat("<PeerArray>{0}</PeerArray>\n", SecurityElement.Escape(peerArrayID));
 
                 request.AppendLine("<TargetDevices>");
-                foreach (Hashtable item in (Object[])((XmlRpcStruct)parameters)["targetDevices"])
+                foreach (Hashtable item in (Object[])parameters["targetDevices"])
                 {
                     string path = (string)(item["tdPath"]);
                     string type = (string)(item["tdType"]);
@@ -854,13 +854,13 @@ namespace ZENRATEC.RemoteAPI.Nas
                 request.AppendLine("</DatastoreIPs>");
                 request.AppendLine("<Parameters>");
 
-                String arrayID = (String)((XmlRpcStruct)parameters)["array"];
-                String peerArrayID = (String)((XmlRpcStruct)parameters)["peerArray"];
+                String arrayID = (String)parameters["array"];
+                String peerArrayID = (String)parameters["peerArray"];
                 request.AppendFormat("<Array>{0}</Array>\n", SecurityElement.Escape(arrayID));
                 request.AppendFormat("<PeerArray>{0}</PeerArray>\n", SecurityElement.Escape(peerArrayID));
 
                 request.AppendLine("<TargetDevices>");
-                foreach (Hashtable item in (Object[])((XmlRpcStruct)parameters)["targetDevices"])
+                foreach (Hashtable item in (Object[])parameters["targetDevices"])
                 {
                     string path = (string)(item["tdPath"]);
                     string type = (string)(item["tdType"]);
