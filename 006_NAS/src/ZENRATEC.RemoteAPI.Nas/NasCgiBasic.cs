@@ -192,7 +192,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             return null;
         }
 
-        public override void SetNfsAcl(string shareName, string access, string[] allowIP, string[] permission = null, string[] squashOption = null, string[] anonymousGroup = null, string[] anonymousUser = null, int timeout = 30000)
+        public override void SetNfsAcl(string shareName, string access, string[] allowIP, string[] permission = null, string[] squashOption = null, string[] anonymousGroup = null, string[] anonymousUser = null, int timeout = DEFAULT_TIMEOUT)
         {
             HttpWebResponse response = null;
             XmlReader reader = null;
@@ -267,7 +267,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override void DeleteNfsAcl(string sharePath, string[] allowIP, int timeout = 30000)
+        public override void DeleteNfsAcl(string sharePath, string[] allowIP, int timeout = DEFAULT_TIMEOUT)
         {
             Match matcher = Regex.Match(sharePath, @"^(?<fullName>(?<share>/share)?/(?<folderName>.+))$");
             if (!matcher.Success)
@@ -355,7 +355,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override bool EnableIscsiAndFc(int timeout = 30000)
+        public override bool EnableIscsiAndFc(int timeout = DEFAULT_TIMEOUT)
         {
             HttpWebResponse response = null;
             XmlReader reader = null;
@@ -423,7 +423,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         /// <param name="shareName"></param>
         /// <param name="timeout"></param>
         /// <returns>null or "ip1,ip2,ip3..."</returns>
-        protected string GetNfsAllowIp(string shareName, int timeout = 30000)
+        protected string GetNfsAllowIp(string shareName, int timeout = DEFAULT_TIMEOUT)
         {
             HttpWebResponse response = null;
             XmlReader reader = null;
@@ -587,7 +587,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         }
 
         //start QSnap
-        public override NAS.StructDiskHealth GetDiskHelth(string diskId, int timeout = 30000)
+        public override NAS.StructDiskHealth GetDiskHelth(string diskId, int timeout = DEFAULT_TIMEOUT)
         {
             try
             {
@@ -629,7 +629,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                                 return _nas.DiskHealth;
                             }
                         }
-                        _resultCode = -2147481344;
+                        _resultCode = NasCGI.ERROR_DISK_NOT_EXIST;
                         _resultMsg = "Disk " + diskId + " is not existed";
                         return null;
                     }
@@ -647,7 +647,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
         private static readonly ILog _log = LogManager.GetLogger(typeof(NasCgiBasic));
 
-        public override int AddTarget(string targetName, string controllerName, int clusterEnabled, int timeout = 30000)
+        public override int AddTarget(string targetName, string controllerName, int clusterEnabled, int timeout = DEFAULT_TIMEOUT)
         {
 
 
@@ -774,7 +774,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override bool WaitLunMapped(int lunIndex, int timeout = 30000)
+        public override bool WaitLunMapped(int lunIndex, int timeout = DEFAULT_TIMEOUT)
         {
             DateTime startDateTime = new DateTime();
             try
@@ -819,7 +819,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override NAS.StructEnclosureInfo GetEnclosure(int timeout = 30000)
+        public override NAS.StructEnclosureInfo GetEnclosure(int timeout = DEFAULT_TIMEOUT)
         {
             try
             {
@@ -891,7 +891,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             return null;
         }
 
-        public override NAS.StructEnclosureInfo GetDeviceInfo(int timeout = 30000)
+        public override NAS.StructEnclosureInfo GetDeviceInfo(int timeout = DEFAULT_TIMEOUT)
         {
             try
             {
@@ -979,7 +979,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         //<raidLevel>1:Raid 1</raidLevel>
         //<raidLevel>5:Raid 5</raidLevel>
         //<raidLevel>6:Raid 6</raidLevel>
-        public override string CreatePool(string poolName, string diskIds, string raidLevel, int timeout = 30000)
+        public override string CreatePool(string poolName, string diskIds, string raidLevel, int timeout = DEFAULT_TIMEOUT)
         {
             try
             {
@@ -1124,7 +1124,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                                 return _nas.DriveInfo;
                             }
                         }
-                        _resultCode = -2147481344;
+                        _resultCode = NasCGI.ERROR_DISK_NOT_EXIST;
                         _resultMsg = "Disk " + deviceId + " is not existed";
                     }
                 }
@@ -1138,7 +1138,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             return null;
         }
 
-        public override bool IsFibreChannelSupported(int timeout = 30000)
+        public override bool IsFibreChannelSupported(int timeout = DEFAULT_TIMEOUT)
         {
             try
             {

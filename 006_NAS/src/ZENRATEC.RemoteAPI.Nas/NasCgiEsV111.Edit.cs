@@ -13,7 +13,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 {
     partial class NasCgiEsV111 : NasCgiTsSmbV420
     {
-        public override bool RemoveVolume(string remotePath, int timeout = 30000)
+        public override bool RemoveVolume(string remotePath, int timeout = DEFAULT_TIMEOUT)
         {
             Dictionary<int, NAS.StructVolSummary> volsInfo = GetVolsInfo(new object[] { 0 }, false, DEFAULT_TIMEOUT);
 
@@ -105,7 +105,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override void CreateNfsShareOnPool(string shareName, string volcapacity, string poolname, int allocatedType, int ssdCache, int compress, int dedup, int timeout = 30000)
+        public override void CreateNfsShareOnPool(string shareName, string volcapacity, string poolname, int allocatedType, int ssdCache, int compress, int dedup, int timeout = DEFAULT_TIMEOUT)
         {
             HttpWebResponse response = null;
             XmlReader reader = null;
@@ -173,7 +173,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override void SetNfsAcl(string shareName, string access, string[] allowIP, string[] permission, string[] squashOption, string[] anonymousGroup, string[] anonymousUser, int timeout = 30000)
+        public override void SetNfsAcl(string shareName, string access, string[] allowIP, string[] permission, string[] squashOption, string[] anonymousGroup, string[] anonymousUser, int timeout = DEFAULT_TIMEOUT)
         {
             HttpWebResponse response = null;
             XmlReader reader = null;
@@ -299,7 +299,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override void DeleteNfsAcl(string sharePath, string[] allowIP, int timeout = 30000)
+        public override void DeleteNfsAcl(string sharePath, string[] allowIP, int timeout = DEFAULT_TIMEOUT)
         {
             string regex = @"^(?<fullName>(?<share>/share)?/(?<folderName>.+))$";
             Match m = Regex.Match(sharePath, regex);
@@ -423,7 +423,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override void EditIscsiTargetStatus(string targetAlias, string targetName, int targetIndex, bool targetEnable, int timeout = 30000)
+        public override void EditIscsiTargetStatus(string targetAlias, string targetName, int targetIndex, bool targetEnable, int timeout = DEFAULT_TIMEOUT)
         {
             _log.Debug(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "EditIscsiTargetStatus");
             try
@@ -503,7 +503,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override void EditIscsiLunStatus(int lunIndex, int targetIndex, bool lunEnable, int timeout = 30000)
+        public override void EditIscsiLunStatus(int lunIndex, int targetIndex, bool lunEnable, int timeout = DEFAULT_TIMEOUT)
         {
             try
             {
@@ -550,7 +550,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override void EditIscsiLunCapacity(string lunName, double lunCapacity, int lunIndex, string lunPath, int lunStatus, int lunThinAllocate, string editLunUnitSelector = "GB", int timeout = 30000)
+        public override void EditIscsiLunCapacity(string lunName, double lunCapacity, int lunIndex, string lunPath, int lunStatus, int lunThinAllocate, string editLunUnitSelector = "GB", int timeout = DEFAULT_TIMEOUT)
         {
             try
             {
@@ -597,7 +597,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
         }
 
-        public override void UnmapLunFromTarget(int lunIndex, int targetIndex, int timeout = 30000)
+        public override void UnmapLunFromTarget(int lunIndex, int targetIndex, int timeout = DEFAULT_TIMEOUT)
         {
             try
             {
@@ -642,7 +642,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override NAS.StructPrepareSnapshotStatus VssBeginPrepareSnapshot(string vssID, string lunNaa, bool isAsync, int timeout = 30000)
+        public override NAS.StructPrepareSnapshotStatus VssBeginPrepareSnapshot(string vssID, string lunNaa, bool isAsync, int timeout = DEFAULT_TIMEOUT)
         {
             NAS.StructPrepareSnapshotStatus status = new NAS.StructPrepareSnapshotStatus();
             status.status = 0;
@@ -652,7 +652,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             return status;
         }
 
-        public override void VssEndSnapshot(string vssID, string lunNaa, int timeout = 30000)
+        public override void VssEndSnapshot(string vssID, string lunNaa, int timeout = DEFAULT_TIMEOUT)
         {
             _resultCode = 0;
             _resultMsg = "n/a";
@@ -660,7 +660,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             return;
         }
 
-        public override NAS.StructPrepareSnapshotStatus VssGetPrepareStatus(string lunNaa, int timeout = 30000)
+        public override NAS.StructPrepareSnapshotStatus VssGetPrepareStatus(string lunNaa, int timeout = DEFAULT_TIMEOUT)
         {
             NAS.StructPrepareSnapshotStatus status = new NAS.StructPrepareSnapshotStatus();
             status.status = 0;

@@ -15,7 +15,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 {
     internal partial class NasCgiEsV111 : NasCgiTsSmbV420
     {
-        public override NAS.StructStartTestFailoverInfo StartTestFailover(object[] datastoreIPs, CookComputing.XmlRpc.XmlRpcStruct parameters, bool cacheUsed = false, int timeout = 30000)
+        public override NAS.StructStartTestFailoverInfo StartTestFailover(object[] datastoreIPs, CookComputing.XmlRpc.XmlRpcStruct parameters, bool cacheUsed = false, int timeout = DEFAULT_TIMEOUT)
         {
             // check cache
             if (cacheUsed && _nas.StartTestFailoverInfo != null)
@@ -190,7 +190,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                         switch (_returnVal)
                         {
                             case -603202: // Failover test on %s already executed.
-                                _resultCode = -2147482368;
+                                _resultCode = ERROR_FAILOVER_ALREADY_EXECUTE;
                                 _resultMsg = "Failover test on " + _structTargetDevice.tdPath + " already executed.";
 
                                 return null;
@@ -238,7 +238,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override NAS.StructStopTestFailoverInfo StopTestFailover(object[] datastoreIPs, CookComputing.XmlRpc.XmlRpcStruct parameters, bool cacheUsed = false, int timeout = 30000)
+        public override NAS.StructStopTestFailoverInfo StopTestFailover(object[] datastoreIPs, CookComputing.XmlRpc.XmlRpcStruct parameters, bool cacheUsed = false, int timeout = DEFAULT_TIMEOUT)
         {
             // check cache
             if (cacheUsed && _nas.StopTestFailoverInfo != null)
@@ -415,7 +415,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override NAS.StructFailoverInfo Failover(object[] datastoreIPs, CookComputing.XmlRpc.XmlRpcStruct parameters, bool cacheUsed = false, int timeout = 30000)
+        public override NAS.StructFailoverInfo Failover(object[] datastoreIPs, CookComputing.XmlRpc.XmlRpcStruct parameters, bool cacheUsed = false, int timeout = DEFAULT_TIMEOUT)
         {
             // check cache
             if (cacheUsed && _nas.FailoverInfo != null)
@@ -617,7 +617,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         }
 
 
-        public override NAS.StructReplicationSettingsInfo GetReplicationSettings(object[] datastoreIPs, CookComputing.XmlRpc.XmlRpcStruct parameters, bool cacheUsed = false, int timeout = 30000)
+        public override NAS.StructReplicationSettingsInfo GetReplicationSettings(object[] datastoreIPs, CookComputing.XmlRpc.XmlRpcStruct parameters, bool cacheUsed = false, int timeout = DEFAULT_TIMEOUT)
         {
             // check cache
             if (cacheUsed && _nas.ReplicationSettingsInfo != null)
@@ -779,7 +779,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override List<NAS.StructEthernetIp> GetCorrespondingDataPorts(object[] datastoreIPs, bool cacheUsed = false, int timeout = 30000)
+        public override List<NAS.StructEthernetIp> GetCorrespondingDataPorts(object[] datastoreIPs, bool cacheUsed = false, int timeout = DEFAULT_TIMEOUT)
         {
             // check cache
             if (cacheUsed && _nas.CorrespondingDataPortsInfo != null)

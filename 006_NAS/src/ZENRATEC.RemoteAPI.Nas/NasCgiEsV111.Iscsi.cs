@@ -12,7 +12,7 @@ namespace ZENRATEC.RemoteAPI.Nas
     {
         private bool _esReloginRetry = false;
 
-        public override NAS.StructModelLimit GetModelLimit(bool cacheUsed = true, int timeout = 30000)
+        public override NAS.StructModelLimit GetModelLimit(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
         {
             if (cacheUsed && _nas.ModelLimit != null)
                 return _nas.ModelLimit;
@@ -113,7 +113,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         }
 
 
-        public override bool VolHasSyncJob(string path, int timeout = 30000)
+        public override bool VolHasSyncJob(string path, int timeout = DEFAULT_TIMEOUT)
         {
             var syncJobList = GetSyncJobList(DEFAULT_TIMEOUT);
             if (syncJobList == null)
@@ -135,7 +135,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             return hasSyncJob;
         }
 
-        public override List<string> GetSyncJobList(int timeout = 30000)
+        public override List<string> GetSyncJobList(int timeout = DEFAULT_TIMEOUT)
         {
             HttpWebResponse resp = null;
             XmlReader reader = null;
@@ -201,7 +201,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override List<string> GetSyncNaaList(List<String> syncLunList, bool cacheUsed = true, int timeout = 30000)
+        public override List<string> GetSyncNaaList(List<String> syncLunList, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
         {
             HttpWebResponse resp = null;
             XmlReader reader = null;
@@ -250,7 +250,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override NAS.StructIscsiAllInfo GetIscsiAllInfo(bool cacheUsed = true, int timeout = 30000)
+        public override NAS.StructIscsiAllInfo GetIscsiAllInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
         {
             if (cacheUsed && _nas.IscsiAllInfo != null)
                 return _nas.IscsiAllInfo;
@@ -462,7 +462,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
 
         public override void EditTargetInit(string targetIqn, string initIqn,
-            int chap, string chapName, string chapSecret, int mChap, string mChapName, string mChapSecret, int timeout = 30000)
+            int chap, string chapName, string chapSecret, int mChap, string mChapName, string mChapSecret, int timeout = DEFAULT_TIMEOUT)
         {
             int targetIndex = -1;
             List<NAS.StructTargetSummary> targetList = this.GetTargetList(false, DEFAULT_TIMEOUT);

@@ -23,7 +23,7 @@ namespace ZENRATEC.RemoteAPI.Nas
     /// <returns>return List<StructReverseDeviceInfo></returns>
 
 
-    public override List<NAS.StructReverseDeviceInfo> PrepareReverseReplication(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = false, int timeout = 30000)
+    public override List<NAS.StructReverseDeviceInfo> PrepareReverseReplication(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = false, int timeout = DEFAULT_TIMEOUT)
     {
       if (cacheUsed && _nas.PrepareReverseReplicationInfo != null)
       {
@@ -198,7 +198,7 @@ namespace ZENRATEC.RemoteAPI.Nas
     /// <param name="datastoreIPs">iSCSI targets information of datastore</param>
     /// <param name="parameters">Parameters</param>
     /// <returns>return List<StructReverseDeviceInfo></returns>
-    public override List<NAS.StructReverseDeviceInfo> PrepareRestoreReplication(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = false, int timeout = 30000)
+    public override List<NAS.StructReverseDeviceInfo> PrepareRestoreReplication(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = false, int timeout = DEFAULT_TIMEOUT)
     {
       if (cacheUsed && _nas.PrepareRestoreReplicationInfo != null)
       {
@@ -372,7 +372,7 @@ namespace ZENRATEC.RemoteAPI.Nas
     /// <param name="datastoreIPs">iSCSI targets information of datastore</param>
     /// <param name="parameters">Parameters</param>
     /// <returns>return List<StructReverseDeviceInfo></returns>
-    public override List<NAS.StructReverseDeviceInfo> ReverseReplication(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = false, int timeout = 30000)
+    public override List<NAS.StructReverseDeviceInfo> ReverseReplication(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = false, int timeout = DEFAULT_TIMEOUT)
     {
       if (cacheUsed && _nas.RestoreReplicationInfo != null)
       {
@@ -552,7 +552,7 @@ namespace ZENRATEC.RemoteAPI.Nas
     /// <param name="datastoreIPs">iSCSI targets information of datastore</param>
     /// <param name="parameters">Parameters</param>
     /// <returns>return List<StructReverseDeviceInfo></returns>
-    public override List<NAS.StructReverseDeviceInfo> RestoreReplication(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = false, int timeout = 30000)
+    public override List<NAS.StructReverseDeviceInfo> RestoreReplication(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = false, int timeout = DEFAULT_TIMEOUT)
     {
       if (cacheUsed && _nas.RestoreReplicationInfo != null)
       {
@@ -727,7 +727,7 @@ namespace ZENRATEC.RemoteAPI.Nas
     /// <param name="lunNaa">the naa of the iSCSI LUN</param>
     /// <param name="timeout">timeout seconds about request</param>
     /// <returns>StructSnapshotTask</returns>
-    public override NAS.StructSnapshotTask VssCreateSnapshotTask(string vssID, string lunNaa, int timeout = 30000)
+    public override NAS.StructSnapshotTask VssCreateSnapshotTask(string vssID, string lunNaa, int timeout = DEFAULT_TIMEOUT)
     {
       Console.WriteLine(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + " VssCreateSnapshotTask begin.....");
 

@@ -38,7 +38,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         }
 		#region Create LUN
 
-        public override NAS.StructCreateLun CreateBlockBasedLun(int lunAllocatedType, String lunName, int lunCapacity, String poolID, string sectorSize,int timeout = 30000)
+        public override NAS.StructCreateLun CreateBlockBasedLun(int lunAllocatedType, String lunName, int lunCapacity, String poolID, string sectorSize,int timeout = DEFAULT_TIMEOUT)
         {
             return base.CreateBlockBasedLun(lunAllocatedType, lunName, lunCapacity, poolID, "512", timeout);
         }
@@ -50,7 +50,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         /* Description: Login the NAS. */
         /* Parameters: username(login username), password(login password), sid(login session id) */
         /* Return: NAS.StructLoginInfo(the login information includes: username, password, sessionID and isAdmin) */
-        public override NAS.StructLoginInfo Login(String username, String password, String sid = null, int timeout = 30000)
+        public override NAS.StructLoginInfo Login(String username, String password, String sid = null, int timeout = DEFAULT_TIMEOUT)
         {
             System.Console.WriteLine(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "Login");
             HttpWebResponse response = null;
@@ -265,7 +265,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         /* Description: Creating the lun snapshot. */
         /* Parameters: lunIndex(the lun index), snapshotName(the snapshot name) */
         /* Return: NAS._structSnapshotInfo(the snapshot information) */
-        override public NAS.StructSnapshotInfo CreateLunSnapshot(int lunIndex, String snapshotName, int timeout = 30000)
+        override public NAS.StructSnapshotInfo CreateLunSnapshot(int lunIndex, String snapshotName, int timeout = DEFAULT_TIMEOUT)
         {
             NAS.StructSnapshotInfo snapshotInfo = new NAS.StructSnapshotInfo();
             try
@@ -378,7 +378,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         /* Description: Get the peering relation between two boxes. */
         /* Parameters: datastoreIPs(Array, datastore servers), cacheUsed(Boolean, if use the cache) */
         /* Return: NAS._structPeerArraysInfo(the information of peer array.) */
-        public override NAS.StructPeerArraysInfo GetPeerArrays(Object[] datastoreIPs, bool cacheUsed = false, int timeout = 30000)
+        public override NAS.StructPeerArraysInfo GetPeerArrays(Object[] datastoreIPs, bool cacheUsed = false, int timeout = DEFAULT_TIMEOUT)
         {
             if (cacheUsed && this._nas.PeerArraysInfo != null)
             {
@@ -493,7 +493,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         /* Parameters: datastoreIPs(Array, datastore servers) parameters(XmlRpcStruct, query array and peer array)
          *             cacheUsed(Boolean, if use the cache) */
         /* Return: NAS._structReplicatedDevicesInfo(the information of devices replication describing relations.) */
-        override public NAS.StructReplicatedDevicesInfo GetReplicatedDevices(Object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = false, int timeout = 30000)
+        override public NAS.StructReplicatedDevicesInfo GetReplicatedDevices(Object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = false, int timeout = DEFAULT_TIMEOUT)
         {
             if (this._nas.ReplicatedDevicesInfo != null && cacheUsed)
             {
@@ -663,7 +663,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         /* Parameters: datastoreIPs(Array, datastore servers) parameters(XmlRpcStruct, query array and peer array and target devices)
          *             cacheUsed(Boolean, if use the cache) */
         /* Return: NAS._structSyncOnceInfo(the information of once-time synchronization.) */
-        override public NAS.StructSyncOnceInfo SyncOnce(Object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = false, int timeout = 30000)
+        override public NAS.StructSyncOnceInfo SyncOnce(Object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = false, int timeout = DEFAULT_TIMEOUT)
         {
             if (this._nas.SyncOnceInfo != null && cacheUsed)
             {
@@ -782,7 +782,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                         }
                         else if (errorCode == -601020)
                         {
-                            this._resultCode = -2147482624;
+                            this._resultCode = NasCGI.ERROR_SNAPSYNC_NO_JOB_FOR_DEVICE;
                             this._resultMsg = "Cannot find snapsync job for device";
                             return null;
                         }
@@ -825,7 +825,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         /* Parameters: datastoreIPs(Array, datastore servers) parameters(XmlRpcStruct, query array and peer array and target devices with sync ids)
          *             cacheUsed(Boolean, if use the cache) */
         /* Return: NAS._structSyncStatusInfo(the information of synchronous status.) */
-        override public NAS.StructSyncStatusInfo GetSyncStatus(Object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = false, int timeout = 30000)
+        override public NAS.StructSyncStatusInfo GetSyncStatus(Object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = false, int timeout = DEFAULT_TIMEOUT)
         {
             if(this._nas.SyncStatusInfo != null && cacheUsed)
             {

@@ -63,7 +63,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 		public override NAS.StructCreateLun CreateBlockBasedLunOnTarget(int lunAllocatedType,
 			string lunName, int lunCapacity,
 			string poolID, int targetIndex, int ssdCache, int compress, int dedup,
-			int timeout = 30000)
+			int timeout = DEFAULT_TIMEOUT)
 		{
 			HttpWebResponse response = null;
 			XmlReader xmlReader = null;
@@ -158,7 +158,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 		public override void CreateNfsShareOnPool(string shareName, string volcapacity,
 			string poolname, int allocatedType, int ssdCache, int compress, int dedup,
 
-			int timeout = 30000)
+			int timeout = DEFAULT_TIMEOUT)
 		{
 			HttpWebResponse response = null;
 			XmlReader xmlReader = null;
@@ -254,7 +254,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 		}
 
 
-		public override NAS.StructSystemInfo GetSystemInfo(bool cacheUsed = true, int timeout = 30000)
+		public override NAS.StructSystemInfo GetSystemInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
 		{
 			if (cacheUsed && _nas.SystemInfo != null)
 			{

@@ -634,7 +634,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     response.Close();
                     response = null;
-                    _resultCode = -2147481600;
+                    _resultCode = ERROR_QOS_POLICY_CREATE;
                     _resultMsg = "Fail to create the QoS policy.";
                     return false;
                 }
@@ -767,7 +767,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     response.Close();
                     response = null;
-                    _resultCode = -2147481600;
+                    _resultCode = ERROR_QOS;
                     _resultMsg = "Fail to delete the QoS policy.";
                     return false;
                 }
@@ -906,7 +906,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 {
                     response.Close();
                     response = null;
-                    _resultCode = -2147481600;
+                    _resultCode = ERROR_QOS;
                     _resultMsg = "Fail to modify the QoS policy.";
                     return false;
                 }

@@ -53,7 +53,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             return this._nas.FeatureSet;
         }
 
-        public override void CreateNfsShareOnPool(string shareName, string volcapacity, string poolname, int allocatedType, int ssdCache, int compress, string dedupType, string profile, int timeout = 30000)
+        public override void CreateNfsShareOnPool(string shareName, string volcapacity, string poolname, int allocatedType, int ssdCache, int compress, string dedupType, string profile, int timeout = DEFAULT_TIMEOUT)
         {
             try
             {
@@ -106,7 +106,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
         }
 
-        public override List<NAS.FcAdapterPortInfo> GetFcAdapterList(int timeout = 30000)
+        public override List<NAS.FcAdapterPortInfo> GetFcAdapterList(int timeout = DEFAULT_TIMEOUT)
 		{
 			_log.Error("GetFcAdapterList");
 			// Sample return value<QDocRoot><authPassed>1</authPassed><being_modified>0</being_modified><scsi_target>

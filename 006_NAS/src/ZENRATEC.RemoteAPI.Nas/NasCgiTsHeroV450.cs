@@ -43,7 +43,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			return _nas.FeatureSet;
 		}
 
-		public override bool WaitLunMapped(int lunIndex, int timeout = 30000)
+		public override bool WaitLunMapped(int lunIndex, int timeout = DEFAULT_TIMEOUT)
 		{
 			if (lunIndex < 0)
 			{
@@ -91,7 +91,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
 		public override void CreateNfsShareOnPool(
 			String shareName, String volcapacity, String poolname,
-			int allocatedType, int ssdCache, int compress, int dedup, int timeout = 30000)
+			int allocatedType, int ssdCache, int compress, int dedup, int timeout = DEFAULT_TIMEOUT)
 		{
 			try
 			{
@@ -133,7 +133,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 						int volNo = int.Parse(reader.ReadString());
 						if (volNo < 0 || !WaitVolReadyAfterCreating(volNo))
 						{
-							_resultCode = -2147483136;
+							_resultCode = ERROR_VOLUME_CREATE;
 							_resultMsg = "Fail to Create Shared Folder";
 							return;
 						}
@@ -152,7 +152,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			return;
 		}
 
-		private bool RemoveVolume(int volumeId, int timeout = 30000)
+		private bool RemoveVolume(int volumeId, int timeout = DEFAULT_TIMEOUT)
 		{
 			try
 			{
@@ -206,7 +206,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			return false;
 		}
 
-		public override bool RemoveVolume(string remotePath, int timeout = 30000)
+		public override bool RemoveVolume(string remotePath, int timeout = DEFAULT_TIMEOUT)
 		{
 			Dictionary<int, NAS.StructVolSummary> vol_info = GetVolsInfo(new object[] { 0 });
 
@@ -232,7 +232,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			return false;
 		}
 
-		public override bool WaitVolReadyAfterCreating(int volNo, int timeout = 30000)
+		public override bool WaitVolReadyAfterCreating(int volNo, int timeout = DEFAULT_TIMEOUT)
 		{
 			var error404Count = 0;
 
@@ -301,7 +301,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			return false;
 		}
 
-        public override NAS.StructNetInfo GetNetInfo(bool cacheUsed = true, int timeout = 30000)
+        public override NAS.StructNetInfo GetNetInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
 		{
 			if (cacheUsed && _nas.NetInfo != null)
 				return _nas.NetInfo;
@@ -328,7 +328,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			return null;
 		}
 
-        public override NAS.StructModelLimit GetModelLimit(bool cacheUsed = true, int timeout = 30000)
+        public override NAS.StructModelLimit GetModelLimit(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
 		{
 			//check cache
 			if (cacheUsed && _nas.ModelLimit != null)
@@ -436,7 +436,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             return null;
 		}
 
-        public override List<NAS.StructTargetSummary> GetTargetList(bool cacheUsed = true, int timeout = 30000)
+        public override List<NAS.StructTargetSummary> GetTargetList(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
 		{
 			//check cache
 			if (cacheUsed && _nas.TargetList != null)
@@ -514,7 +514,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			return null;
 		}
 
-		public override bool DeleteIscsiLun(int lunIndex, int timeout = 30000)
+		public override bool DeleteIscsiLun(int lunIndex, int timeout = DEFAULT_TIMEOUT)
 		{
 			try
 			{
@@ -656,7 +656,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
 		public override void EditIscsiLunCapacity(String lunName, double lunCapacity, int lunIndex,
 			String lunPath, int lunStatus, int lunThinAllocate, String editLunUnitSelector = "GB",
-			int timeout = 30000)
+			int timeout = DEFAULT_TIMEOUT)
 		{
 			double capacity = lunCapacity;
             if(editLunUnitSelector.Equals("TB"))
@@ -715,7 +715,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 		}
 		public override int CreateBlockBasedLun(
 			int allocatedType, String name, int capacity, String poolId, String sectorSize,
-			int ssdCache, int compress, int dedup, int timeout = 30000)
+			int ssdCache, int compress, int dedup, int timeout = DEFAULT_TIMEOUT)
 		{
 			String dedupType = "off";
 
@@ -787,13 +787,13 @@ namespace ZENRATEC.RemoteAPI.Nas
 		}
 
         public override NAS.StructCreateLun CreateBlockBasedLun(int lunAllocatedType, String lunName, int lunCapacity,
-            String poolID, String sectorSize, int timeout = 30000)
+            String poolID, String sectorSize, int timeout = DEFAULT_TIMEOUT)
         {
             return CreateBlockBasedLun(lunAllocatedType, lunName, lunCapacity, poolID, "512", 0, 0, 0, "off", "128k", timeout);
         }
 
         private NAS.StructCreateLun CreateBlockBasedLun(int allocatedType, String name, int capacity, String poolID, String sectorSize, int targetIndex
-			, int ssdCache, int compress, String dedupType, String profile, int timeout = 30000)
+			, int ssdCache, int compress, String dedupType, String profile, int timeout = DEFAULT_TIMEOUT)
 		{
 			try
 			{
@@ -850,7 +850,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			return null;
 		}
 		public override NAS.StructCreateLun CreateBlockBasedLunOnTarget(int lunAllocatedType, String lunName, int lunCapacity, String poolID, int targetIndex
-			, int ssdCache, int compress, int dedup, int timeout = 30000)
+			, int ssdCache, int compress, int dedup, int timeout = DEFAULT_TIMEOUT)
 		{
 			String dedupType = "off";
 
@@ -871,7 +871,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 		}
 
 		public override NAS.StructCreateLun CreateBlockBasedLunOnTarget(int lunAllocatedType, String lunName, int lunCapacity, String poolID, int targetIndex      
-			, int ssdCache, int compress, String dedupType, String profile, int timeout = 30000)
+			, int ssdCache, int compress, String dedupType, String profile, int timeout = DEFAULT_TIMEOUT)
 		{
 			NAS.StructCreateLun createLunResult = CreateBlockBasedLun(lunAllocatedType, lunName, lunCapacity, poolID, "512", targetIndex, ssdCache, compress, dedupType, profile, timeout);
 
@@ -887,7 +887,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			return _nas.CreateLunResult;
 		}
 
-        public override NAS.StructLunInfo GetLunInfo(int lunIndex, bool cacheUsed = true, int timeout = 30000)
+        public override NAS.StructLunInfo GetLunInfo(int lunIndex, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
 		{
 			if (cacheUsed && _nas.LunInfo != null && _nas.LunInfo.Index == lunIndex)
 				return _nas.LunInfo;
@@ -944,7 +944,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			return null;
 		}
 
-        public override NAS.StructTargetInfo GetTargetInfo(int targetIndex, bool cacheUsed = true, int timeout = 30000)
+        public override NAS.StructTargetInfo GetTargetInfo(int targetIndex, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
 		{
 			if (_nas.TargetInfo == null)
 			{
@@ -1012,7 +1012,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			return null;
 		}
 
-		public override bool DeleteIscsiAcl(String targetIQN, String initiatorIQN, int timeout = 30000)
+		public override bool DeleteIscsiAcl(String targetIQN, String initiatorIQN, int timeout = DEFAULT_TIMEOUT)
 		{
 			try
 			{
@@ -1069,7 +1069,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
 		/* edit target status */
 		public override void EditIscsiTargetStatus(String targetAlias, String targetName, int targetIndex,
-			bool targetEnable, int timeout = 30000)
+			bool targetEnable, int timeout = DEFAULT_TIMEOUT)
 		{
 			try
 			{
@@ -1126,7 +1126,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 		}
 
 		/* edit lun status */
-		public override void EditIscsiLunStatus(int lunIndex, int targetIndex, bool lunEnable, int timeout = 30000)
+		public override void EditIscsiLunStatus(int lunIndex, int targetIndex, bool lunEnable, int timeout = DEFAULT_TIMEOUT)
 		{
 			try
 			{
@@ -1178,7 +1178,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			}
 		}
 
-        public override NAS.StructMapLuntoTarget MapLuntoTarget(int lunIndex, int targetIndex, int timeout = 30000)
+        public override NAS.StructMapLuntoTarget MapLuntoTarget(int lunIndex, int targetIndex, int timeout = DEFAULT_TIMEOUT)
 		{
 			try
 			{
@@ -1230,7 +1230,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			return null;
 		}
 
-		public override void UnmapLunFromTarget(int lunIndex, int targetIndex, int timeout = 30000)
+		public override void UnmapLunFromTarget(int lunIndex, int targetIndex, int timeout = DEFAULT_TIMEOUT)
 		{
 			try
 			{
@@ -1286,7 +1286,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
 		public override void EditTargetInit(String targetIqn, String initIqn,
 			int chap, String chapName, String chapSecret,
-			int mChap, String mChapName, String mChapSecret, int timeout = 30000)
+			int mChap, String mChapName, String mChapSecret, int timeout = DEFAULT_TIMEOUT)
 		{
 			int targetIndex = -1;
 			foreach (var target in GetTargetList(false) ?? new List<NAS.StructTargetSummary>())
@@ -1330,7 +1330,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			return;
 		}
 
-        public override NAS.StructIscsiPortalInfo GetIscsiPortalInfo(bool cacheUsed = true, int timeout = 30000)
+        public override NAS.StructIscsiPortalInfo GetIscsiPortalInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
 		{
 			//check cache
 			if (cacheUsed && _nas.IscsiPortalInfo != null)
@@ -1420,7 +1420,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			return null;
 		}
 
-        public override List<NAS.StructTargetWithLunIDListSummary> GetTargetListWithLunIDList(bool cacheUsed = true, int timeout = 30000)
+        public override List<NAS.StructTargetWithLunIDListSummary> GetTargetListWithLunIDList(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
 		{
 			//check cache
 			if (cacheUsed && _nas.TargetListWithLunIDList != null)
@@ -1514,7 +1514,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			return null;
 		}
 
-        public override List<NAS.StructLunInfo> GetLunList(bool cacheUsed = true, int timeout = 30000)
+        public override List<NAS.StructLunInfo> GetLunList(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
 		{
 			//check cache
 			if (cacheUsed && _nas.LunList != null)
@@ -1574,7 +1574,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			}
 			return null;
 		}
-        public override NAS.StructIscsiAllInfo GetIscsiAllInfo(bool cacheUsed = true, int timeout = 30000)
+        public override NAS.StructIscsiAllInfo GetIscsiAllInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
 		{
 			//check cache
 			if (cacheUsed && _nas.IscsiAllInfo != null)
@@ -1763,7 +1763,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 		}
         
 		/* Enable iSCSI and FC service */
-		public override bool EnableIscsiAndFc(int timeout = 30000)
+		public override bool EnableIscsiAndFc(int timeout = DEFAULT_TIMEOUT)
 		{
 			try
 			{
@@ -1817,7 +1817,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			}
 			return false;
 		}
-		public override NAS.StructSystemInfo GetSystemInfo(bool cacheUsed = true, int timeout = 30000)
+		public override NAS.StructSystemInfo GetSystemInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
 		{
 			//check cache
 			if (cacheUsed && _nas.SystemInfo != null)
@@ -1921,12 +1921,12 @@ namespace ZENRATEC.RemoteAPI.Nas
 			return null;
 		}
 		public override int AddTarget(String targetName, String controllerName,
-			int clusterEnabled, int timeout = 30000)
+			int clusterEnabled, int timeout = DEFAULT_TIMEOUT)
 		{
 			return AddTarget(targetName, timeout);
 		}
 
-		public override bool DeleteTarget(int targetIndex, int timeout = 30000)
+		public override bool DeleteTarget(int targetIndex, int timeout = DEFAULT_TIMEOUT)
 		{
 			if (targetIndex < 0)
 			{
@@ -1988,7 +1988,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			return false;
 		}
 
-		public override bool AddInit(int targetIndex, int timeout = 30000)
+		public override bool AddInit(int targetIndex, int timeout = DEFAULT_TIMEOUT)
 		{
 			try
 			{
@@ -2046,7 +2046,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 		public override bool AddInit(String targetIqn, String initIqn, String initAlias,
 			int chap, String chapName, String chapSecret,
 			int mChap, String mChapName, String mChapSecret,
-			int timeout = 30000)
+			int timeout = DEFAULT_TIMEOUT)
 		{
 			try
 			{
@@ -2107,7 +2107,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			return false;
 		}
 
-		private int AddTarget(String name, int timeout = 30000)
+		private int AddTarget(String name, int timeout = DEFAULT_TIMEOUT)
 		{
 			try
 			{
@@ -2159,7 +2159,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
 		protected Boolean EditInit(int targetIndex, String initiatorIqn,
 			int chap, String chapName, String chapSecret,
-			int mChap, String mChapName, String mChapSecret, int timeout = 30000)
+			int mChap, String mChapName, String mChapSecret, int timeout = DEFAULT_TIMEOUT)
 		{
 			try
 			{
@@ -2219,7 +2219,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			return false;
 		}
         
-		private NAS.NfsServiceInfo GetNfsServiceInfo(int timeout = 30000)
+		private NAS.NfsServiceInfo GetNfsServiceInfo(int timeout = DEFAULT_TIMEOUT)
 		{
 			try
 			{
@@ -2321,7 +2321,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override void AddLunFcAcl(string lunName, string initiatorWwpn, int timeout = 30000)
+        public override void AddLunFcAcl(string lunName, string initiatorWwpn, int timeout = DEFAULT_TIMEOUT)
         {
             try
             {

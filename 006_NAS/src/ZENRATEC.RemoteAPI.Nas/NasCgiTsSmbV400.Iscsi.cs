@@ -294,7 +294,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override NAS.StructCreateTarget CreateTarget(string targetName, string controllerName, int clusterEnabled = 0, int timeout = 30000)
+        public override NAS.StructCreateTarget CreateTarget(string targetName, string controllerName, int clusterEnabled = 0, int timeout = DEFAULT_TIMEOUT)
         {
             NAS.StructCreateTarget targetResult = new NAS.StructCreateTarget();
 
@@ -351,7 +351,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 ERROR_ISCSI_EDIT_TAREGT_STATUS, "Edit iscsi target status fail", "n/a");
         }
 
-        public override bool DeleteTarget(int targetIndex, int timeout = 30000)
+        public override bool DeleteTarget(int targetIndex, int timeout = DEFAULT_TIMEOUT)
         {
             HttpWebResponse response = null;
             XmlReader reader = null;
@@ -682,7 +682,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         #region Initiators (ACL)
 
         public override void AddTargetInit(int targetIndex, string initIqn, string initAlias, int chap, string chapName,
-            string chapSecret, int mChap, string mChapName, string mChapSecret, int timeout = 30000)
+            string chapSecret, int mChap, string mChapName, string mChapSecret, int timeout = DEFAULT_TIMEOUT)
         {
             try
             {
@@ -714,7 +714,7 @@ namespace ZENRATEC.RemoteAPI.Nas
         }
 
         public override void AddTargetInit(string targetIqn, string initIqn,
-            string initAlias, int chap, string chapName, string chapSecret, int mChap, string mChapName, string mChapSecret, int timeout = 30000)
+            string initAlias, int chap, string chapName, string chapSecret, int mChap, string mChapName, string mChapSecret, int timeout = DEFAULT_TIMEOUT)
         {
             try
             {
@@ -834,7 +834,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 ERROR_ISCSI_ADD_INIT_IQN, "Fail to edit the initiator IQN.", "n/a");
         }
 
-        public override bool DeleteIscsiAcl(string targetIQN, string initiatorIQN, int timeout = 30000)
+        public override bool DeleteIscsiAcl(string targetIQN, string initiatorIQN, int timeout = DEFAULT_TIMEOUT)
         {
             HttpWebResponse response = null;
             XmlReader reader = null;
@@ -915,7 +915,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 lunAllocatedType, lunName, lunPath, lunCapacity), false, timeout);
         }
 
-        public override NAS.StructCreateLun CreateBlockBasedLunOnTarget(int lunAllocatedType, string lunName, int lunCapacity, string poolID, int targetIndex, int ssdCache, int compress, int dedup, int timeout = 30000)
+        public override NAS.StructCreateLun CreateBlockBasedLunOnTarget(int lunAllocatedType, string lunName, int lunCapacity, string poolID, int targetIndex, int ssdCache, int compress, int dedup, int timeout = DEFAULT_TIMEOUT)
         {
             HttpWebResponse response = null;
             XmlReader reader = null;
@@ -1069,7 +1069,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 ERROR_ISCSI_UNMAP_LUN, "Unmap iscsi lun fail", "n/a");
         }
 
-        public override List<NAS.StructLunInfo> GetLunList(bool cacheUsed = true, int timeout = 30000)
+        public override List<NAS.StructLunInfo> GetLunList(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
         {
             if (cacheUsed && _nas.LunList != null)
                 return _nas.LunList;
@@ -1129,7 +1129,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             return null;
         }
 
-        public override NAS.StructLunInfo GetLunInfo(int lunIndex, bool cacheUsed = true, int timeout = 30000)
+        public override NAS.StructLunInfo GetLunInfo(int lunIndex, bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
         {
             if (cacheUsed && _nas.LunInfo != null && _nas.LunInfo.Index == lunIndex)
                 return _nas.LunInfo;
@@ -1202,7 +1202,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 ERROR_ISCSI_EDIT_LUN_CAPACITY, "Edit iscsi lun capacity fail", "n/a");
         }
 
-        public override bool DeleteIscsiLun(int lunIndex, int timeout = 30000)
+        public override bool DeleteIscsiLun(int lunIndex, int timeout = DEFAULT_TIMEOUT)
         {
             HttpWebResponse response = null;
             XmlReader reader = null;

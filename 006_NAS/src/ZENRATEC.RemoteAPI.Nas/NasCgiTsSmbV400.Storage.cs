@@ -300,7 +300,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             return CreatePool(poolName, diskIds, raidLevel, timeout);
         }
 
-        public override string GetCapacityLimit(bool isThin, bool isLUN, string poolID, string volSize = "", int timeout = 30000)
+        public override string GetCapacityLimit(bool isThin, bool isLUN, string poolID, string volSize = "", int timeout = DEFAULT_TIMEOUT)
         {
             string poolFreesize = "";
             string lunMetaReserveRatio = "";
@@ -325,7 +325,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override NAS.StructCacheVolInfo GetCacheVolInfo(bool cacheUsed = true, int timeout = 30000)
+        public override NAS.StructCacheVolInfo GetCacheVolInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
         {
             if (cacheUsed && _nas.CacheVolInfo != null)
                 return _nas.CacheVolInfo;
@@ -539,7 +539,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
         }
 
-        public override bool ResizeVolume(int volID, string shareName, string sizeUnit, string volCapacity, int timeout = 30000)
+        public override bool ResizeVolume(int volID, string shareName, string sizeUnit, string volCapacity, int timeout = DEFAULT_TIMEOUT)
         {
             Dictionary<int, NAS.StructVolSummary> volsInfo = GetVolsInfo(new object[] { volID }, false, DEFAULT_TIMEOUT);
 
@@ -662,7 +662,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
         #region Shared folders and NFS
 
-        public override NAS.StructSharesInfo GetSharesInfo(bool cacheUsed = true, int timeout = 30000)
+        public override NAS.StructSharesInfo GetSharesInfo(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
         {
             if (cacheUsed && _nas.ShareInfo != null)
                 return _nas.ShareInfo;

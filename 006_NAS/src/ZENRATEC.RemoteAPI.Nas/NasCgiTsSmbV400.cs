@@ -139,7 +139,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override bool IsForcedEnableSecurity(int timeout = 30000)
+        public override bool IsForcedEnableSecurity(int timeout = DEFAULT_TIMEOUT)
         {
             _resultCode = 0;
             _resultMsg = "n/a";
@@ -266,7 +266,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override List<NAS.StructHostInfo> GetHostList(bool cacheUsed = true, int timeout = 30000)
+        public override List<NAS.StructHostInfo> GetHostList(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
         {
             if (cacheUsed && _nas.HostList != null)
                 return _nas.HostList;

@@ -20,7 +20,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             _resultMsg = resultMsg;
         }
 
-        public override NAS.StructModelLimit GetModelLimit(bool cacheUsed = true, int timeout = 30000)
+        public override NAS.StructModelLimit GetModelLimit(bool cacheUsed = true, int timeout = DEFAULT_TIMEOUT)
         {
             if (cacheUsed && _nas.ModelLimit != null)
                 return _nas.ModelLimit;

@@ -1031,7 +1031,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                             status.status = tmpResult;
                             if (tmpResult < 0)
                             {
-                                _resultCode = -2147482112;
+                                _resultCode = NasCGI.ERROR_CACHE_SUSPEND;
                                 _resultMsg = "Fail to suspend cache";
                                 return status;
                             }
@@ -1158,7 +1158,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
         }
 
-        public override void RegisterSnapAgent(string agentId, string securityKey, int agentPort = 11169, int timeout = NasCGI.DEFAULT_TIMEOUT)
+        public override void RegisterSnapAgent(string agentId, string securityKey, int agentPort = NasCGI.DEFAULT_AGENTPORT, int timeout = NasCGI.DEFAULT_TIMEOUT)
         {
             try
             {

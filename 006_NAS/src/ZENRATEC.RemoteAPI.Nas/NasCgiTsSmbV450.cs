@@ -33,7 +33,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
         #endregion
 
-        public override bool WaitLunMapped(int lunIndex, int timeout = 30000)
+        public override bool WaitLunMapped(int lunIndex, int timeout = DEFAULT_TIMEOUT)
         {
             var isMapped = false;
             if (lunIndex < 0)

@@ -797,7 +797,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             {
                 aResponse.Close();
                 aResponse = null;
-                _resultCode = -2147481600;
+                _resultCode = ERROR_QOS_POLICY_CREATE;
                 _resultMsg = "Fail to create the QoS policy.";
                 return false;
             }
@@ -939,7 +939,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             {
                 aResponse.Close();
                 aResponse = null;
-                _resultCode = -2147481600;
+                _resultCode = ERROR_QOS;
                 _resultMsg = "Fail to delete the QoS policy.";
                 return false;
             }
@@ -1087,7 +1087,7 @@ namespace ZENRATEC.RemoteAPI.Nas
             {
                 aResponse.Close();
                 aResponse = null;
-                _resultCode = -2147481600;
+                _resultCode = ERROR_QOS;
                 _resultMsg = "Fail to modify the QoS policy.";
                 return false;
             }
