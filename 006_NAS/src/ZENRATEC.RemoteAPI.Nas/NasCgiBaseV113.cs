@@ -31,25 +31,25 @@ namespace ZENRATEC.RemoteAPI.Nas
             //1: sha256
             //2: time/content
             //3: content/time
-            string sucomp = "";
+            string dedupType = "";
 
             switch (dedup)
             {
                 case 0:
-                    sucomp = "off";
+                    dedupType = "off";
                     break;
                 case 1:
-                    sucomp = "sha256";
+                    dedupType = "sha256";
                     break;
                 default:
                     //no support dedup level
-                    sucomp = "off";
+                    dedupType = "off";
                     break;
             }
 
             try
             {
-                string bodyContent = string.Format("LUNThinAllocate={0}&LUNName={1}&LUNPath={1}&LUNCapacity={2}&poolID={3}&targetIndex={4}&LUNSectorSize=512&lv_threshold=80&lv_ifssd={5}&FileIO=no&compression={6}&dedup={7}", lunAllocatedType.ToString(), lunName, lunCapacity.ToString(), poolID, targetIndex, (ssdCache == 1) ? "yes" : "no", compress, sucomp);
+                string bodyContent = string.Format("LUNThinAllocate={0}&LUNName={1}&LUNPath={1}&LUNCapacity={2}&poolID={3}&targetIndex={4}&LUNSectorSize=512&lv_threshold=80&lv_ifssd={5}&FileIO=no&compression={6}&dedup={7}", lunAllocatedType.ToString(), lunName, lunCapacity.ToString(), poolID, targetIndex, (ssdCache == 1) ? "yes" : "no", compress, dedupType);
                 response = GetResponseByPost("/cgi-bin/disk/iscsi_lun_setting.cgi", "func=add_lun", bodyContent, timeout);
                 if (response == null)
                 {
@@ -126,21 +126,21 @@ namespace ZENRATEC.RemoteAPI.Nas
             //1: sha512
             //2: time/content
             //3: content/time
-            string sucomp = "";
+            string dedupType = "";
 
             switch (dedup)
             {
                 case 0:
-                    sucomp = "off";
+                    dedupType = "off";
                     break;
 
                 case 1:
-                    sucomp = "sha512";
+                    dedupType = "sha512";
                     break;
 
                 default:
                     //no support dedup level
-                    sucomp = "off";
+                    dedupType = "off";
                     break;
             }
 
@@ -158,7 +158,7 @@ namespace ZENRATEC.RemoteAPI.Nas
                 }
 
                 string bodyContent = string.Format("vol_name={0}&vol_size={1}&pool_name={2}&thin_pro={3}&hidden=1&threshold=80&dedup={4}&compression={5}&cache={6}&nfs_enable=1&cifs_enable=0&afp_enable=0&ftp_enable=0&encryption=0&password=&password_save=0&comment=&oplocks=1&sync=always&wizard_filter=&user_wizard_filter=&userd_len=0&userw_len=0&useno_len=0&access_r=setup_users&img_file_path=&path_type=auto&recycle_bin=1&recycle_bin_administrators_only=0",
-                                                    shareName, volcapacity, poolname, allocatedType, sucomp, compress, ssdCache);
+                                                    shareName, volcapacity, poolname, allocatedType, dedupType, compress, ssdCache);
 
                 response = GetResponseByPost("/cgi-bin/wizReq.cgi", "wiz_func=share_create&action=add_share", bodyContent, timeout);
                 if (response == null)

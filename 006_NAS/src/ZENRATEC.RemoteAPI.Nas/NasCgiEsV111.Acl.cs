@@ -103,10 +103,10 @@ namespace ZENRATEC.RemoteAPI.Nas
                     new System.Text.RegularExpressions.Regex(
                         @"^(([0-9]|[1-9][0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])\.){3}([0-9]|[1-9][0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])$");
 
-                System.Text.RegularExpressions.MatchCollection mac = reg.Matches(ip);
+                System.Text.RegularExpressions.MatchCollection matches = reg.Matches(ip);
                 String args = "";
 
-                if (mac.Count > 0) //輸入的字串為IPV4
+                if (matches.Count > 0) //輸入的字串為IPV4
                 {
                     args = String.Format("name={0}&descript={1}&ipaddr_v4={2}", hostName, descript, ip);
                 }

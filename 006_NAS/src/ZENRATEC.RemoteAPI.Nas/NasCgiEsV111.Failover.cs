@@ -26,8 +26,8 @@ namespace ZENRATEC.RemoteAPI.Nas
             // the return result of Web request as stream
             HttpWebResponse _responseWeb = null;
 
-            // XML declaration provided from the web service
-            XmlReader xrXmlDec = null;
+            // reader over the CGI response
+            XmlReader reader = null;
 
             NAS.StructStartTestFailoverInfo _structStartTestFailoverInfo = new NAS.StructStartTestFailoverInfo();
 
@@ -102,10 +102,10 @@ namespace ZENRATEC.RemoteAPI.Nas
                 string fileNameSave = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\QAgent\\" + DateTime.Now.ToString("HHmmssffff") + "startTestFailover.xml";
 
                 // check XML 
-                xrXmlDec = XmlReader.Create(SaveCgiResponse(resStream, fileNameSave));
+                reader = XmlReader.Create(SaveCgiResponse(resStream, fileNameSave));
 
                 // checking the ZENRATEC specific declaration
-                if (!xrXmlDec.ReadToFollowing("QDocRoot"))
+                if (!reader.ReadToFollowing("QDocRoot"))
                 {
                     _resultCode = ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
                     _resultMsg = "Fail to get the ZENRATEC specific response.";
@@ -115,9 +115,9 @@ namespace ZENRATEC.RemoteAPI.Nas
 
 
                 // checking the authPassed value
-                xrXmlDec.ReadToFollowing("authPassed");
+                reader.ReadToFollowing("authPassed");
 
-                if (xrXmlDec.ReadString() != "1")
+                if (reader.ReadString() != "1")
                 {
                     // dispose the webStream
                     _responseWeb.Close();
@@ -135,11 +135,11 @@ namespace ZENRATEC.RemoteAPI.Nas
                     }
                 }
 
-                xrXmlDec.ReadToFollowing("TargetDevices");
+                reader.ReadToFollowing("TargetDevices");
 
                 _structStartTestFailoverInfo.targetDevices = new List<NAS.StructTargetDevice>();
 
-                XmlReader xrSubtree = xrXmlDec.ReadSubtree();
+                XmlReader xrSubtree = reader.ReadSubtree();
                 while (xrSubtree.ReadToFollowing("TargetDevice"))
                 {
                     int _returnVal = 0;
@@ -226,9 +226,9 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
             finally
             {
-                if (xrXmlDec != null)
+                if (reader != null)
                 {
-                    xrXmlDec.Close();
+                    reader.Close();
                 }
 
                 if (_responseWeb != null)
@@ -249,8 +249,8 @@ namespace ZENRATEC.RemoteAPI.Nas
             // the return result of Web request as stream
             HttpWebResponse _responseWeb = null;
 
-            // XML declaration provided from the web service
-            XmlReader xrXmlDec = null;
+            // reader over the CGI response
+            XmlReader reader = null;
 
             NAS.StructStopTestFailoverInfo _structStopTestFailoverInfo = new NAS.StructStopTestFailoverInfo();
 
@@ -302,10 +302,10 @@ namespace ZENRATEC.RemoteAPI.Nas
                 string fileNameSave = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\QAgent\\" + DateTime.Now.ToString("HHmmssffff") + "stopTestFailover.xml";
 
                 // check XML 
-                xrXmlDec = XmlReader.Create(SaveCgiResponse(resStream, fileNameSave));
+                reader = XmlReader.Create(SaveCgiResponse(resStream, fileNameSave));
 
                 // checking the ZENRATEC specific declaration
-                if (!xrXmlDec.ReadToFollowing("QDocRoot"))
+                if (!reader.ReadToFollowing("QDocRoot"))
                 {
                     _resultCode = ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
                     _resultMsg = "Fail to get the ZENRATEC specific response.";
@@ -314,9 +314,9 @@ namespace ZENRATEC.RemoteAPI.Nas
                 }
 
                 // checking the authPassed value
-                xrXmlDec.ReadToFollowing("authPassed");
+                reader.ReadToFollowing("authPassed");
 
-                if (xrXmlDec.ReadString() != "1")
+                if (reader.ReadString() != "1")
                 {
                     // dispose the webStream
                     _responseWeb.Close();
@@ -334,9 +334,9 @@ namespace ZENRATEC.RemoteAPI.Nas
                     }
                 }
 
-                xrXmlDec.ReadToFollowing("TargetDevices");
+                reader.ReadToFollowing("TargetDevices");
 
-                XmlReader xrSubtree = xrXmlDec.ReadSubtree();
+                XmlReader xrSubtree = reader.ReadSubtree();
 
                 _structStopTestFailoverInfo.targetDevices = new List<NAS.StructTestFailover>();
 
@@ -403,9 +403,9 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
             finally
             {
-                if (xrXmlDec != null)
+                if (reader != null)
                 {
-                    xrXmlDec.Close();
+                    reader.Close();
                 }
 
                 if (_responseWeb != null)
@@ -426,8 +426,8 @@ namespace ZENRATEC.RemoteAPI.Nas
             // the return result of Web request as stream
             HttpWebResponse _responseWeb = null;
 
-            // XML declaration provided from the web service
-            XmlReader xrXmlDec = null;
+            // reader over the CGI response
+            XmlReader reader = null;
 
             NAS.StructFailoverInfo _structFailoverInfo = new NAS.StructFailoverInfo();
 
@@ -501,10 +501,10 @@ namespace ZENRATEC.RemoteAPI.Nas
                 string fileNameSave = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\QAgent\\" + DateTime.Now.ToString("HHmmssffff") + "failover.xml";
 
                 // check XML 
-                xrXmlDec = XmlReader.Create(SaveCgiResponse(resStream, fileNameSave));
+                reader = XmlReader.Create(SaveCgiResponse(resStream, fileNameSave));
 
                 // checking the ZENRATEC specific declaration
-                if (!xrXmlDec.ReadToFollowing("QDocRoot"))
+                if (!reader.ReadToFollowing("QDocRoot"))
                 {
                     _resultCode = ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
                     _resultMsg = "Fail to get the ZENRATEC specific response.";
@@ -513,9 +513,9 @@ namespace ZENRATEC.RemoteAPI.Nas
                 }
 
                 // checking the authPassed value
-                xrXmlDec.ReadToFollowing("authPassed");
+                reader.ReadToFollowing("authPassed");
 
-                if (xrXmlDec.ReadString() != "1")
+                if (reader.ReadString() != "1")
                 {
                     // dispose the webStream
                     _responseWeb.Close();
@@ -533,9 +533,9 @@ namespace ZENRATEC.RemoteAPI.Nas
                     }
                 }
 
-                xrXmlDec.ReadToFollowing("TargetDevices");
+                reader.ReadToFollowing("TargetDevices");
 
-                XmlReader xrSubtree = xrXmlDec.ReadSubtree();
+                XmlReader xrSubtree = reader.ReadSubtree();
 
                 _structFailoverInfo.targetDevices = new List<NAS.StructTargetDevice>();
 
@@ -604,9 +604,9 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
             finally
             {
-                if (xrXmlDec != null)
+                if (reader != null)
                 {
-                    xrXmlDec.Close();
+                    reader.Close();
                 }
 
                 if (_responseWeb != null)
@@ -628,8 +628,8 @@ namespace ZENRATEC.RemoteAPI.Nas
             // the return result of Web request as stream
             HttpWebResponse _responseWeb = null;
 
-            // XML declaration provided from the web service
-            XmlReader xrXmlDec = null;
+            // reader over the CGI response
+            XmlReader reader = null;
 
             NAS.StructReplicationSettingsInfo _structReplicationSettingsInfo = new NAS.StructReplicationSettingsInfo();
 
@@ -683,10 +683,10 @@ namespace ZENRATEC.RemoteAPI.Nas
                 string fileNameSave = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\QAgent\\" + DateTime.Now.ToString("HHmmssffff") + "getReplicationSettings.xml";
 
                 // check XML 
-                xrXmlDec = XmlReader.Create(SaveCgiResponse(resStream, fileNameSave));
+                reader = XmlReader.Create(SaveCgiResponse(resStream, fileNameSave));
 
                 // checking the ZENRATEC specific declaration
-                if (!xrXmlDec.ReadToFollowing("QDocRoot"))
+                if (!reader.ReadToFollowing("QDocRoot"))
                 {
                     _resultCode = ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
                     _resultMsg = "Fail to get the ZENRATEC specific response.";
@@ -695,9 +695,9 @@ namespace ZENRATEC.RemoteAPI.Nas
                 }
 
                 // checking the authPassed value
-                xrXmlDec.ReadToFollowing("authPassed");
+                reader.ReadToFollowing("authPassed");
 
-                if (xrXmlDec.ReadString() != "1")
+                if (reader.ReadString() != "1")
                 {
                     // dispose the webStream
                     _responseWeb.Close();
@@ -715,9 +715,9 @@ namespace ZENRATEC.RemoteAPI.Nas
                     }
                 }
 
-                xrXmlDec.ReadToFollowing("TargetDevices");
+                reader.ReadToFollowing("TargetDevices");
 
-                XmlReader xrSubtree = xrXmlDec.ReadSubtree();
+                XmlReader xrSubtree = reader.ReadSubtree();
 
                 _structReplicationSettingsInfo.targetDevices = new List<NAS.StructTargetDevice>();
 
@@ -767,9 +767,9 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
             finally
             {
-                if (xrXmlDec != null)
+                if (reader != null)
                 {
-                    xrXmlDec.Close();
+                    reader.Close();
                 }
 
                 if (_responseWeb != null)
@@ -790,8 +790,8 @@ namespace ZENRATEC.RemoteAPI.Nas
             // the return result of Web request as stream
             HttpWebResponse _responseWeb = null;
 
-            // XML declaration provided from the web service
-            XmlReader xrXmlDec = null;
+            // reader over the CGI response
+            XmlReader reader = null;
 
             List<NAS.StructEthernetIp> _lstCorrespondingDataPortsInfo = new List<NAS.StructEthernetIp>();
 
@@ -817,10 +817,10 @@ namespace ZENRATEC.RemoteAPI.Nas
                 string fileNameSave = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\QAgent\\" + "CorPort" + ".xml";
 
                 // check XML 
-                xrXmlDec = XmlReader.Create(SaveCgiResponse(resStream, fileNameSave));
+                reader = XmlReader.Create(SaveCgiResponse(resStream, fileNameSave));
 
                 // checking the ZENRATEC specific declaration
-                if (!xrXmlDec.ReadToFollowing("QDocRoot"))
+                if (!reader.ReadToFollowing("QDocRoot"))
                 {
                     _resultCode = ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC;
                     _resultMsg = "Fail to get the ZENRATEC specific response.";
@@ -829,9 +829,9 @@ namespace ZENRATEC.RemoteAPI.Nas
                 }
 
                 // checking the authPassed value
-                xrXmlDec.ReadToFollowing("authPassed");
+                reader.ReadToFollowing("authPassed");
 
-                if (xrXmlDec.ReadString() != "1")
+                if (reader.ReadString() != "1")
                 {
                     // dispose the webStream
                     _responseWeb.Close();
@@ -849,10 +849,10 @@ namespace ZENRATEC.RemoteAPI.Nas
                     }
                 }
 
-                xrXmlDec.ReadToFollowing("func");
-                xrXmlDec.ReadToFollowing("ownContent");
+                reader.ReadToFollowing("func");
+                reader.ReadToFollowing("ownContent");
 
-                XmlReader xrSubtree = xrXmlDec.ReadSubtree();
+                XmlReader xrSubtree = reader.ReadSubtree();
 
                 List<NAS.StructEthernetIp> _lstMyDsEthernetIp = new List<NAS.StructEthernetIp>();
 
@@ -906,9 +906,9 @@ namespace ZENRATEC.RemoteAPI.Nas
             }
             finally
             {
-                if (xrXmlDec != null)
+                if (reader != null)
                 {
-                    xrXmlDec.Close();
+                    reader.Close();
                 }
 
                 if (_responseWeb != null)

@@ -105,9 +105,9 @@ namespace ZENRATEC.RemoteAPI.Nas
                 
                 int intefaceCount = 0;
                 List<string> intefaceList = new List<string>();
-                foreach (XElement iname in singleIntefaceList)
+                foreach (XElement interfaceElement in singleIntefaceList)
                 {
-                    intefaceList.Add(iname.Value);
+                    intefaceList.Add(interfaceElement.Value);
                     intefaceCount++;
                 }
                 serviceBindingInfo.interfaceList = intefaceList;
@@ -121,24 +121,24 @@ namespace ZENRATEC.RemoteAPI.Nas
                     NAS.StructServiceBinding serviceBinding = new NAS.StructServiceBinding();
                     serviceBinding.serviceName = serviceArray[i];
 
-                    XElement xeb = serviceList.ElementAt(i);
-                    XElement xea = serviceAvailabilityList.ElementAt(i);
+                    XElement serviceElement = serviceList.ElementAt(i);
+                    XElement availabilityElement = serviceAvailabilityList.ElementAt(i);
 
-                    int iTmp = int.Parse(xeb.Value);
-                    int iAval = int.Parse(xea.Value);
-                    int iAnd = iTmp & iAval;
+                    int serviceMask = int.Parse(serviceElement.Value);
+                    int availabilityMask = int.Parse(availabilityElement.Value);
+                    int enabledMask = serviceMask & availabilityMask;
 
                     long bit = 1;
-                    List<bool> blist = new List<bool>();
+                    List<bool> interfaceEnableList = new List<bool>();
 
                     for (int j = 0; j < intefaceCount; j++)
                     {
-                        bool k = ((iAnd & bit) != 0);
+                        bool isEnabled = ((enabledMask & bit) != 0);
                         bit <<= 1;
-                        blist.Add(k);
+                        interfaceEnableList.Add(isEnabled);
                     }
 
-                    serviceBinding.interfaceEnableList = blist;
+                    serviceBinding.interfaceEnableList = interfaceEnableList;
                     serviceBindingList.Add(serviceBinding);
                 }
 
@@ -457,7 +457,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
             HttpWebResponse httpWebResponse = null;
             XmlReader xmlReader = null;
-            NAS.StructNetInfo sfCAInfo = new NAS.StructNetInfo();
+            NAS.StructNetInfo netInfo = new NAS.StructNetInfo();
             try
             {
                 string cgiPath = "/cgi-bin/management/manaRequest.cgi";
@@ -496,17 +496,17 @@ namespace ZENRATEC.RemoteAPI.Nas
                 }
 
                 xmlReader.ReadToFollowing("nfsEnabled");
-                sfCAInfo.nfsProtocolEnabled = ConvertBoolString(xmlReader.ReadString());
+                netInfo.nfsProtocolEnabled = ConvertBoolString(xmlReader.ReadString());
 
                 xmlReader.ReadToFollowing("bServiceEnable");
-                sfCAInfo.iscsiProtocolEnabled = ConvertBoolString(xmlReader.ReadString());
+                netInfo.iscsiProtocolEnabled = ConvertBoolString(xmlReader.ReadString());
 
-                sfCAInfo.nfs41ProtocolEnabled = -1;                
+                netInfo.nfs41ProtocolEnabled = -1;                
 
                 // Update to NAS object
                 _resultCode = 0;
                 _resultMsg = "n/a";
-                _nas.NetInfo = sfCAInfo;
+                _nas.NetInfo = netInfo;
 
                 return _nas.NetInfo;
             }

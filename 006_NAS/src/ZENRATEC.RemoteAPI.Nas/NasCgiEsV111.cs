@@ -55,15 +55,15 @@ namespace ZENRATEC.RemoteAPI.Nas
             System.Console.WriteLine(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "Login");
             HttpWebResponse response = null;
             XmlReader reader = null;
-            NAS.StructLoginInfo log = new NAS.StructLoginInfo();
-            String p = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(password));
+            NAS.StructLoginInfo loginInfo = new NAS.StructLoginInfo();
+            String pwd = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(password));
 
             try
             {
                 // If the sid is specific, the login arguments user/pwd will be neglected.
                 if (sid == null || sid.Length == 0)
                 {
-                    response = GetResponseByGetWithoutSessionID("/cgi-bin/authLogin.cgi", "user=" + Uri.EscapeDataString(username ?? "") + "&pwd=" + Uri.EscapeDataString(p) + "&serviceKey=1", timeout);
+                    response = GetResponseByGetWithoutSessionID("/cgi-bin/authLogin.cgi", "user=" + Uri.EscapeDataString(username ?? "") + "&pwd=" + Uri.EscapeDataString(pwd) + "&serviceKey=1", timeout);
                     var type = (NasCGI.CONNECTION_TYPE)Enum.Parse(typeof(NasCGI.CONNECTION_TYPE), response.ResponseUri.Scheme.ToUpper());
                     if (type != this._nas.ConnectionInfo.protocolType)
                     {
@@ -163,23 +163,23 @@ namespace ZENRATEC.RemoteAPI.Nas
                         return null;
                     }
 
-                    log.sessionID = sessionID;
-                    log.username = username;
-                    log.password = password;
-                    log.isAdmin = isAdmin;
+                    loginInfo.sessionID = sessionID;
+                    loginInfo.username = username;
+                    loginInfo.password = password;
+                    loginInfo.isAdmin = isAdmin;
                 }
                 else
                 {
-                    log.username = username;
-                    log.password = password;
-                    log.sessionID = sid;
-                    log.isAdmin = "";
+                    loginInfo.username = username;
+                    loginInfo.password = password;
+                    loginInfo.sessionID = sid;
+                    loginInfo.isAdmin = "";
                 }
 
                 this._resultCode = 0;
                 this._resultMsg = "n/a";
 
-                this._nas.LoginInfo = log;
+                this._nas.LoginInfo = loginInfo;
                 this.haConnectionFailRetry = 0;
                 return this._nas.LoginInfo;
             }

@@ -69,7 +69,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			XmlReader xmlReader = null;
 			NAS.StructCreateLun createLunResult = new NAS.StructCreateLun();
 
-			string sucomp = "";
+			string dedupType = "";
 
 			//0: off
 			//1: sha256
@@ -78,14 +78,14 @@ namespace ZENRATEC.RemoteAPI.Nas
 			switch (dedup)
 			{
 				case 0:
-					sucomp = "off";
+					dedupType = "off";
 					break;
 				case 1:
-					sucomp = "sha256";
+					dedupType = "sha256";
 					break;
 				default:
 					//no support dedup level
-					sucomp = "off";
+					dedupType = "off";
 					break;
 			}
 
@@ -96,7 +96,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 							+ "lv_ifssd={5}&FileIO=no&compression={6}&dedup={7}",
 							lunAllocatedType.ToString(), lunName,
 							lunCapacity.ToString(), poolID, targetIndex,
-							(ssdCache == 1) ? "yes" : "no", compress, sucomp);
+							(ssdCache == 1) ? "yes" : "no", compress, dedupType);
 				response = GetResponseByPost("/cgi-bin/disk/iscsi_lun_setting.cgi", "func=add_lun", bodyContent, timeout);
 				if (response == null)
 				{
@@ -163,7 +163,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 			HttpWebResponse response = null;
 			XmlReader xmlReader = null;
 
-			string sucomp = "";
+			string dedupType = "";
 
 			//0: off
 			//1: sha512
@@ -172,16 +172,16 @@ namespace ZENRATEC.RemoteAPI.Nas
 			switch (dedup)
 			{
 				case 0:
-					sucomp = "off";
+					dedupType = "off";
 					break;
 
 				case 1:
-					sucomp = "sha512";
+					dedupType = "sha512";
 					break;
 
 				default:
 					//no support dedup level
-					sucomp = "off";
+					dedupType = "off";
 					break;
 			}
 
@@ -202,7 +202,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 						+ "dedup={4}&compression={5}&cache={6}&nfs_enable=1&cifs_enable=0&afp_enable=0&ftp_enable=0&encryption=0"
 						+ "&password=&password_save=0&comment=&oplocks=1&sync=always&wizard_filter=&user_wizard_filter=&"
 						+ "userd_len=0&userw_len=0&useno_len=0&access_r=setup_users&img_file_path=&path_type=auto&recycle_bin=1&recycle_bin_administrators_only=0",
-						shareName, volcapacity, poolname, allocatedType, sucomp, compress, ssdCache);
+						shareName, volcapacity, poolname, allocatedType, dedupType, compress, ssdCache);
 
 				response = GetResponseByPost("/cgi-bin/wizReq.cgi", "wiz_func=share_create&action=add_share", bodyContent, timeout);
 				if (response == null)

@@ -54,26 +54,26 @@ namespace ZENRATEC.RemoteAPI.Nas
 			XmlReader reader = null;
 			
 			NAS.StructCreateLun createLun = new NAS.StructCreateLun();
-			string opType="";
+			string dedupType="";
 			string profile="";
 			
 			switch (dedup)
 			{
 				case 0:
 				{
-					opType="off";
+					dedupType="off";
 					profile="generic";
 					break;
 				}
 				case 1:
 				{
-					opType="skein";
+					dedupType="skein";
 					profile="customized";
 					break;
 				}
 				default:
 				{
-				    opType="off";
+				    dedupType="off";
 					profile="generic";
 					break;
 				}
@@ -81,7 +81,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 	
 			try
 			{
-				return CreateBlockBasedLunOnTarget(lunAllocatedType, lunName, lunCapacity, poolID, targetIndex, ssdCache, compress, opType, profile, timeout);				
+				return CreateBlockBasedLunOnTarget(lunAllocatedType, lunName, lunCapacity, poolID, targetIndex, ssdCache, compress, dedupType, profile, timeout);				
 			}
 			catch (Exception)
 			{

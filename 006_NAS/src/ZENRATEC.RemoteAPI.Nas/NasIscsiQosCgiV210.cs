@@ -402,10 +402,10 @@ namespace ZENRATEC.RemoteAPI.Nas
                                        int timeout = DEFAULT_TIMEOUT)
     {
         int targetIndex = -1;
-        List<NAS.StructTargetSummary> ntList = GetTargetList(false, DEFAULT_TIMEOUT);
+        List<NAS.StructTargetSummary> targetList = GetTargetList(false, DEFAULT_TIMEOUT);
         string targetIqnPrefix = targetIqn.Substring(0, targetIqn.LastIndexOf("."));
 
-        foreach (NAS.StructTargetSummary target in ntList ?? new List<NAS.StructTargetSummary>())
+        foreach (NAS.StructTargetSummary target in targetList ?? new List<NAS.StructTargetSummary>())
         {
             if(target.targetIqn.StartsWith(targetIqnPrefix))
             {
