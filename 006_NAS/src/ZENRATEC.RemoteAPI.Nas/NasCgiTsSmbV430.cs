@@ -1,11 +1,8 @@
 #region New
 using System;
 using System.Collections.Generic;
-using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Net;
-using System.Xml;
 using System.Xml;
 using log4net;
 
