@@ -5,7 +5,7 @@ using ZENRATEC.RemoteAPI.XmlRpcClient;
 namespace Backend.Tests {
     [Collection("server")]
     public class SessionTests : ServerTests {
-        const int ErrorMiscAuthentication = -2147483646; // NasCGI.ERROR_MISC_AUTHENTICATION
+        const int ErrorMiscAuthentication = QRemoteApiClient.ERROR_MISC_AUTHENTICATION;
         public SessionTests(Server server) : base(server) { }
 
         [Fact]

@@ -89,7 +89,7 @@ namespace Backend.Tests {
         void SnapAgent(Run.Nas nas, string agentId) {
             string agentTask = agentId + "-task";
             using (var c = _server.Client(nas)) {
-                Ok(c.RegisterSnapAgent(agentId, "snapshot-tests-key", 11169, Timeout));
+                Ok(c.RegisterSnapAgent(agentId, "snapshot-tests-key", QRemoteApiClient.DEFAULT_AGENTPORT, Timeout));
                 Ok(c.UpdateSnapAgentInfo(agentId, "1.0.0", Timeout));
 
                 string taskId = (string)Ok(c.TakeNasSnapshot(agentTask, Naa, -1, Timeout))["taskID"];

@@ -184,7 +184,7 @@ namespace StorageReplication
                         int resultCode;
                         resultCode = (int)result["resultCode"];
 
-                        if (resultCode == -2147483639) // 0x80000009 err_ssl_sharefolder_access_denied
+                        if (resultCode == QRemoteApiClient.ERROR_MISC_CONNECT_TYPE)
                         {
                             QSRAUtil.GenerateOutputError(ref _outputString, ((int)SraErrorCode.NasForcedSecureConnection).ToString());
                         }
@@ -558,7 +558,7 @@ namespace StorageReplication
                         int resultCode;
                         resultCode = (int)result["resultCode"];
 
-                        if (resultCode == -2147483639) // 0x80000009 err_ssl_sharefolder_access_denied
+                        if (resultCode == QRemoteApiClient.ERROR_MISC_CONNECT_TYPE)
                         {
                             QSRAUtil.GenerateOutputError(ref _outputString, ((int)SraErrorCode.NasForcedSecureConnection).ToString());
                         }

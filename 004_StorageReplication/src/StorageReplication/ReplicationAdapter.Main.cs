@@ -247,7 +247,7 @@ namespace StorageReplication
                     {
                         //Init failedd
                         int resultCode = (int)initStruct["resultCode"];
-                        if (resultCode == -2147483639) //RESPONSE_CODE.NAS_FORCED_SECURE_CONNECTION
+                        if (resultCode == QRemoteApiClient.ERROR_MISC_CONNECT_TYPE)
                         {
                             QSRAUtil.GenerateOutputError(ref _outputString, ((int)SraErrorCode.NasForcedSecureConnection).ToString("D"));
                         }

@@ -141,7 +141,7 @@ namespace StorageReplication
                     if ((int)connectionInit["clientID"] < 0)
                     {
                         int resultCode = (int)connectionInit["resultCode"];
-                        if (resultCode == -2147483639)
+                        if (resultCode == QRemoteApiClient.ERROR_MISC_CONNECT_TYPE)
                         {
                             QSRAUtil.GenerateOutputError(ref _outputString, ReplicationAdapter.SraErrorCode.NasForcedSecureConnection.ToString("D"));
                         }
@@ -194,7 +194,7 @@ namespace StorageReplication
                     var resultCode = (int)sRet["resultCode"];
                     switch (resultCode)
                     {
-                        case -2147483646:
+                        case QRemoteApiClient.ERROR_MISC_AUTHENTICATION:
                             QSRAUtil.GenerateOutputError(ref _outputString, ReplicationAdapter.SraErrorCode.AuthenticationFailed.ToString("D"));
                             break;
                         case -2147482623:
@@ -203,10 +203,10 @@ namespace StorageReplication
                         case -2147482622:
                             QSRAUtil.GenerateOutputError(ref _outputString, ReplicationAdapter.SraErrorCode.ReplicationInProgress.ToString("D"));
                             break;
-                        case -2147483641:
+                        case QRemoteApiClient.ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC:
                             QSRAUtil.GenerateOutputError(ref _outputString, ReplicationAdapter.SraErrorCode.CGINotGetZENRATECSpecificResponse.ToString("D"));
                             break;
-                        case -2147483644:
+                        case QRemoteApiClient.ERROR_MISC_CGI_NULL_RESPONSE:
                             QSRAUtil.GenerateOutputError(ref _outputString, ReplicationAdapter.SraErrorCode.SnapsyncFailed.ToString("D"));
                             break;
                         default:
@@ -402,7 +402,7 @@ namespace StorageReplication
                     if ((int)connectionInit["clientID"] < 0)
                     {
                         int resultCode = (int)connectionInit["resultCode"];
-                        if (resultCode == -2147483639)
+                        if (resultCode == QRemoteApiClient.ERROR_MISC_CONNECT_TYPE)
                         {
                             QSRAUtil.GenerateOutputError(ref _outputString, ReplicationAdapter.SraErrorCode.NasForcedSecureConnection.ToString("D"));
                         }

@@ -188,7 +188,7 @@ namespace StorageReplication
                     {
                         int nasResultCode = (int)ret["resultCode"];
 
-                        if (nasResultCode == Int32.MinValue + 9)
+                        if (nasResultCode == QRemoteApiClient.ERROR_MISC_CONNECT_TYPE)
                         {
                             QSRAUtil.GenerateOutputError(ref _outputString, SraErrorCode.NasForcedSecureConnection.ToString("D"));
                         }
@@ -239,13 +239,13 @@ namespace StorageReplication
                     int nasResultCode = (int)retStart["resultCode"];
                     switch (nasResultCode)
                     {
-                        case Int32.MinValue + 2:
+                        case QRemoteApiClient.ERROR_MISC_AUTHENTICATION:
                             QSRAUtil.GenerateOutputError(ref _outputString, SraErrorCode.AuthenticationFailed.ToString("D"));
                             break;
-                        case Int32.MinValue + 4:
+                        case QRemoteApiClient.ERROR_MISC_CGI_NULL_RESPONSE:
                             QSRAUtil.GenerateOutputError(ref _outputString, SraErrorCode.TestFailoverStartFailed.ToString("D"));
                             break;
-                        case Int32.MinValue + 7:
+                        case QRemoteApiClient.ERROR_MISC_CGI_RESPONSE_NOT_SPECIFIC:
                             QSRAUtil.GenerateOutputError(ref _outputString, SraErrorCode.CGINotGetZENRATECSpecificResponse.ToString("D"));
                             break;
                         case Int32.MinValue + 781:

@@ -320,7 +320,7 @@ namespace StorageReplication
                         if ((int)((Hashtable)ret)["clientID"] < 0)
                         {
                             int errorCode = (int)((Hashtable)ret)["resultCode"];
-                            if (errorCode == int.MinValue + 9)
+                            if (errorCode == ZENRATEC.RemoteAPI.XmlRpcClient.QRemoteApiClient.ERROR_MISC_CONNECT_TYPE)
                             {
                                 QSRAUtil.GenerateOutputError(ref _outputString, ReplicationAdapter.SraErrorCode.NasForcedSecureConnection.ToString("D"));
                             }

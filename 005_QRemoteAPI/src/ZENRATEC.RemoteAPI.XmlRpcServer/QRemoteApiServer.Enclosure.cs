@@ -31,7 +31,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 XmlRpcStruct result = new XmlRpcStruct();
                 ZENRATEC.RemoteAPI.Nas.NasCGI nas = _registeredNASs[clientID];
 
-                ZENRATEC.RemoteAPI.Nas.NAS.StructQoSInfo structQosInfo = nas.GetQosInfo(true, 30000);
+                ZENRATEC.RemoteAPI.Nas.NAS.StructQoSInfo structQosInfo = nas.GetQosInfo(true, ZENRATEC.RemoteAPI.Nas.NasCGI.DEFAULT_TIMEOUT);
 
                 result["resultCode"] = nas.GetResultCode();
                 result["resultMessage"] = (string)(nas.GetResultMessage());
@@ -72,7 +72,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 XmlRpcStruct result = new XmlRpcStruct();
                 ZENRATEC.RemoteAPI.Nas.NasCGI nas = _registeredNASs[clientID];
 
-                nas.ModifyQoSPolicy(policyName, weight, ioType,max,min,burst,burstTime, 30000);
+                nas.ModifyQoSPolicy(policyName, weight, ioType,max,min,burst,burstTime, ZENRATEC.RemoteAPI.Nas.NasCGI.DEFAULT_TIMEOUT);
 
                 result["resultCode"] = nas.GetResultCode();
                 result["resultMessage"] = (string)(nas.GetResultMessage());
@@ -95,7 +95,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 XmlRpcStruct result = new XmlRpcStruct();
                 ZENRATEC.RemoteAPI.Nas.NasCGI nas = _registeredNASs[clientID];
 
-                ZENRATEC.RemoteAPI.Nas.NAS.StructEnclosureInfo structEnclosureInfo = nas.GetEnclosure(30000);
+                ZENRATEC.RemoteAPI.Nas.NAS.StructEnclosureInfo structEnclosureInfo = nas.GetEnclosure(ZENRATEC.RemoteAPI.Nas.NasCGI.DEFAULT_TIMEOUT);
 
                 if (structEnclosureInfo != null)
                 {
@@ -163,7 +163,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 XmlRpcStruct result = new XmlRpcStruct();
                 ZENRATEC.RemoteAPI.Nas.NasCGI nas = _registeredNASs[clientID];
 
-                ZENRATEC.RemoteAPI.Nas.NAS.StructEnclosureInfo structEnclosureInfo = nas.GetDeviceInfo(30000);
+                ZENRATEC.RemoteAPI.Nas.NAS.StructEnclosureInfo structEnclosureInfo = nas.GetDeviceInfo(ZENRATEC.RemoteAPI.Nas.NasCGI.DEFAULT_TIMEOUT);
 
                 if (structEnclosureInfo != null)
                 {

@@ -365,7 +365,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 List<string> jobIDList = nasCgi.GetSyncJobList(timeout);
                 if (jobIDList != null) {
                     List<string> naaList = null;
-                    naaList = nasCgi.GetSyncNaaList(jobIDList, cacheUsed, 30000);
+                    naaList = nasCgi.GetSyncNaaList(jobIDList, cacheUsed, NasCGI.DEFAULT_TIMEOUT);
                     if (naaList != null) {
                         foreach (string _naa in naaList) {
                             if (_naa.Equals(naa)) {

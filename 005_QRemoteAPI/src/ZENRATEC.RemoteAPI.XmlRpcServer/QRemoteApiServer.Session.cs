@@ -27,10 +27,10 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer {
         private XmlRpcStruct unknownQapiException(Exception e) {
             XmlRpcStruct result = new XmlRpcStruct();
             if (e is System.Collections.Generic.KeyNotFoundException) {
-                result["resultCode"] = -2147483634;
+                result["resultCode"] = NasCGI.ERROR_MISC_GET_NAS_INSTANCE;
                 result["resultMessage"] = "Cannot get Nas Instance";
             } else {
-                result["resultCode"] = -2147483647;
+                result["resultCode"] = NasCGI.ERROR_MISC_UNKNOWN;
                 result["resultMessage"] = e.Message;
             }
             _log.Debug("resultCode: " + result["resultCode"] + " resultMessage: " + result["resultMessage"] + "Exception:" + e.ToString() + e.StackTrace);
@@ -89,7 +89,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer {
                     bool isConnectionSuccess = NasCGI.CheckNasConnection(connectionInfo);
                     if (!isConnectionSuccess) {
                         _log.Info("===== Connect NAS fails.");
-                        result["resultCode"] = -2147483638;
+                        result["resultCode"] = NasCGI.ERROR_MISC_CONNECTION;
                         result["resultMessage"] = "Failed to connect NAS.";
                         result["clientID"] = -1;
                         _log.Error("Cannot create NasCGI instance! Nas IP: " + server);
@@ -99,7 +99,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer {
                     bool isResult = NasCGI.GetStorageV2(connectionInfo);
                     if (!isResult) {
                         _log.Info("===== Init method fails.");
-                        result["resultCode"] = -2147481856;
+                        result["resultCode"] = NasCGI.ERROR_MODEL_NOT_SUPPORT;
                         result["resultMessage"] = "This NAS model is not supported.";
                         result["clientID"] = -1;
                         _log.Error("Cannot create NasCGI instance! Nas IP: " + server);
@@ -152,7 +152,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer {
             //First, we have to do releasing sessionID in Nas.
             try {
                 NasCGI nasCgiInstance = _registeredNASs[clientID];
-                nasCgiInstance.Logout(30000);
+                nasCgiInstance.Logout(NasCGI.DEFAULT_TIMEOUT);
             } catch (Exception e) {
                 _log.Error(e.ToString());
                 _log.Error(e.StackTrace);
@@ -470,7 +470,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer {
 
                 XmlRpcStruct rpcResult = new XmlRpcStruct();
                 NasCGI nas = _registeredNASs[clientID];
-                nas.RevertNasSnapshot(taskId, lunNaa, 30000);
+                nas.RevertNasSnapshot(taskId, lunNaa, NasCGI.DEFAULT_TIMEOUT);
 
                 rpcResult["resultCode"] = nas.GetResultCode();
                 rpcResult["resultMessage"] = nas.GetResultMessage();

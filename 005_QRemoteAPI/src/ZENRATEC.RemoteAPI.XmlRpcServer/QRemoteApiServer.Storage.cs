@@ -386,7 +386,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 result = new XmlRpcStruct();
 
                 NasCGI n = _registeredNASs[clientID];
-                n.DeleteTarget(targetIndex, 30000);
+                n.DeleteTarget(targetIndex, NasCGI.DEFAULT_TIMEOUT);
 
                 result["resultCode"] = n.GetResultCode();
                 result["resultMessage"] = n.GetResultMessage();
@@ -410,7 +410,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 result = new XmlRpcStruct();
 
                 NasCGI n = _registeredNASs[clientID];
-                n.DeleteIscsiLun(lunIndex, 30000);
+                n.DeleteIscsiLun(lunIndex, NasCGI.DEFAULT_TIMEOUT);
 
                 result["resultCode"] = n.GetResultCode();
                 result["resultMessage"] = n.GetResultMessage();
@@ -434,7 +434,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 result = new XmlRpcStruct();
 
                 NasCGI n = _registeredNASs[clientID];
-                n.DeleteIscsiAcl(targetIQN, initiatorIQN, 30000);
+                n.DeleteIscsiAcl(targetIQN, initiatorIQN, NasCGI.DEFAULT_TIMEOUT);
 
                 result["resultCode"] = n.GetResultCode();
                 result["resultMessage"] = n.GetResultMessage();
@@ -457,7 +457,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 result = new XmlRpcStruct();
 
                 NasCGI n = _registeredNASs[clientID];
-                n.EnableIscsiAndFc(30000);
+                n.EnableIscsiAndFc(NasCGI.DEFAULT_TIMEOUT);
 
                 result["resultCode"] = n.GetResultCode();
                 result["resultMessage"] = n.GetResultMessage();
@@ -480,7 +480,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 result = new XmlRpcStruct();
 
                 NasCGI n = _registeredNASs[clientID];
-                n.EnableNfs(nfsService, nfs4Service, 30000);
+                n.EnableNfs(nfsService, nfs4Service, NasCGI.DEFAULT_TIMEOUT);
 
                 result["resultCode"] = n.GetResultCode();
                 result["resultMessage"] = n.GetResultMessage();
@@ -503,7 +503,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 result = new XmlRpcStruct();
 
                 NasCGI n = _registeredNASs[clientID];
-                n.CreateFileClone(srcPath, dstPath, 30000);
+                n.CreateFileClone(srcPath, dstPath, NasCGI.DEFAULT_TIMEOUT);
 
                 result["resultCode"] = n.GetResultCode();
                 result["resultMessage"] = n.GetResultMessage();
@@ -526,7 +526,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 result = new XmlRpcStruct();
 
                 NasCGI n = _registeredNASs[clientID];
-                n.GetFileCloneStatus(filePath, procId, 30000);
+                n.GetFileCloneStatus(filePath, procId, NasCGI.DEFAULT_TIMEOUT);
                 result["resultCode"] = n.GetResultCode();
                 result["resultMessage"] = n.GetResultMessage();
             }
@@ -548,7 +548,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 result = new XmlRpcStruct();
 
                 NasCGI n = _registeredNASs[clientID];
-                n.EditIscsiTargetStatus(targetAlias, targetName, targetIndex, targetEnable, 30000);
+                n.EditIscsiTargetStatus(targetAlias, targetName, targetIndex, targetEnable, NasCGI.DEFAULT_TIMEOUT);
 
                 result["resultCode"] = n.GetResultCode();
                 result["resultMessage"] = n.GetResultMessage();
@@ -571,7 +571,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 result = new XmlRpcStruct();
 
                 NasCGI n = _registeredNASs[clientID];
-                n.EditIscsiLunStatus(lunIndex, targetIndex, lunEnable, 30000);
+                n.EditIscsiLunStatus(lunIndex, targetIndex, lunEnable, NasCGI.DEFAULT_TIMEOUT);
                 result["resultCode"] = n.GetResultCode();
                 result["resultMessage"] = n.GetResultMessage();
 
@@ -596,7 +596,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
 
                 NasCGI n = _registeredNASs[clientID];
                 n.EditIscsiLunCapacity(lunName, lunCapacity, lunIndex, lunPath, lunStatus, lunThinAllocate, 
-                    editLunUnitSelector, 30000);
+                    editLunUnitSelector, NasCGI.DEFAULT_TIMEOUT);
 
                 result["resultCode"] = n.GetResultCode();
                 result["resultMessage"] = n.GetResultMessage();
@@ -619,7 +619,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 result = new XmlRpcStruct();
 
                 NasCGI n = _registeredNASs[clientID];
-                n.UnmapLunFromTarget(lunIndex, targetIndex, 30000);
+                n.UnmapLunFromTarget(lunIndex, targetIndex, NasCGI.DEFAULT_TIMEOUT);
                 result["resultCode"] = n.GetResultCode();
                 result["resultMessage"] = n.GetResultMessage();
             }
@@ -646,7 +646,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
 
                 NasCGI n = _registeredNASs[clientID];
                 
-                NAS.StructSnapshotInfo snapshot = n.CreateLunSnapshot(lunID, snapshotName, 30000);
+                NAS.StructSnapshotInfo snapshot = n.CreateLunSnapshot(lunID, snapshotName, NasCGI.DEFAULT_TIMEOUT);
 
                 ConvertSimple2XMLRpcStruct(result, snapshot);
 
@@ -677,7 +677,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
 
                 NasCGI n = _registeredNASs[clientID];
                 n.CloneLunFromSnapshot(snapshotID, clonedLunName, 
-                    targetIndex, 30000);
+                    targetIndex, NasCGI.DEFAULT_TIMEOUT);
                 result["resultCode"] = n.GetResultCode();
                 result["resultMessage"] = n.GetResultMessage();
             }
@@ -699,7 +699,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 result = new XmlRpcStruct();
 
                 NasCGI n = _registeredNASs[clientID];
-                n.EnableQoS(30000);
+                n.EnableQoS(NasCGI.DEFAULT_TIMEOUT);
 
                 result["resultCode"] = n.GetResultCode();
                 result["resultMessage"] = n.GetResultMessage();
@@ -723,7 +723,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 result = new XmlRpcStruct();
 
                 NasCGI n = _registeredNASs[clientID];
-                n.CreateQoSPolicy(policyName, weight, ioType, max, min, burst, burstTime, 30000);
+                n.CreateQoSPolicy(policyName, weight, ioType, max, min, burst, burstTime, NasCGI.DEFAULT_TIMEOUT);
 
                 result["resultCode"] = n.GetResultCode();
                 result["resultMessage"] = n.GetResultMessage();
@@ -747,7 +747,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 result = new XmlRpcStruct();
 
                 NasCGI n = _registeredNASs[clientID];
-                n.CreateQoSGroup(groupName, poolID, type, lunName, policyName, 30000);
+                n.CreateQoSGroup(groupName, poolID, type, lunName, policyName, NasCGI.DEFAULT_TIMEOUT);
 
                 result["resultCode"] = n.GetResultCode();
                 result["resultMessage"] = n.GetResultMessage();
@@ -770,7 +770,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 result = new XmlRpcStruct();
 
                 NasCGI n = _registeredNASs[clientID];
-                n.DeleteQoSPolicy(policyName, 30000);
+                n.DeleteQoSPolicy(policyName, NasCGI.DEFAULT_TIMEOUT);
 
                 result["resultCode"] = n.GetResultCode();
                 result["resultMessage"] = n.GetResultMessage();
@@ -793,7 +793,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 result = new XmlRpcStruct();
 
                 NasCGI n = _registeredNASs[clientID];
-                n.DeleteQoSGroup(groupName, 30000);
+                n.DeleteQoSGroup(groupName, NasCGI.DEFAULT_TIMEOUT);
 
                 result["resultCode"] = n.GetResultCode();
                 result["resultMessage"] = n.GetResultMessage();

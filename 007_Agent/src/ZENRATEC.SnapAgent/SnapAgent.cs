@@ -128,7 +128,7 @@ namespace ZENRATEC.SnapAgent
                     case SnapAgentType.VMware: nasSnapAgentName = AgentDatabase.GetInstance().AgentID + ".1"; break;
                 }
 
-                cgi.RegisterSnapAgent(nasSnapAgentName, securityKey, 11169, 30000);
+                cgi.RegisterSnapAgent(nasSnapAgentName, securityKey, NasCGI.DEFAULT_AGENTPORT, NasCGI.DEFAULT_TIMEOUT);
                 if (cgi.GetResultCode() < 0)
                 {
                     _log.Error("RegisterSnapAgent fails! resultCode: " + cgi.GetResultCode().ToString() + " ErrorMessage: " + cgi.GetResultMessage());
@@ -178,7 +178,7 @@ namespace ZENRATEC.SnapAgent
                         case ZENRATEC.Agent.Database.SnapAgentType.VMware: nasSnapAgentName = AgentDatabase.GetInstance().AgentID + ".1"; break;
                     }
 
-                    cgi.UnregisterSnapAgent(nasSnapAgentName, 30000);
+                    cgi.UnregisterSnapAgent(nasSnapAgentName, NasCGI.DEFAULT_TIMEOUT);
                     if (cgi.GetResultCode() < 0)
                     {
                         _log.Info("Un register SnapAgent failed! ResultCode: " + cgi.GetResultCode() + " ResultMessage : " + cgi.GetResultMessage());
@@ -229,7 +229,7 @@ namespace ZENRATEC.SnapAgent
                         case ZENRATEC.Agent.Database.SnapAgentType.VMware: nasSnapAgentName = AgentDatabase.GetInstance().AgentID + ".1"; break;
                     }
 
-                    cgi.UnregisterSnapAgent(nasSnapAgentName, 30000);
+                    cgi.UnregisterSnapAgent(nasSnapAgentName, NasCGI.DEFAULT_TIMEOUT);
                     if (cgi.GetResultCode() < 0)
                     {
                         Console.WriteLine("UnregisterSnapAgent fails! resultCode: {0}; ErrorMessage: {1}", cgi.GetResultCode(), cgi.GetResultMessage());
@@ -281,7 +281,7 @@ namespace ZENRATEC.SnapAgent
                             case ZENRATEC.Agent.Database.SnapAgentType.Windows: nasSnapAgentName = AgentDatabase.GetInstance().AgentID + ".0"; break;
                             case ZENRATEC.Agent.Database.SnapAgentType.VMware: nasSnapAgentName = AgentDatabase.GetInstance().AgentID + ".1"; break;
                         }
-                        cgi.UpdateSnapAgentInfo(nasSnapAgentName, version, 30000);
+                        cgi.UpdateSnapAgentInfo(nasSnapAgentName, version, NasCGI.DEFAULT_TIMEOUT);
                         outRet = cgi.GetResultCode();
                         string errorMessage = cgi.GetResultMessage();
                         switch (snapAgent.AgentType)
@@ -333,7 +333,7 @@ namespace ZENRATEC.SnapAgent
                         case ZENRATEC.Agent.Database.SnapAgentType.VMware: nasSnapAgentName = AgentDatabase.GetInstance().AgentID + ".1"; break;
                     }
 
-                    cgi.UpdateSnapAgentInfo(nasSnapAgentName, version, 30000);
+                    cgi.UpdateSnapAgentInfo(nasSnapAgentName, version, NasCGI.DEFAULT_TIMEOUT);
                     int ret =  cgi.GetResultCode();
                     string errorMessage = cgi.GetResultMessage();
                     switch (snapAgent.AgentType)
@@ -359,13 +359,13 @@ namespace ZENRATEC.SnapAgent
                 NasPort nasPort = nasData.AvailablePortList.Find((nasPt) => { return nasPt.IPv4 == clientIp || nasPt.IPv6 == clientIp;});
                 string nasIp = nasPort.IPv4 != null ? nasPort.IPv4 : nasPort.IPv6;
                 NasCGI cgi = GetNasCGI(nasIp, nasPort.Port, (int)nasPort.ConnectionType, nasData.Username, nasData.Password);
-                if (cgi.GetResultCode() == -2147483639)
+                if (cgi.GetResultCode() == NasCGI.ERROR_MISC_CONNECT_TYPE)
                 {
                     _log.Error("NAS might be in force secure connection. (GetLunConnectedHostInfo ERROR_MISC_CONNECT_TYPE)");
                     return -8;
                 }
 
-                List<NAS.StructLunInfo> nasLunList = cgi.GetLunList(false, 30000);
+                List<NAS.StructLunInfo> nasLunList = cgi.GetLunList(false, NasCGI.DEFAULT_TIMEOUT);
                 if (cgi.GetResultCode() < 0 || nasLunList == null)
                 {
                     RemoveNasCGI(clientIp);
@@ -397,7 +397,7 @@ namespace ZENRATEC.SnapAgent
                         nasTargetInfo = uniqueTargetInfoList[targetIndex];
                     else
                     {
-                        nasTargetInfo = cgi.GetTargetInfo(targetIndex, false, 30000);
+                        nasTargetInfo = cgi.GetTargetInfo(targetIndex, false, NasCGI.DEFAULT_TIMEOUT);
                         uniqueTargetInfoList.Add(targetIndex, nasTargetInfo);
                     }
 
@@ -438,7 +438,7 @@ namespace ZENRATEC.SnapAgent
                 string nasIp = nasPort.IPv4 != null ? nasPort.IPv4 : nasPort.IPv6;
                 NasCGI cgi = GetNasCGI(nasIp, nasPort.Port, (int)nasPort.ConnectionType, nasData.Username, nasData.Password);
 
-                List<NAS.StructLunInfo> nasLunList = cgi.GetLunList(false, 30000);
+                List<NAS.StructLunInfo> nasLunList = cgi.GetLunList(false, NasCGI.DEFAULT_TIMEOUT);
                 if (cgi.GetResultCode() < 0 || nasLunList == null)
                 {
                     return luns;
@@ -466,7 +466,7 @@ namespace ZENRATEC.SnapAgent
                 string nasIp = nasPort.IPv4 != null ? nasPort.IPv4 : nasPort.IPv6;
                 NasCGI cgi = GetNasCGI(nasIp, nasPort.Port, (int)nasPort.ConnectionType, nasData.Username, nasData.Password);
 
-                List<NAS.StructLunInfo> nasLunList = cgi.GetLunList(false, 30000);
+                List<NAS.StructLunInfo> nasLunList = cgi.GetLunList(false, NasCGI.DEFAULT_TIMEOUT);
                 if (cgi.GetResultCode() < 0 || nasLunList == null)
                 {
                     return "n/a";
@@ -498,7 +498,7 @@ namespace ZENRATEC.SnapAgent
                 _log.Debug("TryCount: " + tryCount.ToString() + taskType.ToString());
                 for (; tryCount < 120; tryCount++)
                 {
-                    NAS.StructSnapshot takeSnapshotInfo = cgi.VssGetSnapshotTaskStatus(taskID, taskType, 30000);
+                    NAS.StructSnapshot takeSnapshotInfo = cgi.VssGetSnapshotTaskStatus(taskID, taskType, NasCGI.DEFAULT_TIMEOUT);
                     _log.Debug("Snapshot status: " + takeSnapshotInfo.status);
                     if (cgi.GetResultCode() < 0)
                     {
@@ -605,13 +605,13 @@ namespace ZENRATEC.SnapAgent
                 string nasIp = nasPort.IPv4 != null ? nasPort.IPv4 : nasPort.IPv6;
                 NasCGI cgi = GetNasCGI(nasIp, nasPort.Port, (int)nasPort.ConnectionType, nasData.Username, nasData.Password);
 
-                NAS.StructSnapshotTask takeSnapshotInfo = cgi.TakeNasSnapshot(taskId, taskLunNaa, "", 30000);
+                NAS.StructSnapshotTask takeSnapshotInfo = cgi.TakeNasSnapshot(taskId, taskLunNaa, "", NasCGI.DEFAULT_TIMEOUT);
                 if (cgi.GetResultCode() < 0 || takeSnapshotInfo == null)
                 {
                     taskMgr.UpdateTaskStatus(taskId, taskLunNaa, TaskManager.TaskState.Error, 100,
                     TaskManager.SnapAction.takeSnapshot, -11, string.Format("Failed to start NAS Snapshot task. resultCode={0} resultMessage={1}", 
                         cgi.GetResultCode(), cgi.GetResultMessage()));
-                    cgi.PostTakeNasSnapshot(30000);
+                    cgi.PostTakeNasSnapshot(NasCGI.DEFAULT_TIMEOUT);
                     RemoveNasCGI(clientIp);
                     return -1;
                 }
@@ -622,13 +622,13 @@ namespace ZENRATEC.SnapAgent
                     {
                         taskMgr.UpdateTaskStatus(taskId, taskLunNaa, TaskManager.TaskState.Error, 100,
                         TaskManager.SnapAction.takeSnapshot, -11, "Failed to query NAS Snapshot task status.");
-                        cgi.PostTakeNasSnapshot(30000);
+                        cgi.PostTakeNasSnapshot(NasCGI.DEFAULT_TIMEOUT);
                         RemoveNasCGI(clientIp);
                         return -1;
                     }
                     bool ret = (status == 1) ? true : false;
                     taskMgr.UpdateTaskStatusProgress(taskId, 80);
-                    cgi.PostTakeNasSnapshot(30000);
+                    cgi.PostTakeNasSnapshot(NasCGI.DEFAULT_TIMEOUT);
                     if (ret == false)
                     {
                         _log.Error(String.Format("Take Snapshot fails! resultCode: {0}; ErrorMessage: {1}",
@@ -818,7 +818,7 @@ namespace ZENRATEC.SnapAgent
 
                 foreach (string lunNaa in lunNaaList)
                 {
-                    List<NAS.StructLunInfo> nasLunList = cgi.GetLunList(true, 30000);
+                    List<NAS.StructLunInfo> nasLunList = cgi.GetLunList(true, NasCGI.DEFAULT_TIMEOUT);
                     if (nasLunList == null)
                     {
                         taskMgr.UpdateTaskStatus(taskId, taskLunNaaList, TaskManager.TaskState.Error, 100,
@@ -835,8 +835,8 @@ namespace ZENRATEC.SnapAgent
                         return -1;
                     }
 
-                    NAS.StructTargetInfo targetInfo = cgi.GetTargetInfo(lunInfo.MappedTargetIndex, true, 30000);
-                    cgi.EditIscsiTargetStatus(targetInfo.Alias, targetInfo.Name, targetInfo.Index, false, 30000);
+                    NAS.StructTargetInfo targetInfo = cgi.GetTargetInfo(lunInfo.MappedTargetIndex, true, NasCGI.DEFAULT_TIMEOUT);
+                    cgi.EditIscsiTargetStatus(targetInfo.Alias, targetInfo.Name, targetInfo.Index, false, NasCGI.DEFAULT_TIMEOUT);
                     if (cgi.GetResultCode() < 0)
                     {
                         taskMgr.UpdateTaskStatus(taskId, taskLunNaaList, TaskManager.TaskState.Error, 100,
@@ -846,13 +846,13 @@ namespace ZENRATEC.SnapAgent
                         return -1;
                     }
 
-                    targetInfo = cgi.GetTargetInfo(targetInfo.Index, false, 30000);
+                    targetInfo = cgi.GetTargetInfo(targetInfo.Index, false, NasCGI.DEFAULT_TIMEOUT);
                     count = 0;
                     while (targetInfo.Status != -1 && count < 5)
                     {
                         count++;
                         System.Threading.Thread.Sleep(5000);
-                        targetInfo = cgi.GetTargetInfo(targetInfo.Index, false, 30000);
+                        targetInfo = cgi.GetTargetInfo(targetInfo.Index, false, NasCGI.DEFAULT_TIMEOUT);
                     }
                     if (targetInfo.Status != -1)
                     {
@@ -936,7 +936,7 @@ namespace ZENRATEC.SnapAgent
                 int reGetTargetInfoCount = 0;
                 foreach (string lunNaa in lunNaaList)
                 {
-                    List<NAS.StructLunInfo> nasLunList = cgi.GetLunList(true, 30000);
+                    List<NAS.StructLunInfo> nasLunList = cgi.GetLunList(true, NasCGI.DEFAULT_TIMEOUT);
                     if (nasLunList == null)
                     {
                         taskMgr.UpdateTaskStatus(taskId, taskLunNaaList, TaskManager.TaskState.Error, 100,
@@ -951,8 +951,8 @@ namespace ZENRATEC.SnapAgent
                         return -1;
                     }
 
-                    NAS.StructTargetInfo targetInfo = cgi.GetTargetInfo(lunInfo.MappedTargetIndex, true, 30000);
-                    cgi.EditIscsiTargetStatus(targetInfo.Alias, targetInfo.Name, targetInfo.Index, true, 30000);
+                    NAS.StructTargetInfo targetInfo = cgi.GetTargetInfo(lunInfo.MappedTargetIndex, true, NasCGI.DEFAULT_TIMEOUT);
+                    cgi.EditIscsiTargetStatus(targetInfo.Alias, targetInfo.Name, targetInfo.Index, true, NasCGI.DEFAULT_TIMEOUT);
                     if (cgi.GetResultCode() < 0)
                     {
                         taskMgr.UpdateTaskStatus(taskId, taskLunNaaList, TaskManager.TaskState.Error, 100,
@@ -961,13 +961,13 @@ namespace ZENRATEC.SnapAgent
                         return -1;
                     }
 
-                    targetInfo = cgi.GetTargetInfo(targetInfo.Index, false, 30000);
+                    targetInfo = cgi.GetTargetInfo(targetInfo.Index, false, NasCGI.DEFAULT_TIMEOUT);
                     reGetTargetInfoCount = 0;
                     while ((targetInfo.Status == -1) && (reGetTargetInfoCount < 5))
                     {
                         reGetTargetInfoCount++;
                         System.Threading.Thread.Sleep(5000);
-                        targetInfo = cgi.GetTargetInfo(targetInfo.Index, false, 30000);
+                        targetInfo = cgi.GetTargetInfo(targetInfo.Index, false, NasCGI.DEFAULT_TIMEOUT);
                     }
 
                     if (targetInfo.Status == -1)
@@ -1318,7 +1318,7 @@ namespace ZENRATEC.SnapAgent
                     {
                         throw new Exception("NasCGI CreateInstance is null");
                     }
-                    if (cgi.GetResultCode() == -2147483639)
+                    if (cgi.GetResultCode() == NasCGI.ERROR_MISC_CONNECT_TYPE)
                     {
                         string source = "ZENRATEC Snapshot Agent";
                         string message = "Snapshot Agent can not connect with NAS because the NAS is in \"Force secure connection(HTTPS) only\" state.\nPlease use Snapshot Agent Manager to edit NAS by using SSL connection.";
@@ -1326,7 +1326,7 @@ namespace ZENRATEC.SnapAgent
                         EventLog.WriteEntry(source, message, EventLogEntryType.Error, 12345);
                         throw new Exception("NAS might be in force secure connection. (GetNasCGI ERROR_MISC_CONNECT_TYPE)");
                     }
-                    cgi.Login(username, password, null, 30000);
+                    cgi.Login(username, password, null, NasCGI.DEFAULT_TIMEOUT);
 
                     if (cgi.GetResultCode() < 0)
                     {

@@ -100,8 +100,8 @@ namespace ServiceCShapCLI
             System.Net.ServicePointManager.CheckCertificateRevocationList = false;
             System.Net.ServicePointManager.DefaultConnectionLimit = 50;
 
-            RegisterChannel(args, "QRemoteAPI", 11169, IPAddress.Any.ToString());     // for ipv4 client
-            try { RegisterChannel(args, "QRemoteAPIIPv6", 11169, IPAddress.IPv6Any.ToString()); }   // for ipv6 client
+            RegisterChannel(args, "QRemoteAPI", QRemoteApiServer.SERVICE_PORT, IPAddress.Any.ToString());     // for ipv4 client
+            try { RegisterChannel(args, "QRemoteAPIIPv6", QRemoteApiServer.SERVICE_PORT, IPAddress.IPv6Any.ToString()); }   // for ipv6 client
             catch (Exception e) { Console.WriteLine("IPv6 channel not registered: " + e.Message); }
             RemotingConfiguration.RegisterWellKnownServiceType(typeof(QRemoteApiServer), "qremoteapi.rem", WellKnownObjectMode.Singleton);
 
