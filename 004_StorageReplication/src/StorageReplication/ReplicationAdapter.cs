@@ -135,8 +135,7 @@ namespace StorageReplication
                     String ip = xn.Attributes["IP"].Value;
                     if (nasIP.Equals(ip))
                     {
-                        string sid = xn.InnerText;
-                        return sid;
+                        return xn.InnerText;
                     }
                 }
             }
@@ -147,8 +146,7 @@ namespace StorageReplication
         [MethodImpl(MethodImplOptions.Synchronized)]
         private void SaveSessionId(String xmlpath, String sid, String nasIP, ZENRATEC.RemoteAPI.XmlRpcClient.QRemoteApiClient client)
         {
-            var newstatus = client.GetSessionId();
-            sid = (string)((Hashtable)newstatus)["sessionId"];
+            sid = (string)client.GetSessionId()["sessionId"];
             XmlDocument xmlDoc = new XmlDocument();
             if (System.IO.File.Exists(xmlpath))
             {

@@ -34,20 +34,20 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 ZENRATEC.RemoteAPI.Nas.NAS.StructQoSInfo structQosInfo = nas.GetQosInfo(true, ZENRATEC.RemoteAPI.Nas.NasCGI.DEFAULT_TIMEOUT);
 
                 result["resultCode"] = nas.GetResultCode();
-                result["resultMessage"] = (string)(nas.GetResultMessage());
+                result["resultMessage"] = nas.GetResultMessage();
 
                 if(structQosInfo!=null){
-                    result["isQosEnable"] = (Int32)structQosInfo.qosStatus;
+                    result["isQosEnable"] = structQosInfo.qosStatus;
                     List<XmlRpcStruct> qosPolicyInfoList = new List<XmlRpcStruct>();
                     foreach (ZENRATEC.RemoteAPI.Nas.NAS.StructQoSPolicyInfo qosPolicyInfo in structQosInfo.qosPolicyInfo) {
                         XmlRpcStruct qosPolicy = new XmlRpcStruct();
-                        qosPolicy["policyName"] = (string)(qosPolicyInfo.policyName);
-                        qosPolicy["weight"] = (Int32)(qosPolicyInfo.weight);
-                        qosPolicy["ioType"] = (string)(qosPolicyInfo.ioType);
-                        qosPolicy["ioMax"] = (Int32)(qosPolicyInfo.ioMax);
-                        qosPolicy["ioMin"] = (Int32)(qosPolicyInfo.ioMin);
-                        qosPolicy["ioBurst"] = (Int32)(qosPolicyInfo.ioBurst);
-                        qosPolicy["ioBurstTime"] = (Int32)(qosPolicyInfo.ioBurstTime);
+                        qosPolicy["policyName"] = qosPolicyInfo.policyName;
+                        qosPolicy["weight"] = qosPolicyInfo.weight;
+                        qosPolicy["ioType"] = qosPolicyInfo.ioType;
+                        qosPolicy["ioMax"] = qosPolicyInfo.ioMax;
+                        qosPolicy["ioMin"] = qosPolicyInfo.ioMin;
+                        qosPolicy["ioBurst"] = qosPolicyInfo.ioBurst;
+                        qosPolicy["ioBurstTime"] = qosPolicyInfo.ioBurstTime;
                         qosPolicyInfoList.Add(qosPolicy);
                     }
                     result["qosPolicyList"] = qosPolicyInfoList.ToArray();
@@ -75,7 +75,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 nas.ModifyQoSPolicy(policyName, weight, ioType,max,min,burst,burstTime, ZENRATEC.RemoteAPI.Nas.NasCGI.DEFAULT_TIMEOUT);
 
                 result["resultCode"] = nas.GetResultCode();
-                result["resultMessage"] = (string)(nas.GetResultMessage());
+                result["resultMessage"] = nas.GetResultMessage();
 
                 return result;
             }
@@ -105,13 +105,13 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                     foreach (ZENRATEC.RemoteAPI.Nas.NAS.StructPoolInfo poolInfo in structEnclosureInfo.poolInfoList)
                     {
                         XmlRpcStruct pinfo = new XmlRpcStruct();
-                        pinfo["poolID"] = (string)(poolInfo.Id);
-                        pinfo["poolStatus"] = (Int32)poolInfo.Status;
+                        pinfo["poolID"] = poolInfo.Id;
+                        pinfo["poolStatus"] = poolInfo.Status;
                         pinfo["poolCapacity"] = Convert.ToInt64(poolInfo.Capacity);
                         pinfo["poolFreesize"] = Convert.ToInt64(poolInfo.FreeSize);
-                        pinfo["poolOwner"] = (string)poolInfo.Owner;
-                        pinfo["poolName"] = (string)poolInfo.Name;
-                        pinfo["poolUuid"] = (string)poolInfo.Uuid;
+                        pinfo["poolOwner"] = poolInfo.Owner;
+                        pinfo["poolName"] = poolInfo.Name;
+                        pinfo["poolUuid"] = poolInfo.Uuid;
 
                         List<XmlRpcStruct> poolRaidInfoList = new List<XmlRpcStruct>();
                         foreach (ZENRATEC.RemoteAPI.Nas.NAS.PoolRaidInfo raidInfo in poolInfo.RaidInfoList) {
@@ -130,8 +130,8 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                         XmlRpcStruct rinfo = new XmlRpcStruct();
                         rinfo["raidId"] = Convert.ToString(raidInfo.RaidId);
                         rinfo["raidLevel"] = Convert.ToString(raidInfo.RaidLevel);
-                        rinfo["spareHdList"] = (string)raidInfo.SpareHdList;
-                        rinfo["pdList"] = (string)raidInfo.PdList;
+                        rinfo["spareHdList"] = raidInfo.SpareHdList;
+                        rinfo["pdList"] = raidInfo.PdList;
                         raidInfoList.Add(rinfo);
                     }
 
@@ -142,7 +142,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 }
 
                 result["resultCode"] = nas.GetResultCode();
-                result["resultMessage"] = (string)(nas.GetResultMessage());
+                result["resultMessage"] = nas.GetResultMessage();
 
                 return result;
             }
@@ -175,8 +175,8 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                         XmlRpcStruct rinfo = new XmlRpcStruct();
                         rinfo["raidId"] = Convert.ToString(raidInfo.RaidId);
                         rinfo["raidLevel"] = Convert.ToString(raidInfo.RaidLevel);
-                        rinfo["spareHdList"] = (string)raidInfo.SpareHdList;
-                        rinfo["pdList"] = (string)raidInfo.PdList;
+                        rinfo["spareHdList"] = raidInfo.SpareHdList;
+                        rinfo["pdList"] = raidInfo.PdList;
                         raidInfoList.Add(rinfo);
                     }
 
@@ -184,16 +184,16 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                     foreach (ZENRATEC.RemoteAPI.Nas.NAS.DiskInfo diskInfo in structEnclosureInfo.diskInfoList)
                     {
                         XmlRpcStruct dinfo = new XmlRpcStruct();
-                        dinfo["isCreatable"] = (Boolean)diskInfo.IsCreatable;
+                        dinfo["isCreatable"] = diskInfo.IsCreatable;
                         dinfo["capacityBytes"] = Convert.ToInt64(diskInfo.CapacityBytes);
-                        dinfo["hdStatus"] = (Int32)diskInfo.HdStatus;
-                        dinfo["hdType"] = (string)diskInfo.HdType;
+                        dinfo["hdStatus"] = diskInfo.HdStatus;
+                        dinfo["hdType"] = diskInfo.HdType;
                         dinfo["hdIfssd"] = Convert.ToString(diskInfo.HdIfssd);
                         dinfo["hdGlobalSpare"] = Convert.ToString(diskInfo.HdGlobalSpare);
                         dinfo["hdNo"] = Convert.ToInt32(diskInfo.HdNo);
-                        dinfo["pdType"] = (string)diskInfo.PdType;
-                        dinfo["hdRevision"] = (string)diskInfo.HdRevision;
-                        dinfo["hdRpm"] = (Int32)diskInfo.HdRpm;
+                        dinfo["pdType"] = diskInfo.PdType;
+                        dinfo["hdRevision"] = diskInfo.HdRevision;
+                        dinfo["hdRpm"] = diskInfo.HdRpm;
                         diskInfoList.Add(dinfo);
                     }
 
@@ -204,7 +204,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 }
 
                 result["resultCode"] = nas.GetResultCode();
-                result["resultMessage"] = (string)(nas.GetResultMessage());
+                result["resultMessage"] = nas.GetResultMessage();
 
                 return result;
             }
@@ -227,12 +227,12 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
 
                 if (structDiskHealth != null)
                 {
-                    result["Id"] = (string)structDiskHealth.Id;
+                    result["Id"] = structDiskHealth.Id;
                     result["Summary"] = Convert.ToString(structDiskHealth.Summary);
                 }
 
                 result["resultCode"] = nas.GetResultCode();
-                result["resultMessage"] = (string)(nas.GetResultMessage());
+                result["resultMessage"] = nas.GetResultMessage();
 
                 return result;
             }
@@ -261,7 +261,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 }
 
                 result["resultCode"] = nas.GetResultCode();
-                result["resultMessage"] = (string)(nas.GetResultMessage());
+                result["resultMessage"] = nas.GetResultMessage();
 
                 return result;
             }
@@ -283,7 +283,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 nas.RemovePool(poolId, timeout);
 
                 result["resultCode"] = nas.GetResultCode();
-                result["resultMessage"] = (string)(nas.GetResultMessage());
+                result["resultMessage"] = nas.GetResultMessage();
 
                 return result;
             }
@@ -306,13 +306,13 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
 
                 if (structDriveInfo != null)
                 {
-                    result["modelFamily"] = (string)structDriveInfo.ModelFamily;
-                    result["model"] = (string)structDriveInfo.Model;
-                    result["serial"] = (string)structDriveInfo.Serial;
+                    result["modelFamily"] = structDriveInfo.ModelFamily;
+                    result["model"] = structDriveInfo.Model;
+                    result["serial"] = structDriveInfo.Serial;
                 }
 
                 result["resultCode"] = nas.GetResultCode();
-                result["resultMessage"] = (string)(nas.GetResultMessage());
+                result["resultMessage"] = nas.GetResultMessage();
 
                 return result;
             }

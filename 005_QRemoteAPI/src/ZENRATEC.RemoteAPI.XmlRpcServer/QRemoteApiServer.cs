@@ -125,8 +125,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
 
                 _log.Info("===== QapSendRecord method(" + qapClientID + ") begin...");
                 recordData["context"] = recordContext;
-                string serialized = new JavaScriptSerializer().Serialize(recordData); ;
-                string postParams = serialized.ToString();
+                string postParams = new JavaScriptSerializer().Serialize(recordData);
 
                 webResponse = GetResponseByPost(server, cgiUri, postParams, _accessInfos[qapClientID].accessToken, timeout);
                 if (webResponse == null)
@@ -365,8 +364,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 request.GetRequestStream().Write(bytes, 0, bytes.Length);
 
                 // Get response.
-                object response = request.GetResponse() as System.Net.HttpWebResponse;
-                return (HttpWebResponse)response;
+                return request.GetResponse() as HttpWebResponse;
             }
             catch (WebException ex)
             {
@@ -421,7 +419,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 Console.WriteLine(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "====VssCreateSnapshotTask(" + clientID + ")begin....");
                 XmlRpcStruct result = new XmlRpcStruct();
 
-                NasCGI nasCgi = ((NasCGI)_registeredNASs[clientID]);
+                NasCGI nasCgi = _registeredNASs[clientID];
                 NAS.StructSnapshotTask task = nasCgi.VssCreateSnapshotTask(vssID, lunNaa, timeout);
 
                 result["resultCode"] = nasCgi.GetResultCode();
@@ -447,7 +445,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 Console.WriteLine(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "====VssGetSnapshotTaskStatus(" + clientID + ")begin.... TaskID: " + taskID);
                 XmlRpcStruct result = new XmlRpcStruct();
 
-                NasCGI nasCgi = ((NasCGI)_registeredNASs[clientID]);
+                NasCGI nasCgi = _registeredNASs[clientID];
                 NAS.StructSnapshot snapshot = nasCgi.VssGetSnapshotTaskStatus(taskID, snapAgent, timeout);
 
                 result["resultCode"] = nasCgi.GetResultCode();
@@ -484,7 +482,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 _log.Info("===== VssDeleteSnapshot method(" + clientID + ")begin...");
                 XmlRpcStruct result = new XmlRpcStruct();
 
-                NasCGI nasCgi = ((NasCGI)_registeredNASs[clientID]);
+                NasCGI nasCgi = _registeredNASs[clientID];
                 nasCgi.VssDeleteSanpshot(vssID, snapshotNaa, timeout);
 
                 result["resultCode"] = nasCgi.GetResultCode();
@@ -505,7 +503,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 _log.Info("===== VssMapSnapshot method(" + clientID + ")begin...");
                 XmlRpcStruct result = new XmlRpcStruct();
 
-                NasCGI nasCgi = ((NasCGI)_registeredNASs[clientID]);
+                NasCGI nasCgi = _registeredNASs[clientID];
                 nasCgi.VssMapSnapshot(vssID, snapshotNaa, initiatorIqn, timeout);
 
                 result["resultCode"] = nasCgi.GetResultCode();
@@ -526,7 +524,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 _log.Info("===== VssRecoverSnapshot method(" + clientID + ")begin...");
                 XmlRpcStruct result = new XmlRpcStruct();
 
-                NasCGI nasCgi = ((NasCGI)_registeredNASs[clientID]);
+                NasCGI nasCgi = _registeredNASs[clientID];
                 nasCgi.VssRecoverSnapshot(vssID, snapshotNaa, initiatorIqn, lunNaa, timeout);
 
                 result["resultCode"] = nasCgi.GetResultCode();
@@ -547,7 +545,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 _log.Info("===== VssGetLunType method(" + clientID + ")begin...");
                 XmlRpcStruct result = new XmlRpcStruct();
 
-                NasCGI nasCgi = ((NasCGI)_registeredNASs[clientID]);
+                NasCGI nasCgi = _registeredNASs[clientID];
                 NAS.StructLunType lun = nasCgi.VssGetLunType(vssID, lunNaa, cacheUsed, timeout);
 
                 result["resultCode"] = nasCgi.GetResultCode();
@@ -574,7 +572,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
             {
                 _log.Info("===== VssSentEventLogMessage method(" + clientID + ")begin...");
                 XmlRpcStruct result = new XmlRpcStruct();
-                NasCGI nasCgi = ((NasCGI)_registeredNASs[clientID]);
+                NasCGI nasCgi = _registeredNASs[clientID];
                 nasCgi.VssSentEventLogMessage(type, severity, message, timeout);
 
                 result["resultCode"] = nasCgi.GetResultCode();
@@ -594,7 +592,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 _log.Info("===== VssPrepareSnapshot method(" + clientID + ")begin...");
                 _log.Info("=====\tlunNaa: " + lunNaa);
                 XmlRpcStruct result = new XmlRpcStruct();
-                NasCGI nasCgi = ((NasCGI)_registeredNASs[clientID]);
+                NasCGI nasCgi = _registeredNASs[clientID];
                 NAS.StructPrepareSnapshotStatus status = nasCgi.VssBeginPrepareSnapshot(vssID, lunNaa, async, timeout);
 
                 result["resultCode"] = nasCgi.GetResultCode();
@@ -617,7 +615,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
                 _log.Info("=====\tlunNaa: " + lunNaa);
 
                 XmlRpcStruct result = new XmlRpcStruct();
-                NasCGI nasCgi = ((NasCGI)_registeredNASs[clientID]);
+                NasCGI nasCgi = _registeredNASs[clientID];
                 NAS.StructPrepareSnapshotStatus status = nasCgi.VssGetPrepareStatus(lunNaa, timeout);
 
                 result["resultCode"] = nasCgi.GetResultCode();
@@ -639,7 +637,7 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
             {
                 _log.Info("===== VssEndSnapshot method(" + clientID + ")begin...");
                 XmlRpcStruct result = new XmlRpcStruct();
-                NasCGI nasCgi = ((NasCGI)_registeredNASs[clientID]);
+                NasCGI nasCgi = _registeredNASs[clientID];
                 nasCgi.VssEndSnapshot(vssID, lunNaa, timeout);
 
                 result["resultCode"] = nasCgi.GetResultCode();

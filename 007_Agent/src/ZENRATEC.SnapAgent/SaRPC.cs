@@ -107,7 +107,7 @@ namespace ZENRATEC.SnapAgent
             for (int i = 0; i < volCount; i++)
             {
                 volInfos[i] = (VolumeInfo)Marshal.PtrToStructure(nlpfsNames, typeof(VolumeInfo));
-                nlpfsNames = (IntPtr) ((long)(IntPtr)nlpfsNames + Marshal.SizeOf(typeof(VolumeInfo)));
+                nlpfsNames = (IntPtr) ((long)nlpfsNames + Marshal.SizeOf(typeof(VolumeInfo)));
             }
 
             return volInfos;
@@ -502,7 +502,7 @@ namespace ZENRATEC.SnapAgent
                 {
                     if (SnapAgent.GetInstance().preRevertVmwareSnapshot(nas, taskId, taskLunNaa, clientIp, dss) != 0)
                     {
-                        _log.Error(String.Format("error at preRevertVmwareSnapshot"));
+                        _log.Error("error at preRevertVmwareSnapshot");
                         return;
                     }
 
@@ -518,7 +518,7 @@ namespace ZENRATEC.SnapAgent
 
                 if (SnapAgent.GetInstance().RevertVmwareSnapshot(nas, taskId, taskLunNaa, clientIp) != 0)
                 {
-                    _log.Error(String.Format("error at RevertVmwareSnapshot"));
+                    _log.Error("error at RevertVmwareSnapshot");
                     return;
                 }
                 
@@ -527,7 +527,7 @@ namespace ZENRATEC.SnapAgent
                 {
                     if (SnapAgent.GetInstance().postRevertVmwareSnapshot(nas, taskId, taskLunNaa, clientIp, dss) != 0)
                     {
-                        _log.Error(String.Format("error at postRevertVmwareSnapshot"));
+                        _log.Error("error at postRevertVmwareSnapshot");
                         return;
                     }
 

@@ -295,7 +295,7 @@ namespace ZENRATEC.SnapAgent
 
                             #endregion
 
-                            taskManager.UpdateTaskStatusProgress(taskId, (int)10);
+                            taskManager.UpdateTaskStatusProgress(taskId, 10);
                             _log.Info("Task progress: 10");
 
                             #region vss client take snapshot
@@ -311,16 +311,16 @@ namespace ZENRATEC.SnapAgent
                                     _log.Info("vssService AddToSnapshotSet(volumeList)");
                                     AddToSnapshotSet(vssService, volumeList, takeSnapshotHandler);
 
-                                    taskManager.UpdateTaskStatusProgress(taskId, (int)30);
+                                    taskManager.UpdateTaskStatusProgress(taskId, 30);
                                     _log.Info("Task progress: 30");
 
-                                    taskManager.UpdateTaskStatusProgress(taskId, (int)50);
+                                    taskManager.UpdateTaskStatusProgress(taskId, 50);
                                     _log.Info("vssService PrepareForBackup and GatherWriterStatus. Task progress: 50");
 
                                     vssService.PrepareForBackup();
                                     LogWriterStatus(vssService);
 
-                                    taskManager.UpdateTaskStatusProgress(taskId, (int)70);
+                                    taskManager.UpdateTaskStatusProgress(taskId, 70);
                                     _log.Info("vssClient DoSnapshotSet. Task progress: 70");
 
 

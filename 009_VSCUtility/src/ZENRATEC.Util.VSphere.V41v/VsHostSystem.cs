@@ -15,8 +15,7 @@ namespace ZENRATEC.Util.VSphere.V41v {
       VmfsDatastoreCreateSpec spec = (VmfsDatastoreCreateSpec)options[0].spec;
       spec.vmfs.volumeName = dsName;
 
-      ManagedObjectReference dsMor = _vsUtil.VimSvc.CreateVmfsDatastore(DsSystemMor, spec);
-      return dsMor;
+      return _vsUtil.VimSvc.CreateVmfsDatastore(DsSystemMor, spec);
     }
   }
 }

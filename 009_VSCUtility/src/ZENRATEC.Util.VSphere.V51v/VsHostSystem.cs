@@ -118,8 +118,7 @@ namespace ZENRATEC.Util.VSphere.V51v {
         VmfsDatastoreCreateSpec spec = (VmfsDatastoreCreateSpec)options[0].spec;
         spec.vmfs.volumeName = dsName;
 
-        ManagedObjectReference dsMor = _vsUtil.VimSvc.CreateVmfsDatastore(DsSystemMor, spec);
-        return dsMor;
+        return _vsUtil.VimSvc.CreateVmfsDatastore(DsSystemMor, spec);
       }
       catch (System.Exception ex) {
         ex.ToString();

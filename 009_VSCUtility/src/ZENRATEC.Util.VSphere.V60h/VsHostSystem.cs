@@ -48,7 +48,7 @@ namespace ZENRATEC.Util.VSphere.V60h {
             foreach (HostHostBusAdapter hba in config.hostBusAdapter) {
               if (hba is HostInternetScsiHba) {
                 HostInternetScsiHba iscsiHba = (HostInternetScsiHba)hba;
-                if (((HostHostBusAdapter)iscsiHba).key == ri.Adapter) {
+                if (iscsiHba.key == ri.Adapter) {
                   ri.InitiatorIQN = iscsiHba.iScsiName;
                 }
               }
@@ -58,8 +58,8 @@ namespace ZENRATEC.Util.VSphere.V60h {
             foreach (ScsiLun scsiLun in config.scsiLun) {
               if (scsiLun is HostScsiDisk) {
                 HostScsiDisk scsiDisk = (HostScsiDisk)scsiLun;
-                if (((ScsiLun)scsiDisk).uuid == id) {
-                  ri.Naa = ((ScsiLun)scsiDisk).canonicalName;
+                if (scsiDisk.uuid == id) {
+                  ri.Naa = scsiDisk.canonicalName;
                 }
               }
             }

@@ -393,9 +393,7 @@ namespace ZENRATEC.Util.VSphere
         //get property with 'values'  
         public DynamicProperty[] GetDynamicPropertyArray(ManagedObjectReference vimMor, string propName)
         {
-            ObjectContent[] ocs = _cb.getServiceUtilV25().GetObjectProperties(null, vimMor, new string[] { propName });
-            ObjectContent oc = ocs[0];
-            return oc.propSet;
+            return _cb.getServiceUtilV25().GetObjectProperties(null, vimMor, new string[] { propName })[0].propSet;
         }
 
         public abstract List<VsHostSystem> GetHostSystemList();
@@ -547,8 +545,7 @@ namespace ZENRATEC.Util.VSphere
 
         public static string ConvertToDatastoreTypeString(VsUtil.DsType dsType)
         {
-            DsType dsType1 = dsType;
-            switch (dsType1)
+            switch (dsType)
             {
                 case DsType.NFS:
                     return "NFS";
@@ -561,8 +558,7 @@ namespace ZENRATEC.Util.VSphere
 
         public static string ConvertToVmPowerStateString(VirtualMachinePowerState powerState)
         {
-            VirtualMachinePowerState vmPowerState = powerState;
-            switch (vmPowerState)
+            switch (powerState)
             {
                 case VirtualMachinePowerState.poweredOn:
                     return "Power On";
