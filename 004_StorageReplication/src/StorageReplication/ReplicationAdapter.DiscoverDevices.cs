@@ -104,7 +104,7 @@ namespace StorageReplication
                     warning += "<Warning code=\"1003\"/>\n";
 
 
-                Boolean b第一個IP = true; //表示在第一個IP上做 login以及後續動作
+                Boolean usePrimaryIP = true; //表示在第一個IP上做 login以及後續動作
                 
                 QRemoteApiClient ApiClient;
                 XmlRpcStruct inputResult;
@@ -131,7 +131,7 @@ namespace StorageReplication
 
                     } // End of lock
 
-                    b第一個IP = false;
+                    usePrimaryIP = false;
 
                     if ((int)inputResult["clientID"] < 0)
                     {
@@ -162,7 +162,7 @@ namespace StorageReplication
                  * Check .xml file if there has record that client ID.
                  * */
                 string sessionId = "";
-                string key = b第一個IP ? primaryIP : secondaryPath;
+                string key = usePrimaryIP ? primaryIP : secondaryPath;
 
                 if (File.Exists("qsra.xml"))
                 {
@@ -187,7 +187,7 @@ namespace StorageReplication
                 // Step5: Request to retrieve source and target device
                 XmlRpcStruct option = new XmlRpcStruct();
                 option["dsType"] = "NFS"; //Default is NFS
-                if (b第一個IP) //success to Init to first IP.
+                if (usePrimaryIP) //success to Init to first IP.
                     option["dsIP"] = primaryIP;
                 else
                 {
@@ -281,7 +281,7 @@ namespace StorageReplication
                 {
                     int slot = (int)nasIPv4Ports["interfaceSoltID"];
                     String status = (string)nasIPv4Ports["status"];
-                    String isGbEPort = (string)nasIPv4Ports["ip"];
+                    String nicIp = (string)nasIPv4Ports["ip"];
                     String interfaceName = (string)nasIPv4Ports["interfaceName"];
 
                     if (!recoveryVolMapping.ContainsKey(slot))
@@ -290,9 +290,9 @@ namespace StorageReplication
                         recoveryVolMapping.Add(slot, temp);
                     }
 
-                    if (isGbEPort != "0.0.0.0" && status == "1" && interfaceName != "em0")
+                    if (nicIp != "0.0.0.0" && status == "1" && interfaceName != "em0")
                     {
-                        recoveryVolMapping[slot].Add(isGbEPort);
+                        recoveryVolMapping[slot].Add(nicIp);
                     }
 
                 }

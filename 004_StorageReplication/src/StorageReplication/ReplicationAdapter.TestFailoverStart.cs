@@ -127,18 +127,18 @@ namespace StorageReplication
 
                 //Test failover start
                 string newUrl = "";
-                QRemoteApiClient.CONNECTION_TYPE uEFlag;
-                uEFlag = default(QRemoteApiClient.CONNECTION_TYPE);
+                QRemoteApiClient.CONNECTION_TYPE connType;
+                connType = default(QRemoteApiClient.CONNECTION_TYPE);
                 int port = 0;
                 string newUrl2 = "";
-                QRemoteApiClient.CONNECTION_TYPE uEFlag2;
-                uEFlag2 = default(QRemoteApiClient.CONNECTION_TYPE);
+                QRemoteApiClient.CONNECTION_TYPE connType2;
+                connType2 = default(QRemoteApiClient.CONNECTION_TYPE);
                 int port2 = 0;
-                bool noMacOpen = true;
+                bool usePrimaryUrl = true;
                 string warningCodeStr = "";
                 if (isVaildURL(managementUrl))
                 {
-                    splitURL(managementUrl, ref uEFlag, ref newUrl, ref port);
+                    splitURL(managementUrl, ref connType, ref newUrl, ref port);
                 }
                 else
                 {
@@ -155,7 +155,7 @@ namespace StorageReplication
                 }
                 else if (isVaildURL(managementUrl2))
                 {
-                    splitURL(managementUrl2, ref uEFlag2, ref newUrl2, ref port2);
+                    splitURL(managementUrl2, ref connType2, ref newUrl2, ref port2);
                 }
                 else
                 {
@@ -164,12 +164,12 @@ namespace StorageReplication
 
 
 
-                QRemoteApiClient ue;
+                QRemoteApiClient client;
                 XmlRpcStruct ret;
                 lock (_thisLock)
                 {
-                    ue = new QRemoteApiClient();
-                    ret = ue.Init(newUrl, port, uEFlag, _sraTimeout);
+                    client = new QRemoteApiClient();
+                    ret = client.Init(newUrl, port, connType, _sraTimeout);
                 }
 
                 if ((int)ret["clientID"] < 0)
@@ -178,11 +178,11 @@ namespace StorageReplication
                     {
                         if (newUrl2.Length > 0)
                         {
-                            ret = ue.Init(newUrl2, port2, uEFlag2, _sraTimeout);
+                            ret = client.Init(newUrl2, port2, connType2, _sraTimeout);
                         }
                     }
 
-                    noMacOpen = false;
+                    usePrimaryUrl = false;
 
                     if ((int)ret["clientID"] < 0)
                     {
@@ -198,7 +198,7 @@ namespace StorageReplication
                         }
                         Log4Sra("Complete : testFailoverStart completed with errors");
                         Output(_outputString);
-                        ue.Release();
+                        client.Release();
                         return;
 
                     }
@@ -208,23 +208,23 @@ namespace StorageReplication
 
 
                 String session = "";
-                String connectUrl = noMacOpen ? newUrl : newUrl2;
+                String connectUrl = usePrimaryUrl ? newUrl : newUrl2;
                 if (File.Exists("qsra.xml"))
                 {
                     session = LoadSessionId("qsra.xml", connectUrl);
                 }
-                XmlRpcStruct login_response = ue.Login(userName, passWord, session, _sraTimeout);
+                XmlRpcStruct login_response = client.Login(userName, passWord, session, _sraTimeout);
                 if ((int)login_response["resultCode"] < 0)
                 {
                     QSRAUtil.GenerateOutputError(ref _outputString, SraErrorCode.AuthenticationFailed.ToString("D"));
                     Log4Sra("Complete : testFailoverStart completed with errors");
                     Output(_outputString);
-                    ue.Release();
+                    client.Release();
                     return;
                 }
                 XmlRpcStruct dsTypeAndIP = new XmlRpcStruct();
                 dsTypeAndIP["dsType"] = "NFS";
-                if (noMacOpen)
+                if (usePrimaryUrl)
                 {
                     dsTypeAndIP["dsIP"] = newUrl;
                 }
@@ -233,7 +233,7 @@ namespace StorageReplication
                     dsTypeAndIP["dsIP"] = newUrl2;
                     warningCodeStr += "<Warning code=\"1007\"/>\n";
                 }
-                XmlRpcStruct retStart = ue.StartTestFailover(new XmlRpcStruct[] { dsTypeAndIP }, testFailoverStartParameters, false, _sraTimeout);
+                XmlRpcStruct retStart = client.StartTestFailover(new XmlRpcStruct[] { dsTypeAndIP }, testFailoverStartParameters, false, _sraTimeout);
                 if ((int)retStart["resultCode"] < 0)
                 {
                     int nasResultCode = (int)retStart["resultCode"];
@@ -263,13 +263,13 @@ namespace StorageReplication
                     }
                     Log4Sra("Complete : testFailoverStart completed with errors");
                     Output(_outputString);
-                    ue.Release();
+                    client.Release();
                     return;
                 }
 
 
                 Dictionary<int, List<string>> intToIpDic = new Dictionary<int, List<string>>();
-                XmlRpcStruct retNetwork = ue.GetNetworkInfo(false, _sraTimeout);
+                XmlRpcStruct retNetwork = client.GetNetworkInfo(false, _sraTimeout);
                 object[] portConfig = (object[])retNetwork["nasIPv4Ports"];
                 foreach (XmlRpcStruct port4 in portConfig)
                 {
@@ -290,7 +290,7 @@ namespace StorageReplication
 
 
                 Dictionary<string, int> poolIdAndSpcDic = new Dictionary<string, int>();
-                XmlRpcStruct retPool = ue.GetPoolList(false, _sraTimeout);
+                XmlRpcStruct retPool = client.GetPoolList(false, _sraTimeout);
                 object[] poolList = (object[])retPool["poolList"];
                 foreach (XmlRpcStruct pool in poolList)
                 {
@@ -322,7 +322,7 @@ namespace StorageReplication
                 List<int> spcList = new List<int>();
                 List<string> ipList2 = new List<string>();
 
-                XmlRpcStruct retVol = ue.GetVolsInfo(new object[] { 0 }, false, _sraTimeout);
+                XmlRpcStruct retVol = client.GetVolsInfo(new object[] { 0 }, false, _sraTimeout);
                 XmlRpcStruct volList = (XmlRpcStruct)retVol["volsInfo"];
                 ArrayList keys = (ArrayList)volList.Keys;
                 for (int i = 0; i < volList.Count; i++)
@@ -366,7 +366,7 @@ namespace StorageReplication
 
 
 
-                SaveSessionId("qsra.xml", session, connectUrl, ue);
+                SaveSessionId("qsra.xml", session, connectUrl, client);
 
                 try
                 {
@@ -430,7 +430,7 @@ namespace StorageReplication
                             _outputString += "<Error code =\"" + SraErrorCode.NoNetworkConnectionToTheDevice.ToString("D") + "\"/>";
                             _outputString += "</Response>";
                             Output(_outputString);
-                            ue.Release();
+                            client.Release();
                             return;
                         }
 
@@ -445,7 +445,7 @@ namespace StorageReplication
                     _outputString += "</Response>\n";
 
                     Output(_outputString);
-                    ue.Release();
+                    client.Release();
                     return;
                 }
                 catch (Exception exception)
@@ -454,7 +454,7 @@ namespace StorageReplication
                     Log4Sra("Complete : testFailoverStart completed with errors");
                     Output(_outputString);
                     ExceptionLog(exception.ToString());
-                    ue.Release();
+                    client.Release();
                     return;
                 }
             }

@@ -296,7 +296,7 @@ namespace StorageReplication
                             Warnings += "<Warning code=\"1003\"/>\n";
                         }
                     }
-                    var targetMethod = true;
+                    var usePrimaryIP = true;
                     ZENRATEC.RemoteAPI.XmlRpcClient.QRemoteApiClient client;
                     CookComputing.XmlRpc.XmlRpcStruct ret;
 
@@ -314,7 +314,7 @@ namespace StorageReplication
                                 ret = client.Init (nasIP2, portNumber2, connectType2, _sraTimeout);
                             }
                         }
-                        targetMethod = false;
+                        usePrimaryIP = false;
                         if ((int)((Hashtable)ret)["clientID"] < 0)
                         {
                             int errorCode = (int)((Hashtable)ret)["resultCode"];
@@ -336,7 +336,7 @@ namespace StorageReplication
 
 
                     string sid = "";
-                    var ip = (targetMethod == true) ? nasIP : nasIP2;
+                    var ip = (usePrimaryIP == true) ? nasIP : nasIP2;
                     if (File.Exists("qsra.xml"))
                     {
                         sid = LoadSessionId("qsra.xml", ip);
@@ -356,7 +356,7 @@ namespace StorageReplication
                     {
                         CookComputing.XmlRpc.XmlRpcStruct syncTarget = new CookComputing.XmlRpc.XmlRpcStruct();
                         syncTarget["dsType"] = "NFS";
-                        if (targetMethod)
+                        if (usePrimaryIP)
                         {
                             syncTarget["dsIP"] = nasIP;
                         }

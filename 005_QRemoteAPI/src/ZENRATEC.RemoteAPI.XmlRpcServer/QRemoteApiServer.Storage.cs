@@ -151,98 +151,98 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
 
         public XmlRpcStruct CreateVolume(int clientID, string volLabel, string poolID, int volAllocatedType, string volCapacity, int timeout)
         {
-            XmlRpcStruct xRS;
+            XmlRpcStruct rpcResult;
             try
             {
                 _log.Info("===== CreateVol method(" + clientID.ToString() + ") begin...");
-                xRS = new XmlRpcStruct();
+                rpcResult = new XmlRpcStruct();
 
                 NasCGI n = _registeredNASs[clientID];
-                NAS.StructCreateVolume npS = n.CreateVolume(volLabel, poolID, volAllocatedType, volCapacity, timeout);
+                NAS.StructCreateVolume createVolume = n.CreateVolume(volLabel, poolID, volAllocatedType, volCapacity, timeout);
 
-                xRS["resultCode"] = n.GetResultCode();
-                xRS["resultMessage"] = n.GetResultMessage();
-                if (npS != null)
+                rpcResult["resultCode"] = n.GetResultCode();
+                rpcResult["resultMessage"] = n.GetResultMessage();
+                if (createVolume != null)
                 {
-                    xRS["volNo"] = npS.volNo;
+                    rpcResult["volNo"] = createVolume.volNo;
                 }
             }
             catch (Exception ex)
             {
-                xRS = unknownQapiException(ex);
+                rpcResult = unknownQapiException(ex);
             }
 
-            return xRS;
+            return rpcResult;
         }
 
         public XmlRpcStruct RemoveVolume(int clientID, string remotePath, int timeout)
         {
-            XmlRpcStruct xRS;
+            XmlRpcStruct rpcResult;
             try
             {
                 _log.Info("===== RemoveVolume method(" + clientID.ToString() + ") begin...");
-                xRS = new XmlRpcStruct();
+                rpcResult = new XmlRpcStruct();
 
                 NasCGI n = _registeredNASs[clientID];
                 bool result = n.RemoveVolume(remotePath, timeout);
 
-                xRS["resultCode"] = n.GetResultCode();
-                xRS["resultMessage"] = n.GetResultMessage();
-                xRS["result"] = result;
+                rpcResult["resultCode"] = n.GetResultCode();
+                rpcResult["resultMessage"] = n.GetResultMessage();
+                rpcResult["result"] = result;
             }
             catch (Exception ex)
             {
-                xRS = unknownQapiException(ex);
+                rpcResult = unknownQapiException(ex);
             }
 
-            return xRS;
+            return rpcResult;
         }
 
         public XmlRpcStruct RemoveFolder(int clientID, string shareName, int timeout)
         {
-            XmlRpcStruct xRS;
+            XmlRpcStruct rpcResult;
             try
             {
                 _log.Info("===== RemoveFolder method(" + clientID.ToString() + ") begin...");
-                xRS = new XmlRpcStruct();
+                rpcResult = new XmlRpcStruct();
 
                 NasCGI n = _registeredNASs[clientID];
 
                 bool result = n.RemoveFolder(shareName, timeout);
 
-                xRS["resultCode"] = n.GetResultCode();
-                xRS["resultMessage"] = n.GetResultMessage();
-                xRS["result"] = result;
+                rpcResult["resultCode"] = n.GetResultCode();
+                rpcResult["resultMessage"] = n.GetResultMessage();
+                rpcResult["result"] = result;
             }
             catch (Exception ex)
             {
-                xRS = unknownQapiException(ex);
+                rpcResult = unknownQapiException(ex);
             }
 
-            return xRS;
+            return rpcResult;
         }
 
         public XmlRpcStruct ResizeVolume(int clientID, int volID, string shareName, string sizeUnit, string volCapacity, int timeout)
         {
-            XmlRpcStruct xRS;
+            XmlRpcStruct rpcResult;
             try
             {
                 _log.Info("===== ResizeVol method(" + clientID.ToString() + ") begin...");
-                xRS = new XmlRpcStruct();
+                rpcResult = new XmlRpcStruct();
 
                 NasCGI n = _registeredNASs[clientID];
                 bool result = n.ResizeVolume(volID, shareName, sizeUnit, volCapacity, timeout);
 
-                xRS["resultCode"] = n.GetResultCode();
-                xRS["resultMessage"] = n.GetResultMessage();
-                xRS["result"] = result;
+                rpcResult["resultCode"] = n.GetResultCode();
+                rpcResult["resultMessage"] = n.GetResultMessage();
+                rpcResult["result"] = result;
             }
             catch (Exception ex)
             {
-                xRS = unknownQapiException(ex);
+                rpcResult = unknownQapiException(ex);
             }
 
-            return xRS;
+            return rpcResult;
         }
 
         public XmlRpcStruct SetNfsAcl(int clientID, string shareName, string access, string[] allowIP, string[] permission, string[] squashOption, string[] anonymousGroup, string[] anonymousUser, int timeout)
@@ -295,25 +295,25 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
 
         public XmlRpcStruct WaitVolReadyAfterCreating(int clientID, int volNo, int timeout)
         {
-            XmlRpcStruct xRS;
+            XmlRpcStruct rpcResult;
             try
             {
                 _log.Info("===== WaitVolReadyAfterCreating method(" + clientID.ToString() + ") begin...");
-                xRS = new XmlRpcStruct();
+                rpcResult = new XmlRpcStruct();
 
                 NasCGI n = _registeredNASs[clientID];
                 bool result = n.WaitVolReadyAfterCreating(volNo, timeout);
 
-                xRS["resultCode"] = n.GetResultCode();
-                xRS["resultMessage"] = n.GetResultMessage();
-                xRS["result"] = result;
+                rpcResult["resultCode"] = n.GetResultCode();
+                rpcResult["resultMessage"] = n.GetResultMessage();
+                rpcResult["result"] = result;
             }
             catch (Exception ex)
             {
-                xRS = unknownQapiException(ex);
+                rpcResult = unknownQapiException(ex);
             }
 
-            return xRS;
+            return rpcResult;
         }
 
         public XmlRpcStruct CreateBlockBasedLunOnTarget(int clientID, int lunAllocatedType, string lunName, int lunCapacity,

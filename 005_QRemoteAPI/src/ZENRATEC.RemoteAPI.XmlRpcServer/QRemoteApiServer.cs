@@ -138,8 +138,8 @@ namespace ZENRATEC.RemoteAPI.XmlRpcServer
 
                 myReader = new System.IO.StreamReader(webResponse.GetResponseStream());
                 JavaScriptSerializer ser = new JavaScriptSerializer();
-                string result2 = myReader.ReadToEnd();
-                SendRecordResponse sendRecordResponse = ser.Deserialize<SendRecordResponse>(result2);
+                string responseContent = myReader.ReadToEnd();
+                SendRecordResponse sendRecordResponse = ser.Deserialize<SendRecordResponse>(responseContent);
                 if (sendRecordResponse.code != 0)
                 {
                     if (sendRecordResponse.code == 1013001 && !_sendRecordRetrying)

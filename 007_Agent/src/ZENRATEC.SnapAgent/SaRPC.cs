@@ -100,14 +100,14 @@ namespace ZENRATEC.SnapAgent
 
         static private VolumeInfo[] GetVolumesByVenderId(String venderId)
         {
-            IntPtr nlpfsNames;
-            int volCount =  GetVolumesByVenderId("ZENRATEC", out nlpfsNames);
+            IntPtr nativeArray;
+            int volCount =  GetVolumesByVenderId("ZENRATEC", out nativeArray);
             var volInfos = new VolumeInfo[volCount];
 
             for (int i = 0; i < volCount; i++)
             {
-                volInfos[i] = (VolumeInfo)Marshal.PtrToStructure(nlpfsNames, typeof(VolumeInfo));
-                nlpfsNames = (IntPtr) ((long)nlpfsNames + Marshal.SizeOf(typeof(VolumeInfo)));
+                volInfos[i] = (VolumeInfo)Marshal.PtrToStructure(nativeArray, typeof(VolumeInfo));
+                nativeArray = (IntPtr) ((long)nativeArray + Marshal.SizeOf(typeof(VolumeInfo)));
             }
 
             return volInfos;

@@ -1602,16 +1602,16 @@ namespace ZENRATEC.SnapAgent
         }
         public List<VsVirtualMachine> GetPowerOnVMs(VsDatastore ds)
         {
-            List<VsVirtualMachine> offVMs = new List<VsVirtualMachine>();
+            List<VsVirtualMachine> powerOnVMs = new List<VsVirtualMachine>();
             List<VsVirtualMachine> vms = ds.ConnectedVirtualMachineList;
             foreach (VsVirtualMachine vm in vms)
             {
                 if (vm.IsPowerOn)
                 {
-                    offVMs.Add(vm);
+                    powerOnVMs.Add(vm);
                 }
             }
-            return offVMs;
+            return powerOnVMs;
         }
 
         public List<string> GetMountedHostListIscsiInfo(VsDatastore ds)
