@@ -80,7 +80,8 @@ namespace Backend.Tests {
                 Assert.Equal("1", Only(c.ReverseReplication(Datastores, Params("Rep3"), false), "devices")["reverseState"]);
                 Assert.NotNull(Device(c.GetReplicatedDevices(Datastores, Params(), false), "sourceDevices", "/share/Rep3"));
                 Assert.Equal("1", Only(c.PrepareRestoreReplication(Datastores, Params("Rep3"), false), "devices")["reverseState"]);
-                Assert.Equal("1", Only(c.RestoreReplication(Datastores, Params("Rep3"), false), "devices")["reverseState"]);
+                // with the cache on, the reverse done above is not answered for the restore
+                Assert.Equal("1", Only(c.RestoreReplication(Datastores, Params("Rep3"), true), "devices")["reverseState"]);
                 Assert.Equal("0", Device(c.GetReplicatedDevices(Datastores, Params(), false), "targetDevices", "/share/Rep3")["deviceState"]);
             }
         }

@@ -71,6 +71,7 @@ namespace Backend.Tests {
             using (var c = _server.Client(Nas(model))) {
                 Ok(c.EnableNfs(true, false, Timeout));
                 Ok(c.CreateNfsShareOnPool(onPool, "5", Run.FirstPool(model), 1, 0, 0, 0, Timeout));
+                Assert.NotEqual(0, c.CreateNfsShareOnPool(onPool, "5", Run.FirstPool(model), 1, 0, 0, 0, Timeout)["resultCode"]); // the name is taken
                 int vol = NewVolume(c, Run.FirstPool(model), "st" + model + "nfsvol", 1, "5");
                 Ok(c.CreateNfsShare(onVolume, vol, Timeout));
                 Assert.Subset(Shares(c).ToHashSet(), new[] { onPool, onVolume }.ToHashSet());

@@ -1529,6 +1529,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 
         public class FcAdapterPortInfo
         {
+            public string Controller { get; set; }
             public int Hba { get; set; }
             public int Port { get; set; }
             public int Status { get; set; }

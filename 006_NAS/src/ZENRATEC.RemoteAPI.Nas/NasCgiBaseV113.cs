@@ -186,6 +186,14 @@ namespace ZENRATEC.RemoteAPI.Nas
                 }
                 else
                 {
+                    xmlReader.ReadToFollowing("result");
+                    if (int.Parse(xmlReader.ReadString()) < 0) // the new volume's number
+                    {
+                        _resultCode = NasCGI.ERROR_MISC;
+                        _resultMsg = "create nfs share failed!!";
+                        return;
+                    }
+
                     _resultCode = 0;
                     _resultMsg = "n/a";
                     return;

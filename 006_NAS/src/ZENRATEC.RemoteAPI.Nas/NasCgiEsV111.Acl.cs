@@ -140,6 +140,15 @@ namespace ZENRATEC.RemoteAPI.Nas
                     return false;
                 }
 
+                //Result
+                reader.ReadToFollowing("result");
+                if (reader.ReadString() != "0")
+                {
+                    _resultCode = NasCGI.ERROR_MISC;
+                    _resultMsg = "Fail to add the host.";
+                    return false;
+                }
+
                 _resultCode = 0;
                 _resultMsg = "n/a";
                 return true;

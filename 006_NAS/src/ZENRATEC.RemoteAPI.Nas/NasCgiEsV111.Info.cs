@@ -293,9 +293,11 @@ namespace ZENRATEC.RemoteAPI.Nas
                     httpWebResponse = null;
 
                     // Login ZENRATEC Cgi
-                    if (Login(_nas.LoginInfo.username, _nas.LoginInfo.password) != null)
+                    if (!_esReloginRetry && Login(_nas.LoginInfo.username, _nas.LoginInfo.password) != null)
                     {
-                        return GetVolsInfo(volNo, cacheUsed, timeout);
+                        _esReloginRetry = true;
+                        try { return GetVolsInfo(volNo, cacheUsed, timeout); }
+                        finally { _esReloginRetry = false; }
                     }
                     else
                     {

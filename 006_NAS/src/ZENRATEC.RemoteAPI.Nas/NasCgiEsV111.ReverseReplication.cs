@@ -374,9 +374,9 @@ namespace ZENRATEC.RemoteAPI.Nas
     /// <returns>return List<StructReverseDeviceInfo></returns>
     public override List<NAS.StructReverseDeviceInfo> ReverseReplication(object[] datastoreIPs, XmlRpcStruct parameters, bool cacheUsed = false, int timeout = DEFAULT_TIMEOUT)
     {
-      if (cacheUsed && _nas.RestoreReplicationInfo != null)
+      if (cacheUsed && _nas.ReverseReplicationInfo != null)
       {
-        return _nas.RestoreReplicationInfo;
+        return _nas.ReverseReplicationInfo;
       }
 
       HttpWebResponse httpResponse = null;
@@ -523,8 +523,8 @@ namespace ZENRATEC.RemoteAPI.Nas
 
         _resultCode = EVENT_SUCCESSFUL;
         _resultMsg = "n/a";
-        _nas.RestoreReplicationInfo = resultList;
-        return _nas.RestoreReplicationInfo;
+        _nas.ReverseReplicationInfo = resultList;
+        return _nas.ReverseReplicationInfo;
       }
       catch (Exception ex)
       {

@@ -236,6 +236,14 @@ namespace ZENRATEC.RemoteAPI.Nas
 							return;
 						}
 						
+						reader.ReadToFollowing("result");
+						if (int.Parse(reader.ReadString()) < 0) // the new volume's number
+						{
+							_resultCode = ERROR_MISC;
+							_resultMsg = "create nfs share failed!!";
+							return;
+						}
+
 						_resultCode = EVENT_SUCCESSFUL;
 						_resultMsg = "n/a";
 					}						

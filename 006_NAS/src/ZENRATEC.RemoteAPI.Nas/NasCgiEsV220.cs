@@ -89,6 +89,14 @@ namespace ZENRATEC.RemoteAPI.Nas
                         }
                         else
                         {
+                            xmlReader.ReadToFollowing("result");
+                            if (int.Parse(xmlReader.ReadString()) < 0) // the new volume's number
+                            {
+                                _resultCode = NasCGI.ERROR_MISC;
+                                _resultMsg = "create nfs share failed!!";
+                                return;
+                            }
+
                             _resultCode = 0;
                             _resultMsg = "n/a";
                             return;
@@ -172,7 +180,7 @@ namespace ZENRATEC.RemoteAPI.Nas
 									switch (grandsonReader.Name)
 									{
 										case "AdptCtrl":
-											portInfo.Wwpn = grandsonReader.ReadString();
+											portInfo.Controller = grandsonReader.ReadString();
 											break;
 										case "AdptHBA":
 											portInfo.Hba = int.Parse(grandsonReader.ReadString());

@@ -235,10 +235,11 @@ namespace ZENRATEC.RemoteAPI.Nas
 		public override bool WaitVolReadyAfterCreating(int volNo, int timeout = DEFAULT_TIMEOUT)
 		{
 			var error404Count = 0;
+			var deadline = DateTime.Now.AddMilliseconds(timeout);
 
 			try
 			{
-				while (true)
+				while (DateTime.Now < deadline)
 				{
 					System.Threading.Thread.Sleep(1 * 1000);
 

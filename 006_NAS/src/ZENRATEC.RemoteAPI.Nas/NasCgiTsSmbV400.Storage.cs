@@ -429,10 +429,11 @@ namespace ZENRATEC.RemoteAPI.Nas
         public override bool WaitVolReadyAfterCreating(int volNo, int timeout = DEFAULT_TIMEOUT)
         {
             int error404Count = 0;
+            DateTime deadline = DateTime.Now.AddMilliseconds(timeout);
 
             try
             {
-                while (true)
+                while (DateTime.Now < deadline)
                 {
                     System.Threading.Thread.Sleep(1 * 1000);
 
@@ -463,6 +464,8 @@ namespace ZENRATEC.RemoteAPI.Nas
                         }
                     }
                 }
+                _resultCode = ERROR_VOLUME_WAIT_CREATING;
+                _resultMsg = "Volume " + volNo.ToString() + " is not ready.";
             }
             catch (Exception ex)
             {

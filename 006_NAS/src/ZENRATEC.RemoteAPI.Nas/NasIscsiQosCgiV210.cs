@@ -338,6 +338,14 @@ namespace ZENRATEC.RemoteAPI.Nas
                         return;
                     }
 
+                    aReader.ReadToFollowing("result");
+                    if (int.Parse(aReader.ReadString()) < 0) // the new volume's number
+                    {
+                        _resultCode = ERROR_MISC;
+                        _resultMsg = "create nfs share failed!!";
+                        return;
+                    }
+
                     _resultCode = 0;
                     _resultMsg = "n/a";
                 }
